@@ -1,0 +1,35 @@
+using System.Data.Common;
+using System.Data.SqlClient;
+using MySql.Data.MySqlClient;
+using System.Data.SQLite;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using BrileDex.Core.Commom;
+using BrileDex.Core.Database;
+using BrileDex.Core.Hardware;
+using BrileDex.Core.OnvifMedia;
+using BrileDex.Core.RESTServer;
+using BrileDex.iDAccess;
+using BrileDex.iDSecure.Tools;
+using BrileDex.iDSecure.db;
+using MySqlX.Crud;
+using BrileDex.Core.Dahua.Model.Dash;
+using BrileDex.Core.Dahua;
+using BrileDex.Core.Intelbras;
+using BrileDex.Core.Dahua.WebApiServer;
+using QRCoder;
+using System.Drawing.Imaging;
+using BrileDex.iDAccess.Templates.HtmlUIAPI.Fields;
+using System.Security.Cryptography;
+using BrileDex.Core.Printer;
+using BrileDex.Core.Printer.Card;
+
+namespace BrileDex.iDSecure.db
+{
+    internal delegate long MatchImage(byte[] image, int width, int height, out string info, out int quality, out int score, out bool panic, out int timebio, out int countBio, out int innovatricsExtractTime, out int innovatricsFindTime, out int innovatricsGetUserTime);
+    internal delegate string MergeTemplates(DigitalImage image, out string status);
+    internal delegate string ExtractTemplate(byte[] bt, int width, int height, ref int quality);
+    public delegate void LogEvent(string cInfo);
+    internal delegate void LoadComplete(int nTemplates);
+    internal delegate void DeleteUser(long userID);
+}

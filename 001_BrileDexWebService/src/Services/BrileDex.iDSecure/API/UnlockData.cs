@@ -1,0 +1,8 @@
+namespace BrileDex.iDSecure.Tools
+{
+    public class UnlockData
+    {
+        public string serial;
+        public string passwordRandom;
+    }
+}

@@ -1,0 +1,7 @@
+namespace BrileDex.iDSecure.Tools
+{
+    public class UnlockResult
+    {
+        public bool success;
+    }
+}

@@ -1,0 +1,20 @@
+using BrileDex.iDAccess;
+using BrileDex.iDSecure.db;
+
+namespace BrileDex.Core.Hardware
+{
+    public class iDBlock : GenericACFW
+    {
+        public iDBlock(Devices dbDevice) : base(dbDevice)
+        {
+        }
+        protected override ConfigValues GetConfig()
+        {
+            var config = base.GetConfig();
+
+            config.catra = Device.catraConfig;
+
+            return config;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace BrileDex.iDSecure.Access.NewSync
+{
+    public enum DeviceMessageStatus
+    {
+        ERROR,
+        OK
+    }
+}

@@ -1,0 +1,60 @@
+using BrileDex.Core.Resources;
+using BrileDex.iDSecure.db;
+using BrileDex.iDSecure.Tools;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+
+namespace BrileDex.iDSecure.Access.Task.Alarms
+{
+    public class BlackList
+    {
+        private static Dictionary<long, DateTime> data = new Dictionary<long, DateTime>();
+        private static int step = 0;
+        internal static void Add(long id)
+        {
+            if (data.Keys.Contains(id)) { data[id] = DateTime.Now; return; }
+            data.Add(id, DateTime.Now);
+        }
+
+        internal static void Clear()
+        {
+            if (data.Count > 0)
+            {
+                var toRemove = new List<long>();
+                foreach (var user in data) toRemove.Add(user.Key);
+                foreach (var user in toRemove) data.Remove(user);
+            }
+        }
+        internal static bool GetStatus()
+        {
+            var result = false;
+            var toRemove = new List<long>();
+
+            foreach (var user in data)
+            {
+                var u = DAL.Load<Users>(Util.GetLong(user.Key));
+                var l = DAL.List<Logs>("idUser = " + u.id, "time DESC", 1).FirstOrDefault();
+
+                if ((DateTime.Now - user.Value).TotalMinutes > 120 || u.blackList == false || l != null && l.EventType == iDAccess.EventTypes.Access_Granted) toRemove.Add(user.Key);
+                else result = true;
+            }
+            foreach (var user in toRemove) data.Remove(user);
+            return result;
+        }
+        internal static void SendNotifications()
+        {
+            try
+            {
+                if (!GetStatus()) { if (step == 1) { UtilNotify.Set("black_list", "callback_remove", -1, "/#/monitoring"); step = 0; } return; }
+                UtilNotify.Set("black_list", Localization.Translate("BlackListDetected"), -1, "/#/monitoring");
+                step = 1;
+            }
+            catch (Exception ex)
+            {
+                Logger.AddLog(ex, EventLogEntryType.Warning, false);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BrileDex.iDSecure
+{
+  public class ImportLogsResponse : GeneralImportResponse
+  {
+  }
+}

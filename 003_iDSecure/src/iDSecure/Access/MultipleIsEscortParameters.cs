@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace BrileDex.iDSecure
+{
+    public class MultipleIsEscortParameters
+    {
+        public long idAccessRule;
+        public List<long> idGroups;
+    }    
+}

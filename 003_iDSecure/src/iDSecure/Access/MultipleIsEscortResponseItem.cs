@@ -1,0 +1,9 @@
+namespace BrileDex.iDSecure
+{
+    public class MultipleIsEscortResponseItem
+    {
+        public long idGroup;
+        public long idType;
+        public int isEscort;
+    }
+}

@@ -1,0 +1,8 @@
+namespace BrileDex.iDSecure
+{
+  public class MultipleRemoveAccess
+  {
+    public long[] ids;
+    public bool removeCards;
+  }
+}

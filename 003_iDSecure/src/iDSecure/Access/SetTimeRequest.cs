@@ -1,0 +1,7 @@
+namespace BrileDex.iDSecure
+{
+    public class SetTimeRequest
+    {
+        public long time;
+    }
+}

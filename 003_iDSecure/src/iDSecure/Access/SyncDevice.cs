@@ -1,0 +1,8 @@
+namespace BrileDex.iDSecure
+{
+    public class SyncDevice
+    {
+        public long id;
+        public int syncStatus;
+    }
+}

@@ -1,0 +1,10 @@
+namespace BrileDex.iDSecure
+{
+    public class ResolveDownload
+    {
+        public long device;
+        public string conflicts;
+        public string caminhoCompletoArquivo;
+        public long idOperator;
+    }
+}

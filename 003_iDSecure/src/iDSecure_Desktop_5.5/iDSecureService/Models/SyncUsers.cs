@@ -1,0 +1,11 @@
+using BrileDex.iDAccess;
+
+namespace BrileDex.iDSecure
+{
+    public class SyncUsers : Users
+    {
+        public bool conflict;
+        public bool desconhecido;
+        public string motivo;
+    }
+}

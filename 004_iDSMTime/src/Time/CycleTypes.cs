@@ -1,0 +1,9 @@
+namespace BrileDex.iDSecure.Time
+{
+    public enum CycleTypes
+    {
+        Day = 1,
+        Week = 7,
+        Month = 31
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrileDex.iDSecure.Time
+{
+    internal class ObjDevice
+    {
+        public long id;
+        public string name;
+        public string serial;
+    }
+}
