@@ -3,9 +3,8 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using BrileDex.Core.Tools;
 using BrileDex.iDSecure.Tools;
-using BrileDex.sdk;
 
-namespace BrileDex.iDSecure.Access
+namespace BrileDex.iDSecure.db
 {
     public class DeviceInfo : DALobject
     {

@@ -13,16 +13,11 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Text;
 using BrileDex.Core;
-using BrileDex.Core.ExtensionMethods;
-using BrileDex.Core.ExtensionMethods.File;
-using BrileDex.Core.IdPlugins;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Security;
 using BrileDex.Core.Tools;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure;
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.IdPlugins;
 using BrileDex.iDSecure.Tools;
 
 namespace BrileDex.iDSecure.Access

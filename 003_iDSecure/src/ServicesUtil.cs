@@ -9,11 +9,8 @@ using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.Access.Integration;
 using BrileDex.iDSecure.Log;
 using BrileDex.iDSecure.Tools;
-using BrileDex.iDSecure.Views.Common;
 using BrileDex.iDSecure.db;
-using iDSM_Access;
 using Newtonsoft.Json.Linq;
-using sdk_BrileDex;
 using NPOI.SS.UserModel;
 
 namespace BrileDex.iDSecure {

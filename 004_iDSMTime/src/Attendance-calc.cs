@@ -86,7 +86,7 @@ namespace BrileDex.iDSecure.Time
                 }
             }
 
-            int seconds = ConfigNamesValues.Get<int>(NameValues.MarcacoesPorMinutos);
+            int seconds = ConfigNamesValues.Get<int>(NameValues.ShortIntervalToIgnore);
 
             if (seconds > 0)
             {

@@ -53,12 +53,12 @@ namespace BrileDex.iDSecure.Tools
             document = new Document();
             document.SetMargins(Margin, Margin, Margin, Margin);
 
-            fntBig = FontFactory.GetFont("Helvetica", 11, Font.BOLD, BaseColor.GRAY);
-            fntTitle = FontFactory.GetFont("Helvetica", 14, Font.BOLD, BaseColor.GRAY);
+            fntBig = FontFactory.GetFont("Helvetica", 11, Font.BOLD, BaseColor.Gray);
+            fntTitle = FontFactory.GetFont("Helvetica", 14, Font.BOLD, BaseColor.Gray);
             fntHeader = FontFactory.GetFont("Helvetica", 8, Font.BOLD);
             fntBold = FontFactory.GetFont("Helvetica", 9, Font.BOLD);
             fntData = FontFactory.GetFont("Helvetica", 9);
-            fntOBS = FontFactory.GetFont("Helvetica", 8, Font.ITALIC, BaseColor.RED);
+            fntOBS = FontFactory.GetFont("Helvetica", 8, Font.ITALIC, BaseColor.Red);
             fntPagina = FontFactory.GetFont("Helvetica", 7);
 
             lstTabelas = new List<Config>();
@@ -90,7 +90,7 @@ namespace BrileDex.iDSecure.Tools
             for (int i = 0; i < colunas.Count; i++)
             {
                 PdfPCell c = new PdfPCell(new Phrase(colunas[i].ColumnName, fntHeader));
-                c.BackgroundColor = BaseColor.GRAY;
+                c.BackgroundColor = BaseColor.Gray;
                 tbl.AddCell(c);
             }
             abs_h += TotalRowHeights(document, writer.DirectContent, tbl);
@@ -164,7 +164,7 @@ namespace BrileDex.iDSecure.Tools
                     else
                         c.PaddingBottom = 0f;
                     c.Border = PdfPCell.NO_BORDER;
-                    c.BackgroundColor = BaseColor.LIGHT_GRAY;
+                    c.BackgroundColor = BaseColor.LightGray;
                     tbl.AddCell(c);
                     cBold++;
                 }

@@ -17,6 +17,7 @@ using System.IO.Pipes;
 using System.Net;
 using System.Text;
 using BrileDex.iDSecure.db;
+using Devices = BrileDex.iDSecure.db.Devices;
 using BrileDex.iDSecure.Tools;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
@@ -254,6 +255,39 @@ namespace BrileDex.iDSecure
                 foreach (long v in visitors)
                 {
                     BrileDex.Core.Innovatrics.cidIdentification?.RemoveUser(v);
+                }
+            }
+            catch (Exception ex) {
+                Logger.AddLog(ex, EventLogEntryType.Warning, false);
+            }
+        }
+
+        /// <summary>
+        /// Envia os dados do empregador (configurações) para os REPs
+        /// </summary>
+        public static void SyncEmployer(Object state)
+        {
+            try
+            {
+                string name = ConfigNamesValues.Get<string>(NameValues.EmployerName);
+                int documentType = ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType);
+                long documentNumber = ConfigNamesValues.Get<long>(NameValues.EmployerDocumentNumber);
+                string address = ConfigNamesValues.Get<string>(NameValues.EmployerAddress);
+                long responsibleCpf = ConfigNamesValues.Get<long>(NameValues.EmployerResponsibleCpf);
+                foreach (Devices dev in DAL.List<Devices>())
+                {
+                    if (dev.Modelo == DeviceModels.iDClassBio || dev.Modelo == DeviceModels.iDXBio)
+                    {
+                        try
+                        {
+                            string info;
+                            if (!dev.Hardware.SendEmployer(name, documentType, documentNumber, address, responsibleCpf, out info))
+                                Logger.AddLog(info + dev.name);
+                        }
+                        catch (Exception ex) {
+                            Logger.AddLog(ex, EventLogEntryType.Warning, false);
+                        }
+                    }
                 }
             }
             catch (Exception ex) {

@@ -1,9 +1,5 @@
 using System.Data.Common;
 using System.Data.SqlClient;
-using BrileDex.Core.Extensions;
-using BrileDex.Core.Model;
-using BrileDex.Core.Services;
-using BrileDex.iDSecure.api;
 using BrileDex.iDSecure.Tools;
 
 namespace BrileDex.iDSecure.db

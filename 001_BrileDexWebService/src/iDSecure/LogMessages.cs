@@ -1,8 +1,6 @@
 using System;
 using System.Data.Common;
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
 
 namespace BrileDex.iDSecure.db
 {

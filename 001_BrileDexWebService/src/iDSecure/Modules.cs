@@ -1,7 +1,5 @@
 using System.Data.Common;
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
 
 namespace BrileDex.iDSecure.db
 {

@@ -1,6 +1,4 @@
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
 
 namespace BrileDex.iDSecure.db
 {

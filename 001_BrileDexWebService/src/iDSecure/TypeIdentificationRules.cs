@@ -1,7 +1,4 @@
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
-using BrileDex.iDSecure.api;
 using BrileDex.iDSecure.Tools;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,4 @@
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
 using BrileDex.iDSecure.Tools;
 using System.Collections.Generic;
 using System.Data;

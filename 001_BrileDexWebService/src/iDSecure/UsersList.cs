@@ -1,8 +1,4 @@
-using BrileDex.Core.Extensions;
-using BrileDex.Core.Model;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Services;
-using BrileDex.iDSecure.api;
 using BrileDex.iDSecure.Tools;
 using System;
 using System.Collections.Generic;
@@ -298,9 +294,9 @@ namespace BrileDex.iDSecure.db
                 if (Util.GetBool(data.Rows[i]["blackList"]))
                     blackList = Localization.Translate("Yes");
 
-                string inativo = Localization.Translate("Yes");
+                string inativoStr = Localization.Translate("Yes");
                 if (Util.GetBool(data.Rows[i]["inativo"]))
-                    inativo = Localization.Translate("No");
+                    inativoStr = Localization.Translate("No");
 
                 string admin = Localization.Translate("No");
                 if (Util.GetBool(data.Rows[i]["admin"]))
@@ -319,7 +315,7 @@ namespace BrileDex.iDSecure.db
                     phone = Util.GetString(data.Rows[i]["phone"]),
                     dateLimit = (data.Rows[i]["dateLimit"] != DBNull.Value) ? Util.GetDate(data.Rows[i]["dateLimit"]) : (DateTime?)null,
                     blackList = blackList,
-                    inativo = inativo,
+                    inativo = inativoStr,
                     admin = admin,
                     idType = Util.GetLong(data.Rows[i]["idType"])
                 });

@@ -3,8 +3,6 @@ using System.Data;
 using System.Linq;
 using System.ServiceModel.Web;
 using System.Text.RegularExpressions;
-using BrileDex.Core.Model;
-using BrileDex.Core.Services;
 using BrileDex.iDSecure.Tools;
 
 namespace BrileDex.iDSecure.db

@@ -1,4 +1,3 @@
-using BrileDex.Core.Importadores.CSV;
 using System;
 using System.Data;
 

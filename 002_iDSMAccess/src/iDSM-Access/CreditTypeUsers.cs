@@ -192,7 +192,7 @@ INNER JOIN Users u ON u.id = ctu.idUser ";
                 if (ctu.balance < 0)
                     ctu.balance = 0;
 
-                DAL.Save(ctu, idOperator, isSaveAsFromWeb: false, recalculatePermissions: false);
+                DAL.Save(ctu, idOperator);
             }
             else
             {
@@ -212,7 +212,7 @@ INNER JOIN Users u ON u.id = ctu.idUser ";
                 if (item.balance < 0)
                     item.balance = 0;
 
-                DAL.Save(item, idOperator, isSaveAsFromWeb: false, recalculatePermissions: false);
+                DAL.Save(item, idOperator);
             }
         }
 
@@ -270,7 +270,7 @@ INNER JOIN Users u ON u.id = ctu.idUser ";
                             if (item.balance < 0)
                                 item.balance = 0;
 
-                            DAL.Save(item, idOperator, isSaveAsFromWeb: false, recalculatePermissions: false);
+                            DAL.Save(item, idOperator);
                         }
                     }
                 }

@@ -2,7 +2,6 @@ using BrileDex.iDSecure.db;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Tools;
 using System.Data.Common;
-using BrileDex.iDSecure.db.Auxiliar;
 
 namespace BrileDex.iDSecure.Access
 {

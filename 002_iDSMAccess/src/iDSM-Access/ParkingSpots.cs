@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using BrileDex.iDSecure.db.Auxiliar;
-using sdk_BrileDex.SDK;
 using sdk_BrileDex.SDK.Auxiliar.API;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Resources;

@@ -57,7 +57,7 @@ namespace BrileDex.iDSecure.Access
                 for (int i = 0; i < values.Length; i++)
                 {
                     if (!values[i].id.HasValue || values[i].idUser == 0) values[i].idUser = (long) _idUser;
-                    if (DAL.Save(values[i], idOperator, isSaveAsFromWeb: true) > 0)
+                    if (DAL.Save(values[i], idOperator) > 0)
                         ids += values[i].id + ",";
                 }
 

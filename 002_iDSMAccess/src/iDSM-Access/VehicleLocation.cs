@@ -3,14 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using sdk_BrileDex.SDK;
 using BrileDex.iDSecure.db;
 using Log = BrileDex.iDSecure.db.Logs;
-using BrileDex.iDSecure.db.Auxiliar;
 using BrileDex.Core.Tools;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Resources;
-using BrileDex.iDSecure.Service;
 using sdk_BrileDex.SDK.Auxiliar.API;
 
 namespace BrileDex.iDSecure.Access

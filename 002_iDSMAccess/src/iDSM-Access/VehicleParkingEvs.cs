@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Linq;
 using BrileDex.Core.Resources;
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.Service;
 using Log = BrileDex.iDSecure.db.Logs;
 using sdk_BrileDex.SDK.Auxiliar.API;
 

@@ -4,10 +4,8 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using BrileDex.iDSecure.Access.Integration;
 using BrileDex.iDSecure.Log;
-using BrileDex.iDSecure.Structures;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.db;
-using iDSM_Access;
 
 
 namespace BrileDex.iDSecure.Access {

@@ -195,9 +195,9 @@ where 1 = 1 " + datahora1 + @"
             DateTime initialDate = Util.GetDate(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["initialDate"], DateTime.Now.AddMonths(-1));
             DateTime finalDate = Util.GetDate(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["finalDate"], DateTime.Now);
 
-            string logo = ConfigNamesValues.Get<string>(NameValues.LogoReportLocal);
-            if (ConfigNamesValues.Get<int>(NameValues.EditionType) != 1) logo = ConfigNamesValues.Get<string>(NameValues.LogoReport);
-            r.RenderTitle(initialDate, finalDate, ConfigNamesValues.Get<string>(NameValues.TitleReport), logo, ConfigNamesValues.Get<string>(NameValues.CompanyReport), ConfigNamesValues.Get<string>(NameValues.FooterReport));
+            string logo = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+            if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1) logo = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF);
+            r.RenderTitle(initialDate, finalDate, ConfigNamesValues.Get<string>(NameValues.EmployerName), logo, ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr), ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
 
             long idUser = 0;
@@ -223,12 +223,12 @@ where 1 = 1 " + datahora1 + @"
                     DataView viev = new DataView(tb);
                     viev.RowFilter = "idUser=" + idUser;
                     viev.Sort = "time DESC";
-                    string logoA = ConfigNamesValues.Get<string>(NameValues.LogoReportLocal);
-                    if (ConfigNamesValues.Get<int>(NameValues.EditionType) != 1) logoA = ConfigNamesValues.Get<string>(NameValues.LogoReport);
+                    string logoA = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+                    if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1) logoA = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF);
                     r.NewUserReport(idUser,
                         Util.GetString(r1["name"]), "", "",
                         (DateTime)r1["time"],
-                        (DateTime)viev[0]["time"], ConfigNamesValues.Get<string>(NameValues.TitleReport), logoA, ConfigNamesValues.Get<string>(NameValues.CompanyReport), ConfigNamesValues.Get<string>(NameValues.FooterReport));
+                        (DateTime)viev[0]["time"], ConfigNamesValues.Get<string>(NameValues.EmployerName), logoA, ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr), ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
                     time.Clear();
                     lastDate = time2;

@@ -15,6 +15,8 @@ namespace BrileDex.iDSecure.Time
 {
     public class PdfReport : Tools.PDFbase, IDisposable
     {
+        private Font fntHeader;
+
         //Tabela sendo utilizada
         private PdfPTable table;
 
@@ -126,7 +128,7 @@ namespace BrileDex.iDSecure.Time
             if (type == "attlogsdetailed")
                 titulo = Localization.Translate("pdfAttLogsDetailed");
 
-            title.AddCell(new PdfPCell(new Phrase(titulo, fntBig))
+            title.AddCell(new PdfPCell(new Phrase(titulo, fntTitle))
                                         { HorizontalAlignment = Element.ALIGN_CENTER, Border = Rectangle.BOTTOM_BORDER, Colspan = 6, FixedHeight = 30});
             
             this.table.AddCell(new PdfPCell(title) { Colspan = this.Dados.Columns.Count, Border = 0 });
@@ -157,13 +159,13 @@ namespace BrileDex.iDSecure.Time
         public void AddUserDataAttDays(DateTime data, string in1, string out1, string in2, string out2, int worktime, int overtime, int late, int early, int absence, string exTypes, int exTimes)
         {
             Dados.Rows.Add(new object[] { data.ToString(Localization.Translate("DateTimeFormat")), weekDays[(int)data.DayOfWeek], in1, out1, in2, out2,
-                                          Extender.ToFormatSecond(worktime, CodeUnity.second, true),
-                                          Extender.ToFormatSecond(overtime, CodeUnity.second, true),
-                                          Extender.ToFormatSecond(late, CodeUnity.second, true),
-                                          Extender.ToFormatSecond(early, CodeUnity.second, true),
-                                          Extender.ToFormatSecond(absence, CodeUnity.second, true),
+                                          Extender.ToFormatSecond(worktime, CodeUnity.hour, true),
+                                          Extender.ToFormatSecond(overtime, CodeUnity.hour, true),
+                                          Extender.ToFormatSecond(late, CodeUnity.hour, true),
+                                          Extender.ToFormatSecond(early, CodeUnity.hour, true),
+                                          Extender.ToFormatSecond(absence, CodeUnity.hour, true),
                                           exTypes,
-                                          Extender.ToFormatSecond(exTimes, CodeUnity.second, true)});
+                                          Extender.ToFormatSecond(exTimes, CodeUnity.hour, true)});
 
             if (worktime > 0)
             {
@@ -184,14 +186,14 @@ namespace BrileDex.iDSecure.Time
             if(type == "attdays" || type == "attdaysperweek" )
             {                                                        
                 
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Data"), fntHeader)) { Rowspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY  });
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Week"), fntHeader)) { Rowspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY });
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Data"), fntHeader)) { Rowspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray  });
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Week"), fntHeader)) { Rowspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray });
                                 
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 1", fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY });
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 2", fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY });                
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 1", fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray });
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 2", fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray });                
                 
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Totais"), fntHeader)) { Colspan = 5, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY });
-                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Afastamento"), fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LIGHT_GRAY });
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Totais"), fntHeader)) { Colspan = 5, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray });
+                table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Afastamento"), fntHeader)) { Colspan = 2, HorizontalAlignment = Element.ALIGN_CENTER, VerticalAlignment = Element.ALIGN_MIDDLE, BackgroundColor = BaseColor.LightGray });
 
                 RenderTitle(table, fntHeader, Localization.Translate("In"), Localization.Translate("Out"), Localization.Translate("In"), Localization.Translate("Out"), 
                                               Localization.Translate("Working"), Localization.Translate("overtime"), Localization.Translate("late"), Localization.Translate("early"), Localization.Translate("Absence"), Localization.Translate("Type"), Localization.Translate("time"));    
@@ -231,12 +233,12 @@ namespace BrileDex.iDSecure.Time
         {            
             if(type == "attdays" || type == "attdaysperweek")
             {
-                ConfigNamesValues.Get<int>(NameValues.Time_SchArredondamentoEX);
-                int arredExtra = ConfigNamesValues.Get<int>(NameValues.Time_schArredH_extra);
-                int arredAtraso = ConfigNamesValues.Get<int>(NameValues.Time_schArredH_atraso);
-                int arredSaida = ConfigNamesValues.Get<int>(NameValues.Time_schArredH_saida);
-                int arredAfastamento = ConfigNamesValues.Get<int>(NameValues.Time_SchArredondamentoAf);
-                int arredNormal = ConfigNamesValues.Get<int>(NameValues.Time_schArredH_normal);
+                ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAusencia);
+                int arredExtra = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasExtras);
+                int arredAtraso = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAtrasos);
+                int arredSaida = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasSaidaAntecipada);
+                int arredAfastamento = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAfastamento);
+                int arredNormal = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasTrabalhadas);
 
                 PdfPTable totals = new PdfPTable(8);
                 totals.WidthPercentage = 100;
@@ -251,26 +253,26 @@ namespace BrileDex.iDSecure.Time
 
                 int intTrabalhada = this.Arredondar(TotalWorkTime, arredNormal);                
                 totals.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intTrabalhada, CodeUnity.second, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intTrabalhada, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
 
                 totals.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, 15, 20, null, null, 1, 1));
                 totals.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, 15, 20, null, null, 1, 1));
 
                 int intAfastamento = this.Arredondar(TotalAbsentTime, arredAfastamento);
                 totals.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAfastamento, CodeUnity.second, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAfastamento, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
                 
                 int intAtraso = this.Arredondar(TotalLateTime, arredAtraso);                
                 totals.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAtraso, CodeUnity.second, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAtraso, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
 
                 int intSaida = this.Arredondar(TotalEarlyTime, arredSaida);
                 totals.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intSaida, CodeUnity.second, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intSaida, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
                 
                 int intAlem = this.Arredondar(TotalOverTime, arredExtra);
                 totals.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAlem, CodeUnity.second, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAlem, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
 
                 this.table.AddCell(new PdfPCell(totals) { Colspan = this.Dados.Columns.Count, Border = 0 });
             }
@@ -299,12 +301,12 @@ namespace BrileDex.iDSecure.Time
                 DateTime dataAnt = DateTime.MinValue;
                 DateTime dataReg = DateTime.Now;
                 
-                string strTipoDoc = ConfigNamesValues.Get<string>(NameValues.General_CompanyCnpt);
-                if (ConfigNamesValues.Get<int>(NameValues.General_DocumentType) != 1)
-                    strTipoDoc = ConfigNamesValues.Get<string>(NameValues.General_CompanyDoc);
-                string strRazao = ConfigNamesValues.Get<string>(NameValues.General_CompanyName);
-                string strNumDoc = ConfigNamesValues.Get<string>(NameValues.General_CompanyDocNumber);
-                string strEndereco = ConfigNamesValues.Get<string>(NameValues.General_CompanyAddress);
+                string strTipoDoc = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+                if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
+                    strTipoDoc = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF);
+                string strRazao = ConfigNamesValues.Get<string>(NameValues.EmployerName);
+                string strNumDoc = ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr);
+                string strEndereco = ConfigNamesValues.Get<string>(NameValues.EmployerAddress);
 
                 for (int rowTb = 0; rowTb < tb.Rows.Count; rowTb++)
                 {

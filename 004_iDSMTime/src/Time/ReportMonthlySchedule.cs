@@ -11,6 +11,7 @@ namespace BrileDex.iDSecure.Time
 {
     public class ReportMonthlySchedule : PDFbase
     {
+        private Font fntHeader;
         private bool weekly;
         public ReportMonthlySchedule(bool weekly = false)
         {
@@ -71,20 +72,20 @@ namespace BrileDex.iDSecure.Time
             if (weekly == true)
                 header = Localization.Translate("RelatorioResumoSemanal");
 
-            titulo.AddCell(new PdfPCell(new Phrase(header, fntBig)) { HorizontalAlignment = 1, Colspan = 6, Border = 2, FixedHeight = 30 });
+            titulo.AddCell(new PdfPCell(new Phrase(header, fntTitle)) { HorizontalAlignment = 1, Colspan = 6, Border = 2, FixedHeight = 30 });
             table.AddCell(new PdfPCell(titulo) { Colspan = Dados.Columns.Count, Border = 0 });
 
             PdfPTable info = new PdfPTable(3);
             info.WidthPercentage = 100;
             info.SetWidths(new float[] { 10, 30f, 10f });
-            info.AddCell(NewCell(Localization.Translate("id") + ": " + idUser.ToString(), align: 0, valign: VerticalAlign.Center, minHeight: 20, HorizontalAlignment: 1, VerticalAlignment: 1));
-            info.AddCell(NewCell(user + " " + Localization.Translate("TraducaoCPF") + ": " + cpf + " - " + depto, align: 0, valign: VerticalAlign.Center, minHeight: 20, HorizontalAlignment: 1, VerticalAlignment: 1));
-            info.AddCell(NewCell(Localization.TranslateArgs("pdfDateRange", dtInicio, dtFim), align: 2, valign: VerticalAlign.Center, minHeight: 20, HorizontalAlignment: 1, VerticalAlignment: 1));
+            info.AddCell(NewCell(Localization.Translate("id") + ": " + idUser.ToString(), 0, 5, 0, 20, null, null, 1, 1));
+            info.AddCell(NewCell(user + " " + Localization.Translate("TraducaoCPF") + ": " + cpf + " - " + depto, 0, 5, 0, 20, null, null, 1, 1));
+            info.AddCell(NewCell(Localization.TranslateArgs("pdfDateRange", dtInicio, dtFim), 2, 5, 0, 20, null, null, 1, 1));
             table.AddCell(new PdfPCell(info) { Colspan = Dados.Columns.Count, Border = 0 });
         }
         public void AddUserData(DateTime data, string in1, string out1, string in2, string out2, int worktime, int overtime, int late, int early, int absence, string exTypes, int exTimes)
         {
-            Dados.Rows.Add(data.ToString(Localization.Translate("DateTimeFormat")), weekDays[(int)data.DayOfWeek], in1, out1, in2, out2, worktime.ToFormatSecond(CodeUnity.Segundo), overtime.ToFormatSecond(CodeUnity.Segundo), late.ToFormatSecond(CodeUnity.Segundo), early.ToFormatSecond(CodeUnity.Segundo), absence.ToFormatSecond(CodeUnity.Segundo), exTypes, exTimes.ToFormatSecond(CodeUnity.Segundo));
+            Dados.Rows.Add(data.ToString(Localization.Translate("DateTimeFormat")), weekDays[(int)data.DayOfWeek], in1, out1, in2, out2, worktime.ToFormatSecond(CodeUnity.hour), overtime.ToFormatSecond(CodeUnity.hour), late.ToFormatSecond(CodeUnity.hour), early.ToFormatSecond(CodeUnity.hour), absence.ToFormatSecond(CodeUnity.hour), exTypes, exTimes.ToFormatSecond(CodeUnity.hour));
 
             if (worktime > 0)
             {
@@ -102,19 +103,19 @@ namespace BrileDex.iDSecure.Time
 
         private void RenderHeader()
         {
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Data"), fntHeader)) { Rowspan = 2, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Week"), fntHeader)) { Rowspan = 2, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 1", fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 2", fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Totais"), fntHeader)) { Colspan = 5, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
-            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Afastamento"), fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LIGHT_GRAY, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Data"), fntHeader)) { Rowspan = 2, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Week"), fntHeader)) { Rowspan = 2, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 1", fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Turno") + " 2", fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Totais"), fntHeader)) { Colspan = 5, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
+            table.AddCell(new PdfPCell(new Phrase(Localization.Translate("Afastamento"), fntHeader)) { Colspan = 2, BackgroundColor = BaseColor.LightGray, HorizontalAlignment = 1, VerticalAlignment = 5 });
             RenderTitle(table, fntHeader, Localization.Translate("In"), Localization.Translate("Out"), Localization.Translate("In"), Localization.Translate("Out"), Localization.Translate("Working"), Localization.Translate("overtime"), Localization.Translate("late"), Localization.Translate("early"), Localization.Translate("Absence"), Localization.Translate("Type"), Localization.Translate("time"));
         }
         protected override void EndDataBlock(bool lEndCall, string type = "")
         {
             RenderHeader();
             for (int r = 0; r < Dados.Rows.Count; r++)
-                RenderRow(table, Dados.Rows[r], fntData, (r % 2) == 0, 18, keepTogether: true);
+                RenderRow(table, Dados.Rows[r], fntData, (r % 2) == 0, 18, true);
 
             RenderTotals();
             listTables.Add(table);
@@ -127,22 +128,22 @@ namespace BrileDex.iDSecure.Time
             PdfPTable empresa = table2;
             empresa.AddCell(new PdfPCell(new Phrase(@"Totais", fntHeader)) { HorizontalAlignment = 0, VerticalAlignment = 6, Colspan = 8, Border = 0, FixedHeight = 20 });
             table2.SetWidths(new float[] { 8f, 4, 8f, 4f, 8f, 4f, 8f, 4f });
-            table2.AddCell(NewCell(Localization.Translate("TotalDays"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Dados.Rows.Count.ToString(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("WorkDays"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalWorkDay.ToString(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("TotalTime"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalWorkTime.ToFormatSecond(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("AbsentDays"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalAbsentDays.ToString(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("AbsentTime"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalAbsentTime.ToFormatSecond(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("LateTime"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalLateTime.ToFormatSecond(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("Earlytime"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalEarlyTime.ToFormatSecond(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(Localization.Translate("Overtimes"), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
-            table2.AddCell(NewCell(TotalOverTime.ToFormatSecond(), align: 1, valign: VerticalAlign.Center, minHeight: 15, HorizontalAlignment: 1, VerticalAlignment: 1));
+            table2.AddCell(NewCell(Localization.Translate("TotalDays"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Dados.Rows.Count.ToString(), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("WorkDays"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalWorkDay.ToString(), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalWorkTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalAbsentTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalLateTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalEarlyTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalOverTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
             table.AddCell(new PdfPCell(table2) { Colspan = Dados.Columns.Count, Border = 0 });
             AddSignatures(table, Dados.Columns.Count);
         }

@@ -7,7 +7,6 @@ using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Time;
 using BrileDex.iDSecure.Tools;
 
-using BrileDex.Sdk.API;
 
 
 namespace BrileDex.iDSecure.Time
@@ -69,7 +68,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttShiftsTotal>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttShiftsTotal>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -83,7 +82,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttShiftsCount>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttShiftsCount>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -97,7 +96,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<PayCodesList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<PayCodesList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -111,7 +110,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttDaysList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttDaysList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -125,7 +124,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttDaysList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttDaysList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -139,7 +138,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttLogsDetailedList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttLogsDetailedList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -153,7 +152,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<AttDaysTotalList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<AttDaysTotalList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -167,7 +166,7 @@ namespace BrileDex.iDSecure.Time
             try
             {
                 ValidateHeaders();
-                return ListResult<LogsLogChangesList>.Search(ServerJWT.Check(Permission: Permission.Normal));
+                return ListResult<LogsLogChangesList>.Search(ServerJWT.Check(permission: Permission.Query));
             }
             catch (Exception x) { ServerError(x); return null; }
         }

@@ -22,7 +22,7 @@ namespace BrileDex.iDSecure.Time
         [Column]
         public long idOperator { get; set; }
 
-        [Column(ColumnTypes.VarcharMax, 50)]
+        [Column(ColumnTypes.text, 50)]
         public string log { get; set; }
 
         [Column]

@@ -235,10 +235,10 @@ LEFT JOIN Groups g ON ug.idGroup = g.id
                System.Data.DataView dv = new System.Data.DataView(tb);
                dv.RowFilter = "idUser=" + prevUserCode;
                dv.Sort = "date DESC";
-               string cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabel);
-               if (ConfigNamesValues.Get<int>(NameValues.IsBrazil) != 1)
+               string cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+               if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
                {
-                  cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabelSAP); ;
+                  cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF); ;
                }
                report.NewUserReport(prevUserCode,
                    Util.GetString(r["userName"]),
@@ -246,10 +246,10 @@ LEFT JOIN Groups g ON ug.idGroup = g.id
                    Util.GetString(r["groupName"]),
                    (DateTime)r["date"],
                    (DateTime)dv[0]["date"],
-                   ConfigNamesValues.Get<string>(NameValues.TimeLogoPDF),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerName),
                    cpf,
-                   ConfigNamesValues.Get<string>(NameValues.Rep_Birthday),
-                   ConfigNamesValues.Get<string>(NameValues.TimeTimeTextAfterLogo));
+                   ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
             }
             report.AddUserData(
@@ -397,18 +397,18 @@ LEFT JOIN Groups g ON ug.idGroup = g.id
 
          var dtEnd = Util.GetDate(System.ServiceModel.Web.WebOperationContext.Current.
              IncomingRequest.UriTemplateMatch.QueryParameters["finalDate"], DateTime.Now);
-         string cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabel);
-         if (ConfigNamesValues.Get<int>(NameValues.IsBrazil) != 1)
+         string cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+         if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
          {
-            cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabelSAP); ;
+            cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF); ;
          }
          report.RenderTitle
              (dtBegin,
                    dtEnd,
-                   ConfigNamesValues.Get<string>(NameValues.TimeLogoPDF),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerName),
                    cpf,
-                   ConfigNamesValues.Get<string>(NameValues.Rep_Birthday),
-                   ConfigNamesValues.Get<string>(NameValues.TimeTimeTextAfterLogo));
+                   ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
          for (int i = 0; i < tb.Rows.Count; i++)
          {
@@ -524,18 +524,18 @@ inner join users u on u.id = a.idUser
 
          var dtEnd = Util.GetDate(System.ServiceModel.Web.WebOperationContext.Current.
              IncomingRequest.UriTemplateMatch.QueryParameters["finalDate"], DateTime.Now);
-         string cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabel);
-         if (ConfigNamesValues.Get<int>(NameValues.IsBrazil) != 1)
+         string cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+         if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
          {
-            cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabelSAP); ;
+            cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF); ;
          }
          rp.RenderTitle
              (dtBegin,
                    dtEnd,
-                   ConfigNamesValues.Get<string>(NameValues.TimeLogoPDF),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerName),
                    cpf,
-                   ConfigNamesValues.Get<string>(NameValues.Rep_Birthday),
-                   ConfigNamesValues.Get<string>(NameValues.TimeTimeTextAfterLogo));
+                   ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
          long prevUserCode = 0;
 
@@ -555,10 +555,10 @@ inner join users u on u.id = a.idUser
                System.Data.DataView dv = new System.Data.DataView(tb);
                dv.RowFilter = "idUser=" + prevUserCode;
                dv.Sort = "date DESC";
-               cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabel);
-               if (ConfigNamesValues.Get<int>(NameValues.IsBrazil) != 1)
+               cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
+               if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
                {
-                  cpf = ConfigNamesValues.Get<string>(NameValues.CpfUserLabelSAP); ;
+                  cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF); ;
                }
                rp.NewUserReport(prevUserCode,
                    Util.GetString(r["userName"]),
@@ -566,10 +566,10 @@ inner join users u on u.id = a.idUser
                    Util.GetString(r["groupName"]),
                    (DateTime)r["date"],
                    (DateTime)dv[0]["date"],
-                    ConfigNamesValues.Get<string>(NameValues.TimeLogoPDF),
+                    ConfigNamesValues.Get<string>(NameValues.EmployerName),
                    cpf,
-                   ConfigNamesValues.Get<string>(NameValues.Rep_Birthday),
-                   ConfigNamesValues.Get<string>(NameValues.TimeTimeTextAfterLogo));
+                   ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr),
+                   ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
                times.Clear();
                prevDate = d1;
             }

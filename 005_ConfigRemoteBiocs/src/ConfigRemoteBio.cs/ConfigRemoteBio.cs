@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Xml;
+using BrileDex.iDSecure.Tools;
 
 namespace RemoteBio
 {
@@ -47,6 +48,20 @@ namespace RemoteBio
             }
         }
 
+        public bool this[Parameters prm, bool lDefault]
+        {
+            get
+            {
+                bool lValue;
+                if (Boolean.TryParse(GetValueOrDefault(prm, lDefault.ToString()), out lValue))
+                {
+                    return lValue;
+                }
+
+                return lDefault;
+            }
+        }
+
         private void SetOrCreateValue(Parameters node, string value)
         {
             var attr = document.DocumentElement.SelectSingleNode(node.ToString());
@@ -85,7 +100,7 @@ namespace RemoteBio
             {
                 if (FileName == null || lReload)
                 {
-                    FileName = Path.GetDirectoryName(Application.ExecutablePath.ToString()) + "\\config.xml";
+                    FileName = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath.ToString()), "config.xml");
                     Logger.AddLog("Lendo Configurações: " + FileName, EventLogEntryType.Information, false);
 
                     document.XmlResolver = null;

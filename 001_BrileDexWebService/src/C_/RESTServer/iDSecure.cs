@@ -4,19 +4,11 @@ using MySql.Data.MySqlClient;
 using System.Data.SQLite;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using BrileDex.Core.Commom;
-using BrileDex.Core.Database;
 using BrileDex.Core.Hardware;
 using BrileDex.Core.OnvifMedia;
-using BrileDex.Core.RESTServer;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.db;
-using MySqlX.Crud;
-using BrileDex.Core.Dahua.Model.Dash;
-using BrileDex.Core.Dahua;
-using zkemkeeper;
-using BrileDex.iDSecure.Bllw;
 
 #region Enums
 namespace BrileDex.iDSecure.db
@@ -25,7 +17,8 @@ namespace BrileDex.iDSecure.db
     {
         ASK = 0,
         MIFARE = 1,
-        QRCODE = 2
+        QRCODE = 2,
+        Hexadecimal = 3
     }
 
 }

@@ -128,6 +128,8 @@ namespace BrileDex.iDSecure.db
         MonitoringHighlightDenied = 134,
         MonitoringHighlightNotIdentified = 135,
 
+        PhotoSyncFullSync = 136, // Envia as fotos dos usuários no sincronismo completo
+
 
     };
 }

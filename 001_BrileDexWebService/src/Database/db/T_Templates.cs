@@ -24,6 +24,12 @@ namespace BrileDex.iDSecure.db
     public enum UserTypeID
     {
         Padrao = 0,
-        Visitante = 1
+        Visitante = 1,
+        Vehicle = 2
+    }
+    public enum UserType
+    {
+        PESSOA = 0,
+        VISITANTE = 1
     }
 }

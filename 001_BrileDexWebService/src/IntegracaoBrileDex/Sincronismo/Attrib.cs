@@ -1,4 +1,3 @@
-using BrileDex.Core.IO;
 using BrileDex.Core.Resources;
 using System;
 using System.Data.Common;

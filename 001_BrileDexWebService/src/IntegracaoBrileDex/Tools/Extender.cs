@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using BrileDex.Core.UI;
 using BrileDex.Core.Resources;
 
 namespace BrileDex.iDSecure.db {
@@ -84,7 +83,7 @@ namespace BrileDex.iDSecure.db {
         public static string ToFormat(this int value, CodeUnity unit) {
             if (value == 0) {
                 return "";
-            } else if (unit == CodeUnity.normal) {
+            } else if (unit == CodeUnity.minutes) {
                 return value.ToString();
             } else if (unit == CodeUnity.hour) {
                 int hora = value / 60;
@@ -98,7 +97,7 @@ namespace BrileDex.iDSecure.db {
         public static string ToFormatSecond(this int value, CodeUnity unit, bool showZero = true) {
             if (value == 0 && showZero) {
                 return "";
-            } else if (unit == CodeUnity.normal) {
+            } else if (unit == CodeUnity.minutes) {
                 return (value / 60).ToString();
             } else if (unit == CodeUnity.hour) {
                 int hora = value / 60 / 60;

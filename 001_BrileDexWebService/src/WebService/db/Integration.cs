@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 
-using BrileDex.iDSecure.Models;
 
 using BrileDex.iDSecure.Tools;
 

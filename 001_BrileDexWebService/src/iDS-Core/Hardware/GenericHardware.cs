@@ -1,5 +1,7 @@
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
+using Devices = BrileDex.iDSecure.db.Devices;
+using Users = BrileDex.iDSecure.db.Users;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Tools;
 using System;

@@ -1,6 +1,3 @@
-using BrileDex.Logging;
-using BrileDex.Models;
-using BrileDex.WPFToolkit.Utils;
 using MySql.Data.MySqlClient;
 using System;
 using System.Data.Common;
@@ -11,7 +8,7 @@ using System.Windows;
 
 namespace BrileDex.iDSecure.db {
 	[Table]
-	public class ControlVersion : IDAL.IDALCheck {
+	public class ControlVersion : IDALCheck {
 
 		#region DataModels
 

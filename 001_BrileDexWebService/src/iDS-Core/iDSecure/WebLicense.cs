@@ -1,4 +1,4 @@
-using BrileDex.Core.Innovatrics;
+using static BrileDex.Core.Innovatrics;
 using System;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -145,7 +145,7 @@ namespace BrileDex.iDSecure.Tools
 
                 if (Util.VersionValid("1.0.2", license.licensever))
                 {
-                    ConfigNamesValues.Set(NameValues.ServerMode, license.servermode);
+                    ConfigNamesValues.Set(NameValues.ServerMode, license.servermode, 0);
                 }
 
                 System.IO.File.WriteAllText(License.Path, json);

@@ -6,13 +6,8 @@ using MySql.Data.MySqlClient;
 using System.Data.SQLite;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using BrileDex.Core.Database;
-using BrileDex.Core.Commom;
-using BrileDex.Core.RESTServer;
 using BrileDex.Core.Hardware;
 using BrileDex.Core.OnvifMedia;
-using BrileDex.iDAccess.Templates.HtmlUIAPI.Fields;
-using MySqlX.Crud;
 
 namespace BrileDex.iDSecure
 {

@@ -3,8 +3,6 @@ using BrileDex.Core.Hardware;
 using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
 using BrileDex.iDAccess;
-using BrileDex.iDSecure.Interface.Controllers;
-using BrileDex.iDSecure.SyncManager;
 using BrileDex.iDSecure.Tools;
 using System;
 using System.Collections.Generic;

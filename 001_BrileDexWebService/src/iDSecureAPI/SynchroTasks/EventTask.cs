@@ -2,7 +2,6 @@ using System;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using System.Threading;
-using BrileDex.iDSecure.Business;
 
 namespace BrileDex.iDSecure
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrileDex.iDSecure.Business;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using System.Threading;

@@ -1,9 +1,9 @@
-using BrileDex.Core.Innovatrics;
+using static BrileDex.Core.Innovatrics;
 using BrileDex.Core.Tools;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.db.Digis;
 using BrileDex.iDSecure.Tools;
+using Templates = BrileDex.iDSecure.db.Templates;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -27,7 +27,7 @@ namespace BrileDex.iDSecure.Access
         /// <param name="device"></param>
         /// <param name="portal">Port 1 or 2 o rex</param>
         /// <returns></returns>
-        private DeviceRelays GetArea(Devices device, int portal)
+        private DeviceRelays GetArea(db.Devices device, int portal)
         {
             return device.readers.FirstOrDefault(x => x.reader == portal);
         }
@@ -139,7 +139,7 @@ namespace BrileDex.iDSecure.Access
                 int width_aux = Convert.ToInt32(width),
                     height_aux = Convert.ToInt32(height),
                     identifier_id_aux = Util.GetInt(identifier_id),
-                    variance_aux = iDSecure.Tools.Config.Values[Parameters.Variance, 40];
+                    variance_aux = iDSecure.Tools.Config.Values[Parameters.AccessThreshold, 40];
 
                 var IdentificationResult = cidIdentification.Match(digital, width_aux, height_aux, variance_aux);
 
@@ -149,7 +149,7 @@ namespace BrileDex.iDSecure.Access
                 logIdentification.identificationCount = IdentificationResult.count;
                 logIdentification.identificationTime = (int)watch.ElapsedMilliseconds;
                 logIdentification.CalcVar = Convert.ToInt32(variance);
-                var parameter = Config.Values[Parameters.GenerateSaveIdentifyImage, 0], parameter2 = Config.Values[Parameters.CreateIdentifyImages, 0];
+                int parameter = Config.Values[Parameters.TakeBioImage, 0], parameter2 = Config.Values[Parameters.SaveAllBioImages, 0];
 
                 if (parameter > 0)
                 {
@@ -208,7 +208,7 @@ namespace BrileDex.iDSecure.Access
                 {
                     logIdentification.TotalTime = (int)watch.ElapsedMilliseconds;
                     logIdentification.id = DAL.Save(logIdentification);
-                    Integration.AddLogToIntegrations(logIdentification, logIdentification.idDevice, logIdentification.reader);
+                    db.Integration.AddLogToIntegrations(logIdentification, logIdentification.idDevice, logIdentification.reader);
                     iDSecure.db.Logs.lastLog = logIdentification.id.Value;
                 }
                 return result;

@@ -2,7 +2,6 @@ using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using System;
-using static CidIdentification;
 
 namespace BrileDex.iDSecure.Access
 {
@@ -28,7 +27,7 @@ namespace BrileDex.iDSecure.Access
 
         public long idUser { get; set; }
         public long idDevice { get; set; }        
-        public Devices device { get; set; }
+        public db.Devices device { get; set; }
         public long idVehicle { get; set; }
         public byte[] digital { get; set; }
         public int width { get; set; }

@@ -1,5 +1,4 @@
 using BrileDex.Core;
-using BrileDex.Core.Entidade;
 using BrileDex.iDSecure.db;
 
 namespace BrileDex.iDSecure.Access.NewSync

@@ -37,7 +37,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             recordedFiltered = 0;
             recordedTotal = 0;
             string filter_date = string.Empty;
-            int reportPeriod = BrileDex.iDSecure.db.ConfigNamesValues.Get<int>(iDSecure.db.NameValues.ReportPeriod);
+            int reportPeriod = BrileDex.iDSecure.db.ConfigNamesValues.Get<int>(iDSecure.db.NameValues.NumberOfDaysAllowedForParking);
 
             if(reportPeriod > 0)
             {
@@ -66,7 +66,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 concat_vehicles = "CONCAT(v.brand, ' ', v.model, ' ', v.plate)";
             else if (iDSecure.db.DAL.IsMsSql)
             {
-                bool dunit = Convert.ToBoolean(BrileDex.iDSecure.Tools.Config.Values[BrileDex.iDSecure.Tools.Parameters.dunit, false]);
+                bool dunit = Convert.ToBoolean(BrileDex.iDSecure.Tools.Config.Values[BrileDex.iDSecure.Tools.Parameters.dbMSSql2008, false]);
                 if(!dunit)
                     concat_vehicles = "CONCAT(v.brand, ' ', v.model, ' ', v.plate)";
                 else

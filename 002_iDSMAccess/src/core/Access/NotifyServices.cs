@@ -210,7 +210,7 @@ namespace BrileDex.iDSecure.Access
                 threadUploadDevice.Start();
 
                 // Atualizar template do pc
-                int templateQuality = BrileDex.iDSecure.Tools.Config.Values[Parameters.recon_threshold, 40];
+                int templateQuality = BrileDex.iDSecure.Tools.Config.Values[Parameters.AccessThreshold, 40];
                 int width;
                 var fingerCarbon = new byte[3][]
                 {
@@ -330,8 +330,8 @@ namespace BrileDex.iDSecure.Access
                         if (Config.Mode == BrileDex.iDAccess.Device.OnlineMode.Online)
                         {
                             stopWatchLoadLogs.Start();
-                            long lastLog = Util.GetLong(BrileDex.iDSecure.db.DAL.ExecuteScalar(DAL.SQLDeviceType.BioSecure, DAL.LogType.None,
-                                    "SELECT id FROM Logs WHERE idDevice=" + device.id + " AND Event=" + (int)BrileDex.iDSecure.LogEvent.CatraTentouAcesso + " AND time>@value1 ORDER BY id DESC",
+                            long lastLog = Util.GetLong(BrileDex.iDSecure.db.DAL.ExecuteScalar(1, 0,
+                                    "SELECT id FROM Logs WHERE idDevice=" + device.id + " AND Event=" + (int)BrileDex.iDSecure.db.AccessLogEvent.AccessPending + " AND time>@value1 ORDER BY id DESC",
                                     DateTime.Now.AddSeconds(-15)));
                             stopWatchLoadLogs.Stop();
                             if (lastLog > 0)
@@ -411,14 +411,12 @@ namespace BrileDex.iDSecure.Access
 
                             stopWatchLoadLogs.Start();
                             DataTable dtLogs = BrileDex.iDSecure.db.DAL.Select(
-                                DAL.SQLDeviceType.BioPonto,
-                                DAL.LogType.None,
                                 "SELECT l.id, l.idArea, l.idUser, a.externa, u.idType, u.expireOnDateLimit, l.idCreditType, l.receivedCardNumber " +
                                 "FROM Logs l " +
                                 " LEFT OUTER JOIN Areas a ON a.id = l.idArea " +
                                 " LEFT OUTER JOIN Users u ON u.id = l.idUser " +
                                 "WHERE l.idDevice=" + device.id +
-                                    " AND l.Event=" + (int)BrileDex.iDSecure.LogEvent.CatraTentouAcesso + where +
+                                    " AND l.Event=" + (int)BrileDex.iDSecure.db.AccessLogEvent.AccessPending + where +
                                 " ORDER BY l.id DESC");
                             stopWatchLoadLogs.Stop();
                             if (dtLogs.Rows.Count > 0)
@@ -466,7 +464,7 @@ namespace BrileDex.iDSecure.Access
                                 {
                                     var idAreaFrom = Util.GetLong(dtLogs.Rows[0]["idArea"]); // iDBlock Acesso: idArea antes de passar a catraca (desconfirma a passagem por evento do oposto)
                                     var idAreaTo = Util.GetLong(dtLogs.Rows[1]["idArea"]); // iDBlock Acesso: idArea depois de passar a catraca
-                                    var logEventTask = (int)BrileDex.iDSecure.LogEvent.GiveUp;
+                                    var logEventTask = (int)BrileDex.iDSecure.db.AccessLogEvent.Withdrawal;
                                     var logDetailTask = Localization.Translate(LocalizationNames.GiveUp, device.language);
 
                                     if (idAreaFrom == idArea)
@@ -512,7 +510,7 @@ namespace BrileDex.iDSecure.Access
                                 var statusCredit = (item.Event.name != GiveUp);
                                 if (statusCredit)
                                 {
-                                    var isExternal = BrileDex.iDSecure.db.Areas.isExternal(idArea);
+                                    var isExternal = BrileDex.iDSecure.Access.Areas.isExternal(idArea);
 
                                     if (idType == 1 && isExternal && !expireOnDateLimit)
                                     {

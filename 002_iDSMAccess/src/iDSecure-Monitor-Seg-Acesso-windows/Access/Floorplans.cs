@@ -128,11 +128,11 @@ namespace BrileDex.iDSecure.Access
             {
                 if (this.foto == "DELETE")
                 {
-                    Fotos.Save(this.id.Value, (Bitmap)null, Fotos.FotoTipo.Floorplan);
+                    Fotos.Save(this.id.Value, (Bitmap)null, Fotos.FotoTipo.FLOORPLAN);
                     return;
                 }
 
-                Fotos.Save(this.id.Value, this.FotoImage, Fotos.FotoTipo.Floorplan);
+                Fotos.Save(this.id.Value, this.FotoImage, Fotos.FotoTipo.FLOORPLAN);
             }
         }
 
@@ -163,7 +163,7 @@ namespace BrileDex.iDSecure.Access
 
             this.readersFloorplan = DAL.Array<ReaderFloorplan>(sql);
 
-            using (var img = Fotos.Load(this.id.Value, Fotos.FotoTipo.Floorplan))
+            using (var img = Fotos.Load(this.id.Value, Fotos.FotoTipo.FLOORPLAN))
             {
                 if (img == null)
                 {
@@ -194,7 +194,7 @@ namespace BrileDex.iDSecure.Access
             for (int i = 0; i < drs.Rows.Count; i++)
             {
                 long idFloorplan = Util.GetLong(drs.Rows[i]["id"], 0);
-                using (var img = Fotos.Load(idFloorplan, Fotos.FotoTipo.Floorplan))
+                using (var img = Fotos.Load(idFloorplan, Fotos.FotoTipo.FLOORPLAN))
                 {
                     retorno.Add(new Floorplans
                     {

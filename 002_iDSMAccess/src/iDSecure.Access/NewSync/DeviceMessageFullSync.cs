@@ -18,7 +18,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 {
     public class DeviceMessageFullSync : DeviceMessage
     {
-        List<db.Areas> listAreasDB;
+        List<Access.Areas> listAreasDB;
         List<iDAccess.Areas> listAreasDBConvertedToDevice;
         iDAccess.Device dev;
         List<iDAccess.Groups> listGroupsDBConvertedToDevice;
@@ -78,7 +78,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
         private void LoadDBData()
         {
-            listAreasDB = db.DAL.List<db.Areas>();
+            listAreasDB = db.DAL.List<Access.Areas>();
             listAreasDBConvertedToDevice = listAreasDB.Select(x => x.ConvertDevice()).ToList();
 
             var listGroupsDB = db.DAL.List<db.Groups>();
@@ -496,7 +496,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                             if (idUserDB > 0)
                             {
                                 Bitmap unityPhoto = null;
-                                unityPhoto = Fotos.Load(idUserDB.GetLong(), Fotos.FotoTipo.FacialProfileOptimized);
+                                unityPhoto = Fotos.Load(idUserDB, Fotos.FotoTipo.USUARIO);
                                 if (unityPhoto != null)
                                 {
                                     listUserImage.Add(new UserImage() { user_id = id, photo = unityPhoto });
@@ -669,7 +669,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                                 bool loaded;
                                 using (bitImage)
                                 {
-                                    loaded = Fotos.Save(idUser, bitImage, Fotos.FotoTipo.FacialProfileOptimized);
+                                    loaded = Fotos.Save(idUser, bitImage, Fotos.FotoTipo.USUARIO);
                                 }
 
                                 if (!loaded)
@@ -828,7 +828,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                 {
                     var idDevice = convertIds[user.idUser];
 
-                    var photoExists = Fotos.FileExists(user.idUser, Fotos.FotoTipo.FacialProfileOptimized);
+                    var photoExists = Fotos.FileExists(user.idUser, Fotos.FotoTipo.USUARIO);
                     var userImage = userImageTimestamp is null ? null : userImageTimestamp.FirstOrDefault(u => u.user_id == idDevice);
 
                     // Envia a foto quando o equipamento não a possui ou possui uma versão mais antiga
@@ -859,7 +859,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
                     if (sendPhoto)
                     {
-                        var photoBase64 = Fotos.GetPhotoBase64(user.idUser, Fotos.FotoTipo.FacialProfileOptimized);
+                        var photoBase64 = Fotos.GetPhotoBase64(user.idUser, Fotos.FotoTipo.USUARIO);
                         if (photoBase64 != null)
                         {
                             // Se não tem timestamp, ou timestamp é zero, usa o horário atual
@@ -976,7 +976,7 @@ namespace BrileDex.iDSecure.Access.NewSync
             ref List<iDAccess.Portal_Actions> listPortalActionsInsert, ref List<iDAccess.Portal_Actions> listPortalActionsDelete,
             ref List<iDAccess.Access_Rule_Validations> listAccessRuleValidatios)
         {
-            var listDeviceRelays = db.DAL.List<DeviceRelays>("idDevice = @value1", deviceDB.id);
+            var listDeviceRelays = db.DAL.List<DeviceRelays>("idDevice = @value1", null, 0, 0, deviceDB.id);
             var listAccessRuleTypes = db.DAL.List<TypeAccessRules>();
 
             List<iDAccess.Portals> listPortalsDB = new List<iDAccess.Portals>();
@@ -1123,7 +1123,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
         private static List<long> GetIDsAreas(long idDevice)
         {
-            return db.DAL.List<db.Areas>("SELECT distinct a.id from Areas a inner join DeviceRelays dr on dr.idAreaTo = a.id and dr.idDevice = " + idDevice).Select(x => x.id.Value).ToList();
+            return db.DAL.List<Access.Areas>("SELECT distinct a.id from Areas a inner join DeviceRelays dr on dr.idAreaTo = a.id and dr.idDevice = " + idDevice).Select(x => x.id.Value).ToList();
         }
 
         public static List<db.Users> ListUsersDevice(long idDevice, bool enterprise)
@@ -1514,7 +1514,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                         var listUsersDeletedTable = db.DAL.Select("SELECT idDevice FROM Users where idDevice in (" + String.Join(",", listUsersDevice.Select(x => x.id).ToList()) + ") group by idDevice having MIN(deleted + 0) = 1");
                         for (var i = 0; i < listUsersDeletedTable.Rows.Count; i++)
                         {
-                            listUserDeleted.Add(listUsersDeletedTable.Rows[i]["idDevice"].GetLong());
+                            listUserDeleted.Add(Util.GetLong(listUsersDeletedTable.Rows[i]["idDevice"]));
                         }
                     }
                     else
@@ -1522,7 +1522,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                         var listUsersDeletedTable = db.DAL.Select("SELECT idDevice FROM Users where idDevice in (" + String.Join(",", listUsersDevice.Select(x => x.id).ToList()) + ") group by idDevice having MIN(CAST(deleted as INT)) > 0");
                         for (var i = 0; i < listUsersDeletedTable.Rows.Count; i++)
                         {
-                            listUserDeleted.Add(listUsersDeletedTable.Rows[i]["idDevice"].GetLong());
+                            listUserDeleted.Add(Util.GetLong(listUsersDeletedTable.Rows[i]["idDevice"]));
                         }
                     }
 

@@ -124,7 +124,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
         }
 
-        public static void ConfirmLogSpin(Devices device, long idLog, int @event, int portal)
+        public static void ConfirmLogSpin(db.Devices device, long idLog, int @event, int portal)
         {
             if (_LogsAwaitingConfirmation.TryRemove(new Tuple<long, long>(device.id.Value, idLog), out var e))
             {
@@ -168,7 +168,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                 string sql = "SELECT id, iddevice, name FROM users WHERE id IN (SELECT max(id) FROM users GROUP BY idDevice)";
 
                 var areas = new List<BrileDex.iDAccess.Areas>();
-                areas = device.List<Areas>().ToList();
+                areas = device.List<BrileDex.iDAccess.Areas>().ToList();
 
                 using (DataTable dt = DAL.Select(sql))
                 {
@@ -492,8 +492,8 @@ namespace BrileDex.iDSecure.Access.NewSync
                             iDAccess.Users[] access_logs_user = device.Command<ObjectResult>("load_objects", "{\"object\":\"users\",\"where\":{\"users\":{\"id\":{\"=\":" + log.user_id + "}}}}").users;
                             DeviceRelays readerRelay = DeviceDB.readers.FirstOrDefault(x => x.reader == 1); //Forçado no leitor 1, os itens acima podem ajudar a encontrar o verdadeiro
                             long areaTo = readerRelay == null ? 0 : readerRelay.idAreaTo;
-                            List<Areas> areas2 = new List<Areas>();
-                            areas2 = device.List<Areas>()?.ToList();
+                            List<BrileDex.iDAccess.Areas> areas2 = new List<BrileDex.iDAccess.Areas>();
+                            areas2 = device.List<BrileDex.iDAccess.Areas>()?.ToList();
                             Logs log1 = new Logs
                             {
                                 idCause = 8, //Panico

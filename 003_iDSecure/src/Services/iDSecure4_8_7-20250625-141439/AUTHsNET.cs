@@ -1,11 +1,6 @@
 using BrileDex.iDSecure.Access.ReportsQueryEngines;
 using BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
-using BrileDex.iDSecure.Access.UserManagement;
 using BrileDex.iDSecure.Tools;
-using BrileDex.iDSecure.Tools.Entities;
-using BrileDex.iDSecure.Tools.Entities.Users;
-using BrileDex.iDSecure.Tools.iDSWebAccess;
-using iDSC.Tools.Tools.Database;
 using MySql.Data.MySqlClient;
 using Org.BouncyCastle.Security;
 using System;

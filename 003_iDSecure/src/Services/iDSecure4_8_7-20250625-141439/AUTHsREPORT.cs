@@ -1,13 +1,6 @@
 using BrileDex.iDSecure.Access.ReportsQueryEngines;
 using BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
-using BrileDex.iDSecure.Access.UserManagement;
-using BrileDex.iDSecure.Assets;
 using BrileDex.iDSecure.Tools;
-using BrileDex.iDSecure.Tools.Entities;
-using BrileDex.iDSecure.Tools.Entities.Accesses;
-using BrileDex.iDSecure.Tools.Entities.Users;
-using BrileDex.iDSecure.Tools.iDSWebAccess;
-using iDSC.Tools.Tools.Database;
 using MySql.Data.MySqlClient;
 using NPOI.SS.Formula.Functions;
 using System.Collections.Generic;

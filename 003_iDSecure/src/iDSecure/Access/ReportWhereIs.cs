@@ -8,11 +8,6 @@ using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 
 using BrileDex.Core.Resources;
-using BrileDex.iDSecure.Monitor;
-using BrileDex.iDSecure.TryCategories;
-using BrileDex.iDSecure.OparationObject;
-using BrileDex.iDSecureCore;
-using BrileDex.iDSecureCore.FaceId;
 
 namespace BrileDex.iDSecure.Access
 {

@@ -13,9 +13,7 @@ using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Resources;
 using BrileDex.iDAccess;
 using Newtonsoft.Json.Linq;
-using BrileDex.iDSecure.Monitor;
 using System.Collections.Concurrent;
-using BrileDex.iDSecure.TryCategories;
 using Newtonsoft.Json.Bson;
 
 using System.Drawing.Text;

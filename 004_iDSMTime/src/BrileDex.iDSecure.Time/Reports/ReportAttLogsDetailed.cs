@@ -53,13 +53,13 @@ namespace BrileDex.iDSecure.Time
         protected override void EndDataBlock(bool lEndCall, string type = "")
         {            
             float pageHeight = document.PageSize.Height - 60;
-            var columnText = Simulate(table);
+            var columnText = Simulate(table, IsPaisagem);
 
             for (int i = 0; i < Dados.Rows.Count; i++)
             {                
                 if (newPage)
                 {
-                    columnText = Simulate(table);                    
+                    columnText = Simulate(table, IsPaisagem);                    
                     newPage = false;
                     RenderHeader();
                 }

@@ -153,16 +153,16 @@ LEFT JOIN (
             DateTime finalDate = Util.GetDate(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["finalDate"], DateTime.Now);
 
             //Caminho da imagem principal
-            string logoPath = ConfigNamesValues.Get<string>(NameValues.CustomLogoPath);
+            string logoPath = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
 
-            string baseFolder = ConfigNamesValues.Get<string>(NameValues.BaseFolder);
+            string baseFolder = ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr);
 
-            if (ConfigNamesValues.Get<int>(NameValues.SetCustomLogo) != 1)
+            if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
             {
-                logoPath = ConfigNamesValues.Get<string>(NameValues.Paths_Uri);
+                logoPath = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF);
             }
 
-            report.RenderTitle(initialDate, finalDate, ConfigNamesValues.Get<string>(NameValues.ShortName), logoPath, baseFolder, ConfigNamesValues.Get<string>(NameValues.CompanyName));
+            report.RenderTitle(initialDate, finalDate, ConfigNamesValues.Get<string>(NameValues.EmployerName), logoPath, baseFolder, ConfigNamesValues.Get<string>(NameValues.EmployerAddress));
 
             foreach (DataRow dr in tb.Rows)
             {

@@ -54,7 +54,7 @@ namespace BrileDex.Core.Printer.Card
                     return GetGroupName(2);
                 case PrinterFieldNameValues.Matricula:
                     return user.registration;
-                case PrinterFieldNameValues.NomeResumido:
+                case PrinterFieldNameValues.Nome:
                     if (string.IsNullOrEmpty(user.name))
                         return string.Empty;
                     return user.name.Split(' ')[0];

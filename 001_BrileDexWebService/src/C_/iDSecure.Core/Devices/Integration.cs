@@ -7,11 +7,8 @@ using System.ServiceModel.Web;
 using System.Threading.Tasks;
 using System;
 using BrileDex.iDSecure;
-using BrileDex.Core.RESTServer;
 using BrileDex.iDAccess;
-using BrileDex.Core.Commom;
 using BrileDex.Core.Hardware;
-using DGuardLib;
 using BrileDex.iDSecure.db;
 
 namespace BrileDex.iDSecure

@@ -6,21 +6,11 @@ using MySql.Data.MySqlClient;
 using System.Data.SQLite;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using BrileDex.Core.Commom;
-using BrileDex.Core.Database;
 using BrileDex.Core.Hardware;
 using BrileDex.Core.OnvifMedia;
-using BrileDex.Core.RESTServer;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.db;
-using MySqlX.Crud;
-using BrileDex.Core.Dahua.Model.Dash;
-using BrileDex.Core.Dahua;
-using zkemkeeper;
-using BrileDex.iDSecure.Bllw;
-using BrileDex.Core.Dahua.WebApiServer;
-using BrileDex.iDAccess.Templates.HtmlUIAPI.Fields;
 using BrileDex.Core.Printer.Card;
 
 namespace BrileDex.iDSecure.db

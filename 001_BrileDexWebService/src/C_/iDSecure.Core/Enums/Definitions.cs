@@ -64,6 +64,18 @@ namespace BrileDex.iDSecure.db
         RandomInspect = 2,
     }
 
+    /// <summary>
+    /// Produtos de uma leitora (valores de Devices.model: 4 = iDFit, 11 = iDFlex);
+    /// as variantes sem número próprio na tabela de modelos usam o do iDFlex
+    /// </summary>
+    public enum IDeviceProduct
+    {
+        iDFit = 4,
+        iDFlexS = 11,
+        iDFlexV = 11,
+        iDF11 = 11
+    }
+
     public enum GroupType
     {
         Departamento = 0,

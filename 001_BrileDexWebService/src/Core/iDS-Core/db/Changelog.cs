@@ -1,8 +1,6 @@
 using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
-using BrileDex.Core.Tools.Security;
-using BrileDex.iDSecure.Controllers.Sync;
-using BrileDex.iDSecure.rest;
+using BrileDex.Core.DB.ChangeLogs;
 using BrileDex.iDSecure.Tools;
 using Newtonsoft.Json;
 using System;
@@ -178,7 +176,7 @@ namespace BrileDex.iDSecure.db
                     where += " AND ";
                 }
 
-                where += $"{nameof(Data)}>='" + dtStart.FromUnix().ToString(DAL.ReturnDateTimeFormat()) + "'";
+                where += $"{nameof(Data)}>='" + Util.ConvertFromUnix(dtStart).ToString(DAL.ReturnDateTimeFormat()) + "'";
             }
 
             var dtEnd = Util.GetLong(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["dtEnd"], 0);
@@ -189,7 +187,7 @@ namespace BrileDex.iDSecure.db
                     where += " AND ";
                 }
 
-                where += $"{nameof(Data)}<='" + dtEnd.FromUnix().ToString(DAL.ReturnDateTimeFormat()) + "'";
+                where += $"{nameof(Data)}<='" + Util.ConvertFromUnix(dtEnd).ToString(DAL.ReturnDateTimeFormat()) + "'";
             }
 
 
@@ -216,7 +214,7 @@ namespace BrileDex.iDSecure.db
         }
 
         //Cria despachos para novos ChangeLogs que sejam QR Code
-        public static void CreateQRChangeLog(long idOperator, string value, bool QRCreated)
+        public static void CreateQRChangeLog(long idOperator, string value, bool QRCreated = false)
         {
             //Adiciona o texto necessário ao valor do novo QR code editado
             string textValue = $"<b>{Localization.Translate("number")}:</b> " + value;
@@ -230,7 +228,7 @@ namespace BrileDex.iDSecure.db
                 id_User = idOperator,
                 operatorName = operatorName,
                 Tabela = "",
-                Tipo = (QRCreated == true ? (int)ChangeLogType.InsertQR : (int)ChangeLogType.DeleteQR),
+                Tipo = (QRCreated == true ? (int)ChangeLogType.QRCodeCreate : (int)ChangeLogType.QRCodePrint),
                 newValue = textValue,
                 oldValue = "",
                 Data = DateTime.Now,

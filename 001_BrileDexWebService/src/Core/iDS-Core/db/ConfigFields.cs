@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
 using BrileDex.iDSecure.Tools;
 
@@ -124,14 +125,14 @@ namespace BrileDex.iDSecure.db
 
         public static  List<ConfigFields> GetConfigFieldsByUserType(UserTypeID userType)
         {
-            var userTypeName = userType == UserTypeID.Employee ? nameof(UserType.PESSOA) : nameof(UserType.VISITANTE);
+            var userTypeName = userType == UserTypeID.Padrao ? nameof(UserType.PESSOA) : nameof(UserType.VISITANTE);
 
             return DAL.List<ConfigFields>($"SELECT * FROM configfields cf WHERE cf.GroupScreen LIKE '%{userTypeName}%'");
         }
 
         public static List<ConfigFields> GetConfigFieldsByUserType(int userType)
         {
-            var userTypeName = userType == (int)UserTypeID.Employee ? nameof(UserType.PESSOA) : nameof(UserType.VISITANTE);
+            var userTypeName = userType == (int)UserTypeID.Padrao ? nameof(UserType.PESSOA) : nameof(UserType.VISITANTE);
 
             return DAL.List<ConfigFields>($"SELECT * FROM configfields cf WHERE cf.GroupScreen LIKE '%{userTypeName}%'");
         }

@@ -2,7 +2,7 @@ using System.Data.Common;
 
 namespace BrileDex.iDSecure.db
 {
-    [Tools.Table]
+    [Table]
     public class GroupTypes : IDALCheck
     {
         public void UpdateTable(string language, int Versao, DbConnection db = null)
@@ -15,19 +15,19 @@ namespace BrileDex.iDSecure.db
 
         public void CreateTable(string language, DbConnection db = null)
         {
-            DAL.Save(db, new GroupTypes { name = "Departamento" }, noLog: true);
-            DAL.Save(db, new GroupTypes { name = "Grupo" }, noLog: true);
-            DAL.Save(db, new GroupTypes { name = "Empresas" }, noLog: true);            
+            DAL.Save(db, new GroupTypes { name = "Departamento" });
+            DAL.Save(db, new GroupTypes { name = "Grupo" });
+            DAL.Save(db, new GroupTypes { name = "Empresas" });            
         }
 
         public void CreateIndexes(DbConnection db = null)
         {
         }
 
-        [Tools.Column(IsPrimaryKey = true, IsIdentity = true)]
+        [Column(IsPrimaryKey = true, IsIdentity = true)]
         public long? id { get; set; }
 
-        [Tools.Column]
+        [Column]
         public string name { get; set; }
     }
 }

@@ -84,7 +84,7 @@ namespace BrileDex.iDSecure.db
 			{
 				name = defaultGroupName,
 				id = -1
-			}, noLog: true);
+			});
 		}
 		public void CreateIndexes(DbConnection db = null)
 		{

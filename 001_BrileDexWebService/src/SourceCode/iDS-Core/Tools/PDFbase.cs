@@ -64,10 +64,10 @@ namespace BrileDex.iDSecure.Tools
 			document.SetMargins(20f, 20f, 20f, 20f);
 			writer = PdfWriter.GetInstance(document, ms);
 			document.Open();
-			fntTitle = FontFactory.GetFont("Helvetica", 13f, 1, BaseColor.BLACK);
+			fntTitle = FontFactory.GetFont("Helvetica", 13f, 1, BaseColor.Black);
 			fntData = FontFactory.GetFont("Helvetica", 9f);
-			fntEmployer = FontFactory.GetFont("Helvetica", 10f, 1, BaseColor.BLACK);
-			fntEmployerAddress = FontFactory.GetFont("Helvetica", 9f, 1, BaseColor.BLACK);
+			fntEmployer = FontFactory.GetFont("Helvetica", 10f, 1, BaseColor.Black);
+			fntEmployerAddress = FontFactory.GetFont("Helvetica", 9f, 1, BaseColor.Black);
 			Init();
 		}
 
@@ -83,7 +83,7 @@ namespace BrileDex.iDSecure.Tools
 					HorizontalAlignment = 1,
 					VerticalAlignment = 5
 				};
-				obj2.BackgroundColor = BaseColor.LIGHT_GRAY;
+				obj2.BackgroundColor = BaseColor.LightGray;
 				obj.AddCell(obj2);
 			}
 		}

@@ -1,5 +1,6 @@
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
+using Devices = BrileDex.iDSecure.db.Devices;
 
 namespace BrileDex.Core.Hardware
 {

@@ -1,5 +1,9 @@
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
+using Devices = BrileDex.iDSecure.db.Devices;
+using Users = BrileDex.iDSecure.db.Users;
+using Templates = BrileDex.iDSecure.db.Templates;
+using Cards = BrileDex.iDSecure.db.Cards;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Tools;
 using System;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using BrileDex.iDAccess;
-using BrileDex.iDSecure.pkg;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Tools;
 using static BrileDex.Core.Innovatrics;

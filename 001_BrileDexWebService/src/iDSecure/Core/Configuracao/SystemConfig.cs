@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using BrileDex.iDSecure.Printer;
 using BrileDex.Core.Printer.Card;
 using BrileDex.Core.Tools;
 using Newtonsoft.Json;
@@ -8,8 +7,6 @@ using BrileDex.Core.Resources;
 using BrileDex.iDSecure.Models.Domain;
 using BrileDex.iDSecure.Tools;
 using Parameters = BrileDex.iDSecure.Tools.Parameters;
-using BrileDex.Core.Core.DB.ChangeLogs;
-using iDSecure.Core.Configuracao;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -424,7 +421,7 @@ namespace BrileDex.iDSecure.db
                 if (system.verificationMode == 0)
                 {
                     system.verificationMode = 1;
-                    ConfigNamesValues.Set(NameValues.VerificationMode, 1);
+                    ConfigNamesValues.Set(NameValues.VerificationMode, 1, 0);
                 }
 
                 system.EmployerName = ConfigNamesValues.Get<string>(NameValues.EmployerName);

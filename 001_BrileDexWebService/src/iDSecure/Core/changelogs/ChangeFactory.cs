@@ -20,9 +20,7 @@ namespace BrileDex.Core.DB.ChangeLogs
 
             try
             {
-                string currentVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-
-                result = (AbstractChangeLogs)Activator.CreateInstance(Type.GetType(@"BrileDex.Core.DB.ChangeLogs.ChangeLogs" + table + ", iDS-Core, Version=" + currentVersion + ", Culture=neutral, PublicKeyToken=null"));
+                result = (AbstractChangeLogs)Activator.CreateInstance(Assembly.GetExecutingAssembly().GetType(@"BrileDex.Core.DB.ChangeLogs.ChangeLogs" + table));
 
             }
             catch (Exception ex)

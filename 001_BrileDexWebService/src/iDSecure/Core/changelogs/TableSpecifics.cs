@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Data.Common;
 using BrileDex.Core.Resources;
-using BrileDex.Core.DB.ChangeLogs.Adapters;
 
 namespace BrileDex.Core.DB.ChangeLogs
 {

@@ -1,9 +1,7 @@
 using BrileDex.Core;
 using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
-using BrileDex.Core.WebEntity;
 using BrileDex.iDAccess;
-using BrileDex.iDAS.Business;
 using BrileDex.iDSecure.Tools;
 using System;
 using System.Collections.Generic;

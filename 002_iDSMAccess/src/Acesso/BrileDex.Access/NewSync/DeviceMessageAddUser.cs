@@ -83,7 +83,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     return new DeviceMessageResult(DeviceMessageStatus.ERROR, "Erro na configuracao");
                 }
 
-                Users user = DAL.Load<Users>(IdUser);
+                db.Users user = DAL.Load<Users>(IdUser);
                 convertedId.Add(Util.GetLong(user.id), Util.GetLong(user.idDevice));
                 bool executarComandos = true;
 
@@ -135,7 +135,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     }
                 }
 
-                List<Users> lt;
+                List<db.Users> lt;
                 if (Config.Mode == Device.OnlineMode.SlaveWithoutFingerprint)
                     lt = DeviceMessageFullSync.ListUsersDevice(deviceDB.id.Value, true);
                 else

@@ -1,5 +1,4 @@
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.Access.ResourcesHandle;
 using System;
 using System.Data;
 using System.Runtime.Serialization;

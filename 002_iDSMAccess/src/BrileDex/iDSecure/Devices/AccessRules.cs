@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.globals;
 using BrileDex.Core.Tools;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Access.NewSync;
-using BrileDex.iDSecure.db.Utils;
 
 namespace BrileDex.iDSecure.Access
 {
@@ -588,7 +586,7 @@ namespace BrileDex.iDSecure.Access
 
             bool ret = false;
 
-            if (st == SyncStatus.DELETE)
+            if (st == SyncStatus.PendingDelete)
             {
                 ret = dev.Destroy<Access_Rules>(id);
                 if (ret)
@@ -598,15 +596,15 @@ namespace BrileDex.iDSecure.Access
             }
             else if (DAL.Load<AccessRules>(id, this))
             {
-                if (st == SyncStatus.UPDATE)
+                if (st == SyncStatus.PendingUpdate)
                 {
                     ret = dev.ConvertModify<Access_Rules>(id, this);
                 }
-                else if (st == SyncStatus.INSERT)
+                else if (st == SyncStatus.PendingInsert)
                 {
                     ret = dev.ConvertAdd<Access_Rules>(this) > 0;
                 }
-                else if (st == SyncStatus.ERROCAMERA)
+                else if (st == SyncStatus.PendingForceInsert)
                 {
                     ret = dev.Destroy<Access_Rules>(id);
                     ret = dev.ConvertAdd<Access_Rules>(this) > 0;

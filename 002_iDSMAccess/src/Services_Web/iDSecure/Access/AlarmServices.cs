@@ -7,6 +7,7 @@ using System.ServiceModel.Web;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using BrileDex.Core.Resources;
+using Db = BrileDex.iDSecure.db;
 
 namespace BrileDex.iDSecure.Access
 {
@@ -23,7 +24,7 @@ namespace BrileDex.iDSecure.Access
 				UtilWebAPI.ValidateHeaders();
 
 				// Valida se o usuário tem permissão de visualizar os logs de eventos de leitor.
-				ServerJWT.Check(typeof(AlarmLogs).Name, Permission.ViewPerm);
+				ServerJWT.Check(typeof(AlarmLogs).Name, Permission.Query);
 
 				ListResult<AlarmMonitorItens> lista = null;
 				
@@ -117,7 +118,7 @@ namespace BrileDex.iDSecure.Access
 				UtilWebAPI.ValidateHeaders();
 
 				// Valida se o usuário tem permissão de visualizar as configurações do leitor.
-				ServerJWT.Check(typeof(Db.Devices).Name, Permission.ViewPerm);
+				ServerJWT.Check(typeof(Db.Devices).Name, Permission.Query);
 
 				var devices = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["devices"];
 
@@ -133,7 +134,7 @@ namespace BrileDex.iDSecure.Access
 
 				var config = new List<DeviceStatusItens>();
 
-				Db.Devices[] l = db.DAL.List<Db.Devices>(where);
+				Db.Devices[] l = db.DAL.Array<Db.Devices>(where);
 
 				foreach (Db.Devices d in l)
 				{

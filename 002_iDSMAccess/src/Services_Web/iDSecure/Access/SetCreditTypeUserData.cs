@@ -1,6 +1,5 @@
 using System.Runtime.Serialization.Json;
 using System.Web;
-using BrileDex.iDSecure.Db;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 

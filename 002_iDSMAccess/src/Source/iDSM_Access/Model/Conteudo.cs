@@ -321,7 +321,7 @@ namespace BrileDex.iDSecure.Access
             try
             {
 
-                if (st == SyncStatus.DELETE)
+                if (st == SyncStatus.PendingDelete)
                 {
                     bOk = dev.Destroy<Time_Zones>(id);
                     info = bOk ? "DELETE" : dev.LastError == null ? "DELETE" : dev.LastError.Message;
@@ -335,11 +335,11 @@ namespace BrileDex.iDSecure.Access
                         {
                             bOk = true;
                         }
-                        else if (st == SyncStatus.UPDATE)
+                        else if (st == SyncStatus.PendingUpdate)
                             bOk = dev.ConvertModify(id, this);
-                        else if (st == SyncStatus.ADD)
+                        else if (st == SyncStatus.PendingInsert)
                             bOk = dev.ConvertAdd(this) > 0;
-                        else if (st == SyncStatus.CREATED)
+                        else if (st == SyncStatus.PendingForceInsert)
                         {
                             bOk = dev.Destroy<Time_Zones>(id);
                             bOk = dev.ConvertAdd(this) > 0;

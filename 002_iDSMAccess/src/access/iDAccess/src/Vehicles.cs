@@ -95,7 +95,7 @@ namespace BrileDex.iDSecure.Access
 
             card.idUser = null;
             card.idVehicle = this.id;
-            card.idType = (int)Cards.Type.ExternalTag;
+            card.idType = 2; // tag externa (veículo), como em Cards.SetForVehicle
 
             if (string.IsNullOrEmpty(tag))
             {
@@ -219,7 +219,7 @@ namespace BrileDex.iDSecure.Access
             "INNER JOIN SchedulAccessRules ha ON ha.idAccessRule = var.idAccessRule\r\n" +
             "INNER JOIN Scheduls h ON h.id=ha.idSchedul\r\n" +
             "INNER JOIN AccessRules ar ON ar.id = var.idAccessRule\r\n" +
-            $"WHERE ar.idType = {(int)AccessRules.Type.VehicleAccess} AND v.id=" + vehicle.id + timeCondition;
+            $"WHERE ar.idType = 2 AND v.id=" + vehicle.id + timeCondition;
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var ids = DAL.ToList<long>(selectVehicleAccessRulesSql);
@@ -256,7 +256,7 @@ namespace BrileDex.iDSecure.Access
                 "INNER JOIN Scheduls h ON h.id=ha.idSchedul\r\n" +
                 "INNER JOIN AccessRules ar ON ar.id = g.idAccessRule\r\n" +
                 "INNER JOIN Groups gr ON gr.id = g.idGroup\r\n" +
-                $"WHERE ar.idType = {(int)AccessRules.Type.VehicleAccess} AND gr.idType = {(int)Groups.Type.Company} AND g.idGroup=" + vehicle.idGroup + timeCondition;
+                $"WHERE ar.idType = 2 AND gr.idType = {(int)GroupType.Empresas} AND g.idGroup=" + vehicle.idGroup + timeCondition;
 
                 sw = System.Diagnostics.Stopwatch.StartNew();
                 ids =  DAL.ToList<long>(selectVehicleAccessRulesSql);

@@ -5,13 +5,11 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using Timer = System.Timers.Timer;
 
-using BrileDex.Core.Server;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using HttpStatusCode = System.Net.HttpStatusCode;
 using ACTION = BrileDex.Core.Action;
 using Config = BrileDex.iDSecure.Tools.Config;
-using BrileDex.iDSecure.Applicacao;
 using Logger = BrileDex.iDSecure.Tools.Logger;
 using BrileDex.iDSecure.Access;
 using BrileDex;

@@ -7,7 +7,6 @@ using BrileDex.iDSecure.db;
 using BrileDex.iDAccess;
 using System.Drawing;
 using BrileDex.iDSecure.Tools;
-using BrileDex.iDSecure.Web;
 using BrileDex.iDSecure.Access.NewSync;
 
 namespace BrileDex.iDSecure.Access
@@ -99,9 +98,9 @@ namespace BrileDex.iDSecure.Access
         {
             if (foto != null)
                 if (foto == "DELETE")
-                    Fotos.Save(this.id.Value, null, Fotos.FotoTipo.App, FotoStatus.atualizaFoto);
+                    Fotos.Save(this.id.Value, null, Fotos.FotoTipo.AREA);
                 else
-                    Fotos.Save(this.id.Value, FotoImage, Fotos.FotoTipo.App, FotoStatus.atualizaFoto);
+                    Fotos.Save(this.id.Value, FotoImage, Fotos.FotoTipo.AREA);
 
 
             if (devInfo != null)
@@ -153,7 +152,7 @@ namespace BrileDex.iDSecure.Access
         }
         public void LoadComplete(int level = 0)
         {
-            using (Bitmap b = Fotos.Load(id.Value, Fotos.FotoTipo.App))
+            using (Bitmap b = Fotos.Load(id.Value, Fotos.FotoTipo.AREA))
                 if (b == null) foto = null;
                 else foto = Util.ToBase64String(b, System.Drawing.Imaging.ImageFormat.Jpeg);
 
@@ -215,7 +214,7 @@ namespace BrileDex.iDSecure.Access
 
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                using (Bitmap b = Fotos.Load(Util.GetLong((object)dt.Rows[i]["id"]), Fotos.FotoTipo.App))
+                using (Bitmap b = Fotos.Load(Util.GetLong((object)dt.Rows[i]["id"]), Fotos.FotoTipo.AREA))
                 {
                     Areas new_obj = new Areas()
                     {
@@ -324,7 +323,7 @@ namespace BrileDex.iDSecure.Access
 
         public void Alloc(Syncs sync)
         {
-            Devices[] devs = DAL.List<Devices>(null);
+            Devices[] devs = DAL.Array<Devices>(null);
             foreach (var dev in devs)
             {
                 if (!dev.id.HasValue)
@@ -345,7 +344,7 @@ namespace BrileDex.iDSecure.Access
                 new_sync.info = "ALLOC NEW OK";
                 Syncs.Save(new_sync);
             }
-            sync.Situacao += (int)SyncStep.STEP_ALLOC;
+            sync.Situacao += 10; // alocado, como em Groups.Alloc
         }
         public bool Sync(long id, long? idAtDevice, SyncStatus st, Core.Hardware.GenericHardware hardware, long? pis, out string info)
         {
@@ -361,7 +360,7 @@ namespace BrileDex.iDSecure.Access
                 try
                 {
                     
-                    if (st == SyncStatus.DELETE)
+                    if (st == SyncStatus.PendingDelete)
                     {
                         ret = dev.Destroy<BrileDex.iDAccess.Areas>(id);
                         info = ret == true ? "DELETE" : dev.LastError == null ? "DELETE" : dev.LastError.Message;
@@ -374,15 +373,15 @@ namespace BrileDex.iDSecure.Access
                             {
                                 ret = true;
                             }
-                            else if (st == SyncStatus.MODIFY)
+                            else if (st == SyncStatus.PendingUpdate)
                             {                                
                                 ret = dev.ConvertModify<BrileDex.iDAccess.Areas>(id, this);
                             }
-                            else if (st == SyncStatus.INSERT)
+                            else if (st == SyncStatus.PendingInsert)
                             {
                                 ret = dev.ConvertAdd<BrileDex.iDAccess.Areas>(this) > 0;
                             }
-                            else if (st == SyncStatus.INSERT_FORCE)
+                            else if (st == SyncStatus.PendingForceInsert)
                             {  
                                 ret = dev.Destroy<BrileDex.iDAccess.Areas>(id);                                
                                 ret = dev.ConvertAdd<BrileDex.iDAccess.Areas>(this) > 0;

@@ -1,6 +1,5 @@
 using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
-using BrileDex.Core.UI;
 using BrileDex.iDSecure.db;
 using System;
 using System.Data.Common;

@@ -2,7 +2,6 @@ using System.ServiceModel.Web;
 using System.Data.Common;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
-using BrileDex.iDSecure.Web;
 using BrileDex.iDSecure.Access.NewSync;
 
 namespace BrileDex.iDSecure.Access

@@ -2,6 +2,7 @@ using System;
 using BrileDex.iDSecure.db;
 using System.Collections.Generic;
 using BrileDex.iDAccess;
+using Templates = BrileDex.iDSecure.db.Templates;
 using Innovatrics.IEngine;
 using System.Diagnostics;
 using System.Threading;
@@ -62,7 +63,7 @@ namespace BrileDex.iDSecure
                                     idDevice = 0L,
                                     objTable = "Users",
                                     idTable = tpls[i].idUser,
-                                    Status = SyncStatus.Pending,
+                                    Status = SyncStatus.PendingUpdate,
                                     dateChange = DateTime.Now
                                 });
                             }
@@ -115,9 +116,9 @@ namespace BrileDex.iDSecure
                     return true;
                 }
 
-                using (var foto1 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.Digital, 1))
-                using (var foto2 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.Digital, 2))
-                using (var foto3 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.Digital, 3))
+                using (var foto1 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.DIGITAL, 1))
+                using (var foto2 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.DIGITAL, 2))
+                using (var foto3 = Tools.Fotos.Load(tpl.id.Value, Tools.Fotos.FotoTipo.DIGITAL, 3))
                 {
                     if (foto1 != null && foto2 != null && foto3 != null)
                     {

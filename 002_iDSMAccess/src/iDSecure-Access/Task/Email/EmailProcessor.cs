@@ -5,7 +5,6 @@ using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using System.Net.Mail;
-using BrileDex.iDSecure.Access.Module.Monitoring;
 using BrileDex.iDSecure.Access.ReportsQueryEngines;
 using System.Data;
 using BrileDex.Core.Resources;

@@ -3,7 +3,7 @@ using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using System.Collections.Generic;
 using System.Data;
-using static BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
+using BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
 
 namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 {

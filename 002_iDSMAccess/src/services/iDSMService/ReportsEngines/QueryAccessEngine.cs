@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using BrileDex.Core.Resources;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
-using static BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
+using BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
 
 namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 {
@@ -515,7 +515,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 					columnsDict.Add("integration_id", "i.idType integration_id");
 				}
 
-				if (ConfigNamesValues.Get<bool>(NameValues.ConfigDB_ExibeTipoDeCreditosEmRelatorios))
+				if (ConfigNamesValues.Get<bool>(NameValues.CreditControl))
 				{
 					columnsDict.Add("creditType", "ct.name creditType");
 				}
@@ -562,7 +562,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 					columnsDict.Add("groupsVisitorsStr", DAL.groupConcatMsSQL("name", "Groups g INNER JOIN UserGroups ug2 ON g.id = ug2.idGroup and ug2.idUser=u.id", "g.idtype = 3", " | ") + $" as groupsVisitorsStr");
 				}
 
-				if (ConfigNamesValues.Get<bool>(NameValues.ConfigDB_ExibeTipoDeCreditosEmRelatorios))
+				if (ConfigNamesValues.Get<bool>(NameValues.CreditControl))
 				{
 					columnsDict.Add("creditType", "ct.name creditType");
 				}
@@ -630,7 +630,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 				tablesNames += " LEFT JOIN areas a on l.idArea = a.id";
 			
 
-			if (ConfigNamesValues.Get<bool>(NameValues.ConfigDB_ExibeTipoDeCreditosEmRelatorios) && type != "stay")
+			if (ConfigNamesValues.Get<bool>(NameValues.CreditControl) && type != "stay")
 			{
 				tablesNames += " LEFT JOIN creditTypes ct on ct.id = l.idCreditType";
 			}
@@ -703,7 +703,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 				{
 					groupBy += ", i.idType";
 				}
-				if (ConfigNamesValues.Get<bool>(NameValues.ConfigDB_ExibeTipoDeCreditosEmRelatorios))
+				if (ConfigNamesValues.Get<bool>(NameValues.CreditControl))
 				{
 					groupBy += ", ct.name";
 				}

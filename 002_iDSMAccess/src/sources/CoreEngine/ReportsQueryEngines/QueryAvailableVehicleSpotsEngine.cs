@@ -31,7 +31,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
         public ReportAvailableVehicleSpots[] GetReport(out int recordedTotal, out int recordedFiltered, ReportParameters parameters)
         {
             var interval = "";
-            var parkingInterval = ConfigNamesValues.Get<int>(NameValues.AcceptDaysToGetLastGeolocation);
+            var parkingInterval = ConfigNamesValues.Get<int>(NameValues.NumberOfDaysAllowedForParking);
 
             if (parkingInterval > 0)
             {

@@ -136,7 +136,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             foreach (var userInternalUserLocation in companyInternalUsersLocation)
             {
-                var reportCompanyUser = new ReportCompanyUsersByType(group_name: company.name, user_id: userInternalUserLocation.user_id, user_name: userInternalUserLocation.user_name,
+                var reportCompanyUser = new ReportCompanyUsersByType(company_name: company.name, user_id: userInternalUserLocation.user_id, user_name: userInternalUserLocation.user_name,
                     user_type_id: userInternalUserLocation.user_type_id, company_id: Convert.ToInt64(company.id));
 
                 reportCompanyUsersByTypeList.Add(reportCompanyUser);

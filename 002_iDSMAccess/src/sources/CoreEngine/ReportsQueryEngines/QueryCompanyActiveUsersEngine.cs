@@ -47,7 +47,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 " CAST ( '" + customDay.ToString("yyyy-MM-dd HH:mm:ss.ffffff") + "' AS DATETIME2 ) "
                 : "'" + customDay.ToString("yyyy-MM-dd HH:mm:ss.ffffff") + "'";
 
-            var queryUserLocationEngine = new QueryUserLocationEngine(null, 0, int.MaxValue, null, "asc", null, null, parameters);
+            var queryUserLocationEngine = new MonitoringUserLocationEngine(null, 0, int.MaxValue, null, "asc", null, null, parameters);
             var usersLocation = queryUserLocationEngine.GetReport(out recordedTotalUsersLocation, out recordedFilteredUsersLocation);
             var internalUsersLocationIds = usersLocation.
                 ToList().

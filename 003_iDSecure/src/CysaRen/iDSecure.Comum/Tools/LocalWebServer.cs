@@ -12,7 +12,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 
-using BrileDex.Core.Cloud;
 using BrileDex.Core.db;
 using BrileDex.Core.Hardware;
 using BrileDex.Core.Tools;
@@ -24,9 +23,7 @@ using BrileDex.iDAccess.Device;
 using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
-using BrileDex.iDSecure.Task;
 
-using CidIdentification.App.MultiBiometricRuleEvaluator.Config;
 
 namespace BrileDex.iDSecure
 {

@@ -82,7 +82,7 @@ public class ReportDaily : BrileDex.iDSecure.Tools.PDFbase
         tableUser.AddCell(cell2);
         tableUser.AddCell(cell3);
         
-        table.AddCell(new PdfPCell(tableUser) { Colspan = Dados.Columns.Count, BackgroundColor = BaseColor.LIGHT_GRAY});
+        table.AddCell(new PdfPCell(tableUser) { Colspan = Dados.Columns.Count, BackgroundColor = BaseColor.LightGray});
     }
     public void AddUserData(DateTime data, params string[] times)
     {
@@ -105,18 +105,18 @@ public class ReportDaily : BrileDex.iDSecure.Tools.PDFbase
         float Height = document.PageSize.Height - 60f;
 
 
-        ColumnText ct = Simulate(table);
+        ColumnText ct = Simulate(table, IsPaisagem);
 
         for (int i = 0; i < Dados.Rows.Count; i++)
         {
             if (newPage)
             {
-                ct = Simulate(table);
+                ct = Simulate(table, IsPaisagem);
                 newPage = false;
 
                 RenderHeader();
             }
-            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, rowHeithinBlank: 18, singleLine: true, newColumnns: ColAligment);
+            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, 18, true, ColAligment);
 
             ct.Go(true);
 

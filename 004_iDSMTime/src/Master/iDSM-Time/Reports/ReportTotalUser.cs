@@ -84,7 +84,7 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
         PdfPTable tableDepartament = new PdfPTable(1) { WidthPercentage = 100 };
         tableDepartament.AddCell(deptname);
         
-        table.AddCell(new PdfPCell(tableDepartament) { Colspan = Dados.Columns.Count, BackgroundColor = BaseColor.LIGHT_GRAY});
+        table.AddCell(new PdfPCell(tableDepartament) { Colspan = Dados.Columns.Count, BackgroundColor = BaseColor.LightGray});
     }
     public void AddUserTotal(long idUser, string user, int NumDay, int totalWork, int totalFalta, int totalLate, int totalEarly, int totalOvertime, int totalAbsence, int totalWorktime)
     {
@@ -94,11 +94,11 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
             NumDay,
             totalWork,
             totalFalta,
-            Extender.ToFormatSecond(totalLate, CodeUnity.Seconds, true),
-            Extender.ToFormatSecond(totalEarly, CodeUnity.Seconds, true),
-            Extender.ToFormatSecond(totalOvertime, CodeUnity.Seconds, true),
-            Extender.ToFormatSecond(totalAbsence, CodeUnity.Seconds, true),
-            Extender.ToFormatSecond(totalWorktime, CodeUnity.Seconds, true));
+            Extender.ToFormatSecond(totalLate, CodeUnity.hour, true),
+            Extender.ToFormatSecond(totalEarly, CodeUnity.hour, true),
+            Extender.ToFormatSecond(totalOvertime, CodeUnity.hour, true),
+            Extender.ToFormatSecond(totalAbsence, CodeUnity.hour, true),
+            Extender.ToFormatSecond(totalWorktime, CodeUnity.hour, true));
 
         TotalDay += NumDay;
         TotalWorkDay += totalWork;
@@ -147,15 +147,15 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
     private void RenderTotals(bool lEndCall)
     {
-        table.AddCell(NewCell(Core.Resources.Localization.Translate("SubTotal"), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalLateTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalEarlyTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalOverTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalAbsentTime, CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalWorkTime,   CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Core.Resources.Localization.Translate("SubTotal"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalLateTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalEarlyTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalOverTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalAbsentTime, CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalWorkTime,   CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
 
         GeralDay += TotalDay;
         GeralWorkDay += TotalWorkDay;
@@ -168,15 +168,15 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
         if (lEndCall)
         {
-            table.AddCell(NewCell(Core.Resources.Localization.Translate("Totais"), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralLateTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralEarlyTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralOverTime,  CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralAbsentTime, CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralWorkTime,   CodeUnity.Seconds, true), 1, 5, 15, 20f, null, BaseColor.LIGHT_GRAY, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Core.Resources.Localization.Translate("Totais"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralLateTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralEarlyTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralOverTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralAbsentTime, CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralWorkTime,   CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
         }
 
         AddSignatures(table, 12);
@@ -187,18 +187,18 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
         float Height = document.PageSize.Width - 60f;
 
 
-        ColumnText ct = Simulate(table);
+        ColumnText ct = Simulate(table, IsPaisagem);
 
         for (int i = 0; i < Dados.Rows.Count; i++)
         {
             if (newPage)
             {
-                ct = Simulate(table);
+                ct = Simulate(table, IsPaisagem);
                 newPage = false;
 
                 RenderHeader();
             }
-            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, rowHeithinBlank: 18, singleLine: true);
+            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, 18, true);
 
             ct.Go(true);
 

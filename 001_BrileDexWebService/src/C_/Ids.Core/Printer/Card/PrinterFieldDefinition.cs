@@ -1,7 +1,5 @@
 using System.Drawing.Imaging;
-using MessagingToolkit.QRCode.Codec.Encoder;
 
-using BrileDex.iDAccess.Templates.HtmlUIAPI.Fields;
 
 namespace BrileDex.Core.Printer.Card
 {

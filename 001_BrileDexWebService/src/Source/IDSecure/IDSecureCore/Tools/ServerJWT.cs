@@ -3,8 +3,8 @@ using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
 using System;
 using System.Collections.Generic;
-using System.IdentityModel.Protocols.WSTrust;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
 using System.Net;
 using System.Security.Claims;
 using System.Security.Cryptography;
@@ -72,10 +72,11 @@ namespace BrileDex.iDSecure.Tools
                 var now = DateTime.UtcNow;
                 var tokenDescriptor = new SecurityTokenDescriptor
                 {
-                    TokenIssuerName = "Gerenciador iDAccess",
-                    Lifetime = new Lifetime(now, now.AddHours(24)),
+                    Issuer = "Gerenciador iDAccess",
+                    NotBefore = now,
+                    Expires = now.AddHours(24),
                     SigningCredentials = new SigningCredentials(
-                    new InMemorySymmetricSecurityKey(SymmetricKey),
+                    new SymmetricSecurityKey(SymmetricKey),
                     SecurityAlgorithms.HmacSha256Signature,
                     SecurityAlgorithms.Sha256Digest)
                 };
@@ -84,7 +85,7 @@ namespace BrileDex.iDSecure.Tools
                     new Claim("cidUserName", oper.name),
                     new Claim("cidUserId", oper.id.ToString())
                 });
-                SecurityTokenHandler tokenHandler = new JwtSecurityTokenHandler();
+                JwtSecurityTokenHandler tokenHandler = new JwtSecurityTokenHandler();
                 var token = tokenHandler.CreateToken(tokenDescriptor) as JwtSecurityToken;
 
                 string jwsToken = tokenHandler.WriteToken(token);
@@ -116,14 +117,14 @@ namespace BrileDex.iDSecure.Tools
                         ValidateIssuer = false,
                         ValidateAudience = false,
                         ValidateActor = false,
-                        IssuerSigningKey = new InMemorySymmetricSecurityKey(SymmetricKey)
+                        IssuerSigningKey = new SymmetricSecurityKey(SymmetricKey)
                     };
                     SecurityToken validatedToken;
                     var tokenHandler = new JwtSecurityTokenHandler();
                     var claimsP = tokenHandler.ValidateToken(AccessToken, validationParameters, out validatedToken);
 
-                    var idOperator = claimsP.FindFirst("cidUserId").Value.GetLong();
-                    var idOperatorType = claimsP.FindFirst("cidUserType").Value.GetInt();
+                    var idOperator = Util.GetLong(claimsP.FindFirst("cidUserId").Value);
+                    var idOperatorType = Util.GetInt(claimsP.FindFirst("cidUserType").Value);
 
                     if (cName == "Operators" && idOperator == idParameter && idParameter != 0)
                     {
@@ -168,13 +169,13 @@ namespace BrileDex.iDSecure.Tools
                         ValidateIssuer = false,
                         ValidateAudience = false,
                         ValidateActor = false,
-                        IssuerSigningKey = new InMemorySymmetricSecurityKey(SymmetricKey)
+                        IssuerSigningKey = new SymmetricSecurityKey(SymmetricKey)
                     };
                     SecurityToken validatedToken;
                     var tokenHandler = new JwtSecurityTokenHandler();
                     var claimsP = tokenHandler.ValidateToken(AccessToken, validationParameters, out validatedToken);
 
-                    return claimsP.FindFirst("cidUserName").Value.GetString();
+                    return Util.GetString(claimsP.FindFirst("cidUserName").Value);
                 }
                 catch (SecurityTokenExpiredException e)
                 {
@@ -203,13 +204,13 @@ namespace BrileDex.iDSecure.Tools
                         ValidateIssuer = false,
                         ValidateAudience = false,
                         ValidateActor = false,
-                        IssuerSigningKey = new InMemorySymmetricSecurityKey(SymmetricKey)
+                        IssuerSigningKey = new SymmetricSecurityKey(SymmetricKey)
                     };
                     SecurityToken validatedToken;
                     var tokenHandler = new JwtSecurityTokenHandler();
                     var claimsP = tokenHandler.ValidateToken(AccessToken, validationParameters, out validatedToken);
 
-                    return claimsP.FindFirst("cidUserType").Value.GetInt();
+                    return Util.GetInt(claimsP.FindFirst("cidUserType").Value);
                 }
                 catch (SecurityTokenExpiredException e)
                 {

@@ -1,16 +1,9 @@
 using BrileDex.Core;
-using BrileDex.Core.Interfaces;
 using BrileDex.Core.Resources;
 using BrileDex.Core.Task;
 using BrileDex.Core.Tools;
-using BrileDex.iDSecure.CidRule;
-using BrileDex.iDSecure.ienroll;
-using BrileDex.iDSecure.rest;
-using BrileDex.iDSecure.rest.datamodel.constants;
-using BrileDex.iDSecure.Taxas.Contract;
 using BrileDex.iDSecure.Tools;
 using MySql.Data.MySqlClient;
-using MySqlBackup;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -1922,7 +1915,7 @@ namespace BrileDex.iDSecure.db
             return l;
         }
 
-        public static long Save<T>(T obj, long idOperator, bool lTry = false, bool isPathUpdate = false)
+        public static long Save<T>(T obj, long idOperator = 0, bool lTry = false, bool isPathUpdate = false)
         {
             return Save<T>(null, obj, idOperator, lTry, isPathUpdate);
         }
@@ -2016,7 +2009,7 @@ namespace BrileDex.iDSecure.db
                                     idEvent = 0,
                                     idCause = 97,
                                     idUser = logObj.idUser,
-                                    time = logObj.time.ToUnix()
+                                    time = Util.ConvertToUnixTimestamp(logObj.time)
                                 }, 0);
                             }
                         }
@@ -2269,7 +2262,7 @@ namespace BrileDex.iDSecure.db
             }
         }
 
-        public static bool Delete<T>(long id, long idOperator) where T : new()
+        public static bool Delete<T>(long id, long idOperator = 0) where T : new()
         {
             DataTable obj = null;
             bool temObjetoSalvo = false;

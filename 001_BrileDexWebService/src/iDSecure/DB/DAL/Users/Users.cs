@@ -11,8 +11,6 @@ using BrileDex.iDSecure.Tools;
 using System.Text;
 using BrileDex.Core.Tools;
 using BrileDex.Core.Resources;
-using BrileDex.Core.Controls;
-using BrileDex.Core.Db;
 using BrileDex.Core.Hardware;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
@@ -731,7 +729,7 @@ namespace BrileDex.iDSecure.db
                         if (seek.Contains(crd.number))
                             throw new DALException(Localization.TranslateArgs("CardNumberTwice", crd.number));
                         Int64 num = crd.number;
-                        if (crd.type == (int)Cards.TipoCartao.CARTAO_PROX_HEXA)
+                        if (crd.type == (int)CardTypes.Hexadecimal)
                             num = Util.GetLong(Cards.GetCardNumberStr((Int64)num));
                         seek.Add(num);
                         crd.numberStr = Cards.GetCardNumberStr(crd.number); //Hexa 
@@ -769,7 +767,7 @@ namespace BrileDex.iDSecure.db
                         dateLimit =
                            DateTime.Parse(shelfLife,
                                           new CultureInfo(Config.Language));
-                        if (idType == (int)UserTypeID.Funcionario)
+                        if (idType == (int)UserTypeID.Padrao)
                             dateLimit = ((DateTime)dateLimit).AddSeconds(86399);
                     }
                 }
@@ -875,9 +873,9 @@ namespace BrileDex.iDSecure.db
                 if (cards != null)
                     foreach (Cards c in cards)
                     {
-                        if (c.type == (int)Cards.TipoCartao.CARTAO_PROX_HEXA)
+                        if (c.type == (int)CardTypes.Hexadecimal)
                         {
-                            c.type = (int)Cards.TipoCartao.CARTAO_PROX;
+                            c.type = (int)CardTypes.ASK;
                             c.number = Util.GetLong(Cards.GetCardNumberStr(c.number));
                         }
                     }
@@ -1024,13 +1022,13 @@ namespace BrileDex.iDSecure.db
                         templatesPanicList = DAL.Array<Templates>("idUser=" + id + " AND panic=1");
                         if (idType == (int)UserTypeID.Visitante)
                         {
-                            availableGroupsVisitorsList = DAL.Array<Groups>("idType = "+ (int)GroupTypeID.GRUPO);
-                            selectedGroupsVisitorsList = DAL.Array<Groups>("idType = " + (int)GroupTypeID.GRUPO +
+                            availableGroupsVisitorsList = DAL.Array<Groups>("idType = "+ (int)GroupType.Grupo);
+                            selectedGroupsVisitorsList = DAL.Array<Groups>("idType = " + (int)GroupType.Grupo +
                                                                            " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" +
                                                                            id + ")");
-                            selectedIdGroupsVisitorsList = DAL.ToArray<Int64>("SELECT id FROM Groups WHERE idType = " + (int)GroupTypeID.GRUPO + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
-                            availableCompanies = DAL.Array<Groups>("idType = " + (int)GroupTypeID.EMPRESA);
-                            selectedVisitedCompany = DAL.LoadWhereLevel<Groups>(1, "idType = " + (int)GroupTypeID.EMPRESA + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
+                            selectedIdGroupsVisitorsList = DAL.ToArray<Int64>("SELECT id FROM Groups WHERE idType = " + (int)GroupType.Grupo + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
+                            availableCompanies = DAL.Array<Groups>("idType = " + (int)GroupType.Empresas);
+                            selectedVisitedCompany = DAL.LoadWhereLevel<Groups>(1, "idType = " + (int)GroupType.Empresas + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
                             selectedIdVisitedCompany = 0;
                             if (selectedVisitedCompany != null)
                             {
@@ -1050,9 +1048,9 @@ namespace BrileDex.iDSecure.db
                                     }
                                     inStr += ")";
                                     if (inStr != "()")
-                                        availableResponsibles = DAL.Array<Users>("idType = " + (int)UserTypeID.Funcionario + " AND deleted = 0 AND id in " + inStr);
+                                        availableResponsibles = DAL.Array<Users>("idType = " + (int)UserTypeID.Padrao + " AND deleted = 0 AND id in " + inStr);
                                     else
-                                        availableResponsibles = DAL.Array<Users>(@"idType = " + (int)UserTypeID.Funcionario + " AND deleted = 0");
+                                        availableResponsibles = DAL.Array<Users>(@"idType = " + (int)UserTypeID.Padrao + " AND deleted = 0");
                                 }
                                 else
                                     availableResponsibles = DAL.Array<Users>("id = 0");
@@ -1089,7 +1087,7 @@ namespace BrileDex.iDSecure.db
                     }
                     else if (level == 1)
                     {
-                        selectedVisitedCompany = DAL.LoadWhereLevel<Groups>(1, "idType = " + (int)GroupTypeID.EMPRESA + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
+                        selectedVisitedCompany = DAL.LoadWhereLevel<Groups>(1, "idType = " + (int)GroupType.Empresas + " and id in (SELECT idGroup FROM UserGroups WHERE idUser=" + id + ")");
                     }
                     
                 }
@@ -1127,6 +1125,12 @@ namespace BrileDex.iDSecure.db
         public static long GetIdFromIdDevice(long idDevice)
         {
             return Util.GetLong(DAL.ExecuteScalar("SELECT max(id) FROM Users WHERE idDevice = " + idDevice));
+        }
+
+        public void Bind(DataRow row)
+        {
+            DALobject.Bind(this, row);
+            BindComplete(row);
         }
 
         public virtual void BindComplete(DataRow row)

@@ -72,7 +72,7 @@ namespace BrileDex.iDSecure.db
 
 		public void Validate(DbConnection db = null)
 		{
-			time2 = time.FromUnix();
+			time2 = Util.ConvertFromUnix(time);
 		}
 	}
 }

@@ -15,6 +15,8 @@ namespace BrileDex.iDSecure.db
 		public enum CardTechnology { ASK, Mifare };
 		public enum CardLayoutASK { AreaCode, Decimal, Hexa };
 		public enum CardLayoutMifare { Decimal, Hexa, DecimalLSB, HexaLSB };
+		// idType: 2 = cartão de veículo (SetForVehicle)
+		public enum Type { ExternalTag = 2 };
 
 		public void AlterTable(string language, int Versao, DbConnection db = null)
 		{
@@ -377,7 +379,7 @@ namespace BrileDex.iDSecure.db
 		public static bool VerifyAndUnbindCard(Logs log)
 		{
 			var externArea = Util.GetBool(DAL.ExecuteScalar("SELECT externa FROM areas WHERE id = " + log.idArea));
-			var visitor = Util.GetInt(DAL.ExecuteScalar("SELECT idType FROM users WHERE id = " + log.idUser), 0) == (int)Users.IdType.Visitor;
+			var visitor = Util.GetInt(DAL.ExecuteScalar("SELECT idType FROM users WHERE id = " + log.idUser), 0) == (int)UserTypeID.Visitante;
 			var hasCards = DAL.Count<Cards>("type <> 2 AND idUser = " + log.idUser) > 0;
 			bool urn, unbindCardMainReader;
 

@@ -308,6 +308,55 @@ namespace BrileDex.Core.Hardware
 			}
 		}
 
+		public override void SendAllUser(DataSet dsUsers, List<long> deviceRules = null, List<long> groupRules = null)
+		{
+			// Tabelas: Users, Cards, Templates, UserGroups e (opcional) UserAccessRules
+			var tUsers = dsUsers.Tables[0];
+			dsUsers.Relations.Add(new DataRelation("cards", tUsers.Columns["id"], dsUsers.Tables[1].Columns["idUser"], false));
+			dsUsers.Relations.Add(new DataRelation("templates", tUsers.Columns["id"], dsUsers.Tables[2].Columns["idUser"], false));
+			if (dsUsers.Tables.Count > 3)
+				dsUsers.Relations.Add(new DataRelation("groups", tUsers.Columns["id"], dsUsers.Tables[3].Columns["idUser"], false));
+			if (dsUsers.Tables.Count > 4)
+				dsUsers.Relations.Add(new DataRelation("rules", tUsers.Columns["id"], dsUsers.Tables[4].Columns["idUser"], false));
+
+			DateTime notify = DateTime.Now;
+			for (int i = 0; i < tUsers.Rows.Count; i++)
+			{
+				if (DateTime.Now.Subtract(notify).TotalSeconds > 1)
+				{
+					UtilNotify.Set(this.Device.name, 10 + 80 * (i + 1) / tUsers.Rows.Count);
+					notify = DateTime.Now;
+				}
+				var userRow = tUsers.Rows[i];
+				if (Util.GetBool(userRow["deleted"]))
+					continue;
+
+				var user = BrileDex.iDSecure.db.Users.New();
+				long idUser = Util.GetLong(userRow["id"], 0);
+
+				// Somente usuários com permissão no equipamento (regra própria, grupo com regra ou visitante)
+				if (deviceRules != null && groupRules != null)
+				{
+					bool allowed = user.HasCustonRule(deviceRules, dsUsers.Tables.Count > 4 ? userRow.GetChildRows("rules") : new DataRow[0]);
+					if (!allowed && Util.GetInt(userRow["idType"], 0) == (int)UserTypeID.Visitante)
+						allowed = groupRules.Contains(BrileDex.iDSecure.db.Groups.startGroupID);
+					if (!allowed && dsUsers.Tables.Count > 3)
+						foreach (DataRow ug in userRow.GetChildRows("groups"))
+							if (groupRules.Contains(Util.GetLong(ug["idGroup"], 0)))
+							{
+								allowed = true;
+								break;
+							}
+					if (!allowed)
+						continue;
+				}
+
+				string info;
+				bool ok = SendUser(user, idUser, SyncStatus.PendingForceInsert, null, out info);
+				Syncs.Save(new Syncs() { idDevice = Device.id.Value, idTable = idUser, objTable = "Users", Status = ok ? SyncStatus.SuccessForceInsert : SyncStatus.ErrorForceInsert, dateSync = DateTime.Now, dateChange = DateTime.Now, info = idUser.ToString() + " " + info });
+			}
+		}
+
 		public override bool SendLogType(LogTypes logType, long id, long? idAtDevice, SyncStatus st, out string info)
 		{
 			var a = false;

@@ -1,4 +1,3 @@
-using BrileDex.Core.Util;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;

@@ -5,4 +5,16 @@ namespace BrileDex.iDSecure.Access.NewSync
         ERROR,
         OK
     }
+
+    public class DeviceMessageResult
+    {
+        public DeviceMessageStatus Status { get; private set; }
+        public string Message { get; private set; }
+
+        public DeviceMessageResult(DeviceMessageStatus status, string message)
+        {
+            this.Status = status;
+            this.Message = message;
+        }
+    }
 }

@@ -240,7 +240,7 @@ namespace BrileDex.iDSecure.Access.NewSync
         public void UpdateUserPhoto(long idUser)
         {
             BrileDex.iDAccess.Device dev = this.Hardware.Instance as BrileDex.iDAccess.Device;
-            using (Bitmap fotoBitmap = BrileDex.iDSecure.Tools.Fotos.Load(idUser, BrileDex.iDSecure.Tools.Fotos.FotoTipo.redimencionadaDevice, 0))
+            using (Bitmap fotoBitmap = BrileDex.iDSecure.Tools.Fotos.Load(idUser, BrileDex.iDSecure.Tools.Fotos.FotoTipo.USUARIO, 0))
             {
                 dev.SetUserImage(idUser, fotoBitmap, true, true);
             }
@@ -324,7 +324,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                 {
                     var listLastLog = DAL.List<AlarmLogs>("idDevice = " + device.id + " AND idCause IN (98, 99)", "time desc");
                     var lastLog = listLastLog.FirstOrDefault();
-                    addOfflineEvent = lastLog == null || lastLog.cause == AlarmCauseEnum.DEVICE_ONLINE;
+                    addOfflineEvent = lastLog == null || lastLog.cause == AlarmCauseEnum.DeviceOnline;
                 }
 
                 dictDeviceCurrentlyOnline.AddOrUpdate(deviceId, false, (key, value) => false);
@@ -335,7 +335,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     BrileDex.iDSecure.db.DAL.Save(new AlarmLogs()
                     {
                         idDevice = device.id.Value,
-                        idCause = (int)AlarmCauseEnum.DEVICE_OFFLINE,
+                        idCause = (int)AlarmCauseEnum.DeviceOffline,
                         time = datetime.ToUnix(),
                         time2 = datetime
                     });

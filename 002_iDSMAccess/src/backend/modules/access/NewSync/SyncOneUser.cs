@@ -137,7 +137,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     listFaceImages.Add(new FaceImages()
                     {
                         user_id = user.idDevice.Value,
-                        image = Fotos.GetPhotoBase64(user.id.Value, Fotos.FotoTipo.redimencionadaDevice),
+                        image = Fotos.GetPhotoBase64(user.id.Value, Fotos.FotoTipo.USUARIO),
                         timestamp = user.photoTimestamp.Value
                     });
                 }

@@ -1,6 +1,5 @@
 using System.Data.SQLite;
 using BrileDex.iDSecure;
-using iDSecure.Core.Tools;
 using BrileDex.Core.Resources;
 using BrileDex.Core.Tools;
 using BrileDex.iDSecure.db;

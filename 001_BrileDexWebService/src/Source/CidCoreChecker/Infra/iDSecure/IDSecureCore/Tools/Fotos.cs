@@ -8,7 +8,7 @@ namespace BrileDex.iDSecure.Tools
 {
     public class Fotos
     {
-        public enum FotoTipo { USUARIO, OPERADOR, AREA, DOCUMENTO, DIGITAL, LOGO, CARTAO, FLOORPLAN };
+        public enum FotoTipo { USUARIO, OPERADOR, AREA, DOCUMENTO, DIGITAL, LOGO, CARTAO, FLOORPLAN, Facial };
         private const long    maxPixels = 921600;
         private const long    maxPixelsSmall = 160000;
 
@@ -76,7 +76,7 @@ namespace BrileDex.iDSecure.Tools
             {
                 if (user != null)
                 {
-                    b64 = user.ToBase64String(ImageFormat.Jpeg);
+                    b64 = Util.ToBase64String(user, ImageFormat.Jpeg);
                 }
                 else
                 {

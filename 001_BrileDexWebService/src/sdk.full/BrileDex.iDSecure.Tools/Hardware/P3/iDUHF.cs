@@ -1,0 +1,7 @@
+namespace BrileDex.Core.Hardware
+{
+	public class iDUHF : GenericACFW
+	{
+		public iDUHF(BrileDex.iDSecure.db.Devices dbDevice) : base(dbDevice) { }
+	}
+}

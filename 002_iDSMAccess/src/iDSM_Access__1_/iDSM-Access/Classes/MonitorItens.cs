@@ -1,0 +1,9 @@
+namespace BrileDex.Core.Action
+{
+    /// <summary>
+    /// Item do monitoramento de acessos (IAccessServices.Monitor)
+    /// </summary>
+    public class MonitorItens
+    {
+    }
+}
