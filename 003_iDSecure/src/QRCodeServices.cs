@@ -45,7 +45,7 @@ namespace BrileDex.iDSecure.Access
       {
         try
         {
-                long idUserLogucCode = ServerJWT.Check(nameof(Users), Permission.Include);
+                long idUserLogucCode = ServerJWT.Check(nameof(Users), Permission.Create);
 
                 string qrcode = CreateQRCode(id);
                 ChangeLogs.CreateQRChangeLog(idUserLogucCode, qrcode, true);
@@ -77,7 +77,7 @@ namespace BrileDex.iDSecure.Access
       {
         try
         {
-            long idUserLogucCode = ServerJWT.Check(nameof(Users), Permission.View);
+            long idUserLogucCode = ServerJWT.Check(nameof(Users), Permission.Query);
             ChangeLogs.CreateQRChangeLog(idUserLogucCode, dt.number);
             EndPoint xx = new IPEndPoint(IPAddress.Parse(dt.host), int.Parse(dt.port));
             Socket dc = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -393,7 +393,7 @@ namespace BrileDex.iDSecure.Access
         WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
         WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods",
             "POST, GET, OPTIONS, PUT, DELETE");
-        WebOperationContext.Current.OutgoingResponse.SetETag(Guid.NewGuid());
+        WebOperationContext.Current.OutgoingResponse.ETag = "\"" + Guid.NewGuid() + "\"";
       }
     }
 }

@@ -6,8 +6,6 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Access;
-using BrileDex.iDSecure.Access.Integration;
-using BrileDex.iDSecure.Log;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.db;
 using Newtonsoft.Json.Linq;
@@ -47,7 +45,7 @@ namespace BrileDex.iDSecure {
 
         [OperationContract]
         [WebInvoke(UriTemplate = "connect", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        StatusTest TestConnect(Devices dev);
+        StatusTest TestConnect(db.Devices dev);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "status/{id}", Method = "GET", ResponseFormat = WebMessageFormat.Json)]
@@ -327,21 +325,21 @@ namespace BrileDex.iDSecure {
 
         [OperationContract]
         [WebInvoke(UriTemplate = "listChild/{id}", Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        List<Devices> ListChildDevices(String id);
+        List<Access.Devices> ListChildDevices(String id);
 
         [OperationContract]
         [WebInvoke(UriTemplate= "catracaFacial", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        Devices[] CreateBlockFacial(Devices device);
+        Access.Devices[] CreateBlockFacial(Access.Devices device);
         [OperationContract]
         [WebInvoke(UriTemplate = "catracaFacial", Method = "PUT", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        StatusResult UpdateBlockFacial(Devices[] deviceArray);
+        StatusResult UpdateBlockFacial(Access.Devices[] deviceArray);
         [OperationContract]
         [WebInvoke(UriTemplate="catracaFacial/{id}", Method = "DELETE", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         StatusResult DeleteBlockFacial(String id);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "listGroups", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        ListResult<Groups> ListGroups(long[] payload);
+        ListResult<Access.Groups> ListGroups(long[] payload);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "multipleIsEscort", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]

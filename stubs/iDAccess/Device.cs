@@ -48,6 +48,7 @@ namespace BrileDex.iDAccess
 			public string OperationMode = "normal";
 			public int Reboots;
 			public bool Syncing;
+			public readonly List<JObject> Commands = new List<JObject>();
 		}
 
 		static readonly Dictionary<string, HostState> hosts = new Dictionary<string, HostState>(StringComparer.OrdinalIgnoreCase);
@@ -445,6 +446,14 @@ namespace BrileDex.iDAccess
 							res["image_info"] = JArray.FromObject(state.ImageTimes.Values);
 						else
 							res["user_ids"] = JArray.FromObject(state.Images.Keys);
+						break;
+					case "remote_enroll":
+					case "cancel_remote_enroll":
+					case "execute_actions":
+					case "message_to_screen":
+					case "update_firmware":
+						// comandos sem dados de resposta: o equipamento guarda o que recebeu
+						state.Commands.Add(new JObject { ["command"] = command, ["body"] = req });
 						break;
 					default:
 						throw new NotSupportedException("Comando não suportado: " + command);

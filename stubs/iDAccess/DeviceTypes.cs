@@ -214,8 +214,11 @@ namespace BrileDex.iDAccess
 	{
 	}
 
+	/// <summary>Firmware offered to a device: version and the address of its files.</summary>
 	[DataContract]
 	public class FirmwareUpdate
 	{
+		[DataMember(EmitDefaultValue = false)] public string version;
+		[DataMember(EmitDefaultValue = false)] public string url;
 	}
 }

@@ -1,12 +1,17 @@
 using System;
 using System.IO;
+using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Time;
+using BrileDex.iDSecure.Tools;
 using Xunit;
 
 namespace iDSecure.Tests
 {
-    /// <summary>Um banco SQLite novo, criado como o programa cria (DAL.CheckTables), para toda a execução.</summary>
+    /// <summary>
+    /// Um banco SQLite novo, criado como Program.ConnectDatabaseAndCheck cria, e a licença mínima do cadastro
+    /// (WebLicense.SignUp) em vigor, como no servidor: usuários e equipamentos a verificam.
+    /// </summary>
     public class DbFixture
     {
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "idsecure-tests-" + Guid.NewGuid().ToString("N"));
@@ -14,6 +19,18 @@ namespace iDSecure.Tests
         static bool ready;
 
         public DbFixture() { Ensure(); }
+
+        // O projeto de testes é um executável só para dar um executável de entrada (Assembly.GetEntryAssembly,
+        // que a licença usa) aos domínios que o executam; o domínio do host de testes não tem.
+        static void Main() { }
+
+        public static AppDomain NewEntryDomain(string name)
+        {
+            string exe = typeof(DbFixture).Assembly.Location;
+            var domain = AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(exe), ConfigurationFile = typeof(License).Assembly.Location + ".config" });
+            domain.ExecuteAssembly(exe);
+            return domain;
+        }
 
         public static void Ensure()
         {
@@ -24,9 +41,27 @@ namespace iDSecure.Tests
                 DAL.GenerateProviderConnection("sqlite", Path.Combine(Dir, "test.sqlite"), null, null, null, null, null, null, out string pv, out string cn);
                 DAL.Configure(cn, pv);
                 DAL.CheckTables();
+                ModuleAccess.CheckDB();
                 ModuleTime.CheckDB();
+                var domain = NewEntryDomain("cadastro");
+                try
+                {
+                    domain.SetData("path", Path.Combine(Dir, "license.json"));
+                    domain.SetData("cn", cn);
+                    domain.DoCallBack(SignUp);
+                    Assert.True((bool)domain.GetData("ok"));
+                }
+                finally { AppDomain.Unload(domain); }
+                License.Path = Path.Combine(Dir, "license.json");
                 ready = true;
             }
+        }
+
+        static void SignUp()
+        {
+            License.Path = (string)AppDomain.CurrentDomain.GetData("path");
+            DAL.Configure((string)AppDomain.CurrentDomain.GetData("cn"), "System.Data.SQLite");
+            AppDomain.CurrentDomain.SetData("ok", new WebLicense().SignUp(new SignUpUserData { name = "Ana", email = "ana@example.com", company = "ACME", CNPJ = "", supplier = "" }));
         }
     }
 

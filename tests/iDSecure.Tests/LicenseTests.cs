@@ -6,8 +6,6 @@ namespace iDSecure.Tests
 {
     public class LicenseTests
     {
-        // A licença mínima usa a versão do executável (Assembly.GetEntryAssembly): roda como o programa roda,
-        // num domínio que executou o iDSecure.exe.
         static void SignUpAndValidate()
         {
             var lic = License.LicencaMinima(new SignUpUserData { name = "Ana", email = "ana@example.com", company = "ACME", CNPJ = "", supplier = "" });
@@ -20,12 +18,9 @@ namespace iDSecure.Tests
         [Fact]
         public void MinimalLicenseValidates_TamperedDoesNot()
         {
-            string exe = typeof(License).Assembly.Location;
-            var setup = new AppDomainSetup { ApplicationBase = System.IO.Path.GetDirectoryName(exe), ConfigurationFile = exe + ".config" };
-            var domain = AppDomain.CreateDomain("iDSecure", null, setup);
+            var domain = DbFixture.NewEntryDomain("licenca");
             try
             {
-                domain.ExecuteAssembly(exe);
                 domain.DoCallBack(SignUpAndValidate);
                 Assert.True((bool)domain.GetData("valid"));
                 Assert.False((bool)domain.GetData("tampered"));

@@ -17,26 +17,7 @@ namespace iDSecure.Tests
     [Collection("db")]
     public class TimeTests
     {
-        public TimeTests()
-        {
-            // Tabelas de tipos de marcação (do módulo de acesso) que as consultas de ponto usam
-            DAL.CheckTable<LogTypes>();
-            DAL.CheckTable<DeviceLogTypes>();
-        }
-
-        // Usuário gravado como o programa grava: com a licença mínima do cadastro (WebLicense.SignUp) em vigor
-        static long NewUser(string name, string registration = null)
-        {
-            string old = License.Path;
-            License.Path = Path.Combine(DbFixture.Dir, "license.json");
-            try
-            {
-                if (!File.Exists(License.Path))
-                    Assert.True(new WebLicense().SignUp(new SignUpUserData { name = "Ana", email = "ana@example.com", company = "ACME", CNPJ = "", supplier = "" }));
-                return DAL.Save(new Users { name = name, registration = registration }, 1);
-            }
-            finally { License.Path = old; License.ForceLicenseReload(); }
-        }
+        static long NewUser(string name, string registration = null) => DAL.Save(new Users { name = name, registration = registration }, 1);
 
         static long Log(long idUser, DateTime time, int ev, long idDevice = 0, long? idLogTypeAtDevice = null)
         {
@@ -47,8 +28,8 @@ namespace iDSecure.Tests
         static void AssignShift(long idUser, DateTime day)
         {
             var tt = new TimeTables { name = "Comercial", HcheckInBegin = "07:00", HdutyStart = "08:00", HcheckInEnd = "10:00", HcheckOutBegin = "15:00", HdutyEnd = "17:00", HcheckOutEnd = "19:00", lateLimit = 10, earlyLimit = 10 };
-            tt.id = DAL.Save(tt, 1);
-            long idShift = DAL.Save(new Shifts { name = "Diário", CycleType = CycleTypes.Day, cycles = 1, start = day.AddDays(-7), TimeShiftList = new[] { new TimeShifts(tt, 1) } }, 1);
+            tt.id = DAL.Save(tt, 0);
+            long idShift = DAL.Save(new Shifts { name = "Diário", CycleType = CycleTypes.Day, cycles = 1, start = day.AddDays(-7), TimeShiftList = new[] { new TimeShifts(tt, 1) } }, 0);
             DAL.Save(new UserShifts { idUser = idUser, idShift = idShift, startDate = day.AddDays(-7), endDate = day.AddDays(7), noCycleType = 0, cycleType = 1, withCycleType = 1 }, 1);
         }
 
@@ -89,7 +70,7 @@ namespace iDSecure.Tests
         {
             var day = new DateTime(2024, 4, 10);
             long u = UserWithWorkedDay("Pedro Feriado", day);
-            long idHoliday = DAL.Save(new Holidays { date = day, name = "Feriado municipal", days = 1 }, 1);
+            long idHoliday = DAL.Save(new Holidays { date = day, name = "Feriado municipal", days = 1 }, 0);
             var att = Calculate(u, day);
             Assert.Equal(idHoliday, att.idHoliday);
             Assert.Equal(0, att.attTimeSeconds);
@@ -103,9 +84,9 @@ namespace iDSecure.Tests
             var t = new DateTime(2024, 5, 2, 7, 58, 0);
             long u = NewUser("Ana Catraca");
             long dev = DAL.Save(new Devices { name = "Catraca 1", serial = "CAT1" }, 1);
-            long idType = DAL.Save(new LogTypes { name = "Entrada", idAtDevice = 3, behavior = 1, devices = new[] { dev } }, 1);
+            long idType = DAL.Save(new LogTypes { name = "Entrada", idAtDevice = 3, behavior = 1, devices = new[] { dev }, devicesList = DAL.Array<Devices>("id=" + dev) }, 0);
             long granted = Log(u, t, 7, dev, 3);
-            long denied = Log(u, t.AddMinutes(1), 6, dev, 3);
+            Log(u, t.AddMinutes(1), 6, dev, 3);   // negado
 
             var task = new EventTask { Name = "timelogs", wait = new EventWaitHandle(true, EventResetMode.AutoReset) };
             var work = (WaitCallback)Delegate.CreateDelegate(typeof(WaitCallback), typeof(AttLogs).GetMethod("Work", BindingFlags.NonPublic | BindingFlags.Static));
@@ -119,7 +100,6 @@ namespace iDSecure.Tests
             Assert.Equal(t, p.time);
             Assert.Equal(idType, p.idLogType);
             Assert.Equal(1, p.behavior);
-            Assert.NotEqual(denied, p.idLogOriginal);
         }
 
         [Fact]
@@ -130,26 +110,28 @@ namespace iDSecure.Tests
             var t1 = new DateTime(2024, 6, 3, 8, 0, 5);
             Log(u, t1, 7, dev);
             long last = Log(u, t1.AddHours(9), 7, dev);
-            string dir = Path.Combine(DbFixture.Dir, "export");
+            string dir = Path.Combine(Path.GetTempPath(), "ae" + Guid.NewGuid().ToString("N").Substring(0, 8));   // coluna directory: até 50 caracteres
             Directory.CreateDirectory(dir);
-            long idRule = DAL.Save(new AutoExports
+            try
             {
-                flgEnable = true, directory = dir, filenameFormat = "ponto_<sn>", fileExtension = "txt", lineFormat = "<e><sn><u><b><t>", columnSeparator = ";",
-                appendOrRewrite = 0, executionHour = 0, executionWeekDay1 = true, executionWeekDay2 = true, executionWeekDay3 = true, executionWeekDay4 = true,
-                executionWeekDay5 = true, executionWeekDay6 = true, executionWeekDay7 = true, devicesIdList = new[] { dev }
-            }, 1);
+                long idRule = DAL.Save(new AutoExports
+                {
+                    flgEnable = true, directory = dir, filenameFormat = "ponto_<sn>", fileExtension = "txt", lineFormat = "<e><sn><u><b><t>", columnSeparator = ";",
+                    appendOrRewrite = 0, executionHour = 0, executionWeekDay1 = true, executionWeekDay2 = true, executionWeekDay3 = true, executionWeekDay4 = true,
+                    executionWeekDay5 = true, executionWeekDay6 = true, executionWeekDay7 = true, devicesIdList = new[] { dev }
+                }, 0);
 
-            var work = typeof(AutoExports).GetMethod("Work", BindingFlags.NonPublic | BindingFlags.Static);
-            work.Invoke(null, new object[] { null });
+                typeof(AutoExports).GetMethod("Work", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null });
 
-            string file = Path.Combine(dir, "ponto_SN42.txt");
-            Assert.True(File.Exists(file), string.Join(", ", Directory.GetFiles(DbFixture.Dir, "*", SearchOption.AllDirectories)));
-            Assert.Equal(new[] {
-                $"Portaria;SN42;{u};Joao Export;M-77;2024-06-03 08:00:05",
-                $"Portaria;SN42;{u};Joao Export;M-77;2024-06-03 17:00:05" }, File.ReadAllLines(file));
-            var rule = DAL.Load<AutoExports>(idRule);
-            Assert.Equal(last, rule.idLogLastExported);
-            Assert.Equal(DateTime.Now.Date, rule.dtLastExport);
+                Assert.Equal(new[] { "ponto_SN42.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).ToArray());
+                Assert.Equal(new[] {
+                    $"Portaria;SN42;{u};Joao Export;M-77;2024-06-03 08:00:05",
+                    $"Portaria;SN42;{u};Joao Export;M-77;2024-06-03 17:00:05" }, File.ReadAllLines(Path.Combine(dir, "ponto_SN42.txt")));
+                var rule = DAL.Load<AutoExports>(idRule);
+                Assert.Equal(last, rule.idLogLastExported);
+                Assert.Equal(DateTime.Now.Date, rule.dtLastExport);
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace BrileDex.iDSecure
         /// </summary>
         static void CheckFW()
         {
-            string strPathFW = Software.ExePath + @"www\FW\";
+            string strPathFW = Path.Combine(Software.ExePath, "www", "FW") + Path.DirectorySeparatorChar;
             try
             {
                 WebClient client = new WebClient();
@@ -141,7 +141,7 @@ namespace BrileDex.iDSecure
         /// </summary>
         public static Boolean ExistFW(string cVersion)
         {
-            DirectoryInfo di = new DirectoryInfo(Software.ExePath + "www\\FW\\");
+            DirectoryInfo di = new DirectoryInfo(Path.Combine(Software.ExePath, "www", "FW"));
             string cSearch = "V" + cVersion;
 
             return di.GetDirectories(cSearch).Length == 1; // só pode haver 1 arquivo
@@ -171,7 +171,7 @@ namespace BrileDex.iDSecure
                 if (di.GetDirectories(cZipName).Length == 0) // verifica se já foi descompactado
                 {
                     ZipFile.ExtractToDirectory(cPathStore, cPathUnzip); // descompacta
-                    string cFWRan = cPathUnzip + "\\V" + cLastVersion + ".zip";
+                    string cFWRan = Path.Combine(cPathUnzip, "V" + cLastVersion + ".zip");
                     ZipFile.ExtractToDirectory(cFWRan, cPathUnzip); // descompacta o aquivo
                     File.Delete(cFWRan); // remove o arquivo que era pra estar no pack...
                 }
@@ -185,7 +185,7 @@ namespace BrileDex.iDSecure
                 {
                     File.Delete(cPathStore);
                 }
-                string cFWRan = cPathUnzip + "\\V" + cLastVersion + ".zip";
+                string cFWRan = Path.Combine(cPathUnzip, "V" + cLastVersion + ".zip");
                 if (File.Exists(cFWRan))
                 {
                     File.Delete(cFWRan);
@@ -474,7 +474,7 @@ namespace BrileDex.iDSecure
                 }
             }
             
-            string locPath = Software.ExePath + "www\\" + content;
+            string locPath = Software.ExePath + "www" + Path.DirectorySeparatorChar + content;
             try
             {
                 string ext = Path.GetExtension(locPath);

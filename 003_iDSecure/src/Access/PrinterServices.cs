@@ -2,8 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using BrileDex.iDSecure.Access.Integration;
-using BrileDex.iDSecure.Log;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.db;
 

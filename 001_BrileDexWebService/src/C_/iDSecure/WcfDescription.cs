@@ -112,7 +112,8 @@ namespace BrileDex.iDSecure.Tools
         UserPhotoQualityLevel,
         SaveAllBioImages,
         DisableLegacyTls,
-        SyncRemovedCardsToDevice
+        SyncRemovedCardsToDevice,
+        AccessEventsClientTimeout
     };
     
 }

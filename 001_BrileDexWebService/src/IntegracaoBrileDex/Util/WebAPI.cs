@@ -34,7 +34,7 @@ namespace BrileDex.iDSecure.db {
         public static void ValidateHeaders() {
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS, PUT, DELETE");
-            WebOperationContext.Current.OutgoingResponse.SetETag(Guid.NewGuid());
+            WebOperationContext.Current.OutgoingResponse.ETag = "\"" + Guid.NewGuid() + "\"";
         }
     }
 }

@@ -18,7 +18,7 @@ namespace BrileDex.iDSecure.db
 {
     // Representa uma tabela de banco de dados
     [Table]
-    public class Devices : DALobject, IDALCheck, ISendSync, IDisposable
+    public class Devices : DALobject, IDAL, IDALCheck, ISendSync, IDisposable
     {
         public static bool hasContingency = false;
 

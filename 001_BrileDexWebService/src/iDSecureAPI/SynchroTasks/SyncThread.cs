@@ -18,7 +18,7 @@ namespace BrileDex.Core.Task
         public SyncThread(EventTask eventTask)
         {
             EventTask = eventTask;
-            Thread = new Thread(Run) { IsBackground = true, Name = eventTask.Name };
+            Thread = new Thread(Run) { IsBackground = true };
         }
 
         public void Start()

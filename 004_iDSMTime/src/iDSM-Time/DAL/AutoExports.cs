@@ -190,7 +190,7 @@ namespace BrileDex.iDSecure.Time
 
                     string pasta = autoExport.directory;
                     if (!pasta.EndsWith("\\") && !pasta.EndsWith("/"))
-                        pasta += "\\";
+                        pasta += Path.DirectorySeparatorChar;
 
                     string extensao = autoExport.fileExtension;
                     if (!extensao.StartsWith("."))

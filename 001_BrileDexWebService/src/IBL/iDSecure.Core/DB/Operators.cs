@@ -38,6 +38,7 @@ namespace BrileDex.iDSecure.db
         [Column]
         public string user { get; set; }
         [Column(100)]
+        [System.Runtime.Serialization.IgnoreDataMember]
         public string hash { get; set; }
         [Column]
         public int idType { get; set; }

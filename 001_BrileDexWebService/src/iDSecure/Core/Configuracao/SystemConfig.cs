@@ -389,7 +389,7 @@ namespace BrileDex.iDSecure.db
 
                 //Banco
 
-                string dbType = Config.Values[Parameters.dbType];
+                string dbType = Config.Values[Parameters.dbType, "sqlite"];
 
                 if (dbType.ToUpper() == "MYSQL")
                 {

@@ -20,7 +20,8 @@ namespace BrileDex.Core.DB.ChangeLogs
 
             try
             {
-                result = (AbstractChangeLogs)Activator.CreateInstance(Assembly.GetExecutingAssembly().GetType(@"BrileDex.Core.DB.ChangeLogs.ChangeLogs" + table));
+                Type type = Assembly.GetExecutingAssembly().GetType(@"BrileDex.Core.DB.ChangeLogs.ChangeLogs" + table);
+                result = type == null ? new AbstractChangeLogs() : (AbstractChangeLogs)Activator.CreateInstance(type);
 
             }
             catch (Exception ex)

@@ -63,6 +63,8 @@ namespace BrileDex.iDSecure.db
 						pi.SetValue(obj, Util.GetUInt(row[pi.Name]));
 					else if (type2 == typeof(int))
 						pi.SetValue(obj, Util.GetInt(row[pi.Name]));
+					else if (type2 == typeof(double))
+						pi.SetValue(obj, Util.GetDouble(row[pi.Name]));
 					else if (type2 == typeof(DateTime))
 					{
 						object o = row[pi.Name];

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
@@ -51,7 +52,7 @@ namespace BrileDex.iDSecure.db
 		{
 			if (count == 0) return;
 			sb.Insert(0, cmdInsert);
-			sb.Remove(sb.Length - 3, 3);
+			sb.Remove(sb.Length - 1 - Environment.NewLine.Length, 1 + Environment.NewLine.Length);
 			if (cn == null)
 				DAL.ExecuteNonQuery(sb.ToString());
 			else

@@ -10,7 +10,7 @@ namespace BrileDex.iDSecure.Access
 {
 
     [Table]
-    public class AccessRules : DALobject, IConvertDevice<Access_Rules>, IDALSync, IDALCheck, ISendSync
+    public class AccessRules : DALobject, IDAL, IConvertDevice<Access_Rules>, IDALSync, IDALCheck, ISendSync
     {
         [Column(IsPrimaryKey = true, IsIdentity = true)]
         public long? id { get; set; }

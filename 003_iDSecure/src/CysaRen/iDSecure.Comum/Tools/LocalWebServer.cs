@@ -18,7 +18,7 @@ using BrileDex.Core.Tools;
 using BrileDex.Core.Task;
 
 using BrileDex.iDAccess;
-using BrileDex.iDAccess.Device;
+using static BrileDex.iDAccess.Device;
 
 using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
@@ -334,10 +334,10 @@ namespace BrileDex.iDSecure
 				License.Get();
 
 				// Carrega configurações do banco de dados
-				Config.VisitorTime = ConfigNamesValues.Get<int>(NameValues.ConfigValues_VISITOR_TIME);
+				Config.VisitorTime = ConfigNamesValues.Get<int>(NameValues.VisitorTime);
 				Core.Hardware.GenericACFW.MonitorParameters = new ConfigMonitor() { hostname = server + Config.AccessIP, port = Config.Port.ToString(), request_timeout = Config.Values[Parameters.AccessEventsClientTimeout, 3000].ToString(), path = "api/notification" };
 
-				Config.VerificationMode = ConfigNamesValues.Get<int>(NameValues.ConfigValues_VERIFICATION_MODE);
+				Config.VerificationMode = ConfigNamesValues.Get<int>(NameValues.VerificationMode);
 				Config.UseREP = Config.Values[Parameters.UseREP, false];
 
 				// Start EndPoints
@@ -388,16 +388,16 @@ namespace BrileDex.iDSecure
 					SyncTask.AddTask("CheckMySQLConnections", TimeSpan.FromHours(1.0), new WaitCallback(KillMySQLConnections.KillConnections), null, null, false, false);
 				}
 				if (Config.Mode == OnlineMode._IP)
-					SyncTask.AddTask("convertTemplates", TimeSpan.FromHours(24.0), new WaitCallback(Templates.ConvertTemplates), null, null, false, false);
+					SyncTask.AddTask("convertTemplates", TimeSpan.FromHours(24.0), new WaitCallback(db.Templates.ConvertTemplates), null, null, false, false);
 				
 				// Tarefa diária de manutenção e backup
 				SyncTask.AddTask("dailyExecsBackup", TimeSpan.FromMilliseconds(0), new WaitCallback(DailyExecs.DailyTask), null, null, false, false);
 				
 				// Importa usuarios pré-cadastrados
-				int secondsTimeImportUsers = ConfigNamesValues.Get<int>(NameValues.ConfigValues_IMPORT_USERS_TIME);
+				int secondsTimeImportUsers = ConfigNamesValues.Get<int>(NameValues.ImportUserPeriod);
 
 				if (secondsTimeImportUsers == 0 ) // Zerado? definir padrão.
-					ConfigNamesValues.Set(NameValues.ConfigValues_IMPORT_USERS_TIME, 60 * 60 * 24);
+					ConfigNamesValues.Set(NameValues.ImportUserPeriod, 60 * 60 * 24, 0);
 				if (secondsTimeImportUsers < 60) // Menor que 60 segundos cai pra 24h
 					secondsTimeImportUsers = 60 * 60 * 24;
 				

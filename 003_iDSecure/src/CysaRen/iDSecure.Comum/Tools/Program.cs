@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using BrileDex.Core.Tools;
@@ -15,14 +16,64 @@ namespace BrileDex.iDSecure
 	{
 		static int Main(string[] args)
 		{
-			Software.ExePath = AppDomain.CurrentDomain.BaseDirectory;
-			Software.VersionSW = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-			Software.ServiceName = "iDSecure";
+			DetectEXE();
 			Logger.Init(Path.Combine(Software.ExePath, "iDSecure.log"), Software.ServiceName);
 			License.Path = Path.Combine(Software.ExePath, "license.json");
 			Fotos.Path = Path.Combine(Software.ExePath, "images") + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory(Fotos.Path);
-			return ConnectDatabaseAndCheck() ? 0 : 1;
+			Backup.Path = Config.Values[Parameters.dbBackupPath, Path.Combine(Software.ExePath, "backup")].TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+			Directory.CreateDirectory(Backup.Path);
+
+			// Início pelo console (o serviço do Windows não é hospedado aqui); Ctrl+C encerra
+			Console.CancelKeyPress += (sender, e) =>
+			{
+				e.Cancel = LocalWebServer.IsRunning;
+				LocalWebServer.Stop();
+			};
+			int code = 1;
+			if (LocalWebServer.Start(false))
+			{
+				LocalWebServer.WaitFinish();
+				code = LocalWebServer.GetLastError == null ? 0 : 1;
+			}
+
+			// a thread de GC do servidor não termina sozinha
+			Environment.Exit(code);
+			return code;
+		}
+
+		/// <summary>
+		/// Caminho, versão e nome do serviço a partir do executável (o instalador do serviço não passa pelo Main)
+		/// </summary>
+		internal static void DetectEXE()
+		{
+			Assembly exe = Assembly.GetExecutingAssembly();
+			Software.ExePath = Path.GetDirectoryName(exe.Location) + Path.DirectorySeparatorChar;
+			Software.VersionSW = exe.GetName().Version.ToString();
+			Software.ServiceName = "iDSecure";
+		}
+
+		/// <summary>
+		/// Executa um programa externo e devolve o que ele escreveu na saída ("" se não puder ser executado)
+		/// </summary>
+		internal static string Commands_to_iDSecure(string exe, string args)
+		{
+			try
+			{
+				using (Process process = new Process())
+				{
+					process.StartInfo = new ProcessStartInfo(exe, args) { CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true };
+					process.Start();
+					string output = process.StandardOutput.ReadToEnd();
+					process.WaitForExit();
+					return output;
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.AddLog("Não foi possível executar " + exe + ": " + ex.Message);
+				return "";
+			}
 		}
 
 		/// <summary>
@@ -40,6 +91,7 @@ namespace BrileDex.iDSecure
 					throw new Exception("Tipo de banco de dados desconhecido: " + type);
 				DAL.Configure(cn, pv);
 				DAL.CheckTables();
+				Access.ModuleAccess.CheckDB();
 				ModuleTime.CheckDB();
 				Config.LoadConfiguration();
 				return true;

@@ -41,8 +41,8 @@ namespace BrileDex.iDSecure
 
             return new CustomCertificateInfo
             {
-                certificatePath = Config.Values[Parameters.CERT_PATH, ""],
-                certificatePassword = Config.Values[Parameters.CERT_PWD, ""]
+                certificatePath = Config.Values[Parameters.customCertificatePath, ""],
+                certificatePassword = Config.Values[Parameters.customCertificatePassword, ""]
             };
         }
 
@@ -53,8 +53,8 @@ namespace BrileDex.iDSecure
                 ServerJWT.GetOperatorTypeId();
                 int port_save = Config.Port;
 
-                Config.Values[Parameters.CERT_PATH] = request != null ? request.certificatePath : "";
-                Config.Values[Parameters.CERT_PWD] = request != null ? request.certificatePassword : "";
+                Config.Values[Parameters.customCertificatePath] = request != null ? request.certificatePath : "";
+                Config.Values[Parameters.customCertificatePassword] = request != null ? request.certificatePassword : "";
 
                 var cert = Certificate.LocateConfigCert();
                 if (cert == null)
@@ -86,8 +86,8 @@ namespace BrileDex.iDSecure
             try
             {
                 ServerJWT.GetOperatorTypeId();
-                Config.Values[Parameters.CERT_PATH] = "";
-                Config.Values[Parameters.CERT_PWD] = "";
+                Config.Values[Parameters.customCertificatePath] = "";
+                Config.Values[Parameters.customCertificatePassword] = "";
 
                 var cert = Certificate.LocateCertBySN("CN=Control iD Industria e Comercio Ltda. (iDSecure)");
                 int port = Config.Port;

@@ -1,0 +1,93 @@
+using BrileDex.iDSecure.Access.Task;
+using BrileDex.iDSecure.Access.Task.Email;
+using BrileDex.iDSecure.db;
+using System;
+using System.Data.Common;
+using System.Threading;
+
+namespace BrileDex.iDSecure.Access
+{
+    /// <summary>
+    /// Gerencia tabelas, serviços e tarefas do controle de acesso
+    /// </summary>
+    public static class ModuleAccess
+    {
+        /// <summary>
+        /// Realiza as configurações necessárias sempre que inicia a aplicação.
+        /// </summary>
+        public static void CheckDB(DbConnection db = null)
+        {
+            DAL.CheckTable<Areas>(db);
+            DAL.CheckTable<AccessRules>(db);
+            DAL.CheckTable<Scheduls>(db);
+            DAL.CheckTable<SchedulAccessRules>(db);
+            DAL.CheckTable<AreaAccessRules>(db);
+            DAL.CheckTable<GroupAccessRules>(db);
+            DAL.CheckTable<UserAccessRules>(db);
+            DAL.CheckTable<DeviceAccessRules>(db);
+            DAL.CheckTable<TypeAccessRules>(db);
+            DAL.CheckTable<CreditTypes>(db);
+            DAL.CheckTable<CreditTypeAccessRules>(db);
+            DAL.CheckTable<CreditTypeUsers>(db);
+            DAL.CheckTable<Credits>(db);
+            DAL.CheckTable<CreditAreas>(db);
+            DAL.CheckTable<UserCredits>(db);
+            DAL.CheckTable<Vehicles>(db);
+            DAL.CheckTable<VehicleAccessRules>(db);
+            DAL.CheckTable<Parkings>(db);
+            DAL.CheckTable<ParkingAccessRules>(db);
+            DAL.CheckTable<ParkingSpots>(db);
+            DAL.CheckTable<VehicleLocation>(db);
+            DAL.CheckTable<VehicleParkingEvs>(db);
+            DAL.CheckTable<EmailRules>(db);
+            DAL.CheckTable<EmailAccess>(db);
+            DAL.CheckTable<EmailAlarm>(db);
+            DAL.CheckTable<Floorplans>(db);
+            DAL.CheckTable<DeviceRelaysFloorplans>(db);
+            DAL.CheckTable<Printers>(db);
+            DAL.CheckTable<ImportUsers>(db);
+            DAL.CheckTable<db.Integration>(db);
+            DAL.CheckTable<db.IntegrationDevices>(db);
+            DAL.CheckTable<DeviceLogTypes>(db);
+            DAL.CheckTable<LogTypes>(db);
+
+            if (DAL.CheckAll)
+            {
+                if (!DAL.IsSQLite || db != null)
+                {
+                    DAL.CheckConstraint<SchedulAccessRules>(db);
+                    DAL.CheckConstraint<AreaAccessRules>(db);
+                    DAL.CheckConstraint<GroupAccessRules>(db);
+                    DAL.CheckConstraint<UserAccessRules>(db);
+                    DAL.CheckConstraint<DeviceAccessRules>(db);
+                    DAL.CheckConstraint<TypeAccessRules>(db);
+                    DAL.CheckConstraint<CreditTypeAccessRules>(db);
+                    DAL.CheckConstraint<CreditTypeUsers>(db);
+                    DAL.CheckConstraint<CreditAreas>(db);
+                    DAL.CheckConstraint<UserCredits>(db);
+                    DAL.CheckConstraint<VehicleAccessRules>(db);
+                    DAL.CheckConstraint<ParkingAccessRules>(db);
+                    DAL.CheckConstraint<DeviceRelaysFloorplans>(db);
+                    DAL.CheckConstraint<db.IntegrationDevices>(db);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Inicia as configurações para o WebServer.
+        /// </summary>
+        public static void Start(BaseWebServer ws)
+        {
+            ws.StartEndPont("/api/alarm", typeof(IAlarmServices), typeof(AlarmServices));
+
+            SyncTask.AddTask("asynclogs", TimeSpan.Zero, new WaitCallback(AsyncLogs.Work), null, null, false, false);
+            SyncTask.AddTask("integration", TimeSpan.Zero, new WaitCallback(db.Integration.WorkIntegration), null, null, false, true);
+            SyncTask.AddTask("contingency", TimeSpan.Zero, new WaitCallback(Contingencia.Migrate), null, null, false, false);
+            SyncTask.AddTask("emails", TimeSpan.FromMinutes(1), new WaitCallback(EmailProcessor.ProcessEmails), null, null, false, false);
+            SyncTask.AddTask("alarmEmails", TimeSpan.FromMinutes(1), new WaitCallback(EmailProcessor.ProcessAlarmEmails), null, null, false, false);
+            SyncTask.AddTask("notificationAlarms", TimeSpan.FromMinutes(1), new WaitCallback(NotificationAlarms.CheckCurrentState), null, null, false, false);
+
+            NewSync.Devices.CreateDeviceThreads();
+        }
+    }
+}
