@@ -77,6 +77,7 @@ namespace BrileDex.iDSecure.Time
 
             SyncTask.AddTask("autoexport", TimeSpan.FromMinutes(1), new WaitCallback(AutoExports.Work), null);
             SyncTask.AddTask("employer", TimeSpan.Zero, new WaitCallback(SyncAlloc.SyncEmployer), null);
+            SyncTask.AddTask("timelogs", TimeSpan.Zero, new WaitCallback(AttLogs.Work), null, null, false, true);
 
             PayCodes.Check();
         }

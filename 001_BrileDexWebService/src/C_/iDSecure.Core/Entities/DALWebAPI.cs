@@ -23,7 +23,9 @@ namespace BrileDex.iDSecure.db
             {
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Create);
-                return new StatusResult(200, "OK", (int)DAL.Save(obj, idOperator));
+                long id = DAL.Save(obj, idOperator);
+                (obj as IDALSync)?.SyncInsert(id);
+                return new StatusResult(200, "OK", (int)id);
             }
             catch (Exception x) { return ServerError(x); }
         }
@@ -33,8 +35,11 @@ namespace BrileDex.iDSecure.db
             try
             {
                 ValidateHeaders();
-                long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Edit, IdOf(obj));
-                return new StatusResult(200, "OK", (int)DAL.Save(obj, idOperator));
+                long before = IdOf(obj);
+                long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Edit, before);
+                long id = DAL.Save(obj, idOperator);
+                if (before > 0) (obj as IDALSync)?.SyncUpdate(id); else (obj as IDALSync)?.SyncInsert(id);
+                return new StatusResult(200, "OK", (int)id);
             }
             catch (Exception x) { return ServerError(x); }
         }
@@ -57,7 +62,9 @@ namespace BrileDex.iDSecure.db
             {
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Edit, IdOf(obj));
-                return new StatusResult(200, "OK", (int)DAL.Save(obj, idOperator, false, true));
+                long id = DAL.Save(obj, idOperator, false, true);
+                (obj as IDALSync)?.SyncUpdate(id);
+                return new StatusResult(200, "OK", (int)id);
             }
             catch (Exception x) { return ServerError(x); }
         }
@@ -69,7 +76,10 @@ namespace BrileDex.iDSecure.db
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Exclude);
                 if (DAL.Delete<T>(Util.GetLong(id, 0), idOperator))
+                {
+                    (new T() as IDALSync)?.SyncDelete(Util.GetLong(id, 0));
                     return new StatusResult(200, "OK");
+                }
 
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
                 return new StatusResult(404, "Not Found");

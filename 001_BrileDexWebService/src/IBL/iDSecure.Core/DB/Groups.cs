@@ -12,7 +12,7 @@ using System.ServiceModel.Web;
 namespace BrileDex.iDSecure.db
 {
 	[Table]
-	public class Groups : DALobject, IDALCheck, ISendSync, IConvertDevice<BrileDex.iDAccess.Groups>, IListResult<Groups>
+	public class Groups : DALobject, IDAL, IDALCheck, ISendSync, IConvertDevice<BrileDex.iDAccess.Groups>, IListResult<Groups>
 	{
         public const long startGroupID = 1000;
 		private static bool CheckMax = true;

@@ -6,7 +6,7 @@ using System.Linq;
 namespace BrileDex.iDSecure.db
 {
     [Table]
-    public class OperatorTypes : DALobject, IDALCheck
+    public class OperatorTypes : DALobject, IDAL, IDALCheck
     {
         public void UpdateTable(string language, int Versao, DbConnection db = null)
         {

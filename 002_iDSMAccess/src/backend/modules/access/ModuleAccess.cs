@@ -79,6 +79,21 @@ namespace BrileDex.iDSecure.Access
         public static void Start(BaseWebServer ws)
         {
             ws.StartEndPont("/api/alarm", typeof(IAlarmServices), typeof(AlarmServices));
+            ws.StartEndPont("/api/users", typeof(IDALWebAPI2<Users, UsersList>), typeof(DALWebAPI2<Users, UsersList>));
+            ws.StartEndPont("/api/groups", typeof(IDALWebAPI<Groups>), typeof(DALWebAPI<Groups>));
+            ws.StartEndPont("/api/devices", typeof(IDALWebAPI<Devices>), typeof(DALWebAPI<Devices>));
+            ws.StartEndPont("/api/areas", typeof(IDALWebAPI<Areas>), typeof(DALWebAPI<Areas>));
+            ws.StartEndPont("/api/scheduls", typeof(IDALWebAPI<Scheduls>), typeof(DALWebAPI<Scheduls>));
+            ws.StartEndPont("/api/accessrules", typeof(IDALWebAPI<AccessRules>), typeof(DALWebAPI<AccessRules>));
+            ws.StartEndPont("/api/credittypes", typeof(IDALWebAPI<CreditTypes>), typeof(DALWebAPI<CreditTypes>));
+            ws.StartEndPont("/api/credits", typeof(IDALWebAPI<Credits>), typeof(DALWebAPI<Credits>));
+            ws.StartEndPont("/api/vehicles", typeof(IDALWebAPI2<Vehicles, VehiclesList>), typeof(DALWebAPI2<Vehicles, VehiclesList>));
+            ws.StartEndPont("/api/parkings", typeof(IDALWebAPI<Parkings>), typeof(DALWebAPI<Parkings>));
+            ws.StartEndPont("/api/parkingspots", typeof(IDALWebAPI<ParkingSpots>), typeof(DALWebAPI<ParkingSpots>));
+            ws.StartEndPont("/api/emailrules", typeof(IDALWebAPI<EmailRules>), typeof(DALWebAPI<EmailRules>));
+            ws.StartEndPont("/api/floorplans", typeof(IDALWebAPI<Floorplans>), typeof(DALWebAPI<Floorplans>));
+            ws.StartEndPont("/api/printers", typeof(IDALWebAPI<Printers>), typeof(DALWebAPI<Printers>));
+            ws.StartEndPont("/api/integration", typeof(IDALWebAPI<db.Integration>), typeof(DALWebAPI<db.Integration>));
 
             SyncTask.AddTask("asynclogs", TimeSpan.Zero, new WaitCallback(AsyncLogs.Work), null, null, false, false);
             SyncTask.AddTask("integration", TimeSpan.Zero, new WaitCallback(db.Integration.WorkIntegration), null, null, false, true);

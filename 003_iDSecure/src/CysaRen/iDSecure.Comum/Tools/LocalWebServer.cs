@@ -373,6 +373,7 @@ namespace BrileDex.iDSecure
 
 				// Pontos de acesso opcionais
 				ModuleAccess.Start(this);
+				Time.ModuleTime.Start(this);
 
 				// Libera acesso
 				ContentStatic.OffLine = false;
