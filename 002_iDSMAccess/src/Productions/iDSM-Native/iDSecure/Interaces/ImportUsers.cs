@@ -18,8 +18,9 @@ namespace BrileDex.iDSecure
         {
             try
             {
-                // Pega usuarios do active directory
-                GetUserFromActiveDirectory();
+                // Pega usuarios do active directory (só chama com AD ativo: sem System.DirectoryServices.AccountManagement, como no Mono, o método nem compila)
+                if (Config.ActiveDirectoryEnabled && !string.IsNullOrEmpty(Config.ActiveDirectoryDomain))
+                    GetUserFromActiveDirectory();
            
                 LogFile.ADLog("=====================================================");
                 LogFile.ADLog("Usuários serão tratados agora na ImportUsers");
