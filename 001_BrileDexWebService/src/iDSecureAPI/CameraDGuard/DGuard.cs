@@ -39,40 +39,31 @@ namespace BrileDex.Core.db
         }
 
         /// <summary>
-        /// Registra e responde que o servidor D-Guard não foi alcançado (503)
+        /// Confere o operador, registra e responde que o servidor D-Guard não foi alcançado (503)
         /// </summary>
-        static void Unreachable(string host = null, string port = null)
+        void Unreachable(string host = null, string port = null)
         {
-            errorMessage = "Servidor D-Guard inacessível" + (string.IsNullOrEmpty(host) ? "" : ": " + host + ":" + port);
-            WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.ServiceUnavailable;
+            ValidateHeaders();
+            try
+            {
+                ServerJWT.Check(nameof(Integration), Permission.Query);
+                errorMessage = "Servidor D-Guard inacessível" + (string.IsNullOrEmpty(host) ? "" : ": " + host + ":" + port);
+                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.ServiceUnavailable;
+            }
+            catch (Exception ex)
+            {
+                ServerError(ex);
+            }
         }
 
         public void GetVersion()
         {
-            ValidateHeaders();
-            try
-            {
-                ServerJWT.Check(nameof(Integration), Permission.Query);
-                Unreachable();
-            }
-            catch (Exception ex)
-            {
-                ServerError(ex);
-            }
+            Unreachable();
         }
 
         public Task<bool> Login(DGuardLoginInfo userInfo)
         {
-            ValidateHeaders();
-            try
-            {
-                ServerJWT.Check(nameof(Integration), Permission.Query);
-                Unreachable(userInfo?.host, userInfo?.port);
-            }
-            catch (Exception ex)
-            {
-                ServerError(ex);
-            }
+            Unreachable(userInfo?.host, userInfo?.port);
             return System.Threading.Tasks.Task.FromResult(false);
         }
 
@@ -99,31 +90,13 @@ namespace BrileDex.Core.db
 
         public Task<DGuardServer[]> GetServers()
         {
-            ValidateHeaders();
-            try
-            {
-                ServerJWT.Check(nameof(Integration), Permission.Query);
-                Unreachable();
-            }
-            catch (Exception ex)
-            {
-                ServerError(ex);
-            }
+            Unreachable();
             return System.Threading.Tasks.Task.FromResult(new DGuardServer[0]);
         }
 
         public Task<DGuardServerAndCamera[]> GetCameras(DGuardServerGuid server)
         {
-            ValidateHeaders();
-            try
-            {
-                ServerJWT.Check(nameof(Integration), Permission.Query);
-                Unreachable();
-            }
-            catch (Exception ex)
-            {
-                ServerError(ex);
-            }
+            Unreachable();
             return System.Threading.Tasks.Task.FromResult(new DGuardServerAndCamera[0]);
         }
 
@@ -134,16 +107,7 @@ namespace BrileDex.Core.db
 
         public Task<Stream> CreateExport(DGuardVideoParameters parameters)
         {
-            ValidateHeaders();
-            try
-            {
-                ServerJWT.Check(nameof(Integration), Permission.Query);
-                Unreachable();
-            }
-            catch (Exception ex)
-            {
-                ServerError(ex);
-            }
+            Unreachable();
             return System.Threading.Tasks.Task.FromResult<Stream>(null);
         }
 

@@ -7,16 +7,14 @@ namespace BrileDex.iDSecure.Access
     /// </summary>
     public static class ExtenderUtil
     {
-        private static readonly DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0);
-
         public static DateTime FromUnix(this long time)
         {
-            return epoch.AddSeconds(time);
+            return Util.ConvertFromUnix(time);
         }
 
         public static long ToUnix(this DateTime date)
         {
-            return (long)date.Subtract(epoch).TotalSeconds;
+            return Util.ConvertToUnixTimestamp(date);
         }
     }
 }
