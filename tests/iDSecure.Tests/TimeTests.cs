@@ -157,6 +157,8 @@ WHERE a.idUser = @value1 GROUP BY a.idUser, a.date", u);
             Assert.Contains("17:30", text);
             Assert.Contains("8:40", text);   // horas trabalhadas (540 - 20 min)
             Assert.Contains("Operador Teste", text);
+            Assert.Contains("03/07/2024", text);   // data da linha no formato DateTimeFormat das traduções
+            Assert.DoesNotMatch(@"\?\w+\?", text);   // nenhuma chave sem tradução (?chave?)
         }
     }
 }
