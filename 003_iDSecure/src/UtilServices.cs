@@ -616,16 +616,26 @@ namespace BrileDex.iDSecure
             catch (Exception x) { ServerError(x); return null; }
         }
 
+        /// <summary>
+        /// Envia a foto da pessoa (a recebida ou a gravada) ao equipamento facial e devolve o estado que ele responde
+        /// (photoIdFaceState, o mesmo que o sincronismo das fotos grava)
+        /// </summary>
         public long TestPhoto(FaceData face)
         {
             try
             {
                 ValidateHeaders();
                 ServerJWT.Check();
-                // Não há no servidor rotina de teste de foto a que esta operação possa se referir
-                Logger.AddLog("util/testphoto: operação não disponível neste servidor");
-                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotImplemented;
-                return 0;
+                using (Devices dev = DeviceById(face.device_id.ToString()))
+                {
+                    string image = string.IsNullOrEmpty(face.image) ? Fotos.GetPhotoBase64(face.user_id, Fotos.FotoTipo.USUARIO) : face.image;
+                    if (image == null)
+                        throw new DALException("Pessoa sem foto: " + face.user_id);
+                    var photos = new List<FaceImages> { new FaceImages { user_id = Users.GetIdDeviceFromId(face.user_id), image = image, timestamp = Util.ConvertToUnixTimestamp(DateTime.Now) } };
+                    var states = DeviceSdk(dev).SendUserImageListFacial(photos);
+                    SyncOneUser.UpdateUserPhotoIdFaceState(face.user_id, photos, states);
+                    return states.FirstOrDefault()?.Item2 ?? 0;
+                }
             }
             catch (Exception x) { ServerError(x); return 0; }
         }
@@ -730,7 +740,7 @@ namespace BrileDex.iDSecure
             }
             else if (type == "face")
             {
-                var face = new NotificationFace();
+                var face = new NotificationFace { device_id = idDevice };
                 lock (NotifyServices.FaceTemplateList)
                 {
                     if (remoteFaces.TryRemove(idDevice, out var old))

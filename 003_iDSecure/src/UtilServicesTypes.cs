@@ -57,11 +57,13 @@ namespace BrileDex.iDSecure
     }
 
     /// <summary>
-    /// Equipamento do qual se espera a foto do cadastro remoto (util/face)
+    /// Equipamento do qual se espera a foto do cadastro remoto (util/face); em util/testphoto, a pessoa e a foto (base64, ou a gravada) a testar
     /// </summary>
     public class FaceData
     {
         public long device_id;
+        public long user_id;
+        public string image;
     }
 
     /// <summary>

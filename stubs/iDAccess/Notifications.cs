@@ -29,6 +29,10 @@ namespace BrileDex.iDAccess
 		[OperationContract]
 		[WebInvoke(Method = "POST", UriTemplate = "card", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
 		StatusResult NotifyCard(NotificationCard item);
+
+		[OperationContract]
+		[WebInvoke(Method = "POST", UriTemplate = "face", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json, BodyStyle = WebMessageBodyStyle.Bare)]
+		StatusResult NotifyFace(NotificationFace item);
 	}
 
 	/// <summary>Callbacks of devices in online mode: identification requests and pushes.</summary>
@@ -174,6 +178,7 @@ namespace BrileDex.iDAccess
 	[DataContract]
 	public class NotificationFace
 	{
+		[DataMember] public long device_id;
 		[DataMember] public string user_image;
 	}
 

@@ -93,6 +93,11 @@ namespace BrileDex.iDSecure
         static void CheckFW()
         {
             string strPathFW = Path.Combine(Software.ExePath, "www", "FW") + Path.DirectorySeparatorChar;
+            DirectoryInfo di = new DirectoryInfo(strPathFW);
+            if (!di.Exists)
+            {
+                di.Create();
+            }
             try
             {
                 WebClient client = new WebClient();
@@ -111,11 +116,6 @@ namespace BrileDex.iDSecure
             }
             try
             {
-                DirectoryInfo di = new DirectoryInfo(strPathFW);
-                if (!di.Exists)
-                {
-                    di.Create();
-                }
                 foreach (DirectoryInfo dir in di.GetDirectories())
                 {
                     if (Regex.IsMatch(dir.Name, @"V\d+\.\d+\.\d+"))

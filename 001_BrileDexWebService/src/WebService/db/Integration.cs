@@ -606,7 +606,7 @@ namespace BrileDex.iDSecure.db
 
         public static string UserFileName(long userId)
         {
-            return Config.IntegrationPath + $@"..\images\" + (userId < 0 ? $"newUser-operatorID{-userId}.jpg" : $"userid{userId}.jpg");
+            return System.IO.Path.Combine(Config.IntegrationPath, "..", "images", userId < 0 ? $"newUser-operatorID{-userId}.jpg" : $"userid{userId}.jpg");
         }
 
         public Integration[] Search(ref string where, ref string searchTotal, string order, int limit, int offset, ref string value, long idOperator = 1)

@@ -597,5 +597,30 @@ namespace BrileDex.iDSecure.Access
 
             return new StatusResult(200, "OK");
         }
+
+        public StatusResult NotifyFace(BrileDex.iDAccess.NotificationFace item)
+        {
+            BrileDex.iDSecure.db.Devices device = BrileDex.iDSecure.db.Devices.LoadByDeviceID(item.device_id);
+
+            if (device == null)
+            {
+                BrileDex.iDSecure.Tools.Logger.AddLog("Recebendo face de equipamento device_id: " + item.device_id);
+            }
+            else
+            {
+                item.device_id = device.id.Value;
+                lock (FaceTemplateList)
+                {
+                    int index = FaceTemplateList.FindIndex(d => d.device_id == item.device_id);
+                    if (index != -1)
+                        BrileDex.iDSecure.Tools.Logger.AddLog("Recebendo face do equipamento: " + device.name + " serial: " + device.serial + ", aguardando recebimento");
+                    else
+                        BrileDex.iDSecure.Tools.Logger.AddLog("Recebida face do equipamento: " + device.name + " serial: " + device.serial + ", mas não há solicitações pendentes");
+                    UpdateFaceTemplateList(index, item);
+                }
+            }
+
+            return new StatusResult(200, "OK");
+        }
     }
 }

@@ -185,6 +185,9 @@ namespace BrileDex.iDSecure
                             usr.idDevice = (existingUser == null) ? ++idDevice : usr.idDevice;
 
                             long idUser = DAL.Save(usr);
+                            long idOld = idUser;
+                            if (existingUser != null) // DAL.Save grava o usuário editado numa nova linha (a antiga fica deleted) e devolve o id antigo
+                                idUser = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(id) FROM Users WHERE deleted = 0 AND idDevice = @value1", usr.idDevice), idUser);
                             usrHistory += String.Format("idUser {0}. user.objectGuid = {1} nome = {2} email = {3} cpf = {4} || ", usr.id, usr.objectGuid, usr.name, usr.email, usr.cpf);
 
                             var groups = item["groups"].ToString();
@@ -198,7 +201,7 @@ namespace BrileDex.iDSecure
                                     {
                                         long curIdGroup = (long) curGroup.id;
 
-                                        if (!userGroups.ContainsKey(String.Format("{0}_{1}", curIdGroup, idUser)))
+                                        if (!userGroups.ContainsKey(String.Format("{0}_{1}", curIdGroup, idOld)))
                                         {
                                             DAL.ExecuteNonQuery(
                                             "insert into userGroups (idUser, idGroup) values (@value1, @value2)",
