@@ -1,6 +1,6 @@
 // Stand-in for the D-Guard video server (VMS): an HTTP server on 127.0.0.1 that logs one user in, lists the server and
 // cameras it was given, serves a picture drawn for each camera, keeps bookmarks and exports a one-frame recording.
-// Manual run (README): mcs stubs/DGuard/DGuardServer.cs -r:System.Drawing.dll -r:bin/Debug/net48/Newtonsoft.Json.dll -out:bin/Debug/net48/dguard.exe
+// Manual run (README): mcs stubs/DGuard/DGuardStandIn.cs -r:System.Drawing.dll -r:bin/Debug/net48/Newtonsoft.Json.dll -out:bin/Debug/net48/dguard.exe
 //                      mono bin/Debug/net48/dguard.exe PORT USER PASSWORD SERVER CAMERA1 [CAMERA2 ...]
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BrileDex.Stubs
 {
-	public class DGuardServer
+	public class DGuardStandIn
 	{
 		readonly HttpListener listener = new HttpListener();
 		readonly string user, password;
@@ -27,7 +27,7 @@ namespace BrileDex.Stubs
 		/// <summary>Bookmarks received: server guid, camera id, time and description.</summary>
 		public readonly List<JObject> Bookmarks = new List<JObject>();
 
-		public DGuardServer(int port, string user, string password, string serverName, params string[] cameras)
+		public DGuardStandIn(int port, string user, string password, string serverName, params string[] cameras)
 		{
 			this.user = user;
 			this.password = password;
@@ -42,7 +42,7 @@ namespace BrileDex.Stubs
 
 		static void Main(string[] args)
 		{
-			var server = new DGuardServer(int.Parse(args[0]), args[1], args[2], args[3], args.Skip(4).ToArray());
+			var server = new DGuardStandIn(int.Parse(args[0]), args[1], args[2], args[3], args.Skip(4).ToArray());
 			Console.WriteLine("D-Guard substituto em 127.0.0.1:" + args[0] + " servidor " + server.ServerGuid + " câmeras 1.." + server.Cameras.Length);
 			Thread.Sleep(Timeout.Infinite);
 		}
@@ -86,7 +86,7 @@ namespace BrileDex.Stubs
 				return;
 			}
 			if (parts.Length == 2 && parts[1] == "version")
-				Send(ctx, 200, new JObject { ["version"] = typeof(DGuardServer).Assembly.GetName().Version.ToString() });
+				Send(ctx, 200, new JObject { ["version"] = typeof(DGuardStandIn).Assembly.GetName().Version.ToString() });
 			else if (parts.Length == 2 && parts[1] == "servers")
 				Send(ctx, 200, new JObject { ["servers"] = new JArray(new JObject { ["name"] = ServerName, ["guid"] = ServerGuid, ["parentGuid"] = null, ["hasChildren"] = false, ["active"] = true, ["connected"] = true }) });
 			else if (parts.Length >= 4 && parts[1] == "servers" && parts[3] == "cameras")
