@@ -590,7 +590,7 @@ namespace BrileDex.iDSecure
                             }
                             if (File.Exists(file))
                             {
-                                if (idFile[1] == ".png")
+                                if (idFile[1] == "png")
                                 {
                                     ctx.ContentType = "image/png";
                                 }

@@ -64,7 +64,7 @@ namespace BrileDex.iDSecure
 				if (instance.Running)
 					return true;
 
-				Thread newT = new Thread(LocalWebServer.gc_thread);
+				Thread newT = new Thread(LocalWebServer.gc_thread) { IsBackground = true };
 
 				newT.Start();
 				
@@ -324,7 +324,7 @@ namespace BrileDex.iDSecure
 					else
 					{
 						if (!isService)
-							return;
+							throw new Exception("Não foi possível conectar ao banco de dados");
 					}
 
           Thread.Sleep(5000);

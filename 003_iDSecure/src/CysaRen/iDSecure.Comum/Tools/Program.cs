@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.ServiceProcess;
 using BrileDex.Core.Tools;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Time;
@@ -24,7 +25,14 @@ namespace BrileDex.iDSecure
 			Backup.Path = Config.Values[Parameters.dbBackupPath, Path.Combine(Software.ExePath, "backup")].TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 			Directory.CreateDirectory(Backup.Path);
 
-			// Início pelo console (o serviço do Windows não é hospedado aqui); Ctrl+C encerra
+			// Iniciado pelo gerenciador de serviços (no Mono UserInteractive é sempre false: o mono-service executa o exe em outro AppDomain)
+			if (!Environment.UserInteractive && (Type.GetType("Mono.Runtime") == null || !AppDomain.CurrentDomain.IsDefaultAppDomain()))
+			{
+				ServiceBase.Run(new ServerService());
+				return LocalWebServer.GetLastError == null ? 0 : 1;
+			}
+
+			// Início pelo console; Ctrl+C encerra
 			Console.CancelKeyPress += (sender, e) =>
 			{
 				e.Cancel = LocalWebServer.IsRunning;
@@ -49,7 +57,7 @@ namespace BrileDex.iDSecure
 		{
 			Assembly exe = Assembly.GetExecutingAssembly();
 			Software.ExePath = Path.GetDirectoryName(exe.Location) + Path.DirectorySeparatorChar;
-			Software.VersionSW = exe.GetName().Version.ToString();
+			Software.VersionSW = exe.GetName().Version.ToString(3);
 			Software.ServiceName = "iDSecure";
 		}
 
