@@ -554,18 +554,16 @@ inner join users u on u.id = a.idUser
                prevUserCode = (long)r["idUser"];
                System.Data.DataView dv = new System.Data.DataView(tb);
                dv.RowFilter = "idUser=" + prevUserCode;
-               dv.Sort = "date DESC";
+               dv.Sort = "time DESC";
                cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCNPJ);
                if (ConfigNamesValues.Get<int>(NameValues.EmployerDocumentType) != 1)
                {
                   cpf = ConfigNamesValues.Get<string>(NameValues.TraducaoCPF); ;
                }
                rp.NewUserReport(prevUserCode,
-                   Util.GetString(r["userName"]),
-                   Util.GetString(r["userCpf"]),
-                   Util.GetString(r["groupName"]),
-                   (DateTime)r["date"],
-                   (DateTime)dv[0]["date"],
+                   Util.GetString(r["userName"]), "", "",
+                   (DateTime)r["time"],
+                   (DateTime)dv[0]["time"],
                     ConfigNamesValues.Get<string>(NameValues.EmployerName),
                    cpf,
                    ConfigNamesValues.Get<string>(NameValues.EmployerDocumentNumberStr),

@@ -2,6 +2,8 @@ using BrileDex.iDSecure.Access.ReportsQueryEngines;
 using BrileDex.iDSecure.Access.ReportsQueryEngines.ReportDB;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
+using BrileDex.iDSecure.Time;
+using Newtonsoft.Json;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using System;
@@ -92,8 +94,13 @@ namespace BrileDex.iDSecure.Access
                     return new QueryPermissionsEngine(type, r.offset, r.limit, r.ordercol, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered, p);
                 case "alarms":
                     return new QueryAlarmsEngine(r.offset, r.limit, r.ordercol, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered);
-                default:
+                case "list_users":
+                    if (p.cols == null || p.cols.Length == 0) p.cols = QueryUserReportEngine.Columns;
+                    return new QueryUserReportEngine(type, r.offset, r.limit, r.ordercol, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered);
+                case "logs":
                     return new QueryAccessEngine(type, r.offset, r.limit, r.ordercol, r.orderdir, r.order, null, r.searchValue, r.idType, r.idType.HasValue, p).GetReport(out total, out filtered);
+                default:
+                    throw new DALException("Tipo de relatório desconhecido: " + type);
             }
         }
 
@@ -132,9 +139,33 @@ namespace BrileDex.iDSecure.Access
                 case "user_disp_access":
                 case "dept_area_access":
                     return "accessrules";
-                default:
-                    // nome da própria rota (email, company, alarms...) ou um dos relatórios de acessos
+                case "global":
+                case "department":
+                case "schedule":
+                case "user":
+                case "visitor":
+                case "device":
+                case "camera":
+                case "area":
+                case "user_visited_companies":
+                case "report_acessos_revista_aleatoria":
+                case "report_acessos_mensagens":
+                case "login_attempts":
+                    return "logs";
+                case "stay":
+                    return "logsStay";
+                case "filo":
+                    return "logsFilo";
+                case "email":
+                case "company":
+                case "company_details":
+                case "expired_visitors":
+                case "alarms":
+                case "list_users":
+                    // nome da própria rota
                     return type;
+                default:
+                    return null;
             }
         }
 
@@ -182,10 +213,10 @@ namespace BrileDex.iDSecure.Access
             {
                 ValidateHeaders();
                 ServerJWT.Check(GlobalModules.REPORTS.ToString(), Permission.Query);
-                // Não há motor de consulta para a listagem de usuários
-                WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotImplemented;
-                WebOperationContext.Current.OutgoingResponse.StatusDescription = "Relatório de listagem de usuários indisponível";
-                return null;
+                parameters = parameters ?? new ReportParameters();
+                var request = new ReportRequest(false);
+                var table = ToTable(type, Run("list_users", type, parameters, request, out int total, out int filtered), parameters.cols);
+                return new ListResultDataTable { draw = request.draw, recordsTotal = total, recordsFiltered = filtered, dataAsDataTable = table, data = JsonConvert.SerializeObject(table) };
             }
             catch (Exception x) { ServerError(x); return null; }
         }
@@ -261,9 +292,12 @@ namespace BrileDex.iDSecure.Access
         static DataTable ReportTable(string type, ReportParameters parameters)
         {
             parameters = parameters ?? new ReportParameters();
-            var rows = Run(ReportOf(type), type, parameters, new ReportRequest(true), out int total, out int filtered);
+            return ToTable(type, Run(ReportOf(type), type, parameters, new ReportRequest(true), out int total, out int filtered), parameters.cols);
+        }
+
+        static DataTable ToTable(string type, Array rows, string[] cols)
+        {
             var rowType = rows.GetType().GetElementType();
-            var cols = parameters.cols;
             if (cols == null || cols.Length == 0)
             {
                 // os mesmos membros que vão no JSON da listagem
@@ -318,7 +352,17 @@ namespace BrileDex.iDSecure.Access
                 WebOperationContext.Current.OutgoingResponse.ContentType = "text/csv; charset=utf-8";
                 return new MemoryStream(Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(csv.ToString())).ToArray());
             }
-            catch (Exception x) { ServerError(x); return null; }
+            catch (Exception x) { return Refused(x); }
+        }
+
+        /// <summary>
+        /// Responde a recusa da exportação com a sua mensagem
+        /// </summary>
+        Stream Refused(Exception x)
+        {
+            var status = ServerError(x);
+            WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain; charset=utf-8";
+            return new MemoryStream(Encoding.UTF8.GetBytes(status.Status ?? ""));
         }
 
         public Stream LogPDF(string type, ReportParameters parameters)
@@ -327,7 +371,11 @@ namespace BrileDex.iDSecure.Access
             try
             {
                 ValidateHeaders();
-                ServerJWT.Check(GlobalModules.REPORTS.ToString(), Permission.Query);
+                var idOperator = ServerJWT.Check(GlobalModules.REPORTS.ToString(), Permission.Query);
+                WebOperationContext.Current.OutgoingResponse.ContentType = "application/pdf";
+                var timeReport = TimeReport(type, DAL.Load<Operators>(idOperator, false)?.name);
+                if (timeReport != null)
+                    return new MemoryStream(timeReport);
                 var table = ReportTable(type, parameters);
 
                 var header = new DataTable();
@@ -342,14 +390,35 @@ namespace BrileDex.iDSecure.Access
                 if (!string.IsNullOrEmpty(error))
                     throw new DALException(error);
                 pdf.End();
-
-                WebOperationContext.Current.OutgoingResponse.ContentType = "application/pdf";
                 return new MemoryStream(File.ReadAllBytes(file));
             }
-            catch (Exception x) { ServerError(x); return null; }
+            catch (Exception x) { return Refused(x); }
             finally
             {
                 if (file != null && File.Exists(file)) try { File.Delete(file); } catch (Exception) { }
+            }
+        }
+
+        /// <summary>
+        /// Relatórios PDF do ponto, pelos nomes e filtros da query string das listagens de /api/time
+        /// </summary>
+        static byte[] TimeReport(string type, string operatorName)
+        {
+            string where = null, value = null, count = null;
+            string[] headers;
+            switch (type)
+            {
+                case "attdays":
+                case "attdaysperweek":
+                    return AttDaysList.GetReport(DAL.Select(AttDaysList.GetSQLResults("pdf", "a.idUser, a.date", out headers, ref where, ref value, type), value), operatorName, type == "attdaysperweek");
+                case "attdaystotal":
+                    return AttDaysTotalList.GetReport(DAL.Select(AttDaysTotalList.GetSQLResults("pdf", "usr.idGroup, usr.userName", out headers, ref where, ref value), value), operatorName);
+                case "dayrecords":
+                    return LogsLogChangesList.GetReport(DAL.Select(LogsLogChangesList.GetSQLResults("pdf", "iduser, time", out headers, ref where, ref value, ref count), value), operatorName);
+                case "attlogsdetailed":
+                    return AttLogsDetailedList.GetReport(DAL.Select(AttLogsDetailedList.GetSQLResults("pdf", "b.id, a.time", out headers, ref where, ref value), value), operatorName);
+                default:
+                    return null;
             }
         }
 
@@ -378,7 +447,7 @@ namespace BrileDex.iDSecure.Access
                 WebOperationContext.Current.OutgoingResponse.ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
                 return new MemoryStream(ms.ToArray());
             }
-            catch (Exception x) { ServerError(x); return null; }
+            catch (Exception x) { return Refused(x); }
         }
 
         public ReportWhereIs WhereIs(string user_id)
@@ -393,7 +462,7 @@ namespace BrileDex.iDSecure.Access
                     return new ReportWhereIs { success = "false", message = "Usuário não encontrado" };
 
                 // último acesso liberado do usuário
-                var log = DAL.Array<Logs>("idUser=" + id + " AND event=" + (int)iDAccess.EventTypes.Access_Granted, "time desc", 1).FirstOrDefault();
+                var log = DAL.Array<Logs>("(idUser=" + id + " OR idUser IN (SELECT id FROM users WHERE idDevice IN (SELECT idDevice FROM users WHERE id=" + id + "))) AND event=" + (int)iDAccess.EventTypes.Access_Granted, "time desc", 1).FirstOrDefault();
                 if (log == null)
                     return new ReportWhereIs { user_name = user.name, success = "false", message = "Nenhum acesso registrado" };
 

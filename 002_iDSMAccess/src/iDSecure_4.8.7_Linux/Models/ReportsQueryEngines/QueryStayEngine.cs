@@ -25,7 +25,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
         {
             var result = order;
             if (order == "time" || string.IsNullOrEmpty(order))
-                result = "l.time";
+                result = "dt";
             result += " " + orderdir;
             return result;
         }
@@ -114,7 +114,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             columnsDict.Add("user_id","u.id user_id");
             columnsDict.Add("user_name","u.name user_name");
             columnsDict.Add("area","l.area area");
-            columnsDict.Add("type_user","u.idType type_user");
+            columnsDict.Add("type_user","u.idType idType");
             columnsDict.Add("idArea","a.id idArea");
         }
 
@@ -190,7 +190,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             var groupby = GetGroupBy();
 
-            sqlFiltered = "SELECT dt, user_name, area, type_user FROM (" + tablesquery + filtered + ") temp" + $" WHERE { GetCurrentDate() } = { GetLogDate() }" ;
+            sqlFiltered = "SELECT dt, user_name, area, idType FROM (" + tablesquery + filtered + ") temp" + $" WHERE { GetCurrentDate() } = { GetLogDate() }" ;
             sqlSelect = sqlFiltered + groupby;
         }
 

@@ -165,7 +165,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 var cmdSelectReport = "SELECT parking, parkingSpotsQty - sum(active), parkingSpotsQty";
                 var cmdSelectConditionsReport = " FROM  (SELECT p.name as parking, p.parkingSpotsQty as parkingSpotsQty, (CASE WHEN " + interval + " THEN 1 ELSE 0 END) as active FROM Parkings p "
                     + "LEFT OUTER JOIN VehicleLocation vl ON vl.idParking = p.id "
-                    + "INNER JOIN Vehicles v ON vl.idVehicle = v.id "
+                    + "LEFT OUTER JOIN Vehicles v ON vl.idVehicle = v.id "
                     + " LEFT OUTER JOIN VehicleParkingEvs vps ON vl.idVehicleParkingEv = vps.id";
 
                 var cmdConditionsParking = " WHERE ";

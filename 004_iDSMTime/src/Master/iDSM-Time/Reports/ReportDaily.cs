@@ -145,6 +145,8 @@ public class ReportDaily : BrileDex.iDSecure.Tools.PDFbase
 
             table = null;
         }
+        else if (!newPage)
+            listTables.Add(table);   // bloco do usuário anterior
     }
 
     void NewTable()
