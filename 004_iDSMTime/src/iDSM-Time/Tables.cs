@@ -515,7 +515,7 @@ namespace BrileDex.iDSecure.Time
 
             for (int a = 1; a <= 6; a++)
             {
-                if (DAL.Load<PayCodes>(-a) == null)
+                if (DAL.Load<PayCodes>(a) == null)
                     DAL.Save<PayCodes>(new PayCodes { id = -a, code = "0" + a.ToString(), symbol = PayCodeSymbols[a - 1], conversion = 1, minimum = 0, unit = 0 });
             }
         }

@@ -1,0 +1,192 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
+using System.Text.RegularExpressions;
+using BrileDex.Core.Resources;
+using BrileDex.iDSecure;
+using BrileDex.iDSecure.Access;
+using BrileDex.iDSecure.Access.NewSync;
+using BrileDex.iDSecure.Access.Task.Email;
+using BrileDex.iDSecure.db;
+using BrileDex.iDSecure.Time;
+using BrileDex.iDSecure.Tools;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Dev = BrileDex.iDAccess;
+using Users = BrileDex.iDSecure.db.Users;
+
+namespace iDSecure.Tests
+{
+    /// <summary>Relatórios e exportações (/api/report), QR Code (/api/qrcode) e e-mail por regra, como o servidor os hospeda.</summary>
+    [Collection("db")]
+    public class ReportTests
+    {
+        /// <summary>Os serviços nos caminhos de LocalWebServer, numa porta livre, e o token do login do administrador.</summary>
+        static readonly Lazy<HttpClient> api = new Lazy<HttpClient>(() =>
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            string url = $"http://127.0.0.1:{port}";
+            new MyPoint("/api/login", typeof(IServerJWT), typeof(ServerJWT)).Start(url, new WebHttpBinding(), null);
+            new MyPoint("/api/report", typeof(IReportServices), typeof(ReportServices)).Start(url, new WebHttpBinding(), null);
+            new MyPoint("/api/qrcode", typeof(IQRCodeServices), typeof(IQRCodeServices).Assembly.GetType("BrileDex.iDSecure.Access.QRCodeServices")).Start(url, new WebHttpBinding(), null);
+            var client = new HttpClient { BaseAddress = new Uri(url) };
+            var login = client.PostAsync("/api/login/", Json("{\"username\":\"admin\",\"password\":\"admin\"}")).Result;
+            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + (string)JObject.Parse(login.Content.ReadAsStringAsync().Result)["accessToken"]);
+            return client;
+        });
+
+        static StringContent Json(string json) => new StringContent(json, Encoding.UTF8, "application/json");
+
+        static HttpResponseMessage Post(string path, string json) => api.Value.PostAsync(path, Json(json)).Result;
+
+        static string Text(HttpResponseMessage r) => r.Content.ReadAsStringAsync().Result.TrimStart('\uFEFF');
+
+        static long NewUser(string name, int idType = 0, bool inativo = false) => DAL.Save(new Users { name = name, idType = idType, inativo = inativo }, 1);
+
+        static void Access(long idUser, DateTime time, long idArea = 0, string area = null) =>
+            DAL.Save(new Logs { idUser = idUser, time = time, @event = 7, idArea = idArea, area = area, timeInicioAutorizacao = time }, 0);
+
+        [Fact]
+        public void ListUsers_InactiveFilter_CsvExportHasTheJsonRows()
+        {
+            NewUser("Lia Inativa", inativo: true);
+            NewUser("Rui Ativo");
+            const string filter = "{\"inactive\":1,\"cols\":[\"name\",\"inativoStr\"]}";
+
+            var list = JObject.Parse(Text(Post("/api/report/list_users/users?draw=2", filter)));
+            var rows = JArray.Parse((string)list["data"]).Select(r => (string)r["name"] + "," + (string)r["inativoStr"]).ToArray();
+            Assert.Equal(rows.Length, (int)list["recordsFiltered"]);
+            Assert.Contains("Lia Inativa," + Localization.Translate("Yes"), rows);
+            Assert.DoesNotContain(rows, r => r.StartsWith("Rui Ativo"));
+
+            var csv = Post("/api/report/csv/list_users", filter);
+            Assert.Equal(HttpStatusCode.OK, csv.StatusCode);
+            var lines = Text(csv).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal("name,inativoStr", lines[0]);
+            Assert.Equal(rows, lines.Skip(1).ToArray());
+        }
+
+        [Fact]
+        public void Export_UnknownTypeOrNothingToPrint_AnswersTheReason()
+        {
+            var unknown = Post("/api/report/csv/nao_existe", "{}");
+            Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+            Assert.Contains("nao_existe", Text(unknown));
+
+            var empty = Post("/api/report/pdf/list_users", "{\"userTypes\":[99],\"cols\":[\"name\"]}");
+            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+            Assert.Equal("Não há registros na tabela", Text(empty));
+        }
+
+        [Fact]
+        public void StayReport_ListsVisitorInItsLastArea()
+        {
+            long area = DAL.Save(new Areas { name = "Sala de Reunião" }, 1);
+            long visitor = NewUser("Vera Permanencia", idType: 1);
+            Access(visitor, DateTime.Now.AddMinutes(-30), area, "Sala de Reunião");
+
+            var list = JObject.Parse(Text(Post("/api/report/logsStay/stay?draw=1", "{\"users\":[" + visitor + "]}")));
+            var row = Assert.Single(list["data"]);
+            Assert.Equal("Vera Permanencia", (string)row["user_name"]);
+            Assert.Equal("Sala de Reunião", (string)row["area"]);
+            Assert.Equal(Localization.Translate("Visitor"), (string)row["type_user"]);
+        }
+
+        [Fact]
+        public void WhereIs_EditedUser_FindsAccessStoredUnderItsEarlierRow()
+        {
+            long id = NewUser("Caio Antes");
+            Access(id, new DateTime(2024, 8, 1, 9, 30, 0), 1, "Área Padrão");
+            var user = DAL.Load<Users>(id);
+            user.name = "Caio Depois";
+            DAL.Save(user, 1);
+            long edited = Convert.ToInt64(DAL.ExecuteScalar("SELECT id FROM Users WHERE deleted=0 AND idDevice=" + user.idDevice));
+            Assert.NotEqual(id, edited);
+
+            var where = JObject.Parse(api.Value.GetStringAsync("/api/report/whereis/" + edited).Result);
+            Assert.Equal("true", (string)where["success"]);
+            Assert.Equal("Caio Depois", (string)where["user_name"]);
+            Assert.Equal("01/08/2024 09:30:00", (string)where["access_time"]);
+        }
+
+        [Fact]
+        public void TimeReport_AttDaysPdf_ShowsDatesAndTotals()
+        {
+            var day = new DateTime(2024, 9, 4);
+            long u = NewUser("Davi Espelho");
+            var tt = new TimeTables { name = "Comercial", HcheckInBegin = "07:00", HdutyStart = "08:00", HcheckInEnd = "10:00", HcheckOutBegin = "15:00", HdutyEnd = "17:00", HcheckOutEnd = "19:00", lateLimit = 10, earlyLimit = 10 };
+            tt.id = DAL.Save(tt, 0);
+            long shift = DAL.Save(new Shifts { name = "Diário", CycleType = CycleTypes.Day, cycles = 1, start = day.AddDays(-7), TimeShiftList = new[] { new TimeShifts(tt, 1) } }, 0);
+            DAL.Save(new UserShifts { idUser = u, idShift = shift, startDate = day.AddDays(-7), endDate = day.AddDays(7), noCycleType = 0, cycleType = 1, withCycleType = 1 }, 1);
+            Access(u, day.AddHours(8).AddMinutes(20));
+            Access(u, day.AddHours(17).AddMinutes(30));
+            string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
+            Assert.Equal("OK", new TimeServices().Calculate(new CalcParameters { idUser = u, initialDate = d, finalDate = d }));
+
+            var pdf = Post($"/api/report/pdf/attdays?initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}", "{}");
+            Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);
+            string file = Path.Combine(DbFixture.Dir, "attdays.pdf");
+            File.WriteAllBytes(file, pdf.Content.ReadAsByteArrayAsync().Result);
+            var psi = new ProcessStartInfo("pdftotext", $"-layout \"{file}\" -") { RedirectStandardOutput = true, UseShellExecute = false };
+            string text;
+            using (var p = Process.Start(psi)) { text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+            Assert.Contains("Davi Espelho", text);
+            Assert.Contains("08:20", text);
+            Assert.Contains("17:30", text);
+            Assert.Contains("8:40", text);   // trabalhadas
+            Assert.Contains("0:20", text);   // atraso
+            Assert.Contains("0:30", text);   // extra
+            // data do dia no formato traduzido (DateTimeFormat) e nenhum texto sem tradução (?chave?)
+            Assert.Matches(@"04/09/2024|09/04/2024|2024-09-04", text);
+            Assert.DoesNotContain("?", text);
+        }
+
+        [Fact]
+        public void QrCode_CreatedForUser_ReadsBackFromItsImage()
+        {
+            long u = NewUser("Quitéria QR");
+            string number = JToken.Parse(Text(Post("/api/qrcode/createUserQRCode", u.ToString()))).ToString();
+            Assert.Matches(@"^\d+$", number);
+            DAL.Save(new Cards { idUser = u, number = long.Parse(number), type = 2 }, 1);
+            Assert.Equal(number, Text(Post("/api/qrcode/getQRCodeNumber", u.ToString())));
+
+            string image = JToken.Parse(api.Value.GetStringAsync("/api/qrcode/getQRCode/" + number).Result).ToString();
+            using (var bitmap = new Bitmap(new MemoryStream(Convert.FromBase64String(image))))
+                Assert.Equal(number, new ZXing.BarcodeReader().Decode(bitmap)?.Text);
+        }
+
+        [Fact]
+        public void Email_AlarmAtDevice_WithRule_ReachesSmtpServer()
+        {
+            using (var smtp = new SmtpSink())
+            {
+                ConfigNamesValues.Set(NameValues.SmtpServer, "127.0.0.1", 0);
+                ConfigNamesValues.Set(NameValues.SmtpPort, smtp.Port, 0);
+                ConfigNamesValues.Set(NameValues.SmtpFromEmail, "portaria@example.com", 0);
+                Config.LoadConfiguration();
+                DAL.Save(new EmailRules { name = "Alarmes", ruleType = 0, sendAlarm = true, emailsToSend = "seguranca@example.com", title = "Alarme na portaria", body = "Porta aberta", signature = "Segurança" }, 1);
+
+                long id = DAL.Save(new BrileDex.iDSecure.Access.Devices { name = "Portaria", host = "127.0.0.1", port = 8901, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDAccess, serial = "8901", versao = "5.0.0" }, 1);
+                var device = DAL.LoadBy<BrileDex.iDSecure.Access.NewSync.Devices>("id", id);
+                device.LoadComplete(0);
+                device.state = new DeviceState();
+                Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageFullSync(device).Run().Status);
+                new Dev.Device("127.0.0.1", "admin", "admin", false, 8901).Add(new Dev.Alarm_Logs { id = 1, time = DateTime.Now.ToUnix(), Event = 1, cause = 6, user_id = 0 });
+                Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageGetLogs(device).Run().Status);
+
+                EmailProcessor.ProcessEmails(null);
+                string message = smtp.Next();
+                Assert.NotNull(message);
+                Assert.Contains("seguranca@example.com", message);
+                Assert.Contains("Alarme na portaria", message);
+            }
+        }
+    }
+}
