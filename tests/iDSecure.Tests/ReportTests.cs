@@ -173,7 +173,7 @@ namespace iDSecure.Tests
                 Config.LoadConfiguration();
                 DAL.Save(new EmailRules { name = "Alarmes", ruleType = 0, sendAlarm = true, emailsToSend = "seguranca@example.com", title = "Alarme na portaria", body = "Porta aberta", signature = "Segurança" }, 1);
 
-                long id = DAL.Save(new BrileDex.iDSecure.Access.Devices { name = "Portaria", host = "127.0.0.1", port = 8901, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDAccess, serial = "8901", versao = "5.0.0" }, 1);
+                long id = DAL.Save(new BrileDex.iDSecure.Access.Devices { name = "Portaria Alarme", host = "127.0.0.1", port = 8901, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDAccess, serial = "8901", versao = "5.0.0" }, 1);
                 var device = DAL.LoadBy<BrileDex.iDSecure.Access.NewSync.Devices>("id", id);
                 device.LoadComplete(0);
                 device.state = new DeviceState();
