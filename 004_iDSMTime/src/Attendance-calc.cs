@@ -168,10 +168,10 @@ namespace BrileDex.iDSecure.Time
 
                 calculando = true;
 
-                List<UserShifts> shiftsList = DAL.List<UserShifts>("idUser=@value3 AND (startDate<=@value1 OR endDate>=@value2)", "startDate", 0, 0, dtStart, dtEnd, idUser);
-                List<UserShifts> list = DAL.List<UserShifts>("SELECT us.* FROM UserShifts us INNER JOIN UserGroups ug ON us.idGroup=ug.idGroup WHERE ug.idUser=@value3 AND (startDate<=@value1 OR endDate>=@value2)", "startDate", 0, 0, dtStart, dtEnd, idUser);
+                List<UserShifts> shiftsList = DAL.List<UserShifts>("idUser=@value3 AND startDate<=@value2 AND endDate>=@value1", "startDate", 0, 0, dtStart, dtEnd, idUser);
+                List<UserShifts> list = DAL.List<UserShifts>("SELECT us.* FROM UserShifts us INNER JOIN UserGroups ug ON us.idGroup=ug.idGroup WHERE ug.idUser=@value3 AND startDate<=@value2 AND endDate>=@value1", "startDate", 0, 0, dtStart, dtEnd, idUser);
                 shiftsList.AddRange(list);
-                List<Exceptions> exceptionsList = DAL.List<Exceptions>("idUser=@value3 AND ((startTime BETWEEN @value1 AND @value2) OR (endTime BETWEEN @value1 AND @value2))", "startTime", 0, 0, dtStart, dtEnd, idUser);
+                List<Exceptions> exceptionsList = DAL.List<Exceptions>("(idUser=@value3 OR idGroup IN (SELECT idGroup FROM UserGroups WHERE idUser=@value3)) AND ((startTime BETWEEN @value1 AND @value2) OR (endTime BETWEEN @value1 AND @value2))", "startTime", 0, 0, dtStart, dtEnd, idUser);
                 List<AttLogs> attLogsList = DAL.List<AttLogs>("SELECT a.id, a.time, a.idUser, a.idLogOriginal, a.idLogChange, a.reason, a.behavior  \r\n" +
                                                                "FROM AttLogs a\r\n" +
                                                                "WHERE a.idUser=@value1 AND a.time BETWEEN @value2 AND @value3 ORDER BY a.time", null, 0, 0, idUser, dtStart, dtEnd.AddDays(1));

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("iDSecure.Tests")]
+
 namespace Briledex
 {
 	/// <summary>A user recorded in the REP.</summary>

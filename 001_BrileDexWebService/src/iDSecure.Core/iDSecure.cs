@@ -276,7 +276,7 @@ namespace BrileDex.iDSecure
                 long responsibleCpf = ConfigNamesValues.Get<long>(NameValues.EmployerResponsibleCpf);
                 foreach (Devices dev in DAL.List<Devices>())
                 {
-                    if (dev.Modelo == DeviceModels.iDClassBio || dev.Modelo == DeviceModels.iDXBio)
+                    if (dev.Modelo == DeviceModels.iDClass || dev.Modelo == DeviceModels.iDX)
                     {
                         try
                         {

@@ -61,6 +61,8 @@ namespace BrileDex.iDSecure.db {
                     Type = ColumnTypes.time;
                 } else if (objType == typeof(bool)) {
                     Type = ColumnTypes.bit;
+                } else if (objType == typeof(Guid)) {
+                    Type = ColumnTypes.guid;
                 }
             }
             if (Type == ColumnTypes.varchar || Type == ColumnTypes.text) {
@@ -140,6 +142,15 @@ namespace BrileDex.iDSecure.db {
                     break;
                 case ColumnTypes.text:
                     cName += "TEXT";
+                    break;
+                case ColumnTypes.guid:
+                    if (cnProvider.Contains(".SqlClient")) {
+                        cName += "UNIQUEIDENTIFIER";
+                    } else if (cnProvider.Contains(".MySqlClient")) {
+                        cName += "CHAR(36)";
+                    } else {
+                        cName += "GUID";
+                    }
                     break;
             }
 

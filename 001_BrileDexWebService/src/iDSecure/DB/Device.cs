@@ -724,6 +724,9 @@ SELECT * FROM UserGroups;";
                 SyncTask.Set("integration");
             }
 
+            if (Config.UseREP && (Modelo == DeviceModels.iDClass || Modelo == DeviceModels.iDX))
+                SyncTask.Set("employer");
+
             return;
         }
         public void CanDelete(long id, long idOperator)

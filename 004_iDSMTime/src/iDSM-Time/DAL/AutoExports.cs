@@ -283,7 +283,7 @@ namespace BrileDex.iDSecure.Time
                 query += " and time > '" + autoExport.dtLastExport.Value.ToString("yyyy-MM-dd") + "'";
             }
 
-            var logsList = DAL.List<Logs>(query, null, 0, 0);
+            var logsList = DAL.List<Logs>(query, "id", 0, 0);
             if (logsList.Count > 0)
             {
                 bool addUserInfo = autoExport.lineFormat.Contains("<u>") || autoExport.lineFormat.Contains("<b>") || autoExport.lineFormat.Contains("<t>");

@@ -1,4 +1,5 @@
 using BrileDex.iDSecure.db;
+using BrileDex.iDSecure.Tools;
 using System;
 using System.Data.Common;
 using System.Threading;
@@ -76,7 +77,12 @@ namespace BrileDex.iDSecure.Time
             ws.StartEndPont("/api/logs", typeof(IDALWebAPI<Logs>), typeof(DALWebAPI<Logs>));
 
             SyncTask.AddTask("autoexport", TimeSpan.FromMinutes(1), new WaitCallback(AutoExports.Work), null);
-            SyncTask.AddTask("employer", TimeSpan.Zero, new WaitCallback(SyncAlloc.SyncEmployer), null);
+            if (Config.UseREP)
+            {
+                // REPs: empregador a cada 6 h ou ao salvar um REP (sinal "employer"); marcações (AFD) a cada minuto
+                SyncTask.AddTask("employer", TimeSpan.FromHours(6.0), new WaitCallback(SyncAlloc.SyncEmployer), null);
+                SyncTask.AddTask("replogs", TimeSpan.FromMinutes(1), new WaitCallback(Logs.GetLogs), null);
+            }
             SyncTask.AddTask("timelogs", TimeSpan.Zero, new WaitCallback(AttLogs.Work), null, null, false, true);
 
             PayCodes.Check();

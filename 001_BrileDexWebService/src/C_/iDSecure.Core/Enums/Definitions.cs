@@ -47,7 +47,8 @@ namespace BrileDex.iDSecure.db
         datetime,
         time,
         date,
-        bit
+        bit,
+        guid
     }
 
     public enum CodeUnity

@@ -470,7 +470,7 @@ namespace BrileDex.iDSecure.db
                             if (task == null)
                                 UtilNotify.Set("id", 1 + (i * 99) / devices.Count);
 
-                            if (devices[i].Modelo == DeviceModels.iDClassBio || devices[i].Modelo == DeviceModels.iDXBio)
+                            if (devices[i].Modelo == DeviceModels.iDClass || devices[i].Modelo == DeviceModels.iDX)
                             {
                                 try
                                 {
@@ -531,11 +531,11 @@ namespace BrileDex.iDSecure.db
                                                         newlog.time = aDate;
                                                         newlog.idArea = 0;
 
-                                                        if (devices[i].Modelo == DeviceModels.iDClassBio)
+                                                        if (devices[i].Modelo == DeviceModels.iDClass)
                                                         {
                                                             newlog.info = "from iDClass";
                                                         }
-                                                        if (devices[i].Modelo == DeviceModels.iDXBio)
+                                                        if (devices[i].Modelo == DeviceModels.iDX)
                                                         {
                                                             newlog.info = "from iDX";
                                                         }

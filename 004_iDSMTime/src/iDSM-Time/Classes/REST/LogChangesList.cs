@@ -28,8 +28,8 @@ namespace BrileDex.iDSecure.Time
                             LEFT JOIN Users u ON u.id=l.idUser
                             LEFT JOIN Groups g ON g.id=l.idGroup ";
 
-            where = "";
-            query += " WHERE isModify=0 AND isDeleted=0 AND idLog=0";
+            where = "isModify=0 AND isDeleted=0 AND idLog=0";
+            query += " WHERE " + where;
 
             if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
             {
