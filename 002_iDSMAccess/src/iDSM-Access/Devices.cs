@@ -50,12 +50,21 @@ namespace BrileDex.iDSecure.Access
         {
             NewSync.Devices.AddDevice(id);
             DeviceMessageFullSync.SetFullSyncDevices(id);
+            SignalEmployer();
         }
 
         public void SyncUpdate(long id)
         {
             NewSync.Devices.UpdateDevice(id);
             DeviceMessageFullSync.SetFullSyncDevices(id);
+            SignalEmployer();
+        }
+
+        // REP cadastrado ou alterado recebe o empregador (tarefa "employer" do módulo de ponto)
+        void SignalEmployer()
+        {
+            if (Config.UseREP && (Modelo == BrileDex.iDAccess.DeviceModels.iDClass || Modelo == BrileDex.iDAccess.DeviceModels.iDX))
+                SyncTask.Set("employer");
         }
 
         public void SyncDelete(long id)

@@ -724,9 +724,6 @@ SELECT * FROM UserGroups;";
                 SyncTask.Set("integration");
             }
 
-            if (Config.UseREP && (Modelo == DeviceModels.iDClass || Modelo == DeviceModels.iDX))
-                SyncTask.Set("employer");
-
             return;
         }
         public void CanDelete(long id, long idOperator)

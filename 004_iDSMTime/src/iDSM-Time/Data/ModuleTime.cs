@@ -79,7 +79,7 @@ namespace BrileDex.iDSecure.Time
             SyncTask.AddTask("autoexport", TimeSpan.FromMinutes(1), new WaitCallback(AutoExports.Work), null);
             if (Config.UseREP)
             {
-                // REPs: empregador a cada 6 h ou ao salvar um REP (sinal "employer"); marcações (AFD) a cada minuto
+                // REPs: empregador a cada 6 h ou ao cadastrar/alterar um REP (sinal "employer"); marcações (AFD) a cada minuto
                 SyncTask.AddTask("employer", TimeSpan.FromHours(6.0), new WaitCallback(SyncAlloc.SyncEmployer), null);
                 SyncTask.AddTask("replogs", TimeSpan.FromMinutes(1), new WaitCallback(Logs.GetLogs), null);
             }
