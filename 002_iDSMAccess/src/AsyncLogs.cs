@@ -36,6 +36,7 @@ namespace BrileDex.iDSecure
                                 log = insertLogs.Dequeue();
                             }
                             db.DAL.Save(log, 0, false, false);
+                            Access.Task.Email.LogsStorage.Instance.Add(log);
                             x++;
                             Tools.Logger.AddLogDetail("insetLogs pendentes: " + insertLogs.Count + " ultimo: " + log.id + " total " + swl.ElapsedMilliseconds.ToString("N0") + "ms");
                             db.Logs.lastLog = log.id.Value;

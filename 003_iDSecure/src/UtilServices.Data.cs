@@ -777,6 +777,9 @@ namespace BrileDex.iDSecure
                     device.entryChildDeviceId = list[1].id;
                     DAL.Save(device, idOperator);
                 }
+                // Sincroniza como DALWebAPI.Insert: a catraca e os iDFace filhos
+                foreach (Devices d in list)
+                    d.SyncInsert(d.id.Value);
                 return list.ToArray();
             }
             catch (Exception x) { ServerError(x); return null; }
@@ -789,7 +792,7 @@ namespace BrileDex.iDSecure
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(Devices).Name, Permission.Edit);
                 foreach (Devices device in deviceArray ?? new Devices[0])
-                    DAL.Save(device, idOperator);
+                    device.SyncUpdate(DAL.Save(device, idOperator));
                 return new StatusResult(200, "OK");
             }
             catch (Exception x) { return ServerError(x); }
@@ -803,9 +806,13 @@ namespace BrileDex.iDSecure
                 long idOperator = ServerJWT.Check(typeof(Devices).Name, Permission.Exclude);
                 long idParent = Util.GetLong(id, 0);
                 foreach (long idChild in DAL.ListValues<Devices>("id", "parentDeviceId=" + idParent))
-                    DAL.Delete<Devices>(idChild, idOperator);
+                    if (DAL.Delete<Devices>(idChild, idOperator))
+                        new Devices().SyncDelete(idChild);
                 if (DAL.Delete<Devices>(idParent, idOperator))
+                {
+                    new Devices().SyncDelete(idParent);
                     return new StatusResult(200, "OK");
+                }
 
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
                 return new StatusResult(404, "Not Found");

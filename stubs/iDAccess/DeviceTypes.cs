@@ -86,7 +86,7 @@ namespace BrileDex.iDAccess
 	{
 		[DataMember] public int Codigo { get; set; }
 		[DataMember] public string Status { get; set; }
-		public int Id { get; set; }
+		[DataMember] public int Id { get; set; }
 		[DataMember(EmitDefaultValue = false)] public string Stack { get; set; }
 
 		public bool isOK { get { return Codigo == 200; } }

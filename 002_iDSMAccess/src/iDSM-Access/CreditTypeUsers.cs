@@ -216,7 +216,7 @@ INNER JOIN Users u ON u.id = ctu.idUser ";
             }
         }
 
-        private static void SaveCtuForUser(long[] usersList, SetCreditTypeUserData data, long idOperator)
+        internal static void SaveCtuForUser(long[] usersList, SetCreditTypeUserData data, long idOperator)
         {
             if (usersList != null && usersList.Count() > 0)
             {

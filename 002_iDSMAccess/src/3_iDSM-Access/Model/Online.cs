@@ -220,6 +220,7 @@ namespace BrileDex.iDSecure.Access
             {
                 log.TotalTime = (int)watch.ElapsedMilliseconds;
                 log.id = DAL.Save(log);
+                Task.Email.LogsStorage.Instance.Add(log);
                 db.Integration.AddLogToIntegrations(log, log.idDevice, log.reader);
                 db.Logs.lastLog = log.id.Value;
             }

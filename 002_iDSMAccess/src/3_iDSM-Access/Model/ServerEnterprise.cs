@@ -208,6 +208,7 @@ namespace BrileDex.iDSecure.Access
                 {
                     logIdentification.TotalTime = (int)watch.ElapsedMilliseconds;
                     logIdentification.id = DAL.Save(logIdentification);
+                    Task.Email.LogsStorage.Instance.Add(logIdentification);
                     db.Integration.AddLogToIntegrations(logIdentification, logIdentification.idDevice, logIdentification.reader);
                     iDSecure.db.Logs.lastLog = logIdentification.id.Value;
                 }

@@ -937,8 +937,12 @@ namespace BrileDex.iDSecure.Access.NewSync
             listTimeSpans = new List<iDAccess.Time_Spans>();
             listTimeZones = new List<iDAccess.Time_Zones>();
 
-            listTimeSpans.Add(new iDAccess.Time_Spans() { id = 1, end = 86399, start = 0, sun = 1, mon = 1, tue = 1, wed = 1, thu = 1, fri = 1, sat = 1, hol1 = 1, hol2 = 1, hol3 = 1, time_zone_id = 1 });
-            listTimeZones.Add(new iDAccess.Time_Zones() { id = 1, name = "Sempre Liberado" });
+            // O horário padrão (Conteudo.cs) já tem o id 1: o fixo "Sempre Liberado" só vai sem ele
+            if (!listSchedules.Exists(x => x.id == 1))
+            {
+                listTimeSpans.Add(new iDAccess.Time_Spans() { id = 1, end = 86399, start = 0, sun = 1, mon = 1, tue = 1, wed = 1, thu = 1, fri = 1, sat = 1, hol1 = 1, hol2 = 1, hol3 = 1, time_zone_id = 1 });
+                listTimeZones.Add(new iDAccess.Time_Zones() { id = 1, name = "Sempre Liberado" });
+            }
 
             foreach (var schedule in listSchedules)
             {

@@ -377,7 +377,10 @@ namespace BrileDex.iDSecure.Access.NewSync
                         }
 
                         if (!(DeviceDB.Modelo == DeviceModels.NexusFaceII && log.EventType == EventTypes.Throurgh_Peripheral))
+                        {
                             DAL.Save(log, 0, false, false);
+                            LogsStorage.Instance.Add(log);
+                        }
                         if (log.idLogDevice > lastLotContigency)
                         {
                             lastLotContigency = log.idLogDevice;

@@ -21,6 +21,9 @@ namespace BrileDex.iDSecure.db
         {
             try
             {
+                // No Mono "POST ?Onlytest=true" chega aqui (o literal da query não separa as rotas)
+                if (string.Equals(WebOperationContext.Current?.IncomingRequest.UriTemplateMatch?.QueryParameters["Onlytest"], "true", StringComparison.OrdinalIgnoreCase))
+                    return Test(obj);
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(T).Name, Permission.Create);
                 long id = DAL.Save(obj, idOperator);
@@ -92,9 +95,10 @@ namespace BrileDex.iDSecure.db
             try
             {
                 ValidateHeaders();
-                long nId = Util.GetLong(id, 0);
+                // id não numérico não cai em DAL.Load(0), que traz o maior id
+                bool numeric = long.TryParse(id, out long nId);
                 ServerJWT.Check(typeof(T).Name, Permission.Query, nId);
-                T obj = DAL.Load<T>(nId);
+                T obj = numeric ? DAL.Load<T>(nId) : default(T);
                 if (obj == null)
                     WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.NotFound;
                 return obj;

@@ -79,6 +79,9 @@ namespace BrileDex.iDSecure.Access
         public static void Start(BaseWebServer ws)
         {
             ws.StartEndPont("/api/alarm", typeof(IAlarmServices), typeof(AlarmServices));
+            ws.StartEndPont("/api/access", typeof(IAccessServices), typeof(AccessServices));
+            // Equipamentos em modo online/enterprise chamam Config.BaseURL + "/online" (GenericACFW)
+            ws.StartEndPont("/online", typeof(iDAccess.IServerUser), typeof(ServerEnterprise));
             ws.StartEndPont("/api/users", typeof(IDALWebAPI2<Users, UsersList>), typeof(DALWebAPI2<Users, UsersList>));
             ws.StartEndPont("/api/groups", typeof(IDALWebAPI<Groups>), typeof(DALWebAPI<Groups>));
             ws.StartEndPont("/api/devices", typeof(IDALWebAPI<Devices>), typeof(DALWebAPI<Devices>));
@@ -86,6 +89,7 @@ namespace BrileDex.iDSecure.Access
             ws.StartEndPont("/api/scheduls", typeof(IDALWebAPI<Scheduls>), typeof(DALWebAPI<Scheduls>));
             ws.StartEndPont("/api/accessrules", typeof(IDALWebAPI<AccessRules>), typeof(DALWebAPI<AccessRules>));
             ws.StartEndPont("/api/credittypes", typeof(IDALWebAPI<CreditTypes>), typeof(DALWebAPI<CreditTypes>));
+            ws.StartEndPont("/api/credittypeusers", typeof(IDALWebAPI<CreditTypeUsers>), typeof(DALWebAPI<CreditTypeUsers>));
             ws.StartEndPont("/api/credits", typeof(IDALWebAPI<Credits>), typeof(DALWebAPI<Credits>));
             ws.StartEndPont("/api/vehicles", typeof(IDALWebAPI2<Vehicles, VehiclesList>), typeof(DALWebAPI2<Vehicles, VehiclesList>));
             ws.StartEndPont("/api/parkings", typeof(IDALWebAPI<Parkings>), typeof(DALWebAPI<Parkings>));

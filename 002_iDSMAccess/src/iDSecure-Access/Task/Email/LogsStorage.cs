@@ -36,6 +36,8 @@ namespace BrileDex.iDSecure.Access.Task.Email
             {
                 logs.Add(newLog);
             }
+            // Acessos novos viram marcações de ponto (AttLogs.Work)
+            SyncTask.Set("timelogs");
         }
 
         public List<Logs> GetLogs()

@@ -57,9 +57,10 @@ namespace BrileDex.iDSecure.Access.NewSync
 
                     foreach (var cardDevice in cardsDevice.Where(x => x.user_id == userDevice.id))
                     {
-                        long number = Cards.GetNumberByConfig(cardDevice.value);
-                        if (DAL.Count<Cards>("number=@value1", number) == 0)
-                            DAL.Save(new Cards { idUser = idUser, number = number, idType = 1, type = cardTechnology });
+                        // Inverso de Cards.NumberToDevice, com que o sincronismo grava o cartão no dispositivo
+                        var card = new Cards { idUser = idUser, idType = 1, type = cardTechnology, NumberByType = cardDevice.value };
+                        if (DAL.Count<Cards>("number=@value1", card.number) == 0)
+                            DAL.Save(card);
                     }
                 }
 
