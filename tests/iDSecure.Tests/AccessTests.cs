@@ -47,7 +47,7 @@ namespace iDSecure.Tests
         });
 
         // O equipamento como NewSync.Devices o carrega (AddDevice/CreateDeviceThreads)
-        static BrileDex.iDSecure.Access.NewSync.Devices DeviceSync(long id)
+        internal static BrileDex.iDSecure.Access.NewSync.Devices DeviceSync(long id)
         {
             var device = DAL.LoadBy<BrileDex.iDSecure.Access.NewSync.Devices>("id", id);
             device.LoadComplete(0);
@@ -63,6 +63,7 @@ namespace iDSecure.Tests
             var device = DeviceSync(scene.Value.device);
             var result = new DeviceMessageFullSync(device).Run();
             Assert.Equal(DeviceMessageStatus.OK, result.Status);
+            Assert.Equal(DAL.List<Scheduls>().Select(x => x.id.Value).OrderBy(x => x), StandIn().List<Dev.Time_Zones>().Select(x => x.id).OrderBy(x => x));   // todos os horários, o padrão (id 1) uma vez
             return device;
         });
 

@@ -23,6 +23,7 @@ namespace BrileDex.iDSecure.Access.Task.Email
                 if (string.IsNullOrEmpty(Config.SmtpServer))
                 {
                     Logger.AddLog("O server SMTP não está configurado. Não é possível enviar emails.");
+                    LogsStorage.Instance.GetLogs();   // descarta os acessos guardados: sem SMTP nenhum e-mail sai
                     return;
                 }
 
