@@ -57,6 +57,16 @@ namespace iDSecure.Tests
             }
         }
 
+        /// <summary>
+        /// A licença mínima admite 5 equipamentos: um teste que cadastra o seu o exclui no fim, com os seus acessos
+        /// (o SQLite reaproveita o maior id, e um equipamento novo herdaria os acessos do excluído).
+        /// </summary>
+        public static void ReleaseDevice(long id)
+        {
+            DAL.ExecuteNonQuery("DELETE FROM Logs WHERE idDevice=" + id);
+            DAL.Delete<BrileDex.iDSecure.db.Devices>(id, 1);
+        }
+
         static void SignUp()
         {
             License.Path = (string)AppDomain.CurrentDomain.GetData("path");

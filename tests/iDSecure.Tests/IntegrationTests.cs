@@ -75,9 +75,9 @@ namespace iDSecure.Tests
         {
             int port = FreePort();
             var dguard = new DGuardStandIn(port, "vms", "segredo", "Central", "Portaria", "Garagem");
+            long device = NewDevice(9111, "7111");
             try
             {
-                long device = NewDevice(9111, "7111");
                 if (!SyncTask.HasTask("integration"))
                     SyncTask.AddTask("integration", TimeSpan.Zero, Integration.WorkIntegration, null, null, false, true);
                 long integration = DAL.Save(new Integration
@@ -102,7 +102,7 @@ namespace iDSecure.Tests
                 }
                 Assert.Equal("Central / Garagem", new BrileDex.Core.db.DGuard().GetServerAndCameraName(dguard.ServerGuid, 2));
             }
-            finally { dguard.Stop(); }
+            finally { dguard.Stop(); DbFixture.ReleaseDevice(device); }
         }
 
         [Fact]
@@ -120,6 +120,7 @@ namespace iDSecure.Tests
             Assert.True((bool)enroll.Result["success"]);
             Assert.Equal("/9j/rosto", (string)JObject.Parse(Call("/api/util/face", new { device_id = device }))["image"]);
             Assert.False((bool)JObject.Parse(Call("/api/util/face", new { device_id = device }))["success"]);
+            DbFixture.ReleaseDevice(device);
         }
 
         [Fact]
@@ -228,7 +229,7 @@ namespace iDSecure.Tests
         [Fact]
         public void ChangeCredit_AddsToAndSetsBalance()
         {
-            long type = DAL.Save(new CreditTypes { name = "Refeição" }, 1);
+            long type = DAL.Save(new CreditTypes { name = "Estacionamento" }, 1);
             long user = DAL.Save(new Users { name = "Caio Credito" }, 1);
             Func<int> balance = () => DAL.LoadWhere<CreditTypeUsers>("idUser=" + user + " AND idCreditType=" + type).balance;
 

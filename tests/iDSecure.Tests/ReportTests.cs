@@ -145,7 +145,7 @@ namespace iDSecure.Tests
             Assert.Contains("0:30", text);   // extra
             // data do dia no formato traduzido (DateTimeFormat) e nenhum texto sem tradução (?chave?)
             Assert.Matches(@"04/09/2024|09/04/2024|2024-09-04", text);
-            Assert.DoesNotContain("?", text);
+            Assert.DoesNotMatch(@"\?\w+\?", text);
         }
 
         [Fact]
@@ -186,6 +186,7 @@ namespace iDSecure.Tests
                 Assert.NotNull(message);
                 Assert.Contains("seguranca@example.com", message);
                 Assert.Contains("Alarme na portaria", message);
+                DbFixture.ReleaseDevice(id);
             }
         }
     }

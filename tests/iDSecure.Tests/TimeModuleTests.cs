@@ -142,7 +142,7 @@ namespace iDSecure.Tests
             ConfigNamesValues.Set(NameValues.EmployerDocumentNumber, 12345678000195L, 0);
             ConfigNamesValues.Set(NameValues.EmployerAddress, "Rua das Flores, 10", 0);
             ConfigNamesValues.Set(NameValues.EmployerResponsibleCpf, 52998224725L, 0);
-            DAL.Save(new Devices { name = "REP Portaria", host = "127.0.0.1", port = 32010, user = "admin", password = "admin", model = (int)BrileDex.iDAccess.DeviceModels.iDClass }, 1);
+            long rep = DAL.Save(new Devices { name = "REP Portaria", host = "127.0.0.1", port = 32010, user = "admin", password = "admin", model = (int)BrileDex.iDAccess.DeviceModels.iDClass }, 1);
 
             SyncAlloc.SyncEmployer(null);
 
@@ -150,6 +150,7 @@ namespace iDSecure.Tests
             Assert.Equal("ACME Ponto", employer?.RazaoSocial);
             Assert.Equal(12345678000195UL, employer.Documento);
             Assert.Equal(52998224725UL, employer.CPF);
+            DbFixture.ReleaseDevice(rep);
         }
 
         static string Env(string name) => Environment.GetEnvironmentVariable("IDSECURE_MYSQL_" + name);

@@ -100,6 +100,7 @@ namespace iDSecure.Tests
             Assert.Equal(t, p.time);
             Assert.Equal(idType, p.idLogType);
             Assert.Equal(1, p.behavior);
+            DbFixture.ReleaseDevice(dev);
         }
 
         [Fact]
@@ -131,7 +132,7 @@ namespace iDSecure.Tests
                 Assert.Equal(last, rule.idLogLastExported);
                 Assert.Equal(DateTime.Now.Date, rule.dtLastExport);
             }
-            finally { Directory.Delete(dir, true); }
+            finally { Directory.Delete(dir, true); DbFixture.ReleaseDevice(dev); }
         }
 
         [Fact]
