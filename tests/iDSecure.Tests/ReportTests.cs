@@ -163,7 +163,7 @@ namespace iDSecure.Tests
         }
 
         [Fact]
-        public void Email_AlarmAtDevice_WithRule_ReachesSmtpServer()
+        public void Email_AccessAtDevice_WithRule_ReachesSmtpServer()
         {
             using (var smtp = new SmtpSink())
             {
@@ -171,21 +171,21 @@ namespace iDSecure.Tests
                 ConfigNamesValues.Set(NameValues.SmtpPort, smtp.Port, 0);
                 ConfigNamesValues.Set(NameValues.SmtpFromEmail, "portaria@example.com", 0);
                 Config.LoadConfiguration();
-                DAL.Save(new EmailRules { name = "Alarmes", ruleType = 0, sendAlarm = true, emailsToSend = "seguranca@example.com", title = "Alarme na portaria", body = "Porta aberta", signature = "Segurança" }, 1);
+                DAL.Save(new EmailRules { name = "Acessos", ruleType = 0, sendAllowed = true, emailsToSend = "seguranca@example.com", title = "Acesso na portaria", body = "Entrada liberada", signature = "Segurança" }, 1);
 
-                long id = DAL.Save(new BrileDex.iDSecure.Access.Devices { name = "Portaria Alarme", host = "127.0.0.1", port = 8901, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDAccess, serial = "8901", versao = "5.0.0" }, 1);
+                long id = DAL.Save(new BrileDex.iDSecure.Access.Devices { name = "Portaria E-mail", host = "127.0.0.1", port = 8901, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDAccess, serial = "8901", versao = "5.0.0" }, 1);
                 var device = DAL.LoadBy<BrileDex.iDSecure.Access.NewSync.Devices>("id", id);
                 device.LoadComplete(0);
                 device.state = new DeviceState();
                 Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageFullSync(device).Run().Status);
-                new Dev.Device("127.0.0.1", "admin", "admin", false, 8901).Add(new Dev.Alarm_Logs { id = 1, time = DateTime.Now.ToUnix(), Event = 1, cause = 6, user_id = 0 });
+                new Dev.Device("127.0.0.1", "admin", "admin", false, 8901).Add(new Dev.Access_Logs { id = 1, time = DateTime.Now.ToUnix(), Event = 7, user_id = 0, portal_id = 1, log_type_id = -1 });
                 Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageGetLogs(device).Run().Status);
 
                 EmailProcessor.ProcessEmails(null);
                 string message = smtp.Next();
                 Assert.NotNull(message);
                 Assert.Contains("seguranca@example.com", message);
-                Assert.Contains("Alarme na portaria", message);
+                Assert.Contains("Acesso na portaria", message);
                 DbFixture.ReleaseDevice(id);
             }
         }
