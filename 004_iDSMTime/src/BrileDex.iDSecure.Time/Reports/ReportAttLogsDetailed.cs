@@ -42,7 +42,7 @@ namespace BrileDex.iDSecure.Time
         }
         public void AddUserData(string dep, long userId, string userName, DateTime time, string logTypeName)
         {                        
-            Dados.Rows.Add(new object[] { dep, userId, userName, time, logTypeName});
+            Dados.Rows.Add(new object[] { dep, userId, userName, time.ToString(Localization.TranslateArgs("DateTimeFormatFull"), System.Globalization.CultureInfo.InvariantCulture), logTypeName});
         }        
         private void RenderHeader()
         {            
