@@ -94,6 +94,7 @@ namespace iDSecure.Tests
 
                 string photo = Path.Combine(Config.IntegrationPath, $"{log.id}-autorizado-d{device}-u{user}-i{integration}.jpg");
                 WaitFor(() => File.Exists(photo));
+                WaitFor(() => { lock (dguard.Bookmarks) return dguard.Bookmarks.Any(b => ((string)b["description"]).Contains("log " + log.id)); });
                 lock (dguard.Bookmarks)
                 {
                     var mark = dguard.Bookmarks.Single(b => ((string)b["description"]).Contains("log " + log.id));
