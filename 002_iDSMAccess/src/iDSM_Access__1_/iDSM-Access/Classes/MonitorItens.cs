@@ -1,7 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
-using BrileDex.Core.Resources;
+using BrileDex.iDSecure.Access.ReportsQueryEngines;
 using BrileDex.iDSecure.db;
 
 namespace BrileDex.Core.Action
@@ -24,34 +23,20 @@ namespace BrileDex.Core.Action
         public int model { get; set; }
         public string device { get; set; }
 
-        public const string Select = "SELECT l.id idLog, l.event idEvent, l.time, l.info, l.idArea, l.area, l.idDevice, d.model, d.name deviceName, u.id idUser, u.name userName " +
+        // Nome do evento como no relatório de acessos
+        public static string Select => "SELECT l.id idLog, l.event idEvent, " + QueryAccessEngine.EventName("l.event") + " eventName, l.time, l.info, l.idArea, l.area, l.idDevice, d.model, d.name deviceName, u.id idUser, u.name userName " +
             " FROM Logs l " +
             " INNER JOIN Devices d ON l.idDevice = d.id " +
             " LEFT JOIN Users u ON l.idUser = u.id ";
 
-        // Nomes dos eventos como no relatório de acessos
-        static readonly Dictionary<int, string> eventNames = new Dictionary<int, string>
-        {
-            { (int)AccessLogEvent.ObstructiveIdentification, "InvalidDevice" },
-            { (int)AccessLogEvent.NotIdentified, "NotIdentified" },
-            { (int)AccessLogEvent.TimeOut, "time_out" },
-            { (int)AccessLogEvent.AccessDenied, "Denied" },
-            { (int)AccessLogEvent.AccessGranted, "Authorized" },
-            { (int)AccessLogEvent.Unprivileged, "Unprivileged" },
-            { (int)AccessLogEvent.Buttonhole, "Buttonhole" },
-            { (int)AccessLogEvent.Web, "WebInterface" },
-            { (int)AccessLogEvent.Withdrawal, "Withdrawal" },
-        };
-
         public static MonitorItens FromRow(DataRow row)
         {
-            int idEvent = Util.GetInt(row["idEvent"], 0);
             return new MonitorItens
             {
                 idLog = Util.GetLong(row["idLog"], 0),
-                idEvent = idEvent,
+                idEvent = Util.GetInt(row["idEvent"], 0),
                 time = row.Field<DateTime>("time"),
-                @event = Localization.Translate(eventNames.TryGetValue(idEvent, out string key) ? key : "Others"),
+                @event = row["eventName"] as string,
                 info = row["info"] as string,
                 idUser = Util.GetLong(row["idUser"], 0),
                 name = row["userName"] as string,

@@ -428,6 +428,24 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 			}
 		}
 
+		/// <summary>
+		/// Nome traduzido do evento de acesso (coluna event do log), como no relatório e no monitoramento
+		/// </summary>
+		internal static string EventName(string column)
+		{
+			return $"CASE {column} " +
+				$"WHEN {(int)AccessLogEvent.ObstructiveIdentification} THEN '{Localization.Translate("InvalidDevice")}' " +
+				$"WHEN {(int)AccessLogEvent.NotIdentified} THEN '{Localization.Translate("NotIdentified")}' " +
+				$"WHEN {(int)AccessLogEvent.TimeOut} THEN '{Localization.Translate("time_out")}' " +
+				$"WHEN {(int)AccessLogEvent.AccessDenied} THEN '{Localization.Translate("Denied")}' " +
+				$"WHEN {(int)AccessLogEvent.AccessGranted} THEN '{Localization.Translate("Authorized")}' " +
+				$"WHEN {(int)AccessLogEvent.Unprivileged} THEN '{Localization.Translate("Unprivileged")}' " +
+				$"WHEN {(int)AccessLogEvent.Buttonhole} THEN '{Localization.Translate("Buttonhole")}' " +
+				$"WHEN {(int)AccessLogEvent.Web} THEN '{Localization.Translate("WebInterface")}' " +
+				$"WHEN {(int)AccessLogEvent.Withdrawal} THEN '{Localization.Translate("Withdrawal")}' " +
+				$"ELSE '{Localization.Translate("Others")}' END";
+		}
+
         public QueryAccessEngine(string type, int offset, int limit, string ordercol, string orderdir, string order, string search, string searchValue, int? idType, bool check, ReportParameters parameters)
 		{
 			this.type = type;
@@ -444,17 +462,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
 			columnsDict = new Dictionary<String, String>() {
 				{ "time", $"l.time dt" },
-				{ "event", $"CASE l.event " +
-				$"WHEN {(int)AccessLogEvent.ObstructiveIdentification} THEN '{Localization.Translate("InvalidDevice")}' " +
-				$"WHEN {(int)AccessLogEvent.NotIdentified} THEN '{Localization.Translate("NotIdentified")}' " +
-				$"WHEN {(int)AccessLogEvent.TimeOut} THEN '{Localization.Translate("time_out")}' " +
-				$"WHEN {(int)AccessLogEvent.AccessDenied} THEN '{Localization.Translate("Denied")}' " +
-				$"WHEN {(int)AccessLogEvent.AccessGranted} THEN '{Localization.Translate("Authorized")}' " +
-				$"WHEN {(int)AccessLogEvent.Unprivileged} THEN '{Localization.Translate("Unprivileged")}' " +
-				$"WHEN {(int)AccessLogEvent.Buttonhole} THEN '{Localization.Translate("Buttonhole")}' " +
-				$"WHEN {(int)AccessLogEvent.Web} THEN '{Localization.Translate("WebInterface")}' " +
-				$"WHEN {(int)AccessLogEvent.Withdrawal} THEN '{Localization.Translate("Withdrawal")}' " +
-				$"ELSE '{Localization.Translate("Others")}' END event"},
+				{ "event", EventName("l.event") + " event"},
 				{ "info", $"CASE l.event " +
 				$"WHEN {(int)AccessLogEvent.AccessDenied} THEN l.info " +
 				$"ELSE '' END info"},
