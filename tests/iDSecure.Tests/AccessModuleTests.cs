@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
@@ -87,7 +86,7 @@ namespace iDSecure.Tests
         // Serviço do programa num WebServiceHost em 127.0.0.1, como LocalWebServer.StartEndPont o hospeda
         static string Host(string path, Type contract, Type service)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            int port = DbFixture.FreePort();
             new MyPoint(path, contract, service).Start($"http://127.0.0.1:{port}", new WebHttpBinding(), null);
             return $"http://127.0.0.1:{port}{path}/";
         }

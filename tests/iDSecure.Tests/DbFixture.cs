@@ -67,6 +67,13 @@ namespace iDSecure.Tests
             DAL.Delete<BrileDex.iDSecure.db.Devices>(id, 1);
         }
 
+        /// <summary>Uma porta livre em 127.0.0.1 para um serviço do teste.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            return port;
+        }
+
         static void SignUp()
         {
             License.Path = (string)AppDomain.CurrentDomain.GetData("path");

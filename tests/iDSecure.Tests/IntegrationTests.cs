@@ -29,15 +29,9 @@ namespace iDSecure.Tests
     [Collection("db")]
     public class IntegrationTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            return port;
-        }
-
         static readonly Lazy<string> server = new Lazy<string>(() =>
         {
-            string url = "http://127.0.0.1:" + FreePort();
+            string url = "http://127.0.0.1:" + DbFixture.FreePort();
             new MyPoint("/api/util", typeof(IUtilServices), typeof(UtilServices)).Start(url, new WebHttpBinding(), null);
             new MyPoint("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)).Start(url, new WebHttpBinding(), null);
             return url;
@@ -73,7 +67,7 @@ namespace iDSecure.Tests
         [Fact]
         public void DGuard_SnapshotAndBookmarkOnAccess()
         {
-            int port = FreePort();
+            int port = DbFixture.FreePort();
             var dguard = new DGuardStandIn(port, "vms", "segredo", "Central", "Portaria", "Garagem");
             long device = NewDevice(9111, "7111");
             try

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using BrileDex.iDSecure;
@@ -32,7 +31,7 @@ namespace iDSecure.Tests
         {
             for (int i = 1; i <= 5; i++)
                 DAL.Save(new Operators { name = "Lista" + i, user = "lista" + i, newPassword = "x", idType = 2 }, 0);
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            int port = DbFixture.FreePort();
             var host = new MyPoint("/api/operator", typeof(IOperatorList), typeof(OperatorList));
             host.Start($"http://127.0.0.1:{port}", new WebHttpBinding(), null);
             try

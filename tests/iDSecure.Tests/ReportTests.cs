@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -31,7 +30,7 @@ namespace iDSecure.Tests
         /// <summary>Os serviços nos caminhos de LocalWebServer, numa porta livre, e o token do login do administrador.</summary>
         static readonly Lazy<HttpClient> api = new Lazy<HttpClient>(() =>
         {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            int port = DbFixture.FreePort();
             string url = $"http://127.0.0.1:{port}";
             new MyPoint("/api/login", typeof(IServerJWT), typeof(ServerJWT)).Start(url, new WebHttpBinding(), null);
             new MyPoint("/api/report", typeof(IReportServices), typeof(ReportServices)).Start(url, new WebHttpBinding(), null);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -32,10 +31,7 @@ namespace iDSecure.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "www"));
             foreach (string file in Directory.GetFiles(bin).Concat(Directory.GetFiles(Path.Combine(bin, "www"))))
                 File.Copy(file, file.Replace(bin, Dir));
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Url = "http://127.0.0.1:" + DbFixture.FreePort();
             File.WriteAllText(Path.Combine(Dir, "config.xml"), "<Config><Port value=\"" + new Uri(Url).Port + "\" /></Config>");
             try
             {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Threading;
@@ -83,7 +82,7 @@ namespace iDSecure.Tests
             long idAttDays = DAL.Save(new AttDays { idUser = u, date = day, dtCreation = DateTime.Now }, 0);
             long idDayException = DAL.Save(new AttDaysExceptions { idAttDays = idAttDays, idException = 7, dtCreation = DateTime.Now }, 0);
 
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            int port = DbFixture.FreePort();
             var host = new MyPoint("/api/timelists", typeof(ITimeLists), typeof(TimeLists));
             host.Start($"http://127.0.0.1:{port}", new WebHttpBinding(), null);
             try
