@@ -54,7 +54,6 @@ namespace iDSecure.Tests
         void Start()
         {
             var info = new ProcessStartInfo("mono", "iDSecure.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "50";
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
