@@ -34,6 +34,7 @@ namespace iDSecure.Tests
             string url = "http://127.0.0.1:" + DbFixture.FreePort();
             new MyPoint("/api/util", typeof(IUtilServices), typeof(UtilServices)).Start(url, new WebHttpBinding(), null);
             new MyPoint("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)).Start(url, new WebHttpBinding(), null);
+            new MyPoint("/api/dguardintegration", typeof(IDGuardServices), typeof(BrileDex.Core.db.DGuard)).Start(url, new WebHttpBinding(), null);
             return url;
         });
 
@@ -96,6 +97,15 @@ namespace iDSecure.Tests
                     Assert.Equal(log.time.ToString("s"), mark.Value<DateTime>("time").ToString("s"));
                 }
                 Assert.Equal("Central / Garagem", new BrileDex.Core.db.DGuard().GetServerAndCameraName(dguard.ServerGuid, 2));
+                Assert.Equal(dguard.ServerGuid, (string)JArray.Parse(Call("/api/dguardintegration/dguardServers"))[0]["guid"]);
+                using (var web = new WebClient())
+                {
+                    web.Headers["Authorization"] = "Bearer " + token.Value;
+                    web.Headers["Content-Type"] = "application/json";
+                    byte[] video = web.UploadData(server.Value + "/api/dguardintegration/dguardExport", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { idLog = log.id, timeBefore = 5, timeAfter = 5 })));
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(Config.IntegrationPath, log.id + "-dguard.mp4")), video);
+                    Assert.Equal("video/mp4", web.ResponseHeaders["Content-Type"]);
+                }
             }
             finally { dguard.Stop(); DbFixture.ReleaseDevice(device); }
         }

@@ -147,7 +147,8 @@ namespace iDSecure.Tests
             Assert.Equal("false", server.Call(HttpMethod.Get, "/api/util/havePermission/users/edit", null, token));
             Assert.Equal("false", server.Call(HttpMethod.Get, "/api/util/havePermission/config/query", null, token));
             var changes = server.List("/api/changeLogs", "Portaria");
-            Assert.Contains(changes, c => (string)c["Tabela"] == "OperatorTypes" && (string)c["operatorName"] == "Administrador");
+            var change = changes.First(c => (string)c["Tabela"] == "OperatorTypes" && (string)c["operatorName"] == "Administrador");
+            Assert.Equal("OperatorTypes", (string)JObject.Parse(server.Call(HttpMethod.Get, "/api/changeLogs/" + change["id_Log"]))["Tabela"]);
         }
 
         [Fact]

@@ -190,14 +190,14 @@ namespace BrileDex.Core.db
             Run(() => Get<Newtonsoft.Json.Linq.JObject>(Current(), "/api/version"), null);
         }
 
-        public Task<bool> Login(DGuardLoginInfo userInfo)
+        public bool Login(DGuardLoginInfo userInfo)
         {
-            return System.Threading.Tasks.Task.FromResult(Run(() =>
+            return Run(() =>
             {
                 Token(userInfo, true);
                 current = userInfo;
                 return true;
-            }, false));
+            }, false);
         }
 
         /// <summary>
@@ -208,15 +208,15 @@ namespace BrileDex.Core.db
             return Run(() => DefaultLogin() ?? new DGuardLoginInfo(), null);
         }
 
-        public Task<DGuardServer[]> GetServers()
+        public DGuardServer[] GetServers()
         {
-            return System.Threading.Tasks.Task.FromResult(Run(() => Get<DGuardGetServersResponse>(Current(), "/api/servers").servers, new DGuardServer[0]));
+            return Run(() => Get<DGuardGetServersResponse>(Current(), "/api/servers").servers, new DGuardServer[0]);
         }
 
-        public Task<DGuardServerAndCamera[]> GetCameras(DGuardServerGuid server)
+        public DGuardServerAndCamera[] GetCameras(DGuardServerGuid server)
         {
-            return System.Threading.Tasks.Task.FromResult(Run(() => Get<DGuardGetCamerasResponse>(Current(), "/api/servers/" + Uri.EscapeDataString(server.guid) + "/cameras").cameras
-                .Select(c => new DGuardServerAndCamera { id = c.id, name = c.name, serverGuid = server.guid }).ToArray(), new DGuardServerAndCamera[0]));
+            return Run(() => Get<DGuardGetCamerasResponse>(Current(), "/api/servers/" + Uri.EscapeDataString(server.guid) + "/cameras").cameras
+                .Select(c => new DGuardServerAndCamera { id = c.id, name = c.name, serverGuid = server.guid }).ToArray(), new DGuardServerAndCamera[0]);
         }
 
         public bool HasToken()
@@ -229,9 +229,9 @@ namespace BrileDex.Core.db
         /// Exporta a gravação da câmera D-Guard do equipamento do log, de timeBefore segundos antes a timeAfter depois,
         /// aguarda o D-Guard concluir, guarda o arquivo na pasta de integração e o devolve
         /// </summary>
-        public Task<Stream> CreateExport(DGuardVideoParameters parameters)
+        public Stream CreateExport(DGuardVideoParameters parameters)
         {
-            return System.Threading.Tasks.Task.FromResult(Run(() =>
+            return Run(() =>
             {
                 Logs log = DAL.Load<Logs>(parameters.idLog) ?? throw new DALException("Log não encontrado: " + parameters.idLog);
                 Integration dguard = DAL.List<Integration>("idType=" + (int)IntegrationTypes.DGuard + " AND id IN (SELECT idIntegration FROM IntegrationDevices WHERE idDevice=" + log.idDevice + ")", "id", 1).FirstOrDefault()
@@ -257,7 +257,7 @@ namespace BrileDex.Core.db
                 WebOperationContext.Current.OutgoingResponse.ContentType = "video/mp4";
                 WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition", "attachment; filename=" + GetFileName(parameters.idLog));
                 return (Stream)File.OpenRead(file);
-            }, null));
+            }, null);
         }
 
         /// <summary>

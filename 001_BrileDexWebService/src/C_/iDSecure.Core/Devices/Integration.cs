@@ -23,7 +23,7 @@ namespace BrileDex.iDSecure
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardLogin", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        Task<bool> Login(DGuardLoginInfo userInfo);
+        bool Login(DGuardLoginInfo userInfo);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "getLoginInfo", Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
@@ -31,11 +31,11 @@ namespace BrileDex.iDSecure
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardServers", Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        Task<DGuardServer[]> GetServers();
+        DGuardServer[] GetServers();
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardCameras", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
-        Task<DGuardServerAndCamera[]> GetCameras(DGuardServerGuid server);
+        DGuardServerAndCamera[] GetCameras(DGuardServerGuid server);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardToken", Method = "GET", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
@@ -43,7 +43,7 @@ namespace BrileDex.iDSecure
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardExport", Method = "POST")]
-        Task<Stream> CreateExport(DGuardVideoParameters parameters);
+        Stream CreateExport(DGuardVideoParameters parameters);
 
         [OperationContract]
         [WebInvoke(UriTemplate = "dguardFileName", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]

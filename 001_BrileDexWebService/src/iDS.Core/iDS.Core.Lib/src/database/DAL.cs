@@ -1644,10 +1644,12 @@ namespace BrileDex.iDSecure.db
         public static bool Load<T>(long id, T obj, bool loadItens = true, DbConnection db = null, int level = 0) where T : new()
         {
             DataTable tb;
-            string cSQL = "SELECT * FROM " + typeof(T).Name + " WHERE id=" + id.ToString();
+            // chave da tabela: a propriedade [Column(IsPrimaryKey = true)], como em Delete
+            string key = typeof(T).GetProperties().FirstOrDefault(pi => ((ColumnAttribute)pi.GetCustomAttribute(typeof(ColumnAttribute)))?.IsPrimaryKey == true)?.Name ?? "id";
+            string cSQL = "SELECT * FROM " + typeof(T).Name + " WHERE " + key + "=" + id.ToString();
 
             if (id == 0)
-                cSQL = "SELECT * FROM " + typeof(T).Name + " WHERE id = (select max(id) from  " + typeof(T).Name + " ) ";
+                cSQL = "SELECT * FROM " + typeof(T).Name + " WHERE " + key + " = (select max(" + key + ") from  " + typeof(T).Name + " ) ";
 
 
             if (db == null)
