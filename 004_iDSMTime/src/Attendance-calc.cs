@@ -215,6 +215,7 @@ namespace BrileDex.iDSecure.Time
                     {
                         DAL.Save<AttDays>(attDaysTemp);
                     }
+                    daysExceptionsList = daysExceptionsList.GroupBy(x => new { x.calcGuid, x.idException }).Select(x => x.First()).ToList(); // entrada, saída e turno inteiro repetem a exceção do dia
                     UpdateAttDaysInExceptions(daysExceptionsList, attDaysList);
                     foreach (AttDaysExceptions attDaysExceptionsTemp in daysExceptionsList)
                     {

@@ -145,6 +145,10 @@ namespace iDSecure.Tests
             // data do dia no formato traduzido (DateTimeFormat) e nenhum texto sem tradução (?chave?)
             Assert.Matches(@"04/09/2024|09/04/2024|2024-09-04", text);
             Assert.DoesNotMatch(@"\?\w+\?", text);
+
+            var empty = Post($"/api/report/pdf/attdaysperweek?initialDate=2024-10-04&finalDate=2024-10-04&idUser={u}", "{}");
+            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);   // período sem dias apurados
+            Assert.Equal("Não há registros na tabela", Text(empty));
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace iDSecure.Tests
         static readonly DateTime day = new DateTime(2024, 9, 3);
 
         // Período de 02/09 a 06/09; alocação só de 03/09 a 04/09; no dia 03 o usuário chega às 09:00 (turno às 08:00)
-        // e o grupo dele tem uma exceção das 08:00 às 09:00
+        // e o grupo dele tem uma exceção das 08:00 às 09:00 e um atestado no dia 04 inteiro
         static void CalculateWithGroupException(string name)
         {
             long g = DAL.Save(new Groups { name = "Grupo " + name }, 1);
@@ -53,6 +53,7 @@ namespace iDSecure.Tests
             long idShift = DAL.Save(new Shifts { name = "Diário " + name, CycleType = CycleTypes.Day, cycles = 1, start = day.AddDays(-7), TimeShiftList = new[] { new TimeShifts(tt, 1) } }, 0);
             DAL.Save(new UserShifts { idUser = u, idShift = idShift, startDate = day, endDate = day.AddDays(1), noCycleType = 0, cycleType = 1, withCycleType = 1 }, 1);
             long idException = DAL.Save(new Exceptions { idGroup = g, startTime = day.AddHours(8), endTime = day.AddHours(9), reason = "Consulta médica" }, 0);
+            long idFullDay = DAL.Save(new Exceptions { idGroup = g, startTime = day.AddDays(1), endTime = day.AddDays(2).AddSeconds(-1), reason = "Atestado" }, 0);
             foreach (var t in new[] { day.AddHours(9), day.AddHours(17) })
                 DAL.Save(new Logs { idUser = u, time = t, @event = 7, timeInicioAutorizacao = t }, 0);
 
@@ -64,8 +65,8 @@ namespace iDSecure.Tests
             Assert.Equal(0, att[0].lateSeconds);          // a exceção do grupo abona a hora da entrada
             Assert.Equal(3600, att[0].exceptionSeconds);
             Assert.Equal(8 * 3600, att[0].attTimeSeconds);
-            Assert.Equal(9 * 3600, att[1].absentSeconds);
-            Assert.Equal(idException, DAL.List<AttDaysExceptions>("idAttDays=@value1", null, 0, 0, att[0].id).Single().idException);
+            Assert.Equal(9 * 3600, att[1].exceptionSeconds);  // o dia 04 todo no atestado, uma linha por dia
+            Assert.Equal(new[] { idException, idFullDay }, att.Select(a => DAL.List<AttDaysExceptions>("idAttDays=@value1", null, 0, 0, a.id).Single().idException));
         }
 
         [Fact]

@@ -113,6 +113,8 @@ namespace BrileDex.iDSecure.Time
         }
         protected override void EndDataBlock(bool lEndCall, string type = "")
         {
+            if (Dados == null)
+                throw new DALException("Não há registros na tabela");
             RenderHeader();
             for (int r = 0; r < Dados.Rows.Count; r++)
                 RenderRow(table, Dados.Rows[r], fntData, (r % 2) == 0, 18, true);
