@@ -1,7 +1,9 @@
-// Stand-in for the memory of a REP time clock (iDClass / iDX): users, employer and punches kept per device address, shared by RepCid and the iDClass REST API.
+// Stand-in for the memory of a REP time clock (iDClass / iDX): users and employer kept per device address, shared by RepCid and the iDClass REST API;
+// the punches made at the clock are the AFD lines of rep-HOST-PORT.afd beside the program (line N = NSR N).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -43,7 +45,6 @@ namespace Briledex
 		internal readonly SortedDictionary<ulong, RepUsuario> Usuarios = new SortedDictionary<ulong, RepUsuario>();
 		internal readonly HashSet<string> Sessoes = new HashSet<string>();
 		internal RepEmpregador Empregador;
-		private readonly List<string> afd = new List<string>();
 
 		internal string Endereco { get; }
 
@@ -66,10 +67,8 @@ namespace Briledex
 		/// <summary>AFD records with NSR from <paramref name="nsr"/> on, one per line.</summary>
 		internal string Afd(int nsr)
 		{
-			lock (Sync)
-			{
-				return string.Join("\r\n", afd.Skip(Math.Max(0, nsr - 1)));
-			}
+			string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rep-" + Endereco.Replace(':', '-') + ".afd");
+			return File.Exists(file) ? string.Join("\r\n", File.ReadAllLines(file).Skip(Math.Max(0, nsr - 1))) : "";
 		}
 
 		internal string NumeroSerie

@@ -145,11 +145,54 @@ namespace iDSecure.Tests
 
             SyncAlloc.SyncEmployer(null);
 
-            var employer = Briledex.RepMemoria.Obter("127.0.0.1", 443).Empregador;
+            var employer = Briledex.RepMemoria.Obter("127.0.0.1", 32010).Empregador;   // host sem https://: a porta do cadastro vale
             Assert.Equal("ACME Ponto", employer?.RazaoSocial);
             Assert.Equal(12345678000195UL, employer.Documento);
             Assert.Equal(52998224725UL, employer.CPF);
             DbFixture.ReleaseDevice(rep);
+        }
+
+        [Fact]
+        public void RepLogs_iDXReadOnEachRun_PunchesBecomeAttLogs()
+        {
+            var domain = DbFixture.NewEntryDomain("replogs");   // banco próprio: a tarefa lê todos os equipamentos cadastrados
+            try
+            {
+                domain.DoCallBack(RepLogsTwice);
+                Assert.Null(domain.GetData("error"));
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        // Duas execuções da tarefa "replogs" num REP iDX; a segunda só tem um NSR novo no AFD (marcações em rep-HOST-PORTA.afd)
+        static void RepLogsTwice()
+        {
+            try
+            {
+                DbFixture.Ensure();
+                var work = (WaitCallback)Delegate.CreateDelegate(typeof(WaitCallback), typeof(AttLogs).GetMethod("Work", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static));
+                SyncTask.AddTask("timelogs", TimeSpan.Zero, work, null, null, false, false);   // como ModuleTime.Start, sem o sinal inicial
+                long u = DAL.Save(new Users { name = "Marta Relógio", pis = 12345678901 }, 1);
+                int port = DbFixture.FreePort();
+                long rep = DAL.Save(new Devices { name = "REP iDX", host = "127.0.0.1", port = port, password = "0", model = (int)BrileDex.iDAccess.DeviceModels.iDX }, 1);
+                string afd = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, $"rep-127.0.0.1-{port}.afd");
+                var task = new EventTask { Name = "replogs" };
+                File.WriteAllText(afd, "0000000013030920240900012345678901\r\n");
+                Logs.GetLogs(task);
+                File.AppendAllText(afd, "0000000023030920241700012345678901\r\n");
+                Logs.GetLogs(task);
+                File.Delete(afd);
+
+                Assert.Equal(new long[] { 1, 2 }, DAL.List<Logs>("idDevice=@value1", "idLogDevice", 0, 0, rep).Select(l => l.idLogDevice).ToArray());
+                AttLogs[] punches = null;
+                for (int i = 0; i < 150 && (punches == null || punches.Length < 2); i++, Thread.Sleep(100))
+                    punches = DAL.Array<AttLogs>("idUser=@value1", "time", 0, 0, u);
+                Assert.Equal(new[] { day.AddHours(9), day.AddHours(17) }, punches.Select(p => p.time).ToArray());
+            }
+            catch (Exception ex)
+            {
+                AppDomain.CurrentDomain.SetData("error", ex.ToString());
+            }
         }
 
         static string Env(string name) => Environment.GetEnvironmentVariable("IDSECURE_MYSQL_" + name);

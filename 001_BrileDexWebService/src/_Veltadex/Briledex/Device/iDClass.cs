@@ -38,7 +38,7 @@ namespace BrileDex.Core.Hardware
 			{
 				this.url = "https://" + this.Device.host;
 			}
-			if (this.Device.host.LastIndexOf(":") == 5 && this.Device.port != 443)
+			if (this.url.LastIndexOf(":") == 5 && this.Device.port != 443)
 			{
 				this.url += ":" + this.Device.port.ToString();
 			}

@@ -506,7 +506,7 @@ namespace BrileDex.iDSecure.db
                                                 int.TryParse(nsr, out lastn);
 
                                                 string tipo = row.Substring(9, 1);
-                                                if (tipo == "3")
+                                                if (tipo == "3" && lastn > (devices[i].lastNsr ?? 0))
                                                 {
                                                     string data = row.Substring(10, 8);
                                                     string hora = row.Substring(18, 4);
@@ -546,6 +546,7 @@ namespace BrileDex.iDSecure.db
                                                         newlog.visitedIdGroup = user.selectedVisitedCompany?.id;
 
                                                         DAL.Save(newlog, 0);
+                                                        SyncTask.Set("timelogs");
                                                     }
                                                 }
                                             }
@@ -557,6 +558,7 @@ namespace BrileDex.iDSecure.db
                                 catch (Exception)
                                 {
                                 }
+                                devices[i].Dispose();
                             }
                             else {
                                 try
