@@ -150,6 +150,9 @@ namespace iDSecure.Tests
             long creditType = DAL.Save(new CreditTypes { name = "Refeição" }, 1);
             using (var web = Client())
             {
+                // pessoa do departamento vinda da importação CSV (UserGroups sem isVisitor)
+                web.UploadString(util.Value + "importUser", new JObject { ["content"] = "groups;name;email\nOperação;Irene Importada;irene@example.com" }.ToString());
+                web.Headers["Content-Type"] = "application/json";
                 var set = JObject.Parse(web.UploadString(access.Value + "setCreditTypeUser", $"{{\"selectedPeopleGroups\":[{s.group}],\"idCreditType\":{creditType},\"newBalance\":5}}"));
                 Assert.True((bool)set["success"]);
                 Assert.Equal(5, DAL.LoadWhere<CreditTypeUsers>($"idUser={s.user} AND idCreditType={creditType}").balance);
@@ -157,6 +160,8 @@ namespace iDSecure.Tests
                 web.UploadString(access.Value + "setCreditTypeUser", $"{{\"selectedPeopleGroups\":[{s.group}],\"idCreditType\":{creditType},\"addBalance\":2}}");
             }
             Assert.Equal(7, DAL.LoadWhere<CreditTypeUsers>($"idUser={s.user} AND idCreditType={creditType}").balance);
+            long imported = DAL.LoadWhere<Users>("email=@value1 AND deleted=0", "irene@example.com").id.Value;
+            Assert.Equal(7, DAL.LoadWhere<CreditTypeUsers>($"idUser={imported} AND idCreditType={creditType}").balance);
         }
 
         [Fact]

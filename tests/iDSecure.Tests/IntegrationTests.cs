@@ -15,6 +15,7 @@ using BrileDex.iDSecure.Tools;
 using BrileDex.Stubs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using sdk_BrileDex.SDK.Auxiliar.API;
 using Xunit;
 using Dev = BrileDex.iDAccess;
 using Groups = BrileDex.iDSecure.Access.Groups;
@@ -34,6 +35,7 @@ namespace iDSecure.Tests
             string url = "http://127.0.0.1:" + DbFixture.FreePort();
             new MyPoint("/api/util", typeof(IUtilServices), typeof(UtilServices)).Start(url, new WebHttpBinding(), null);
             new MyPoint("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)).Start(url, new WebHttpBinding(), null);
+            new MyPoint("/online", typeof(Dev.IServerUser), typeof(ServerEnterprise)).Start(url, new WebHttpBinding(), null);
             return url;
         });
 
@@ -51,10 +53,10 @@ namespace iDSecure.Tests
             }
         }
 
-        static long NewDevice(int port, string serial) => DAL.Save(new BrileDex.iDSecure.Access.Devices
+        static long NewDevice(int port, string serial, params DeviceRelays[] readers) => DAL.Save(new BrileDex.iDSecure.Access.Devices
         {
             name = "Portaria " + serial, host = "127.0.0.1", port = port, user = "admin", password = "admin", model = (int)Dev.DeviceModels.iDFace, serial = serial, versao = "5.0.0",
-            readers = new[] { new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1 } }
+            readers = readers.Length > 0 ? readers : new[] { new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1 } }
         }, 1);
 
         static void WaitFor(Func<bool> done, int seconds = 30)
@@ -236,13 +238,33 @@ namespace iDSecure.Tests
         }
 
         [Fact]
-        public void IsParkingFull_WhenEverySpotIsTaken()
+        public void IsParkingFull_VehicleCardFillsAtEntryAndFreesAtExit()
         {
-            long parking = DAL.Save(new Parkings { name = "Subsolo", parkingSpotsQty = 2 }, 1);
-            DAL.Save(new VehicleLocation { idParking = parking }, 1);
-            Assert.False(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
-            DAL.Save(new VehicleLocation { idParking = parking }, 1);
-            Assert.True(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
+            long parking = DAL.Save(new Parkings { name = "Subsolo", parkingSpotsQty = 1 }, 1);
+            long company = DAL.Save(new Groups { name = "Transportadora", idType = 2 }, 1);
+            long user = DAL.Save(new Users { name = "Vitor Veiculo", groups = new[] { company } }, 1);
+            DAL.Save(new AccessRules { name = "Garagem", idType = 2, groups = new[] { company }, schedules = new long[] { 1 }, parkings = new[] { parking }, devices = new long[0] }, 1);
+            DAL.Save(new Vehicles { idUser = user, idGroup = company, plate = "ABC1D23", brand = "Fiat", model = "Uno", color = "Prata", tag = "6601", tagStr = "6601" }, 1);
+            long device = NewDevice(9113, "7113", new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.In },
+                new DeviceRelays { reader = 2, relay = 2, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.Out });
+            // leitor de cartão (identifier_id "rfi"): o portal_id é o leitor, 1 de entrada e 2 de saída
+            Func<int, int> card = portal =>
+            {
+                using (var web = new WebClient())
+                {
+                    web.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+                    string body = $"device_id=7113&identifier_id={('r' << 24) | ('f' << 16) | ('i' << 8)}&portal_id={portal}&card_value=6601";
+                    return (int)JObject.Parse(web.UploadString(server.Value + "/online/user_card?session=s1", body))["result"]["event"];
+                }
+            };
+            try
+            {
+                Assert.Equal(7, card(1));
+                Assert.True(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
+                Assert.Equal(7, card(2));
+                Assert.False(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
+            }
+            finally { DbFixture.ReleaseDevice(device); }
         }
 
         [Fact]

@@ -241,7 +241,7 @@ INNER JOIN Users u ON u.id = ctu.idUser ";
                     {
                         select += data.newBalance;
                     }
-                    select += " where idUser in (select idUser from userGroups where isVisitor = 0 and idGroup = " + idGroup + ") AND idCreditType=" + data.idCreditType;
+                    select += " where idUser in (select idUser from userGroups where (isVisitor = 0 or isVisitor is null) and idGroup = " + idGroup + ") AND idCreditType=" + data.idCreditType;
 
                     DAL.ExecuteNonQuery(select);
 

@@ -349,6 +349,13 @@ namespace BrileDex.iDSecure.Access
             if (!authorized)
                 return Deny(log, AccessLogEvent.AccessDenied, info);
 
+            // Veículo: evento no estacionamento e a vaga ocupada (leitor de entrada) ou liberada (leitor de saída)
+            if (log.isVehicle)
+            {
+                var ev = DAL.Load<VehicleParkingEvs>(VehicleParkingEvs.CreateNewEvent(log, DAL.Load<Devices>(device.id.Value), user, DAL.Load<Vehicles>(identification.idVehicle)));
+                VehicleLocation.UpdateDatabase(new VehicleLocation { idParking = ev.idParking, idVehicle = ev.idVehicle, idUser = ev.idUser, idGroup = ev.idGroup, idVehicleParkingEv = ev.id }, relay.vehicleInOut, false);
+            }
+
             // Na catraca o log aguarda o giro: NotifyServices.CheckCatraEvent confirma a passagem ou registra a desistência
             log.@event = (int)(isCatraca ? AccessLogEvent.AccessPending : AccessLogEvent.AccessGranted);
             return Result(AccessLogEvent.AccessGranted, user.name);
