@@ -25,7 +25,7 @@ namespace iDSecure.Tests
 {
     /// <summary>
     /// Câmeras D-Guard, cadastro remoto de face, atualizações, importação de pessoas, visitantes, créditos, estacionamento e painel,
-    /// pelos serviços /api/util e /api/notification hospedados como o LocalWebServer os hospeda.
+    /// pelos serviços /api/util, /api/notification, /api/dguardintegration e /online hospedados como o LocalWebServer os hospeda.
     /// </summary>
     [Collection("db")]
     public class IntegrationTests
