@@ -27,11 +27,6 @@ namespace BrileDex.iDSecure
     public partial class UtilServices : UtilWebAPI, IUtilServices
     {
         /// <summary>
-        /// Fotos esperadas do cadastro remoto, por equipamento (itens de NotifyServices.FaceTemplateList)
-        /// </summary>
-        static readonly ConcurrentDictionary<long, NotificationFace> remoteFaces = new ConcurrentDictionary<long, NotificationFace>();
-
-        /// <summary>
         /// Equipamentos cujo cadastro remoto síncrono foi cancelado
         /// </summary>
         static readonly ConcurrentDictionary<long, bool> remoteCanceled = new ConcurrentDictionary<long, bool>();
@@ -314,9 +309,8 @@ namespace BrileDex.iDSecure
                     NotifyServices.TemplateList.TryRemove(idDevice, out _);
                     lock (NotifyServices.CardList)
                         NotifyServices.CardList.RemoveAll(c => c.device_id == idDevice);
-                    if (remoteFaces.TryRemove(idDevice, out var face))
-                        lock (NotifyServices.FaceTemplateList)
-                            NotifyServices.FaceTemplateList.Remove(face);
+                    lock (NotifyServices.FaceTemplateList)
+                        NotifyServices.FaceTemplateList.RemoveAll(f => f.device_id == idDevice);
                     DeviceSdk(dev).Command<JObject>("cancel_remote_enroll", null);
                     return new StatusTest { success = true };
                 });
@@ -604,13 +598,16 @@ namespace BrileDex.iDSecure
             {
                 ValidateHeaders();
                 ServerJWT.Check();
-                if (!remoteFaces.TryGetValue(face.device_id, out var item))
-                    return new FaceResult { error = "Não há cadastro remoto pendente para o equipamento" };
-                if (item.user_image == null)
-                    return new FaceResult();
-                remoteFaces.TryRemove(face.device_id, out _);
+                NotificationFace item;
                 lock (NotifyServices.FaceTemplateList)
+                {
+                    item = NotifyServices.FaceTemplateList.FirstOrDefault(f => f.device_id == face.device_id);
+                    if (item == null)
+                        return new FaceResult { error = "Não há cadastro remoto pendente para o equipamento" };
+                    if (item.user_image == null)
+                        return new FaceResult();
                     NotifyServices.FaceTemplateList.Remove(item);
+                }
                 return new FaceResult { success = true, image = item.user_image };
             }
             catch (Exception x) { ServerError(x); return null; }
@@ -740,14 +737,11 @@ namespace BrileDex.iDSecure
             }
             else if (type == "face")
             {
-                var face = new NotificationFace { device_id = idDevice };
                 lock (NotifyServices.FaceTemplateList)
                 {
-                    if (remoteFaces.TryRemove(idDevice, out var old))
-                        NotifyServices.FaceTemplateList.Remove(old);
-                    NotifyServices.FaceTemplateList.Add(face);
+                    NotifyServices.FaceTemplateList.RemoveAll(f => f.device_id == idDevice);
+                    NotifyServices.FaceTemplateList.Add(new NotificationFace { device_id = idDevice });
                 }
-                remoteFaces[idDevice] = face;
             }
             else
             {
@@ -766,7 +760,10 @@ namespace BrileDex.iDSecure
                     return NotifyServices.CardList.Any(c => c.device_id == idDevice && c.value != null);
             }
             if (type == "face")
-                return remoteFaces.TryGetValue(idDevice, out var face) && face.user_image != null;
+            {
+                lock (NotifyServices.FaceTemplateList)
+                    return NotifyServices.FaceTemplateList.Any(f => f.device_id == idDevice && f.user_image != null);
+            }
             return NotifyServices.TemplateList.TryGetValue(idDevice, out var item) && item.status != null;
         }
 
