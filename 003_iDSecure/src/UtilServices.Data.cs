@@ -88,47 +88,38 @@ namespace BrileDex.iDSecure
                 }
 
                 var ret = new ImportLogsResponse();
-                foreach (var row in data.Rows())
+                ImportRows(data, ret, row =>
                 {
-                    ret.nLines++;
-                    try
-                    {
-                        long idLog = Util.GetLong(Field(row, "id"));
-                        if (DAL.Count<Logs>("idDevice=" + dev.id + " AND idLogDevice=" + idLog) > 0)
-                            continue;
+                    long idLog = Util.GetLong(Field(row, "id"));
+                    if (DAL.Count<Logs>("idDevice=" + dev.id + " AND idLogDevice=" + idLog) > 0)
+                        return;
 
-                        int reader = Util.GetInt(Field(row, "portal_id"));
-                        long userDevice = Util.GetLong(Field(row, "user_id"));
-                        long idUser = userDevice > 0 ? Users.GetIdFromIdDevice(userDevice) : 0;
-                        long idArea = dev.readers.FirstOrDefault(r => r.reader == reader)?.idAreaTo ?? 0;
-                        int evt = Util.GetInt(Field(row, "event"));
+                    int reader = Util.GetInt(Field(row, "portal_id"));
+                    long userDevice = Util.GetLong(Field(row, "user_id"));
+                    long idUser = userDevice > 0 ? Users.GetIdFromIdDevice(userDevice) : 0;
+                    long idArea = dev.readers.FirstOrDefault(r => r.reader == reader)?.idAreaTo ?? 0;
+                    int evt = Util.GetInt(Field(row, "event"));
 
-                        DAL.Save(new Logs
-                        {
-                            deviceName = dev.name,
-                            idDevice = dev.id.Value,
-                            idLogDevice = idLog,
-                            ResetCount = dev.ResetCount,
-                            timeInicioAutorizacao = DateTime.Now,
-                            time = Util.ConvertFromUnix(Util.GetLong(Field(row, "time"))),
-                            @event = evt > 1000 ? (int)iDAccess.EventTypes.AccessGranted : evt,
-                            idAttEvent = evt > 1000 ? evt : 0,
-                            reader = reader,
-                            idUser = idUser,
-                            userName = idUser == 0 ? null : Util.GetString(DAL.ExecuteScalar("SELECT name FROM Users WHERE id=" + idUser), null),
-                            idArea = idArea,
-                            area = idArea == 0 ? null : Util.GetString(DAL.ExecuteScalar("SELECT name FROM Areas WHERE id=" + idArea), null),
-                            receivedCardNumber = Util.GetLong(Field(row, "card_value")),
-                            info = "from file portal " + reader
-                        });
-                        ret.nImported++;
-                    }
-                    catch (Exception ex)
+                    DAL.Save(new Logs
                     {
-                        ret.nErrors++;
-                        ret.errors.Add(ret.nLines + ": " + ex.Message);
-                    }
-                }
+                        deviceName = dev.name,
+                        idDevice = dev.id.Value,
+                        idLogDevice = idLog,
+                        ResetCount = dev.ResetCount,
+                        timeInicioAutorizacao = DateTime.Now,
+                        time = Util.ConvertFromUnix(Util.GetLong(Field(row, "time"))),
+                        @event = evt > 1000 ? (int)iDAccess.EventTypes.AccessGranted : evt,
+                        idAttEvent = evt > 1000 ? evt : 0,
+                        reader = reader,
+                        idUser = idUser,
+                        userName = idUser == 0 ? null : Util.GetString(DAL.ExecuteScalar("SELECT name FROM Users WHERE id=" + idUser), null),
+                        idArea = idArea,
+                        area = idArea == 0 ? null : Util.GetString(DAL.ExecuteScalar("SELECT name FROM Areas WHERE id=" + idArea), null),
+                        receivedCardNumber = Util.GetLong(Field(row, "card_value")),
+                        info = "from file portal " + reader
+                    });
+                    ret.nImported++;
+                });
                 return ret;
             }
             catch (Exception x) { ServerError(x); return null; }
@@ -144,66 +135,57 @@ namespace BrileDex.iDSecure
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(typeof(Users).Name, Permission.Create);
                 var ret = new ImportUsersResponse();
-                foreach (var row in data.Rows())
+                ImportRows(data, ret, row =>
                 {
-                    ret.nLines++;
-                    try
+                    long idDevice = Util.GetLong(Field(row, "id"));
+                    long id = idDevice > 0 ? Users.GetIdFromIdDevice(idDevice) : 0;
+                    Users user = id > 0 ? DAL.Load<Users>(id) : new Users { idDevice = idDevice > 0 ? idDevice : (long?)null };
+                    user.name = Field(row, "name");
+                    user.registration = Field(row, "registration");
+                    KeepDates(user);
+
+                    var groups = new List<long>(user.groups ?? new long[0]);
+                    foreach (string name in Items(Field(row, "groups")))
                     {
-                        long idDevice = Util.GetLong(Field(row, "id"));
-                        long id = idDevice > 0 ? Users.GetIdFromIdDevice(idDevice) : 0;
-                        Users user = id > 0 ? DAL.Load<Users>(id) : new Users { idDevice = idDevice > 0 ? idDevice : (long?)null };
-                        user.name = Field(row, "name");
-                        user.registration = Field(row, "registration");
-                        KeepDates(user);
-
-                        var groups = new List<long>(user.groups ?? new long[0]);
-                        foreach (string name in Items(Field(row, "groups")))
+                        db.Groups group = DAL.LoadWhere<db.Groups>("name=@value1", name);
+                        if (group == null)
                         {
-                            db.Groups group = DAL.LoadWhere<db.Groups>("name=@value1", name);
-                            if (group == null)
-                            {
-                                group = new db.Groups { name = name };
-                                DAL.Save(group, idOperator);
-                                ret.nGroups++;
-                            }
-                            if (!groups.Contains(group.id.Value))
-                                groups.Add(group.id.Value);
+                            group = new db.Groups { name = name };
+                            DAL.Save(group, idOperator);
+                            ret.nGroups++;
                         }
-                        user.groups = groups.ToArray();
-
-                        var cards = new List<db.Cards>(user.cards ?? new db.Cards[0]);
-                        foreach (string card in Items(Field(row, "cards")))
-                        {
-                            long number = Util.GetLong(card);
-                            if (number > 0 && !cards.Any(c => c.number == number))
-                            {
-                                cards.Add(new db.Cards { number = number });
-                                ret.nCards++;
-                            }
-                        }
-                        user.cards = cards.ToArray();
-
-                        var templates = new List<string>(user.templates ?? new string[0]);
-                        foreach (string template in Items(Field(row, "templates")))
-                        {
-                            if (!templates.Any(t => t.Split('|').Contains(template)))
-                            {
-                                templates.Add(template);
-                                ret.nTemplates++;
-                            }
-                        }
-                        user.templates = templates.ToArray();
-
-                        DAL.Save(user, idOperator);
-                        ret.nUsers++;
-                        ret.nImported++;
+                        if (!groups.Contains(group.id.Value))
+                            groups.Add(group.id.Value);
                     }
-                    catch (Exception ex)
+                    user.groups = groups.ToArray();
+
+                    var cards = new List<db.Cards>(user.cards ?? new db.Cards[0]);
+                    foreach (string card in Items(Field(row, "cards")))
                     {
-                        ret.nErrors++;
-                        ret.errors.Add(ret.nLines + ": " + ex.Message);
+                        long number = Util.GetLong(card);
+                        if (number > 0 && !cards.Any(c => c.number == number))
+                        {
+                            cards.Add(new db.Cards { number = number });
+                            ret.nCards++;
+                        }
                     }
-                }
+                    user.cards = cards.ToArray();
+
+                    var templates = new List<string>(user.templates ?? new string[0]);
+                    foreach (string template in Items(Field(row, "templates")))
+                    {
+                        if (!templates.Any(t => t.Split('|').Contains(template)))
+                        {
+                            templates.Add(template);
+                            ret.nTemplates++;
+                        }
+                    }
+                    user.templates = templates.ToArray();
+
+                    DAL.Save(user, idOperator);
+                    ret.nUsers++;
+                    ret.nImported++;
+                });
                 return ret;
             }
             catch (Exception x) { ServerError(x); return null; }
@@ -902,46 +884,37 @@ namespace BrileDex.iDSecure
             var ret = new ImportUsersResponse();
             List<string> columns = ADFields.ListValidADFieldMappingColumns();
             var ids = new List<long>();
-            foreach (var row in data.Rows())
+            ImportRows(data, ret, row =>
             {
-                ret.nLines++;
-                try
-                {
-                    var item = new StagedUser { dtCreation = DateTime.Now, integrated = 0 };
-                    foreach (string col in columns)
-                        if (Field(row, col).Length > 0)
-                            SetText(item, col, Field(row, col));
+                var item = new StagedUser { dtCreation = DateTime.Now, integrated = 0 };
+                foreach (string col in columns)
+                    if (Field(row, col).Length > 0)
+                        SetText(item, col, Field(row, col));
 
-                    if (visitors)
-                    {
-                        try
-                        {
-                            var user = new Users { idType = (int)UserTypeID.Visitante };
-                            foreach (string col in columns)
-                                if (Field(row, col).Length > 0)
-                                    SetText(user, col, Field(row, col));
-                            user.shelfLife = Field(row, "dateLimit");
-                            user.shelfStartLife = Field(row, "dateStartLimit");
-                            user.groups = Items(item.groups, ';').Select(g => DAL.LoadWhere<db.Groups>("name=@value1", g)?.id).Where(g => g.HasValue).Select(g => g.Value).ToArray();
-                            DAL.Save(user, idOperator);
-                            item.integrated = 2;
-                            item.errDescription = "Insert visitor. idUser " + user.id;
-                        }
-                        catch (Exception ex)
-                        {
-                            item.integrated = 3;
-                            item.errDescription = ex.Message;
-                        }
-                        item.dtIntegration = DateTime.Now;
-                    }
-                    ids.Add(DAL.Save(item));
-                }
-                catch (Exception ex)
+                if (visitors)
                 {
-                    ret.nErrors++;
-                    ret.errors.Add(ret.nLines + ": " + ex.Message);
+                    try
+                    {
+                        var user = new Users { idType = (int)UserTypeID.Visitante };
+                        foreach (string col in columns)
+                            if (Field(row, col).Length > 0)
+                                SetText(user, col, Field(row, col));
+                        user.shelfLife = Field(row, "dateLimit");
+                        user.shelfStartLife = Field(row, "dateStartLimit");
+                        user.groups = Items(item.groups, ';').Select(g => DAL.LoadWhere<db.Groups>("name=@value1", g)?.id).Where(g => g.HasValue).Select(g => g.Value).ToArray();
+                        DAL.Save(user, idOperator);
+                        item.integrated = 2;
+                        item.errDescription = "Insert visitor. idUser " + user.id;
+                    }
+                    catch (Exception ex)
+                    {
+                        item.integrated = 3;
+                        item.errDescription = ex.Message;
+                    }
+                    item.dtIntegration = DateTime.Now;
                 }
-            }
+                ids.Add(DAL.Save(item));
+            });
 
             if (!visitors)
                 ImportUsersTask.Execute(null);
@@ -961,6 +934,26 @@ namespace BrileDex.iDSecure
             }
             ret.nUsers = ret.nImported;
             return ret;
+        }
+
+        /// <summary>
+        /// Percorre as linhas do arquivo contando-as; a linha que falha conta como erro, com o número dela na mensagem
+        /// </summary>
+        private static void ImportRows(CSV data, GeneralImportResponse ret, Action<Dictionary<string, string>> import)
+        {
+            foreach (var row in data.Rows())
+            {
+                ret.nLines++;
+                try
+                {
+                    import(row);
+                }
+                catch (Exception ex)
+                {
+                    ret.nErrors++;
+                    ret.errors.Add(ret.nLines + ": " + ex.Message);
+                }
+            }
         }
 
         private void OperatingMode(Access.NewSync.Devices.DeviceOperatingMode mode)
