@@ -11,10 +11,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
     /// </summary>
     public class QueryUserReportEngine
     {
-        string type;
         int offset;
         int limit;
-        string ordercol;
         string orderdir;
         string order;
         string searchValue;
@@ -26,13 +24,10 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
         public static readonly string[] Columns = { "id", "name", "registration", "cpf", "rg", "email", "phone", "cargo", "dateLimit", "timeOfRegistration",
             "adminStr", "inativoStr", "contingencyStr", "blackListStr", "departmentsStr", "groupsUsersStr", "companiesStr", "visitedCompaniesStr", "cardsStr" };
 
-        public QueryUserReportEngine(string type, int offset, int limit,
-            string ordercol, string orderdir, string order, string searchValue, ReportParameters parameters)
+        public QueryUserReportEngine(int offset, int limit, string orderdir, string order, string searchValue, ReportParameters parameters)
         {
-            this.type = type;
             this.offset = offset;
             this.limit = limit;
-            this.ordercol = ordercol;
             this.orderdir = orderdir;
             this.order = order;
             this.searchValue = searchValue;

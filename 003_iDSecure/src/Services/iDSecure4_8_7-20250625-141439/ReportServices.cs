@@ -96,7 +96,7 @@ namespace BrileDex.iDSecure.Access
                     return new QueryAlarmsEngine(r.offset, r.limit, r.ordercol, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered);
                 case "list_users":
                     if (p.cols == null || p.cols.Length == 0) p.cols = QueryUserReportEngine.Columns;
-                    return new QueryUserReportEngine(type, r.offset, r.limit, r.ordercol, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered);
+                    return new QueryUserReportEngine(r.offset, r.limit, r.orderdir, r.order, r.searchValue, p).GetReport(out total, out filtered);
                 case "logs":
                     return new QueryAccessEngine(type, r.offset, r.limit, r.ordercol, r.orderdir, r.order, null, r.searchValue, r.idType, r.idType.HasValue, p).GetReport(out total, out filtered);
                 default:
