@@ -186,8 +186,8 @@ namespace BrileDex.iDSecure
 
                             long idUser = DAL.Save(usr);
                             long idOld = idUser;
-                            if (existingUser != null) // DAL.Save grava o usuário editado numa nova linha (a antiga fica deleted) e devolve o id antigo
-                                idUser = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(id) FROM Users WHERE deleted = 0 AND idDevice = @value1", usr.idDevice), idUser);
+                            if (existingUser != null && usr.idDevice.HasValue) // DAL.Save grava o usuário editado numa nova linha (a antiga fica deleted) e devolve o id antigo
+                                idUser = Users.GetIdFromIdDevice(usr.idDevice.Value);
                             usrHistory += String.Format("idUser {0}. user.objectGuid = {1} nome = {2} email = {3} cpf = {4} || ", usr.id, usr.objectGuid, usr.name, usr.email, usr.cpf);
 
                             var groups = item["groups"].ToString();
