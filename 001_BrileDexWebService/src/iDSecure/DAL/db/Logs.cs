@@ -472,6 +472,7 @@ namespace BrileDex.iDSecure.db
 
                             if (devices[i].Modelo == DeviceModels.iDClass || devices[i].Modelo == DeviceModels.iDX)
                             {
+                                bool gravou = false;
                                 try
                                 {
                                     devices[i].lastDate = DateTime.Now;
@@ -546,7 +547,7 @@ namespace BrileDex.iDSecure.db
                                                         newlog.visitedIdGroup = user.selectedVisitedCompany?.id;
 
                                                         DAL.Save(newlog, 0);
-                                                        SyncTask.Set("timelogs");
+                                                        gravou = true;
                                                     }
                                                 }
                                             }
@@ -558,6 +559,8 @@ namespace BrileDex.iDSecure.db
                                 catch (Exception)
                                 {
                                 }
+                                if (gravou)
+                                    SyncTask.Set("timelogs"); // um sinal para as marcações lidas do AFD
                                 devices[i].Dispose();
                             }
                             else {
