@@ -250,12 +250,13 @@ namespace BrileDex.Core.db
                     System.Threading.Thread.Sleep(500);
                     export = Get<DGuardRecordingResponse>(info, "/api/exports/" + export.guid).export;
                 }
-                var download = new DGuardDownloadResponse { success = true, responseStream = Call(info, HttpMethod.Get, "/api/exports/" + export.guid + "/file").Content.ReadAsStreamAsync().Result };
-                string file = Path.Combine(Config.IntegrationPath, GetFileName(parameters.idLog));
+                string name = GetFileName(parameters.idLog);
+                string file = Path.Combine(Config.IntegrationPath, name);
+                using (var video = Call(info, HttpMethod.Get, "/api/exports/" + export.guid + "/file").Content.ReadAsStreamAsync().Result)
                 using (var fs = File.Create(file))
-                    download.responseStream.CopyTo(fs);
+                    video.CopyTo(fs);
                 WebOperationContext.Current.OutgoingResponse.ContentType = "video/mp4";
-                WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition", "attachment; filename=" + GetFileName(parameters.idLog));
+                WebOperationContext.Current.OutgoingResponse.Headers.Add("Content-Disposition", "attachment; filename=" + name);
                 return (Stream)File.OpenRead(file);
             }, null);
         }
