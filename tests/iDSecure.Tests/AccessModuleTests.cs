@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Reflection;
-using System.ServiceModel;
 using System.Threading;
 using BrileDex.iDSecure;
 using BrileDex.iDSecure.Access;
@@ -84,26 +83,12 @@ namespace iDSecure.Tests
         });
 
         // Serviço do programa num WebServiceHost em 127.0.0.1, como LocalWebServer.StartEndPont o hospeda
-        static string Host(string path, Type contract, Type service)
-        {
-            int port = DbFixture.FreePort();
-            new MyPoint(path, contract, service).Start($"http://127.0.0.1:{port}", new WebHttpBinding(), null);
-            return $"http://127.0.0.1:{port}{path}/";
-        }
+        static string Host(string path, Type contract, Type service) => DbFixture.Host(new MyPoint(path, contract, service)) + path + "/";
 
         static readonly Lazy<string> online = new Lazy<string>(() => Host("/online", typeof(Dev.IServerUser), typeof(ServerEnterprise)));
         static readonly Lazy<string> access = new Lazy<string>(() => Host("/api/access", typeof(IAccessServices), typeof(AccessServices)));
         static readonly Lazy<string> util = new Lazy<string>(() => Host("/api/util", typeof(IUtilServices), typeof(UtilServices)));
         static readonly Lazy<string> notification = new Lazy<string>(() => Host("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)));
-        static readonly Lazy<string> token = new Lazy<string>(() => new ServerJWT().Login(new LoginRequest { username = "admin", password = "admin" }).accessToken);
-
-        static WebClient Client(string contentType = "application/json")
-        {
-            var web = new WebClient { Encoding = System.Text.Encoding.UTF8 };
-            web.Headers["Authorization"] = "Bearer " + token.Value;
-            web.Headers["Content-Type"] = contentType;
-            return web;
-        }
 
         static T Wait<T>(Func<T> get, Func<T, bool> done)
         {
@@ -148,7 +133,7 @@ namespace iDSecure.Tests
         {
             var s = scene.Value;
             long creditType = DAL.Save(new CreditTypes { name = "Refeição" }, 1);
-            using (var web = Client())
+            using (var web = DbFixture.Client())
             {
                 // pessoa do departamento vinda da importação CSV (UserGroups sem isVisitor)
                 web.UploadString(util.Value + "importUser", new JObject { ["content"] = "groups;name;email\nOperação;Irene Importada;irene@example.com" }.ToString());
@@ -170,7 +155,7 @@ namespace iDSecure.Tests
             var s = scene.Value;
             long device = plain.Value;
             long log = DAL.Save(new Logs { idDevice = device, deviceName = "Porta Online", time = DateTime.Now, timeInicioAutorizacao = DateTime.Now, @event = 7, idUser = s.user, userName = s.userName, idArea = s.area, area = "Portaria" });
-            using (var web = Client())
+            using (var web = DbFixture.Client())
             {
                 var item = JObject.Parse(web.DownloadString(access.Value + $"monitor?devices={device}&newestid={log - 1}"))["data"].Single();
                 Assert.Equal(log, (long)item["idLog"]);
@@ -211,7 +196,7 @@ namespace iDSecure.Tests
             dev.Add(new Dev.Users { id = 880077, name = "Davi do Equipamento" });
             dev.Add(new Dev.Cards { id = 880077, value = 300000, user_id = 880077 });
 
-            using (var web = Client())
+            using (var web = DbFixture.Client())
                 web.DownloadString(util.Value + "importUsers/" + device);
             var davi = Wait(() => DAL.LoadWhere<Users>("idDevice=880077"), u => u != null);
             Assert.Equal("Davi do Equipamento", davi.name);
@@ -229,7 +214,7 @@ namespace iDSecure.Tests
             Wait(() => dev.List<Dev.Users>(), u => u.Any(x => x.id == userAtDevice));
             dev.Add(new Dev.Access_Logs { id = 51, time = new DateTime(2024, 7, 2, 9, 30, 0).ToUnix(), Event = 7, identifier_id = Rfid, user_id = userAtDevice, portal_id = 1, log_type_id = -1 });
 
-            using (var web = Client())
+            using (var web = DbFixture.Client())
                 web.UploadString(notification.Value + "dao", "{\"device_id\":8830,\"object_changes\":[{\"object\":\"access_logs\",\"type\":\"inserted\",\"values\":{\"id\":\"51\"}}]}");
             var log = Wait(() => DAL.LoadWhere<Logs>("idDevice=" + device + " AND idLogDevice=51"), l => l != null);
             Assert.Equal(s.user, log.idUser);
@@ -241,7 +226,7 @@ namespace iDSecure.Tests
         public void Action_EmergencyMode_NormalMode_ReachTheDevice()
         {
             long device = threaded.Value;
-            using (var web = Client())
+            using (var web = DbFixture.Client())
             {
                 var opened = JObject.Parse(web.DownloadString(util.Value + $"action/{device}/door/door=1/0"));
                 Assert.True((bool)opened["success"]);

@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.ServiceModel;
+using System.Text;
+using BrileDex.iDSecure;
 using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Time;
@@ -72,6 +76,30 @@ namespace iDSecure.Tests
         {
             var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); l.Start(); int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port; l.Stop();
             return port;
+        }
+
+        /// <summary>Os serviços num WebServiceHost em 127.0.0.1, numa porta livre, como LocalWebServer.StartEndPont os hospeda; devolve http://127.0.0.1:PORTA.</summary>
+        public static string Host(params MyPoint[] points)
+        {
+            string url = "http://127.0.0.1:" + FreePort();
+            foreach (var point in points)
+                point.Start(url, new WebHttpBinding(), null);
+            return url;
+        }
+
+        static readonly Lazy<string> token = new Lazy<string>(() => new ServerJWT().Login(new LoginRequest { username = "admin", password = "admin" }).accessToken);
+
+        /// <summary>O token do login do administrador (admin/admin).</summary>
+        public static string Token => token.Value;
+
+        /// <summary>Cliente com o token do administrador e o tipo do corpo (null: sem Content-Type).</summary>
+        public static WebClient Client(string contentType = "application/json")
+        {
+            var web = new WebClient { Encoding = Encoding.UTF8 };
+            web.Headers["Authorization"] = "Bearer " + Token;
+            if (contentType != null)
+                web.Headers["Content-Type"] = contentType;
+            return web;
         }
 
         static void SignUp()

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,28 +29,16 @@ namespace iDSecure.Tests
     [Collection("db")]
     public class IntegrationTests
     {
-        static readonly Lazy<string> server = new Lazy<string>(() =>
-        {
-            string url = "http://127.0.0.1:" + DbFixture.FreePort();
-            new MyPoint("/api/util", typeof(IUtilServices), typeof(UtilServices)).Start(url, new WebHttpBinding(), null);
-            new MyPoint("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)).Start(url, new WebHttpBinding(), null);
-            new MyPoint("/api/dguardintegration", typeof(IDGuardServices), typeof(BrileDex.Core.db.DGuard)).Start(url, new WebHttpBinding(), null);
-            new MyPoint("/online", typeof(Dev.IServerUser), typeof(ServerEnterprise)).Start(url, new WebHttpBinding(), null);
-            return url;
-        });
-
-        static readonly Lazy<string> token = new Lazy<string>(() => new ServerJWT().Login(new LoginRequest { username = "admin", password = "admin" }).accessToken);
+        static readonly Lazy<string> server = new Lazy<string>(() => DbFixture.Host(
+            new MyPoint("/api/util", typeof(IUtilServices), typeof(UtilServices)),
+            new MyPoint("/api/notification", typeof(Dev.INotification), typeof(NotifyServices)),
+            new MyPoint("/api/dguardintegration", typeof(IDGuardServices), typeof(BrileDex.Core.db.DGuard)),
+            new MyPoint("/online", typeof(Dev.IServerUser), typeof(ServerEnterprise))));
 
         static string Call(string path, object body = null)
         {
-            using (var web = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                web.Headers["Authorization"] = "Bearer " + token.Value;
-                if (body == null)
-                    return web.DownloadString(server.Value + path);
-                web.Headers["Content-Type"] = "application/json";
-                return web.UploadString(server.Value + path, JsonConvert.SerializeObject(body));
-            }
+            using (var web = DbFixture.Client(body == null ? null : "application/json"))
+                return body == null ? web.DownloadString(server.Value + path) : web.UploadString(server.Value + path, JsonConvert.SerializeObject(body));
         }
 
         static long NewDevice(int port, string serial, params DeviceRelays[] readers) => DAL.Save(new BrileDex.iDSecure.Access.Devices
@@ -100,10 +87,8 @@ namespace iDSecure.Tests
                 }
                 Assert.Equal("Central / Garagem", new BrileDex.Core.db.DGuard().GetServerAndCameraName(dguard.ServerGuid, 2));
                 Assert.Equal(dguard.ServerGuid, (string)JArray.Parse(Call("/api/dguardintegration/dguardServers"))[0]["guid"]);
-                using (var web = new WebClient())
+                using (var web = DbFixture.Client())
                 {
-                    web.Headers["Authorization"] = "Bearer " + token.Value;
-                    web.Headers["Content-Type"] = "application/json";
                     byte[] video = web.UploadData(server.Value + "/api/dguardintegration/dguardExport", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { idLog = log.id, timeBefore = 5, timeAfter = 5 })));
                     Assert.Equal(File.ReadAllBytes(Path.Combine(Config.IntegrationPath, log.id + "-dguard.mp4")), video);
                     Assert.Equal("video/mp4", web.ResponseHeaders["Content-Type"]);

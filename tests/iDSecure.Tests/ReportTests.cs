@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
 using BrileDex.Core.Resources;
@@ -30,14 +29,11 @@ namespace iDSecure.Tests
         /// <summary>Os serviços nos caminhos de LocalWebServer, numa porta livre, e o token do login do administrador.</summary>
         static readonly Lazy<HttpClient> api = new Lazy<HttpClient>(() =>
         {
-            int port = DbFixture.FreePort();
-            string url = $"http://127.0.0.1:{port}";
-            new MyPoint("/api/login", typeof(IServerJWT), typeof(ServerJWT)).Start(url, new WebHttpBinding(), null);
-            new MyPoint("/api/report", typeof(IReportServices), typeof(ReportServices)).Start(url, new WebHttpBinding(), null);
-            new MyPoint("/api/qrcode", typeof(IQRCodeServices), typeof(IQRCodeServices).Assembly.GetType("BrileDex.iDSecure.Access.QRCodeServices")).Start(url, new WebHttpBinding(), null);
+            string url = DbFixture.Host(
+                new MyPoint("/api/report", typeof(IReportServices), typeof(ReportServices)),
+                new MyPoint("/api/qrcode", typeof(IQRCodeServices), typeof(IQRCodeServices).Assembly.GetType("BrileDex.iDSecure.Access.QRCodeServices")));
             var client = new HttpClient { BaseAddress = new Uri(url) };
-            var login = client.PostAsync("/api/login/", Json("{\"username\":\"admin\",\"password\":\"admin\"}")).Result;
-            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + (string)JObject.Parse(login.Content.ReadAsStringAsync().Result)["accessToken"]);
+            client.DefaultRequestHeaders.Add("Authorization", "Bearer " + DbFixture.Token);
             return client;
         });
 
