@@ -28,8 +28,6 @@ namespace iDSecure.Tests
     [Collection("db")]
     public class AccessModuleTests
     {
-        const int Rfid = ('r' << 24) | ('f' << 16) | ('i' << 8);   // identifier_id de leitor de cartão, porta 0
-
         /// <summary>Área, departamento, regra no horário padrão (id 1, o dia todo) e usuário do departamento com cartão.</summary>
         class Scene
         {
@@ -106,7 +104,7 @@ namespace iDSecure.Tests
             request.KeepAlive = false;
             request.ContentType = "application/x-www-form-urlencoded";
             using (var body = new System.IO.StreamWriter(request.GetRequestStream()))
-                body.Write($"device_id=8820&identifier_id={Rfid}&portal_id=1&card_value={card}");
+                body.Write($"device_id=8820&identifier_id={AccessTests.Rfid}&portal_id=1&card_value={card}");
             using (var response = request.GetResponse())
             using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
                 return JObject.Parse(reader.ReadToEnd());
@@ -176,7 +174,7 @@ namespace iDSecure.Tests
             var device = AccessTests.DeviceSync(plain.Value);
             Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageFullSync(device).Run().Status);
             long userAtDevice = DAL.Load<Users>(s.user).idDevice.Value;
-            StandIn(8820).Add(new Dev.Access_Logs { id = 1, time = new DateTime(2024, 7, 1, 8, 0, 0).ToUnix(), Event = 7, identifier_id = Rfid, user_id = userAtDevice, portal_id = 1, log_type_id = -1 });
+            StandIn(8820).Add(new Dev.Access_Logs { id = 1, time = new DateTime(2024, 7, 1, 8, 0, 0).ToUnix(), Event = 7, identifier_id = AccessTests.Rfid, user_id = userAtDevice, portal_id = 1, log_type_id = -1 });
 
             Assert.Equal(DeviceMessageStatus.OK, new DeviceMessageGetLogs(device).Run().Status);
             var log = DAL.LoadWhere<Logs>("idDevice=" + device.id + " AND idLogDevice=1");
@@ -212,7 +210,7 @@ namespace iDSecure.Tests
             var dev = StandIn(8830);
             long userAtDevice = DAL.Load<Users>(s.user).idDevice.Value;
             Wait(() => dev.List<Dev.Users>(), u => u.Any(x => x.id == userAtDevice));
-            dev.Add(new Dev.Access_Logs { id = 51, time = new DateTime(2024, 7, 2, 9, 30, 0).ToUnix(), Event = 7, identifier_id = Rfid, user_id = userAtDevice, portal_id = 1, log_type_id = -1 });
+            dev.Add(new Dev.Access_Logs { id = 51, time = new DateTime(2024, 7, 2, 9, 30, 0).ToUnix(), Event = 7, identifier_id = AccessTests.Rfid, user_id = userAtDevice, portal_id = 1, log_type_id = -1 });
 
             using (var web = DbFixture.Client())
                 web.UploadString(notification.Value + "dao", "{\"device_id\":8830,\"object_changes\":[{\"object\":\"access_logs\",\"type\":\"inserted\",\"values\":{\"id\":\"51\"}}]}");

@@ -21,7 +21,7 @@ namespace iDSecure.Tests
     public class AccessTests
     {
         const int Port = 9;
-        const int Rfid = ('r' << 24) | ('f' << 16) | ('i' << 8);   // identifier_id de leitor de cartão, porta 0
+        internal const int Rfid = ('r' << 24) | ('f' << 16) | ('i' << 8);   // identifier_id de leitor de cartão, porta 0
 
         /// <summary>Cadastro como a interface grava: área, equipamento com leitor 1 na área, departamento, horário, regra e usuário.</summary>
         class Scene

@@ -248,7 +248,7 @@ namespace iDSecure.Tests
                 using (var web = new WebClient())
                 {
                     web.Headers["Content-Type"] = "application/x-www-form-urlencoded";
-                    string body = $"device_id=7113&identifier_id={('r' << 24) | ('f' << 16) | ('i' << 8)}&portal_id={portal}&card_value=6601";
+                    string body = $"device_id=7113&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value=6601";
                     return (int)JObject.Parse(web.UploadString(server.Value + "/online/user_card?session=s1", body))["result"]["event"];
                 }
             };
