@@ -19,7 +19,7 @@ namespace BrileDex.iDSecure
 		static int Main(string[] args)
 		{
 			// No Mono cada ponto WCF hospedado (~56) prende duas threads do pool à espera de conexões e pedidos; com o mínimo padrão (1 por núcleo) o pool cresce devagar e nada é atendido no primeiro minuto
-			ThreadPool.GetMinThreads(out int workers, out int io); ThreadPool.SetMinThreads(128, io);
+			ThreadPool.GetMinThreads(out _, out int io); ThreadPool.SetMinThreads(128, io);
 			DetectEXE();
 			Logger.Init(Path.Combine(Software.ExePath, "iDSecure.log"), Software.ServiceName);
 			License.Path = Path.Combine(Software.ExePath, "license.json");
