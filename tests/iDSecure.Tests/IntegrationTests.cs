@@ -235,29 +235,34 @@ namespace iDSecure.Tests
         [Fact]
         public void IsParkingFull_VehicleCardFillsAtEntryAndFreesAtExit()
         {
-            long parking = DAL.Save(new Parkings { name = "Subsolo", parkingSpotsQty = 1 }, 1);
+            long parking = DAL.Save(new Parkings { name = "Subsolo", parkingSpotsQty = 1, isAde = true, isAds = true }, 1);
             long company = DAL.Save(new Groups { name = "Transportadora", idType = 2 }, 1);
             long user = DAL.Save(new Users { name = "Vitor Veiculo", groups = new[] { company } }, 1);
             DAL.Save(new AccessRules { name = "Garagem", idType = 2, groups = new[] { company }, schedules = new long[] { 1 }, parkings = new[] { parking }, devices = new long[0] }, 1);
             DAL.Save(new Vehicles { idUser = user, idGroup = company, plate = "ABC1D23", brand = "Fiat", model = "Uno", color = "Prata", tag = "6601", tagStr = "6601" }, 1);
+            DAL.Save(new Vehicles { idGroup = company, plate = "FRO4T56", brand = "Ford", model = "Cargo", color = "Branco", tag = "6602", tagStr = "6602" }, 1);
             long device = NewDevice(9113, "7113", new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.In },
                 new DeviceRelays { reader = 2, relay = 2, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.Out });
             // leitor de cartão (identifier_id "rfi"): o portal_id é o leitor, 1 de entrada e 2 de saída
-            Func<int, int> card = portal =>
+            Func<int, int, int> card = (portal, tag) =>
             {
                 using (var web = new WebClient())
                 {
                     web.Headers["Content-Type"] = "application/x-www-form-urlencoded";
-                    string body = $"device_id=7113&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value=6601";
+                    string body = $"device_id=7113&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value={tag}";
                     return (int)JObject.Parse(web.UploadString(server.Value + "/online/user_card?session=s1", body))["result"]["event"];
                 }
             };
             try
             {
-                Assert.Equal(7, card(1));
+                Assert.Equal(7, card(1, 6601));
                 Assert.True(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
-                Assert.Equal(7, card(2));
+                Assert.Equal(6, card(1, 6601));   // anti dupla entrada
+                Assert.Equal(7, card(2, 6601));
                 Assert.False(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
+                Assert.Equal(6, card(2, 6601));   // anti dupla saída
+                Assert.Equal(7, card(1, 6602));   // veículo da empresa, sem pessoa: regra da empresa
+                Assert.True(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
             }
             finally { DbFixture.ReleaseDevice(device); }
         }

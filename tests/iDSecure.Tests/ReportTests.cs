@@ -18,6 +18,7 @@ using BrileDex.iDSecure.Tools;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Dev = BrileDex.iDAccess;
+using Groups = BrileDex.iDSecure.Access.Groups;
 using Users = BrileDex.iDSecure.db.Users;
 
 namespace iDSecure.Tests
@@ -31,6 +32,7 @@ namespace iDSecure.Tests
         {
             string url = DbFixture.Host(
                 new MyPoint("/api/report", typeof(IReportServices), typeof(ReportServices)),
+                new MyPoint("/api/time", typeof(ITimeServices), typeof(TimeServices)),
                 new MyPoint("/api/qrcode", typeof(IQRCodeServices), typeof(IQRCodeServices).Assembly.GetType("BrileDex.iDSecure.Access.QRCodeServices")));
             var client = new HttpClient { BaseAddress = new Uri(url) };
             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + DbFixture.Token);
@@ -85,7 +87,7 @@ namespace iDSecure.Tests
         {
             long area = DAL.Save(new Areas { name = "Sala de Reunião" }, 1);
             long visitor = NewUser("Vera Permanencia", idType: 1);
-            Access(visitor, DateTime.Now.AddMinutes(-30), area, "Sala de Reunião");
+            Access(visitor, DateTime.Now.AddSeconds(-5), area, "Sala de Reunião");
 
             var list = JObject.Parse(Text(Post("/api/report/logsStay/stay?draw=1", "{\"users\":[" + visitor + "]}")));
             var row = Assert.Single(list["data"]);
@@ -95,10 +97,12 @@ namespace iDSecure.Tests
         }
 
         [Fact]
-        public void WhereIs_EditedUser_FindsAccessStoredUnderItsEarlierRow()
+        public void WhereIsAndCurrentLocation_EditedUser_UseAccessStoredUnderItsEarlierRow()
         {
             long id = NewUser("Caio Antes");
-            Access(id, new DateTime(2024, 8, 1, 9, 30, 0), 1, "Área Padrão");
+            var time = DateTime.Now.AddSeconds(-1);
+            time = time.AddTicks(-(time.Ticks % TimeSpan.TicksPerSecond));
+            Access(id, time, 1, "Área Padrão");
             var user = DAL.Load<Users>(id);
             user.name = "Caio Depois";
             DAL.Save(user, 1);
@@ -108,7 +112,27 @@ namespace iDSecure.Tests
             var where = JObject.Parse(api.Value.GetStringAsync("/api/report/whereis/" + edited).Result);
             Assert.Equal("true", (string)where["success"]);
             Assert.Equal("Caio Depois", (string)where["user_name"]);
-            Assert.Equal("01/08/2024 09:30:00", (string)where["access_time"]);
+            Assert.Equal(time.ToString("dd/MM/yyyy HH:mm:ss"), (string)where["access_time"]);
+
+            // localização atual: só a linha atual, na área do acesso feito antes da edição
+            var list = JObject.Parse(Text(Post("/api/report/location/user_current_location?draw=1", "{}")));
+            var row = Assert.Single(list["data"], r => new[] { "Caio Antes", "Caio Depois" }.Contains((string)r["user_name"]));
+            Assert.Equal("Caio Depois", (string)row["user_name"]);
+            Assert.Equal("Área Padrão", (string)row["area_name"]);
+        }
+
+        [Fact]
+        public void AreaReport_WithVehicleRulePresent_ListsUserAllowedInArea()
+        {
+            long area = DAL.Save(new Areas { name = "Almoxarifado" }, 1);
+            long u = NewUser("Alice Almoxarife");
+            DAL.Save(new AccessRules { name = "Almoxarifado", idType = 1, users = new[] { u }, areas = new[] { area }, schedules = new long[] { 1 } }, 1);
+            long parking = DAL.Save(new Parkings { name = "Pátio", parkingSpotsQty = 1 }, 1);
+            long company = DAL.Save(new Groups { name = "Transportes Pátio", idType = 2 }, 1);
+            DAL.Save(new AccessRules { name = "Pátio", idType = 2, groups = new[] { company }, schedules = new long[] { 1 }, parkings = new[] { parking }, devices = new long[0] }, 1);
+
+            var list = JObject.Parse(Text(Post("/api/report/areas/user_per_area?draw=1", "{\"areas\":[" + area + "],\"users\":[" + u + "]}")));
+            Assert.Equal("Alice Almoxarife", (string)Assert.Single(list["data"])["name"]);
         }
 
         [Fact]
@@ -122,6 +146,7 @@ namespace iDSecure.Tests
             DAL.Save(new UserShifts { idUser = u, idShift = shift, startDate = day.AddDays(-7), endDate = day.AddDays(7), noCycleType = 0, cycleType = 1, withCycleType = 1 }, 1);
             Access(u, day.AddHours(8).AddMinutes(20));
             Access(u, day.AddHours(17).AddMinutes(30));
+            Access(u, day.AddDays(1).AddHours(7).AddMinutes(50));   // dia seguinte, fora dos períodos pedidos
             string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
             Assert.Equal("OK", new TimeServices().Calculate(new CalcParameters { idUser = u, initialDate = d, finalDate = d }));
 
@@ -142,9 +167,15 @@ namespace iDSecure.Tests
             Assert.Matches(@"04/09/2024|09/04/2024|2024-09-04", text);
             Assert.DoesNotMatch(@"\?\w+\?", text);
 
-            var empty = Post($"/api/report/pdf/attdaysperweek?initialDate=2024-10-04&finalDate=2024-10-04&idUser={u}", "{}");
-            Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);   // período sem dias apurados
-            Assert.Equal("Não há registros na tabela", Text(empty));
+            var records = JObject.Parse(api.Value.GetStringAsync($"/api/time/dayrecords?draw=1&initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}").Result);
+            Assert.Equal(2, records["data"].Count());   // as marcações do dia 04, sem a do dia 05
+
+            foreach (string type in new[] { "attdaysperweek", "attdaystotal", "dayrecords" })
+            {
+                var empty = Post($"/api/report/pdf/{type}?initialDate=2024-10-04&finalDate=2024-10-04&idUser={u}", "{}");
+                Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);   // período sem dias apurados
+                Assert.Equal("Não há registros na tabela", Text(empty));
+            }
         }
 
         [Fact]

@@ -39,7 +39,6 @@ namespace BrileDex.iDSecure.Time
             DateTime initialDate = Util.GetDate(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["initialDate"], DateTime.Now.AddMonths(-1));
             DateTime finalDate = Util.GetDate(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["finalDate"], DateTime.Now);
             bool showdeleted = Util.GetBool(WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["showdeleted"]);
-            finalDate = finalDate.AddDays(1);
             headers = new string[] { Localization.Translate("id"), Localization.Translate("RegType"), Localization.Translate("DateTime"), Localization.Translate("UserId"), Localization.Translate("name"), 
                         Localization.Translate("dtFrom"), Localization.Translate("dtTo"), Localization.Translate("Reason"), Localization.Translate("Equipment"), Localization.Translate("EventType"), Localization.Translate("LogTypeName") };
 

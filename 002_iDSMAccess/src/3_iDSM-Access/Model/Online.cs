@@ -293,22 +293,24 @@ namespace BrileDex.iDSecure.Access
             if (identification.panic)
                 log.idCause = (int)AlarmCauseEnum.PanicFinger;
 
+            // Veículo no leitor de um estacionamento: o de uma empresa, sem pessoa, é decidido só pelas suas regras
+            var vehicle = identification.idVehicle > 0 && relay?.idParking > 0 ? DAL.Load<Vehicles>(identification.idVehicle) : null;
             var user = identification.idUser > 0 ? DAL.Load<Users>(identification.idUser) : null;
             log.loadUserTime = (int)watch.ElapsedMilliseconds;
-            if (user == null || user.deleted)
+            if (user == null ? vehicle == null : user.deleted)
                 return Deny(log, AccessLogEvent.NotIdentified, Core.Resources.Localization.Translate("NotIdentified", device.language));
 
-            log.idUser = user.id.Value;
-            log.userName = user.name;
+            log.idUser = user?.id ?? 0;
+            log.userName = user?.name;
 
-            if (user.blackList)
+            if (user?.blackList == true)
             {
                 log.idCause = 10; // lista negra, como nos logs recebidos dos equipamentos
                 return Deny(log, AccessLogEvent.AccessDenied, "Lista negra");
             }
 
             // Anti dupla entrada: o usuário já está na área
-            if (area != null && area.ade > 0)
+            if (user != null && area != null && area.ade > 0)
             {
                 user.LoadLastLogAndArea();
                 if (user.idArea == area.id)
@@ -319,12 +321,20 @@ namespace BrileDex.iDSecure.Access
             string info = "";
             var sbAccessInfo = new StringBuilder();
             bool authorized;
-            if (identification.idVehicle > 0 && relay?.idParking > 0)
+            if (vehicle != null)
             {
                 log.isVehicle = true;
                 log.idVehicle = identification.idVehicle;
                 log.idParking = relay.idParking.Value;
-                authorized = user.CanAccessByVehicle(device.id.Value, identification.idVehicle, relay.idParking.Value, ref nRegra, ref info, watch, log);
+                if (relay.vehicleInOut == (int)sdk_BrileDex.SDK.Auxiliar.API.ParkingEventType.Out)
+                    authorized = user != null ? user.CanLeaveByVehicle(device.id.Value, identification.idVehicle, relay.idParking.Value, ref info) : vehicle.CanLeave(device.id.Value, relay.idParking.Value, ref info);
+                else
+                {
+                    // Regras do veículo e da sua empresa; o veículo de uma pessoa passa ainda pelas verificações dela, que aceitam a regra achada (nRegra)
+                    authorized = vehicle.CanAccess(device.id.Value, relay.idParking.Value, ref nRegra, ref info, out _);
+                    if (user != null)
+                        authorized = user.CanAccessByVehicle(device.id.Value, identification.idVehicle, relay.idParking.Value, ref nRegra, ref info, watch, log);
+                }
             }
             else
             {
@@ -352,13 +362,13 @@ namespace BrileDex.iDSecure.Access
             // Veículo: evento no estacionamento e a vaga ocupada (leitor de entrada) ou liberada (leitor de saída)
             if (log.isVehicle)
             {
-                var ev = DAL.Load<VehicleParkingEvs>(VehicleParkingEvs.CreateNewEvent(log, DAL.Load<Devices>(device.id.Value), user, DAL.Load<Vehicles>(identification.idVehicle)));
+                var ev = DAL.Load<VehicleParkingEvs>(VehicleParkingEvs.CreateNewEvent(log, DAL.Load<Devices>(device.id.Value), user, vehicle));
                 VehicleLocation.UpdateDatabase(new VehicleLocation { idParking = ev.idParking, idVehicle = ev.idVehicle, idUser = ev.idUser, idGroup = ev.idGroup, idVehicleParkingEv = ev.id }, relay.vehicleInOut, false);
             }
 
             // Na catraca o log aguarda o giro: NotifyServices.CheckCatraEvent confirma a passagem ou registra a desistência
             log.@event = (int)(isCatraca ? AccessLogEvent.AccessPending : AccessLogEvent.AccessGranted);
-            return Result(AccessLogEvent.AccessGranted, user.name);
+            return Result(AccessLogEvent.AccessGranted, user?.name ?? vehicle.plate);
         }
 
         private static bool IsType(Identification identification, enIdentificationType type)

@@ -44,13 +44,13 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             if (idType == -1)
             {
-                userQuery = DAL.List<Users>().ToList();
-                wherex = "WHERE u.idType < 3 AND a.name IS NOT NULL and l.event = 7 ";
+                userQuery = DAL.List<Users>("deleted = 0").ToList();
+                wherex = "WHERE u.deleted = 0 AND u.idType < 3 AND a.name IS NOT NULL and l.event = 7 ";
             }
             else
             {
-                userQuery = DAL.List<Users>("idType = " + idType.ToString()).ToList();
-                wherex = string.Format("WHERE u.idType = {0} AND a.name IS NOT NULL and l.event = 7 ", idType);
+                userQuery = DAL.List<Users>("deleted = 0 AND idType = " + idType.ToString()).ToList();
+                wherex = string.Format("WHERE u.deleted = 0 AND u.idType = {0} AND a.name IS NOT NULL and l.event = 7 ", idType);
             }
 
             var hours = string.Empty;
@@ -100,7 +100,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 sql = "SELECT user_name, max(time) as time, area_name, area_externa, user_id, user_type_id FROM (SELECT u.name AS user_name, max(l.time) AS time, a.name AS area_name, a.externa AS area_externa, u.id AS user_id, u.idType AS user_type_id  ";
             }
 
-            var sql2 = " FROM Users u LEFT OUTER JOIN Logs l ON l.idUser = u.id " + hours + " LEFT OUTER JOIN Areas a ON l.idArea = a.id " + wherex + " GROUP BY user_name, a.id  ORDER BY time desc) AS T group by user_name";
+            var sql2 = " FROM Users u LEFT OUTER JOIN Logs l ON l.idUser IN (SELECT id FROM Users WHERE id = u.id OR idDevice = u.idDevice) " + hours + " LEFT OUTER JOIN Areas a ON l.idArea = a.id " + wherex + " GROUP BY user_name, a.id  ORDER BY time desc) AS T group by user_name";
 
             if (string.IsNullOrEmpty(order))
             {

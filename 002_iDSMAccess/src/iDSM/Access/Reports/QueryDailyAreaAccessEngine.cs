@@ -128,7 +128,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 // ignoradas visto que não permitem acesso.
                 foreach (var areaId in parameters.areas)
                 {
-                    var accessRulesOAreaSolicitada = allAccessRules.Where(a => a.areas.ToList().Contains(areaId));
+                    var accessRulesOAreaSolicitada = allAccessRules.Where(a => a.areas != null && a.areas.ToList().Contains(areaId));
                     allAccessRulesSelectedAreas.AddRange(accessRulesOAreaSolicitada);
                 }
                 allAccessRulesSelectedAreas = allAccessRulesSelectedAreas.Distinct().ToList();

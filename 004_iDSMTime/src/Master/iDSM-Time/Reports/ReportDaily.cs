@@ -101,6 +101,8 @@ public class ReportDaily : BrileDex.iDSecure.Tools.PDFbase
 
     protected override void EndDataBlock(bool lEndCall, string type = "")
     {
+        if (Dados == null)
+            throw new db.DALException("Não há registros na tabela");
         int[]  ColAligment = new int[] { Element.ALIGN_CENTER, Element.ALIGN_CENTER, Element.ALIGN_LEFT, Element.ALIGN_CENTER };
         float Height = document.PageSize.Height - 60f;
 

@@ -184,6 +184,8 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
     protected override void EndDataBlock(bool lEndCall, string type = "")
     {
+        if (Dados == null)
+            throw new DALException("Não há registros na tabela");
         float Height = document.PageSize.Width - 60f;
 
 

@@ -564,7 +564,7 @@ where uar.idUser = {user.id}{condition} and (uar.isEscort = 0 or uar.isEscort is
             var parking = DAL.Load<Parkings>(parkingTo);
 
             // Se controle ADE e veículo já está no estacionamento
-            if (parking.isAde && DAL.Exist<VehicleLocation>($" SELECT vl.id FROM vehiclelocation vl WHERE vl.idParking = {parkingTo} AND vl.idVehicle = {vehicleID}"))
+            if (parking.isAde && DAL.Exist<VehicleLocation>($"SELECT vl.id FROM vehiclelocation vl WHERE vl.idParking = {parkingTo} AND vl.idVehicle = {vehicleID}"))
                 return false;
 
             if (user.dateLimit.HasValue && user.dateLimit < DateTime.Now)
@@ -685,7 +685,7 @@ where uar.idUser = {user.id}{condition} and (uar.isEscort = 0 or uar.isEscort is
             // Se veiculo está no estacionamento é liberado
             if (parking.isAds)
             {
-                bool isInLocation = DAL.Exist<VehicleLocation>($" SELECT vl.id FROM vehiclelocation vl WHERE vl.idParking = {parkingTo} AND vl.idVehicle = {vehicleID}");
+                bool isInLocation = DAL.Exist<VehicleLocation>($"SELECT vl.id FROM vehiclelocation vl WHERE vl.idParking = {parkingTo} AND vl.idVehicle = {vehicleID}");
                 if (isInLocation)
                 {
                     info = "Veículo liberado para saída.";
