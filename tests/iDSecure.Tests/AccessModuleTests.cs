@@ -96,15 +96,17 @@ namespace iDSecure.Tests
             return value;
         }
 
-        // O equipamento em modo online pede a identificação do cartão lido (formulário, uma conexão por pedido)
-        static JObject UserCard(long card)
+        static JObject UserCard(long card) => UserCard(online.Value, 8820, 1, card);
+
+        // O equipamento em modo online pede a identificação do cartão lido (formulário, uma conexão por pedido); portal_id é o leitor
+        internal static JObject UserCard(string online, long device, int portal, long card)
         {
-            var request = (HttpWebRequest)WebRequest.Create(online.Value + "user_card?session=s1");
+            var request = (HttpWebRequest)WebRequest.Create(online + "user_card?session=s1");
             request.Method = "POST";
             request.KeepAlive = false;
             request.ContentType = "application/x-www-form-urlencoded";
             using (var body = new System.IO.StreamWriter(request.GetRequestStream()))
-                body.Write($"device_id=8820&identifier_id={AccessTests.Rfid}&portal_id=1&card_value={card}");
+                body.Write($"device_id={device}&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value={card}");
             using (var response = request.GetResponse())
             using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
                 return JObject.Parse(reader.ReadToEnd());

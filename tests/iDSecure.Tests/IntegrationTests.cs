@@ -244,15 +244,7 @@ namespace iDSecure.Tests
             long device = NewDevice(9113, "7113", new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.In },
                 new DeviceRelays { reader = 2, relay = 2, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.Out });
             // leitor de cartão (identifier_id "rfi"): o portal_id é o leitor, 1 de entrada e 2 de saída
-            Func<int, int, int> card = (portal, tag) =>
-            {
-                using (var web = new WebClient())
-                {
-                    web.Headers["Content-Type"] = "application/x-www-form-urlencoded";
-                    string body = $"device_id=7113&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value={tag}";
-                    return (int)JObject.Parse(web.UploadString(server.Value + "/online/user_card?session=s1", body))["result"]["event"];
-                }
-            };
+            Func<int, int, int> card = (portal, tag) => (int)AccessModuleTests.UserCard(server.Value + "/online/", 7113, portal, tag)["result"]["event"];
             try
             {
                 Assert.Equal(7, card(1, 6601));
