@@ -95,11 +95,22 @@ namespace iDSecure.Tests
         /// <summary>Cliente com o token do administrador e o tipo do corpo (null: sem Content-Type).</summary>
         public static WebClient Client(string contentType = "application/json")
         {
-            var web = new WebClient { Encoding = Encoding.UTF8 };
+            var web = new NewConnection { Encoding = Encoding.UTF8 };
             web.Headers["Authorization"] = "Bearer " + Token;
             if (contentType != null)
                 web.Headers["Content-Type"] = contentType;
             return web;
+        }
+
+        // Uma conexão por pedido: o HttpListener do Mono fecha a conexão ociosa após 15 s, e o pedido que a reusa nesse instante recebe ReceiveFailure
+        class NewConnection : WebClient
+        {
+            protected override WebRequest GetWebRequest(Uri address)
+            {
+                var request = (HttpWebRequest)base.GetWebRequest(address);
+                request.KeepAlive = false;
+                return request;
+            }
         }
 
         static void SignUp()

@@ -82,6 +82,7 @@ namespace iDSecure.Tests
         public HttpResponseMessage Send(HttpMethod method, string path, string json = null, string token = "")
         {
             var request = new HttpRequestMessage(method, Url + path);
+            request.Headers.ConnectionClose = true;   // uma conexão por pedido (o HttpListener do Mono fecha a ociosa após 15 s)
             if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             if (token != null) request.Headers.Add("Authorization", "Bearer " + (token == "" ? Token : token));
             return http.SendAsync(request).Result;
