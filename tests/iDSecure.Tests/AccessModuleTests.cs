@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Threading;
 using BrileDex.iDSecure;
@@ -101,15 +100,11 @@ namespace iDSecure.Tests
         // O equipamento em modo online pede a identificação do cartão lido (formulário, uma conexão por pedido); portal_id é o leitor
         internal static JObject UserCard(string online, long device, int portal, long card)
         {
-            var request = (HttpWebRequest)WebRequest.Create(online + "user_card?session=s1");
-            request.Method = "POST";
-            request.KeepAlive = false;
-            request.ContentType = "application/x-www-form-urlencoded";
-            using (var body = new System.IO.StreamWriter(request.GetRequestStream()))
-                body.Write($"device_id={device}&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value={card}");
-            using (var response = request.GetResponse())
-            using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
-                return JObject.Parse(reader.ReadToEnd());
+            using (var web = new DbFixture.NewConnection { Encoding = System.Text.Encoding.UTF8 })
+            {
+                web.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+                return JObject.Parse(web.UploadString(online + "user_card?session=s1", $"device_id={device}&identifier_id={AccessTests.Rfid}&portal_id={portal}&card_value={card}"));
+            }
         }
 
         [Fact]

@@ -103,7 +103,7 @@ namespace iDSecure.Tests
         }
 
         // Uma conexão por pedido: o HttpListener do Mono fecha a conexão ociosa após 15 s, e o pedido que a reusa nesse instante recebe ReceiveFailure
-        class NewConnection : WebClient
+        internal class NewConnection : WebClient
         {
             protected override WebRequest GetWebRequest(Uri address)
             {

@@ -102,7 +102,7 @@ namespace iDSecure.Tests
         {
             long device = NewDevice(9112, "7112");
             var enroll = Task.Run(() => JObject.Parse(Call($"/api/util/remoteEnrollSync/{device}/face/Olhe/0/1")));
-            using (var web = new WebClient())
+            using (var web = new DbFixture.NewConnection())
                 for (int i = 0; i < 100 && !enroll.IsCompleted; i++)
                 {
                     web.Headers["Content-Type"] = "application/json";
