@@ -113,6 +113,15 @@ namespace iDSecure.Tests
             }
         }
 
+        /// <summary>O texto do PDF (pdftotext -layout), gravado em Dir com o nome dado.</summary>
+        public static string PdfText(byte[] pdf, string name)
+        {
+            string file = Path.Combine(Dir, name);
+            File.WriteAllBytes(file, pdf);
+            var psi = new System.Diagnostics.ProcessStartInfo("pdftotext", $"-layout \"{file}\" -") { RedirectStandardOutput = true, UseShellExecute = false };
+            using (var p = System.Diagnostics.Process.Start(psi)) { string text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); return text; }
+        }
+
         static void SignUp()
         {
             License.Path = (string)AppDomain.CurrentDomain.GetData("path");

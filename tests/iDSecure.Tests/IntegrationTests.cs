@@ -238,7 +238,7 @@ namespace iDSecure.Tests
             long parking = DAL.Save(new Parkings { name = "Subsolo", parkingSpotsQty = 1, isAde = true, isAds = true }, 1);
             long company = DAL.Save(new Groups { name = "Transportadora", idType = 2 }, 1);
             long user = DAL.Save(new Users { name = "Vitor Veiculo", groups = new[] { company } }, 1);
-            DAL.Save(new AccessRules { name = "Garagem", idType = 2, groups = new[] { company }, schedules = new long[] { 1 }, parkings = new[] { parking }, devices = new long[0] }, 1);
+            long rule = DAL.Save(new AccessRules { name = "Garagem", idType = 2, groups = new[] { company }, schedules = new long[] { 1 }, parkings = new[] { parking }, devices = new long[0] }, 1);
             DAL.Save(new Vehicles { idUser = user, idGroup = company, plate = "ABC1D23", brand = "Fiat", model = "Uno", color = "Prata", tag = "6601", tagStr = "6601" }, 1);
             DAL.Save(new Vehicles { idGroup = company, plate = "FRO4T56", brand = "Ford", model = "Cargo", color = "Branco", tag = "6602", tagStr = "6602" }, 1);
             long device = NewDevice(9113, "7113", new DeviceRelays { reader = 1, relay = 1, idAreaFrom = 1, idAreaTo = 1, idParking = parking, vehicleInOut = (int)ParkingEventType.In },
@@ -255,6 +255,9 @@ namespace iDSecure.Tests
                 Assert.Equal(6, card(2, 6601));   // anti dupla saída
                 Assert.Equal(7, card(1, 6602));   // veículo da empresa, sem pessoa: regra da empresa
                 Assert.True(JsonConvert.DeserializeObject<bool>(Call("/api/util/isParkingFull/" + parking)));
+                // regra da empresa fora do horário: o veículo da pessoa também é recusado
+                DAL.ExecuteNonQuery("UPDATE SchedulAccessRules SET idSchedul = " + DAL.Save(new Scheduls { name = "Garagem fechada" }, 1) + " WHERE idAccessRule = " + rule);
+                Assert.Equal(6, card(1, 6601));
             }
             finally { DbFixture.ReleaseDevice(device); }
         }

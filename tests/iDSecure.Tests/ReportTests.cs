@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -97,12 +96,15 @@ namespace iDSecure.Tests
         }
 
         [Fact]
-        public void WhereIsAndCurrentLocation_EditedUser_UseAccessStoredUnderItsEarlierRow()
+        public void WhereIsLocationAndCompany_EditedUser_UseAccessStoredUnderItsEarlierRow()
         {
-            long id = NewUser("Caio Antes");
+            long company = DAL.Save(new Groups { name = "Empresa do Caio", idType = 2 }, 1);
+            long other = NewUser("Zeca Pagina");
+            long id = DAL.Save(new Users { name = "Caio Antes", groups = new[] { company } }, 1);
             var time = DateTime.Now.AddSeconds(-1);
             time = time.AddTicks(-(time.Ticks % TimeSpan.TicksPerSecond));
             Access(id, time, 1, "Área Padrão");
+            Access(other, time, 1, "Área Padrão");
             var user = DAL.Load<Users>(id);
             user.name = "Caio Depois";
             DAL.Save(user, 1);
@@ -119,6 +121,18 @@ namespace iDSecure.Tests
             var row = Assert.Single(list["data"], r => new[] { "Caio Antes", "Caio Depois" }.Contains((string)r["user_name"]));
             Assert.Equal("Caio Depois", (string)row["user_name"]);
             Assert.Equal("Área Padrão", (string)row["area_name"]);
+
+            // páginas de uma pessoa (ordem dos ids, nomes na ordem inversa): cada uma na área do seu acesso
+            var pages = new[] { 0, 1 }.Select(start => Assert.Single(JObject.Parse(Text(Post($"/api/report/location/user_current_location?draw=1&start={start}&length=1", "{\"users\":[" + other + "," + edited + "]}")))["data"])).ToArray();
+            Assert.Equal(new[] { "Caio Depois", "Zeca Pagina" }, pages.Select(r => (string)r["user_name"]).OrderBy(n => n));
+            Assert.All(pages, r => Assert.Equal("Área Padrão", (string)r["area_name"]));
+
+            // empresa: a pessoa editada contada uma vez e listada pela linha atual
+            string companyFilter = "{\"groups\":[" + company + "],\"userTypes\":[]}";
+            Assert.Equal(1, (int)Assert.Single(JObject.Parse(Text(Post("/api/report/company/company?draw=1", companyFilter)))["data"])["number_of_users"]);
+            var person = Assert.Single(JObject.Parse(Text(Post("/api/report/company_details/company_details?draw=1", companyFilter)))["data"]);
+            Assert.Equal(edited, (long)person["user_id"]);
+            Assert.Equal("Caio Depois", (string)person["user_name"]);
         }
 
         [Fact]
@@ -152,11 +166,7 @@ namespace iDSecure.Tests
 
             var pdf = Post($"/api/report/pdf/attdays?initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}", "{}");
             Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);
-            string file = Path.Combine(DbFixture.Dir, "attdays.pdf");
-            File.WriteAllBytes(file, pdf.Content.ReadAsByteArrayAsync().Result);
-            var psi = new ProcessStartInfo("pdftotext", $"-layout \"{file}\" -") { RedirectStandardOutput = true, UseShellExecute = false };
-            string text;
-            using (var p = Process.Start(psi)) { text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
+            string text = DbFixture.PdfText(pdf.Content.ReadAsByteArrayAsync().Result, "attdays.pdf");
             Assert.Contains("Davi Espelho", text);
             Assert.Contains("08:20", text);
             Assert.Contains("17:30", text);
@@ -166,6 +176,9 @@ namespace iDSecure.Tests
             // data do dia no formato traduzido (DateTimeFormat) e nenhum texto sem tradução (?chave?)
             Assert.Matches(@"04/09/2024|09/04/2024|2024-09-04", text);
             Assert.DoesNotMatch(@"\?\w+\?", text);
+            // marcações detalhadas: a coluna Data/Hora traz a hora na mesma linha
+            var detailed = Post($"/api/report/pdf/attlogsdetailed?initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}", "{}");
+            Assert.Matches(@"(04/09/2024|09/04/2024|2024-09-04) 17:30:00", DbFixture.PdfText(detailed.Content.ReadAsByteArrayAsync().Result, "attlogsdetailed.pdf"));
 
             var records = JObject.Parse(api.Value.GetStringAsync($"/api/time/dayrecords?draw=1&initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}").Result);
             Assert.Equal(2, records["data"].Count());   // as marcações do dia 04, sem a do dia 05

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -148,11 +147,7 @@ FROM AttDays a LEFT JOIN Users u ON u.id = a.idUser LEFT JOIN UserGroups ug ON u
 WHERE a.idUser = @value1 GROUP BY a.idUser, a.date", u);
             byte[] pdf = AttDaysList.GetReport(tb, "Operador Teste");
 
-            string file = Path.Combine(DbFixture.Dir, "espelho.pdf");
-            File.WriteAllBytes(file, pdf);
-            var psi = new ProcessStartInfo("pdftotext", $"-layout \"{file}\" -") { RedirectStandardOutput = true, UseShellExecute = false };
-            string text;
-            using (var p = Process.Start(psi)) { text = p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+            string text = DbFixture.PdfText(pdf, "espelho.pdf");
             Assert.Contains("Carla Relatorio", text);
             Assert.Contains("08:20", text);
             Assert.Contains("17:30", text);

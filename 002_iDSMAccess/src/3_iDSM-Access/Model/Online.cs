@@ -332,7 +332,7 @@ namespace BrileDex.iDSecure.Access
                 {
                     // Regras do veículo e da sua empresa; o veículo de uma pessoa passa ainda pelas verificações dela, que aceitam a regra achada (nRegra)
                     authorized = vehicle.CanAccess(device.id.Value, relay.idParking.Value, ref nRegra, ref info, out _);
-                    if (user != null)
+                    if (authorized && user != null)
                         authorized = user.CanAccessByVehicle(device.id.Value, identification.idVehicle, relay.idParking.Value, ref nRegra, ref info, watch, log);
                 }
             }

@@ -114,7 +114,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             var list = userQuery.Select(u => new ReportUsersLocation(u)).ToList();
 
-            var recordedFilteredList = DAL.List<ReportUsersLocation>(sql + sql2, order, limit, offset);
+            var recordedFilteredList = DAL.List<ReportUsersLocation>(sql + sql2, order);
 
             for (int i = 0; i < recordedFilteredList.Count; i++)
             {

@@ -92,7 +92,7 @@ namespace BrileDex.iDSecure.Time
         {
             table = new PdfPTable(qtdeColunas);
             table.WidthPercentage = 100;
-            table.SetWidths(new float[] { 10, 5, 10, 5, 10});
+            table.SetWidths(new float[] { 10, 5, 10, 10, 10});
         }
     }
 }

@@ -51,18 +51,21 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             var orderDirection = string.Equals(orderdir, "desc", StringComparison.OrdinalIgnoreCase) ? "desc" : "asc";
 
             string Q = @"select * from (
-                            select distinct l.iduser user_id, u.idType user_type_id, g.name company_name, g.id company_id, u.name user_name
+                            select distinct u.id user_id, u.idType user_type_id, g.name company_name, g.id company_id, u.name user_name
                             , case u.idType 
 	                        when 0 then '" + Localization.Translate("Person") + @"'
 	                        else '" + Localization.Translate("Visitor") + @"'
                             end user_type  
                             , a.externa
                             from
-                            ( select iduser, max(time) time
-                            from logs where event = 7 and time > @value1 group by iduser
-                            ) b inner join logs l on b.idUser = l.idUser and l.time = b.time
+                            ( select c.id iduser, max(l.time) time
+                            from logs l inner join users o on o.id = l.idUser
+                            inner join users c on c.idDevice = o.idDevice and c.deleted = 0
+                            where l.event = 7 and l.time > @value1 group by c.id
+                            ) b inner join users u on u.id = b.idUser
+                            inner join users o on o.idDevice = u.idDevice
+                            inner join logs l on l.idUser = o.id and l.time = b.time
                             inner join areas a on a.id = l.idarea 
-                            inner join users u on u.id = l.idUser
                             inner join usergroups ug on ug.iduser = u.id
                             inner join groups g on g.id = ug.idGroup and g.idtype = 2
                             where l.event = 7 and l.time > @value1

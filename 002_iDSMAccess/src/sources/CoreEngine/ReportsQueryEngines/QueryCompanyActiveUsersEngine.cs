@@ -61,7 +61,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                             FROM logs WHERE event = 7 AND time > {strCustomDay} GROUP BY iduser
                             ) b INNER JOIN logs l ON b.idUser = l.idUser AND l.time = b.time
                             INNER JOIN areas a ON a.id = l.idarea 
-                            INNER JOIN users u ON u.id = l.idUser
+                            INNER JOIN users o ON o.id = l.idUser
+                            INNER JOIN users u ON u.idDevice = o.idDevice AND u.deleted = 0
                             INNER JOIN usergroups ug ON ug.iduser = u.id
                             INNER JOIN groups g ON g.id = ug.idGroup AND g.idtype = 2
                             WHERE l.event = 7 AND l.time > {strCustomDay} AND a.externa = 0");
