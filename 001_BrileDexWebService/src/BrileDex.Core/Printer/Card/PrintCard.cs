@@ -90,7 +90,6 @@ namespace BrileDex.Core.Printer.Card
                         dxp01sdk.Util.DisplayPrintTicket(validatedResult.ValidatedPrintTicket);
 
                     //fila
-                    pQueue.AddJob("Card", validatedResult.ValidatedPrintTicket);
                     pQueue.Commit();
                 }
             }
