@@ -60,7 +60,11 @@ namespace BrileDex.Core.Resources
             {
                 ResourceManager resourceManager = new ResourceManager("BrileDex.Core.Resources.server", Assembly.GetExecutingAssembly());
 
-                return resourceManager.GetString(key.ToLower(), System.Globalization.CultureInfo.GetCultureInfo(language));
+                String translated = resourceManager.GetString(key.ToLower(), System.Globalization.CultureInfo.GetCultureInfo(language));
+                if (translated != null)
+                    return translated;
+                Logger.AddLog("Falta tradução: " + key);
+                return "?" + key + "?";
             }
             catch (Exception)
             {
