@@ -86,7 +86,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             if (!String.IsNullOrEmpty(this.searchValue))
             {
-                var value = searchValue.ToLower().Replace("'", "''");
+                var value = (DAL.IsMySql ? searchValue.Replace("\\", "\\\\") : searchValue).ToLower().Replace("'", "''");
                 sql_from += String.Format(" AND (LOWER(u.name) LIKE '%{0}%' OR u.registration LIKE '%{0}%' OR u.rg LIKE '%{0}%' OR u.cpf LIKE '%{0}%')", value);
             }
 

@@ -141,6 +141,10 @@ namespace BrileDex.iDSecure.db
             else
             {
                 var search = value.Replace("'", "''");
+                if (DAL.IsMySql)
+                {
+                    search = search.Replace("\\", "\\\\");
+                }
                 where = $"({nameof(Tabela)} like '%" + search + "%' OR " +
                         $"{nameof(oldValue)} like '%" + search + "%' OR " +
                         $"{nameof(newValue)} like '%" + search + "%')";
@@ -320,13 +324,13 @@ namespace BrileDex.iDSecure.db
 
                         if (ShouldShowColumn(columnName, tableSpecifics, value, comparisonValue))
                         {
-                            exhibitionString += $"<b>{Localization.Translate(columnName)}</b>: {GetValue(tableSpecifics.valueTranslater, columnName, value)}{(col.Ordinal + 1 < data.Table.Columns.Count ? $"<br> " : "")}";
+                            exhibitionString += $"<b>{Localization.Translate(columnName)}</b>: {GetValue(tableSpecifics.valueTranslater, columnName, value).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")}{(col.Ordinal + 1 < data.Table.Columns.Count ? $"<br> " : "")}";
                         }
                     }
                     //Operações como o insert, em que só um datarow é enviado. Neste caso atualiza o exhibitionString da seguinte forma
                     else if (ShouldShowColumn(columnName, tableSpecifics, value))
                     {
-                        exhibitionString += $"<b>{Localization.Translate(columnName)}</b>: {GetValue(tableSpecifics.valueTranslater, columnName, value)}{(col.Ordinal + 1 < data.Table.Columns.Count ? $"<br>" : "")}";
+                        exhibitionString += $"<b>{Localization.Translate(columnName)}</b>: {GetValue(tableSpecifics.valueTranslater, columnName, value).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")}{(col.Ordinal + 1 < data.Table.Columns.Count ? $"<br>" : "")}";
                     }
 
                     activePosition++;

@@ -91,7 +91,7 @@ namespace BrileDex.iDSecure.db
                 GetFilter(ForbiddenOrAllwoedResources, value, ref filterRequired);
                 GetFilter(Required, value, ref filterTypeField);
 
-                where = $"Label LIKE '%{value.Replace("'", "''")}%' ";
+                where = $"Label LIKE '%{(DAL.IsMySql ? value.Replace("\\", "\\\\") : value).Replace("'", "''")}%' ";
 
                 if (!String.IsNullOrEmpty(filterRequired))
                 {

@@ -74,7 +74,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             {
                 filter += filter.Length > 0 ? " AND " : "";
 
-                var search = searchValue.Replace("'", "''");
+                var search = (DAL.IsMySql ? searchValue.Replace("\\", "\\\\") : searchValue).Replace("'", "''");
                 filter += " (d.name LIKE '%" + search + "%' OR u.name LIKE '%" + search + "%')";
             }
             if (parameters.start != null)
