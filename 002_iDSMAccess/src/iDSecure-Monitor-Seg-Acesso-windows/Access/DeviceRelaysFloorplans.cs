@@ -84,7 +84,7 @@ namespace BrileDex.iDSecure.Access
                 sql += " WHERE " + where;
             }
 
-            if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+            if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\") && System.Text.RegularExpressions.Regex.IsMatch(order, @"^[\w\s.,]+$"))
             {
                 sql += " ORDER BY " + order;
             }

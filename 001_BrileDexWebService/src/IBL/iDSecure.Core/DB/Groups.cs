@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using BrileDex.iDAccess;
 using BrileDex.iDSecure.Tools;
 using System.Data;
@@ -351,6 +352,12 @@ namespace BrileDex.iDSecure.db
 			}
 		}
 
+		private static bool IsSafeOrder(string order)
+		{
+			const string term = @"\s*[A-Za-z0-9_.]+(\s+(ASC|DESC))?\s*";
+			return Regex.IsMatch(order, "^" + term + "(," + term + ")*$", RegexOptions.IgnoreCase);
+		}
+
 		public Groups[] Search(ref string where, ref string searchTotal, string order, int limit, int offset, ref string value, long idOperator = 1)
 		{
 			string idType = WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["idType"];
@@ -374,7 +381,7 @@ namespace BrileDex.iDSecure.db
 
 			where = q;
 
-			if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+			if (!string.IsNullOrEmpty(order) && IsSafeOrder(order))
 			{
 				query += " ORDER BY " + order;
 			}

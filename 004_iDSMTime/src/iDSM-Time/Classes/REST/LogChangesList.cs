@@ -31,7 +31,7 @@ namespace BrileDex.iDSecure.Time
             where = "isModify=0 AND isDeleted=0 AND idLog=0";
             query += " WHERE " + where;
 
-            if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+            if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\") && System.Text.RegularExpressions.Regex.IsMatch(order, @"^[\w\s.,]+$"))
             {
                 query += " ORDER BY " + order;
             }
