@@ -61,8 +61,7 @@ namespace BrileDex.iDSecure.db
                 {
                     if (item.idModule == 100 && name.ToLower() == "users")
                     {
-                        name = "visitor";
-                        ret = Verify(name, item.idModule, item.idPermission, permission);
+                        ret = Verify("visitor", item.idModule, item.idPermission, permission);
                         if (ret)
                         {
                             break;
@@ -71,8 +70,7 @@ namespace BrileDex.iDSecure.db
 
                     if (item.idModule == 106 && name.ToLower() == "groups")
                     {
-                        name = "companies";
-                        ret = Verify(name, item.idModule, item.idPermission, permission);
+                        ret = Verify("companies", item.idModule, item.idPermission, permission);
                         if (ret)
                         {
                             break;
@@ -81,8 +79,7 @@ namespace BrileDex.iDSecure.db
 
                     if (item.idModule == 142 && name.ToLower() == "groups")
                     {
-                        name = "groupsvisitors";
-                        ret = Verify(name, item.idModule, item.idPermission, permission);
+                        ret = Verify("groupsvisitors", item.idModule, item.idPermission, permission);
                         if (ret)
                         {
                             break;
