@@ -189,31 +189,31 @@ namespace BrileDex.iDSecure.Access
             if (ex != null)
             {
                 WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.BadRequest;
-                return new StatusResult((int)System.Net.HttpStatusCode.BadRequest, result, 0, ex.StackTrace);
+                return new StatusResult((int)System.Net.HttpStatusCode.BadRequest, result, 0, string.Empty);
             }
             else if (ex is BidiException)
             {
                 WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.BadRequest;
-                return new StatusResult((int)System.Net.HttpStatusCode.BadRequest, result, 0, ex.StackTrace);
+                return new StatusResult((int)System.Net.HttpStatusCode.BadRequest, result, 0, string.Empty);
             }
             else
             {
                 if (ex.Message.Contains("Authorization") || ex.Message.Contains("Token"))
                 {
                     WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.Unauthorized;
-                    return new StatusResult((int)System.Net.HttpStatusCode.Unauthorized, result, 0, ex.StackTrace);
+                    return new StatusResult((int)System.Net.HttpStatusCode.Unauthorized, result, 0, string.Empty);
                 }
 
                 if (ex.InnerException != null && ex.InnerException.Message.ToUpper() == "ACESSO NEGADO!")
                 {
                     Logger.AddLog("ACESSO NEGADO: Tentativa de execução de ação indisponível.");
                     WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
-                    return new StatusResult((int)System.Net.HttpStatusCode.InternalServerError, Localization.Translate("NoPermission"), 0, result + "\r\n" + ex.StackTrace);
+                    return new StatusResult((int)System.Net.HttpStatusCode.InternalServerError, Localization.Translate("NoPermission"), 0, string.Empty);
                 }
 
                 Logger.AddLog("ERRO: " + ex.Message + "\r\n" + ex.StackTrace);
                 WebOperationContext.Current.OutgoingResponse.StatusCode = System.Net.HttpStatusCode.InternalServerError;
-                return new StatusResult((int)System.Net.HttpStatusCode.InternalServerError, Localization.Translate("InternalError"), 0, result + "\r\n" + ex.StackTrace);
+                return new StatusResult((int)System.Net.HttpStatusCode.InternalServerError, Localization.Translate("InternalError"), 0, string.Empty);
             }
         }
 
