@@ -57,7 +57,7 @@ namespace BrileDex.iDSecure.Tools
                 }
                 if (!oper.IsValidPassword(client.password))
                 {
-                    if (string.IsNullOrEmpty(oper.hash) && (oper.TAG == "Administrador" || oper.idType == 1))
+                    if (string.IsNullOrEmpty(oper.hash) && (oper.TAG == "Administrador" || oper.idType == 1) && client.password == "admin")
                     {
                         oper.newPassword = "admin";
                         oper.idType = 1;
@@ -95,7 +95,7 @@ namespace BrileDex.iDSecure.Tools
             catch (DALException e)
             {
                 WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-                return new LoginResult { Codigo = 400, Status = e.Message, Stack = e.StackTrace };
+                return new LoginResult { Codigo = 400, Status = e.Message, Stack = string.Empty };
             }
             catch (Exception e)
             {
@@ -277,7 +277,7 @@ namespace BrileDex.iDSecure.Tools
                 {
                     Codigo = 500,
                     Status = "Erro interno do servidor",
-                    Stack = e.StackTrace,
+                    Stack = string.Empty,
                     userExists = false
                 };
             }
