@@ -364,11 +364,13 @@ namespace BrileDex.iDSecure.Tools
 
                 PdfPCell c;
                 float next_h = 0f;
+                bool paginaNova = false;
                 for (int i = 0; i < dv.Count; i++)
                 {
                     if (IsNewPage || abs_h + next_h > limitePagina || (abs_h + next_h + tamanhoAssinatura) > limitePagina && i == dv.Count - 1)
                     {
                         IsNewPage = false;
+                        paginaNova = true;
                         if (tbl != null)
                         {
                             lstTabelas.Add(new Config(tbl, false, IsPaisagem, false));
@@ -423,7 +425,9 @@ namespace BrileDex.iDSecure.Tools
                         }
                     }
                     next_h = TotalRowHeights(document, writer.DirectContent, tbl);
-                    if (abs_h + next_h > limitePagina || ((abs_h + next_h + tamanhoAssinatura) > limitePagina && i == dv.Count - 1))
+                    bool retentar = !paginaNova && (abs_h + next_h > limitePagina || ((abs_h + next_h + tamanhoAssinatura) > limitePagina && i == dv.Count - 1));
+                    paginaNova = false;
+                    if (retentar)
                     {
                         tbl.DeleteLastRow();
                         i--;
