@@ -307,12 +307,12 @@ namespace BrileDex.iDSecure.db
                             Logger.AddLogDetail("!saveEventAllow && nEvent == 7");
                             continue;
                         }
-                        else if (!saveEventDeny && userId > 0)
+                        else if (!saveEventDeny && nEvent != 7 && userId > 0)
                         {
                             Logger.AddLogDetail("!saveEventDeny && nUser > 0");
                             continue;
                         }
-                        else if (!saveEventNotIdentify)
+                        else if (!saveEventNotIdentify && nEvent != 7 && userId <= 0)
                         {
                             Logger.AddLogDetail("!saveEventNotIdentify");
                             continue;
