@@ -278,6 +278,8 @@ namespace BrileDex.Core.Hardware
 		{
 			var newUsers = new List<Briledex.iDClass.User>();
 			var updateUsers = new List<Briledex.iDClass.User>();
+			var newSyncs = new List<Syncs>();
+			var updateSyncs = new List<Syncs>();
 
 
 			var tUsers = dsUsers.Tables[0];
@@ -328,21 +330,29 @@ namespace BrileDex.Core.Hardware
 					user.cards = DAL.List<Cards>(userRow.GetChildRows("cards")).ToArray();
 					user.templatesList = DAL.List<Templates>(userRow.GetChildRows("templates")).Where(t => t.templateDevice != null).ToArray();
 					var uModel = From(user);
+					var sync = new Syncs() { idDevice = Device.id.Value, idTable = user.id.Value, objTable = "Users", Status = SyncStatus.SuccessUpdate, dateSync = DateTime.Now, dateChange = DateTime.Now, info = user.id + " " + user.name };
 
 					if (devUsers.FirstOrDefault(u => (long)u.PIS == user.pis) == null)
 					{
 						newUsers.Add(uModel);
+						newSyncs.Add(sync);
 					}
 					else
 					{
 						updateUsers.Add(uModel);
+						updateSyncs.Add(sync);
 					}
-					Syncs.Save(new Syncs() { idDevice = Device.id.Value, idTable = user.id.Value, objTable = "Users", Status = SyncStatus.SuccessUpdate, dateSync = DateTime.Now, dateChange = DateTime.Now, info = user.id + " " + user.name });
 				}
 			}
 			UtilNotify.Set(this.Device.name, 80);
-			Send<Briledex.iDClass.StatusResult>(new Briledex.iDClass.UserAddRequest() { Usuario = newUsers.ToArray() });
-			Send<Briledex.iDClass.StatusResult>(new Briledex.iDClass.UserUpdateRequest() { Usuario = updateUsers.ToArray() });
+			if (Send<Briledex.iDClass.StatusResult>(new Briledex.iDClass.UserAddRequest() { Usuario = newUsers.ToArray() }).isOK)
+			{
+				newSyncs.ForEach(s => Syncs.Save(s));
+			}
+			if (Send<Briledex.iDClass.StatusResult>(new Briledex.iDClass.UserUpdateRequest() { Usuario = updateUsers.ToArray() }).isOK)
+			{
+				updateSyncs.ForEach(s => Syncs.Save(s));
+			}
 			UtilNotify.Set(this.Device.name, this.Device.name + ": Concluído", 100);
 		}
 
