@@ -112,11 +112,13 @@ namespace BrileDex.Core.Hardware
 					else
 					{
 						info += " - ERRO: " + this.rep.LastLog();
+						return false;
 					}
 				}
 				else
 				{
 					info += " - ERRO: " + this.rep.LastLog();
+					return false;
 				}
 			}
 			return true;
@@ -205,6 +207,13 @@ namespace BrileDex.Core.Hardware
 					{
 						Logger.AddLog(ex, EventLogEntryType.Warning);
 						this.rep.Desconectar();
+						if (this.Device.id.HasValue)
+						{
+							lock (lockREP)
+							{
+								lockREP.Remove(this.Device.id.Value);
+							}
+						}
 						if (++errorCount > 3)
 						{
 							break;
