@@ -59,8 +59,14 @@ namespace BrileDex.iDSecure.Tools
                 if (LogPath != null)
                 {
                     mutex.WaitOne();
-                    System.IO.File.AppendAllText(LogPath, info);
-                    mutex.ReleaseMutex();
+                    try
+                    {
+                        System.IO.File.AppendAllText(LogPath, info);
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
                 }
             }
         }
@@ -104,8 +110,14 @@ namespace BrileDex.iDSecure.Tools
                 if (LogPath != null)
                 {
                     mutex.WaitOne();
-                    System.IO.File.AppendAllText(LogPath, format);
-                    mutex.ReleaseMutex();
+                    try
+                    {
+                        System.IO.File.AppendAllText(LogPath, format);
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
                 }
             }
         }
@@ -139,8 +151,14 @@ namespace BrileDex.iDSecure.Tools
                 if (LogPath != null)
                 {
                     mutex.WaitOne();
-                    System.IO.File.AppendAllText(LogPath, cExtra);
-                    mutex.ReleaseMutex();
+                    try
+                    {
+                        System.IO.File.AppendAllText(LogPath, cExtra);
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
                 }
             }
         }
