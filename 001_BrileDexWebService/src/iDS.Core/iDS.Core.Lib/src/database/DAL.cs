@@ -808,8 +808,9 @@ namespace BrileDex.iDSecure.db
                             {
                                 Save<T>(db, obj, true);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                LogFile.Error(ex, typeof(T).Name);
                             }
                             finally
                             {
@@ -853,13 +854,15 @@ namespace BrileDex.iDSecure.db
                     foreach (DataRow reg in data.Rows)
                     {
                         string[] row = reg.ItemArray.Select(field => {
+                            if (field == null || field == DBNull.Value)
+                                return "\\N";
                             if (field.GetType() == typeof(DateTime))
                                 return Convert.ToDateTime(field).ToString("yyyy-MM-dd HH:mm:ss");
                             else
-                                return field.ToString();
+                                return "\"" + field.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
                         }).ToArray<string>();
                         
-                        sLines.AppendLine(string.Join(",", row));
+                        sLines.Append(string.Join(",", row)).Append('\n');
                     }
                     string filePath = AppDomain.CurrentDomain.BaseDirectory + "\\" + "temporary-migrator.csv";
                     File.WriteAllText(filePath, sLines.ToString());
@@ -871,7 +874,10 @@ namespace BrileDex.iDSecure.db
                             TableName = db1,
                             FileName = filePath,
                             FieldTerminator = ",",
-                            LineTerminator = "\n"
+                            LineTerminator = "\n",
+                            FieldQuotationCharacter = '"',
+                            FieldQuotationOptional = true,
+                            EscapeCharacter = '\\'
                         };
                         loader.Columns.Clear();
                         foreach (DataColumn column in data.Columns)
@@ -1951,12 +1957,22 @@ namespace BrileDex.iDSecure.db
 
                 if (bo != null)
                 {
-                    if (cnT == null)
+                    bool abriuConexao = cnT == null;
+                    if (abriuConexao)
                         cnT = DAL.CreateConnection(out DbProviderFactory dbfx);
 
-                    ValidateGeneric(obj);
+                    try
+                    {
+                        ValidateGeneric(obj);
 
-                    bo.Validate(cnT);
+                        bo.Validate(cnT);
+                    }
+                    catch
+                    {
+                        if (abriuConexao)
+                            cnT.Dispose();
+                        throw;
+                    }
                 }
 
                 if (tp.Name == "Users")
@@ -2384,7 +2400,7 @@ namespace BrileDex.iDSecure.db
                 {
                     if ((prop.GetValue(obj2) == null) ^ (prop.GetValue(obj1) == null))
                         return false;
-                    if (prop.PropertyType == typeof(long))
+                    if (prop.PropertyType == typeof(long[]) && prop.GetValue(obj1) != null)
                     {
                         long[] l1 = prop.GetValue(obj1) as long[];
                         long[] l2 = prop.GetValue(obj2) as long[];
@@ -2818,7 +2834,8 @@ namespace BrileDex.iDSecure.db
             {
                 lastError = ex;
                 BrileDex.iDSecure.Tools.Logger.AddLog("Erro ao abrir banco de dados: " + lastError.Message + " " + lastError.StackTrace);
-                throw ex;
+                if (!lTry)
+                    throw ex;
             }
 
             if (lastError != null && lTry == false)
