@@ -72,7 +72,7 @@ namespace BrileDex.iDSecure
                 string bSchema = Config.Values[Parameters.dbSchema, "acesso"];
                 bPort = string.IsNullOrEmpty(bPort) ? "3306" : bPort;
 
-                string strArg = $"--user={QuoteArgument(bUser)} --password={QuoteArgument(bPass)} --host={QuoteArgument(bServer)} --port={QuoteArgument(bPort)} --protocol=tcp --default-character-set=utf8 --single-transaction=TRUE {QuoteArgument(bSchema)} > {QuoteArgument(destPath)}";
+                string strArg = $"--user={QuoteArgument(bUser)} --host={QuoteArgument(bServer)} --port={QuoteArgument(bPort)} --protocol=tcp --default-character-set=utf8 --single-transaction=TRUE --result-file={QuoteArgument(destPath)} {QuoteArgument(bSchema)}";
 
                 try
                 {
@@ -82,6 +82,7 @@ namespace BrileDex.iDSecure
                     info.UseShellExecute = false;
                     info.FileName = AppDomain.CurrentDomain.BaseDirectory + "mysqldump.exe";
                     info.Arguments = strArg;
+                    info.EnvironmentVariables["MYSQL_PWD"] = bPass;
                     var proc = Process.Start(info);
                     proc.WaitForExit();
                     if (proc.ExitCode != 0)
