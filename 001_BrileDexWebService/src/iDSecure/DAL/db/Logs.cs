@@ -62,7 +62,7 @@ namespace BrileDex.iDSecure.db
             if (Versao < 156)
             {
                 int amount = 100000;
-                var totalCount = (Convert.ToInt64(DAL.ExecuteScalar(db, "SELECT MAX(id) FROM Logs")) / amount) + 1;
+                var totalCount = (Util.GetLong(DAL.ExecuteScalar(db, "SELECT MAX(id) FROM Logs"), 0) / amount) + 1;
                 var offset = 0;
 
                 if (DAL.IsMySql)
@@ -629,7 +629,7 @@ namespace BrileDex.iDSecure.db
             lWorkingLogs = true;
             try
             {
-                long lastid = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(time) FROM AlarmLogs"), 0);
+                long lastid = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(time) FROM AlarmLogs WHERE idDevice=" + gDevice.id), 0);
                 if (lastid == 0)
                 {
                     DateTime dt = DateTime.Now;
@@ -730,7 +730,7 @@ namespace BrileDex.iDSecure.db
 
                         if (Array.IndexOf(Users.arrBlackListIdDevice, newlogs[i].user_id) == -1)
                         {
-                            var alarmLog = alarmLogs.FirstOrDefault(x => x.user_id > 0 && x.time - newlogs[i].time < 1000 && x.user_id == newlogs[i].user_id);
+                            var alarmLog = alarmLogs.FirstOrDefault(x => x.user_id > 0 && Math.Abs(x.time - newlogs[i].time) < 1000 && x.user_id == newlogs[i].user_id);
                             if (alarmLog != null)
                             {
                                 log.idCause = alarmLog.cause;
