@@ -707,8 +707,8 @@ namespace BrileDex.iDSecure.db
                             INNER JOIN UserGroups ug ON u.id = ug.idUser 
                             WHERE u.deleted = 0 AND u.idType = 1 
                             AND ug.idGroup = @value1 
-                            AND u.dateLimit > now() " + (isNewUser ? "" : " AND u.id <> @value2 "),
-                            selectedIdVisitedCompany, id)) >= visitedCompany.maxVisitors)
+                            AND u.dateLimit > @value3 " + (isNewUser ? "" : " AND u.id <> @value2 "),
+                            selectedIdVisitedCompany, id, DateTime.Now)) >= visitedCompany.maxVisitors)
                         {
                             throw new DALException(Localization.Translate("MaxVisitorsReached"));
                         }
