@@ -246,9 +246,9 @@ namespace BrileDex.iDSecure.db
         {
             if (devices != null)
             {
-                foreach (var d in devicesList)
+                foreach (var d in devicesList ?? (devices.Length > 0 ? DAL.Array<Devices>("id IN(" + string.Join(",", devices) + ")") : new Devices[0]))
                 {
-                    if (DAL.Count<DeviceLogTypes>("idDevice = " + d.id.ToString()) >= 10)
+                    if (DAL.Count<DeviceLogTypes>("idDevice = " + d.id.ToString() + " AND idLogType <> " + Util.GetLong(id, 0).ToString()) >= 10)
                     {
                         throw new DALException(string.Format(Localization.Translate("DeviceCannotHasMoreThan10RecordTypes"), d.name));
                     }
