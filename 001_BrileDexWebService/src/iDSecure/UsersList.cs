@@ -294,9 +294,9 @@ namespace BrileDex.iDSecure.db
                 if (Util.GetBool(data.Rows[i]["blackList"]))
                     blackList = Localization.Translate("Yes");
 
-                string inativoStr = Localization.Translate("Yes");
+                string inativoStr = Localization.Translate("No");
                 if (Util.GetBool(data.Rows[i]["inativo"]))
-                    inativoStr = Localization.Translate("No");
+                    inativoStr = Localization.Translate("Yes");
 
                 string admin = Localization.Translate("No");
                 if (Util.GetBool(data.Rows[i]["admin"]))
@@ -328,6 +328,7 @@ namespace BrileDex.iDSecure.db
                         "left join UserGroups g on u.id = g.idUser " +
                         "left join Groups gs on g.idGroup = gs.id " +
                         "left join ConfigFieldsValues cgv on u.id = cgv.IdRecord " +
+                        (Cards ? "left join Cards c on u.id = c.idUser " : "") +
                         "WHERE " + where;
 
                 searchTotal = "SELECT Count(distinct(u.id)) " +
@@ -342,8 +343,10 @@ namespace BrileDex.iDSecure.db
                           " LEFT JOIN UserGroups ug ON ug.idUser = u.id " +
                           " LEFT JOIN Groups gs ON gs.id = ug.idGroup " +
                           " LEFT JOIN ConfigFieldsValues cgv ON u.id = cgv.IdRecord ";
+                if (Cards)
+                    countQuery += " LEFT JOIN Cards c ON u.id = c.idUser ";
                 countQuery += " WHERE " + where;
-                countQuery += " union SELECT distinct u.id FROM Users u inner join vehicles vehic on u.id = vehic.iduser where u.deleted=0";
+                countQuery += " union SELECT distinct u.id FROM Users u inner join vehicles vehic on u.id = vehic.iduser LEFT JOIN ConfigFieldsValues cgv ON u.id = cgv.IdRecord" + (Cards ? " LEFT JOIN Cards c ON u.id = c.idUser" : "") + " where " + where;
                 if (!string.IsNullOrEmpty(idType))
                     countQuery += " AND u.idType =" + idType;
                 countQuery += ") e";
