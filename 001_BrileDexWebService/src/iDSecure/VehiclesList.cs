@@ -94,10 +94,14 @@ namespace BrileDex.iDSecure.db
             string orderBy = "";
             if (!string.IsNullOrEmpty(order))
             {
-                if (order == "tagStr")
+                if (Regex.IsMatch(order, @"^\s*tagStr(\s+asc)?\s*$", RegexOptions.IgnoreCase))
                     orderBy = " ORDER BY c.numberStr";
                 else if (order == "tagStr desc")
                     orderBy = " ORDER BY c.numberStr desc";
+                else if (Regex.IsMatch(order, @"^\s*tag(\s+asc)?\s*$", RegexOptions.IgnoreCase))
+                    orderBy = " ORDER BY c.number";
+                else if (Regex.IsMatch(order, @"^\s*tag\s+desc\s*$", RegexOptions.IgnoreCase))
+                    orderBy = " ORDER BY c.number desc";
                 else if (Regex.IsMatch(order, @"^\s*\w+(\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase))
                     orderBy = " ORDER BY v." + order;
             }
