@@ -37,7 +37,8 @@ namespace BrileDex.iDSecure.Access
         {
             try
             {
-                Thread.CurrentThread.Name = "NTD";
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "NTD";
                 if (item.object_changes.Length > 0)
                 {
                     if (item.object_changes[0].@object == "access_logs" || item.object_changes[0].@object == "alarm_logs")
@@ -241,7 +242,8 @@ namespace BrileDex.iDSecure.Access
         public StatusResult NotifyTemplate(NotificationTemplate item)
         {
             LogFile.Info("");
-            Thread.CurrentThread.Name = "NTT";
+            if (Thread.CurrentThread.Name == null)
+                Thread.CurrentThread.Name = "NTT";
             Devices dev = Devices.LoadByDeviceID(item.device_id);
             if (dev == null)
             {
@@ -279,7 +281,8 @@ namespace BrileDex.iDSecure.Access
             Stopwatch stopWatch4 = new Stopwatch();
             try
             {
-                Thread.CurrentThread.Name = "NTC";
+                if (Thread.CurrentThread.Name == null)
+                    Thread.CurrentThread.Name = "NTC";
                 Devices dev = Devices.LoadByDeviceID(item.device_id);
                 if (dev != null)
                 {
