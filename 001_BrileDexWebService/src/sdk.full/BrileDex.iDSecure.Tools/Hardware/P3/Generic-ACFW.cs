@@ -263,7 +263,7 @@ namespace BrileDex.Core.Hardware
 
 							txt += " GOK " + gok.ToString() + " GNOK " + gnot.ToString();
 							txt += " UG " + (dev.Try(() => qtd = dev.ConvertAddRange(user.userGroupsList).Length) == null ? qtd.ToString() : "ERRO");
-							if (user.admin && (string.IsNullOrEmpty(user.password) && user.templatesList.Length == 0 || user.cards.Length == 0))
+							if (user.admin && string.IsNullOrEmpty(user.password) && user.templatesList.Length == 0 && user.cards.Length == 0)
 								txt += " ADMIN SEM IDENTIFICAÇÃO!";
 							else
 								txt += " " + dev.SetRole(id, user.admin ? RoleTypes.Register : RoleTypes.None);
