@@ -66,6 +66,19 @@ namespace BrileDex.iDSecure.Access.NewSync
             }
         }
 
+        private void RemoveUserFromDevice(Devices deviceDB)
+        {
+            Device device = deviceDB.Hardware.Instance as Device;
+            long idDeviceUser = convertedId[this.IdUser];
+            device.SetUserImage(idDeviceUser, null, true, true);
+            device.Destroy(new BrileDex.iDAccess.Cards { user_id = idDeviceUser });
+            device.Destroy(new BrileDex.iDAccess.Templates { user_id = idDeviceUser });
+            device.Destroy(new User_Groups { user_id = idDeviceUser });
+            device.Destroy(new User_Access_Rules { user_id = idDeviceUser });
+            device.Destroy(new User_Roles { user_id = idDeviceUser });
+            device.Destroy(new BrileDex.iDAccess.Users { id = idDeviceUser });
+        }
+
         public DeviceMessageResult UserSync(Devices deviceDB)
         {
             try
@@ -96,6 +109,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     string endSync = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
                         ts.Hours, ts.Minutes, ts.Seconds,
                         ts.Milliseconds / 10);
+                    RemoveUserFromDevice(deviceDB);
                     LogFile.Info("Fim do sincronismo de user, pois ele está inativo ou na blacklist. idDevice=" + deviceDB.id + ", nome=" + deviceDB.name + ", IP=" + deviceDB.host + ", port=" + deviceDB.port + ". Tempo total[h:m:s] = " + endSync);
                     Logger.AddLog("Fim do sincronismo de user, pois ele está inativo ou na blacklist. idDevice=" + deviceDB.id + ", nome=" + deviceDB.name + ", IP=" + deviceDB.host + ", port=" + deviceDB.port + ". Tempo total[h:m:s] = " + endSync);
                     return new DeviceMessageResult(DeviceMessageStatus.OK, "Sincronismo OK");
@@ -112,6 +126,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                         string endSync = String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
                             ts.Hours, ts.Minutes, ts.Seconds,
                             ts.Milliseconds / 10);
+                        RemoveUserFromDevice(deviceDB);
                         LogFile.Info("Fim do sincronismo de user, pois ele tem uma data expirada. idDevice=" + deviceDB.id + ", nome=" + deviceDB.name + ", IP=" + deviceDB.host + ", port=" + deviceDB.port + ". Tempo total[h:m:s] = " + endSync);
                         Logger.AddLog("Fim do sincronismo de user, pois ele tem uma data expirada. idDevice=" + deviceDB.id + ", nome=" + deviceDB.name + ", IP=" + deviceDB.host + ", port=" + deviceDB.port + ". Tempo total[h:m:s] = " + endSync);
                         return new DeviceMessageResult(DeviceMessageStatus.OK, "Sincronismo OK");
@@ -225,13 +240,14 @@ namespace BrileDex.iDSecure.Access.NewSync
                 }
                 else
                 {
-                    device.SetUserImage(IdUser, null, true, true);
-                    device.Destroy(new BrileDex.iDAccess.Cards { user_id = this.IdUser });
-                    device.Destroy(new BrileDex.iDAccess.Templates { user_id = this.IdUser });
-                    device.Destroy(new User_Groups { user_id = this.IdUser });
-                    device.Destroy(new User_Access_Rules { user_id = this.IdUser });
-                    device.Destroy(new User_Roles { user_id = this.IdUser });
-                    device.Destroy(new BrileDex.iDAccess.Users { id = this.IdUser });
+                    long idDeviceUser = convertedId[this.IdUser];
+                    device.SetUserImage(idDeviceUser, null, true, true);
+                    device.Destroy(new BrileDex.iDAccess.Cards { user_id = idDeviceUser });
+                    device.Destroy(new BrileDex.iDAccess.Templates { user_id = idDeviceUser });
+                    device.Destroy(new User_Groups { user_id = idDeviceUser });
+                    device.Destroy(new User_Access_Rules { user_id = idDeviceUser });
+                    device.Destroy(new User_Roles { user_id = idDeviceUser });
+                    device.Destroy(new BrileDex.iDAccess.Users { id = idDeviceUser });
                 }
 
                 if (executarComandos)
