@@ -27,15 +27,17 @@ namespace BrileDex.iDSecure
                     while (insertLogs.Count > 0)
                     {
                         Stopwatch swl = new Stopwatch();
+                        db.Logs pending = null;
                         try
                         {
                             swl.Restart();
                             db.Logs log;
                             lock (insertLogs)
                             {
-                                log = insertLogs.Dequeue();
+                                pending = log = insertLogs.Dequeue();
                             }
                             db.DAL.Save(log, 0, false, false);
+                            pending = null;
                             Access.Task.Email.LogsStorage.Instance.Add(log);
                             x++;
                             Tools.Logger.AddLogDetail("insetLogs pendentes: " + insertLogs.Count + " ultimo: " + log.id + " total " + swl.ElapsedMilliseconds.ToString("N0") + "ms");
@@ -46,6 +48,14 @@ namespace BrileDex.iDSecure
                         catch (Exception ex)
                         {
                             Tools.Logger.AddLog(ex, EventLogEntryType.Warning, false);
+                            if (pending != null)
+                            {
+                                lock (insertLogs)
+                                {
+                                    insertLogs.Enqueue(pending);
+                                }
+                                break;
+                            }
                         }
                         swl.Stop();
                     }
