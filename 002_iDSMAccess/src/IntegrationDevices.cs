@@ -282,12 +282,12 @@ namespace BrileDex.iDSecure.Access
                             Logger.AddLogDetail("!saveEventAllow && nEvent == 7");
                             continue;
                         }
-                        if (!saveEventDeny && idUser > 0)
+                        if (!saveEventDeny && nEvent != 7 && idUser > 0)
                         {
                             Logger.AddLogDetail("!saveEventDeny && nUser > 0");
                             continue;
                         }
-                        if (!saveEventNotIdentify)
+                        if (!saveEventNotIdentify && nEvent != 7 && idUser <= 0)
                         {
                             Logger.AddLogDetail("!saveEventNotIdentify");
                             continue;
@@ -307,28 +307,28 @@ namespace BrileDex.iDSecure.Access
                     {
                         FileName(idLast, IntLogTipo.Alarme, idDeviceFrom, idUser);
                         result = client1.DownloadString(url = "http://" + servidor + "/Interface/GlobalEvents/TriggerGlobalEvent?Event=BRILEDEX_PANICO" +
-                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"]) +
+                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"], dr["time"]) +
                                                             "&OverrideShowObjects=1;&AuthUser=" + user + "&AuthPass=" + password);
                     }
                     else if (nEvent == 7)
                     {
                         FileName(idLast, IntLogTipo.Autorizado, idDeviceFrom, idUser);
                         result = client1.DownloadString(url = "http://" + servidor + "/Interface/GlobalEvents/TriggerGlobalEvent?Event=BRILEDEX_AUTORIZADO" +
-                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"]) +
+                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"], dr["time"]) +
                                                             "&OverrideShowObjects=1;&AuthUser=" + user + "&AuthPass=" + password);
                     }
                     else if (idUser > 0)
                     {
                         FileName(idLast, IntLogTipo.NaoAutorizado, idDeviceFrom, idUser);
                         result = client1.DownloadString(url = "http://" + servidor + "/Interface/GlobalEvents/TriggerGlobalEvent?Event=BRILEDEX_NEGADO" +
-                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"]) +
+                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"], dr["time"]) +
                                                             "&OverrideShowObjects=1;&AuthUser=" + user + "&AuthPass=" + password);
                     }
                     else
                     {
                         FileName(idLast, IntLogTipo.NaoAutorizado, idDeviceFrom, idUser);
                         result = client1.DownloadString(url = "http://" + servidor + "/Interface/GlobalEvents/TriggerGlobalEvent?Event=BRILEDEX_DESCONHECIDO" +
-                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"]) +
+                                                            "&Message=" + String.Format("{0}: {1} ({2}: {3:dd/MM/yyyy HH:mm})", dr["name"], dr["id"], dr["time"], dr["time"]) +
                                                             "&OverrideShowObjects=1;&AuthUser=" + user + "&AuthPass=" + password);
                     }
                     Logger.AddLog("Digifort Event " + nEvent + ": " + result);
