@@ -250,36 +250,37 @@ namespace BrileDex.iDSecure
         /// <summary>
         /// Trata/converte um objeto em um tipo específico a partir do seu valor
         /// </summary>
-        private static void ReflectValueFromTypeCode(Type valType, object val)
+        private static object ReflectValueFromTypeCode(Type valType, object val)
         {
             if (val == null)
-                return;
+                return val;
             if (valType != null)
             {
                 if (valType == typeof(Boolean))
                 {
                     val = Util.GetBool(val);
-                    return;
+                    return val;
                 }
 
                 if (valType == typeof(String))
                 {
                     val = val.ToString();
-                    return;
+                    return val;
                 }
 
                 if (valType == typeof(DateTime))
                 {
                     val = Util.GetDate(val, DateTime.Now);
-                    return;
+                    return val;
                 }
 
                 if (valType == typeof(long))
                 {
                     val = Util.GetLong(val, 0);
-                    return;
+                    return val;
                 }
             }
+            return val;
         }
 
         public static void GetUserFromActiveDirectory()
@@ -380,7 +381,7 @@ namespace BrileDex.iDSecure
                                         var valType = typeInfo.PropertyType;
                                         var val = de.Properties[fld.ADFieldName].Value;
 
-                                        ReflectValueFromTypeCode(valType, val);
+                                        val = ReflectValueFromTypeCode(valType, val);
 
                                         var u = Nullable.GetUnderlyingType(valType) ?? valType;
                                         object safeValue = (val == null) ? null : Convert.ChangeType(val, u);
@@ -479,12 +480,13 @@ namespace BrileDex.iDSecure
 
                                     if (groupsField != null)
                                     {
-                                        var groups = (string)de.Properties[groupsField.ADFieldName].Value;
+                                        var groupsValue = de.Properties[groupsField.ADFieldName].Value;
+                                        var groups = groupsValue is object[] groupValues ? string.Join(";", groupValues) : (string)groupsValue;
                                         if (!String.IsNullOrEmpty(groups))
                                         {
                                             newGroups = groups.Split(';').Where(x => DAL.Exist<Groups>("name = @value1", x))
                                                 .Select(x => DAL.LoadWhere<Groups>("name = @value1", x)).ToList();
-                                            originalGroups = groups.Split(new [] { "," }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.StartsWith("CN="))
+                                            originalGroups = groups.Split(new [] { ",", ";" }, StringSplitOptions.RemoveEmptyEntries).Where(x => x.StartsWith("CN="))
                                                 .Select(x => x.Replace("CN=", "")).Where(x => DAL.Exist<Groups>("name = @value1", x))
                                                 .Select(x => DAL.LoadWhere<Groups>("name = @value1", x)).ToList();
                                         }
