@@ -723,9 +723,14 @@ namespace BrileDex.iDSecure.Access
             if (!string.IsNullOrEmpty(id) && long.TryParse(id, out idValue))
                 where = "id = " + idValue;
             if (!string.IsNullOrEmpty(names))
-                where = "name NOT IN(" + names + ") ";
+                where = "name NOT IN(" + QuoteNames(names) + ") ";
 
             return DAL.Array<CreditTypes>(where, order, limit, offset, value);
+        }
+
+        private static string QuoteNames(string names)
+        {
+            return string.Join(",", names.Split(',').Select(n => "'" + n.Trim().Trim('\'', '"').Replace("\\", DAL.IsMySql ? "\\\\" : "\\").Replace("'", "''") + "'"));
         }
         #endregion --Functions--
     }
