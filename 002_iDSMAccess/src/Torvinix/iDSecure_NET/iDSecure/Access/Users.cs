@@ -188,7 +188,7 @@ WHERE idType IN (SELECT idType FROM Users {condition})
                     }
 
                     var ct = DAL.Load<CreditTypes>(id_ct);
-                    var condition = $" AND date(time) = date('now')";
+                    var condition = $" AND date(time) = date('now', 'localtime')";
                     if (DAL.IsMySql)
                         condition = $" AND date(time) = CURDATE()";
 
@@ -485,7 +485,7 @@ where uar.idUser = {user.id}{condition} and (uar.isEscort = 0 or uar.isEscort is
 
                     if (escortEnabled == 0)
                     {
-                        foreach (var ar in lstIdAr.FindAll(x => x.EscortEnabled == 0))
+                        foreach (var ar in lstIdAr.FindAll(x => x.EscortEnabled == null || x.EscortEnabled == 0))
                         {
                             sbAccessInfo.Append("Regra|").Append(ar.id).Append("|").Append(ar.name).Append("|Usuario|").Append(user.id).Append("|").Append(user.name).Append("|").Append(user.idType).Append("|");
 
