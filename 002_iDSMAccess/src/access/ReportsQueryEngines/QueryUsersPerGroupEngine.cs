@@ -81,17 +81,17 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             if (parameters.groups != null && parameters.groups.Length > 0)
             {
-                sql_from += " AND ";
+                sql_from += " AND (";
                 for (int i = 0; i < parameters.groups.Length; i++)
                 {
                     sql_from += String.Format("g.id = {0} OR ", (object)parameters.groups[i]);
                 }
-                sql_from = sql_from.Substring(0, sql_from.Length - 4);
+                sql_from = sql_from.Substring(0, sql_from.Length - 4) + ")";
             }
 
             if (!String.IsNullOrEmpty(this.searchValue))
             {
-                searchValue = searchValue.ToLower().Replace("'", "''");
+                searchValue = (DAL.IsMySql ? searchValue.Replace("\\", "\\\\") : searchValue).ToLower().Replace("'", "''");
                 sql_from += String.Format(" AND " +
                     "(LOWER(g.Name) LIKE '%{0}%' " +
                     "OR LOWER(u.Name) LIKE '%{0}%')", searchValue);
