@@ -166,6 +166,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 if (!String.IsNullOrEmpty(this.searchValue))
                 {
                     filterCount++;
+                    if (iDSecure.db.DAL.IsMySql)
+                        searchValue = searchValue.Replace("\\", "\\\\");
                     searchValue = searchValue.ToLower().Replace("'", "''");
                     sql_where_filter += String.Format("(LOWER(p.name) LIKE '%{0}%' OR LOWER(g.name) " +
                         "LIKE '%{0}%' OR LOWER(u.name) LIKE '%{0}%' OR " +
@@ -203,7 +205,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
   Parkings p ON p.id = vps.idParking LEFT OUTER JOIN 
   Vehicles v ON v.id = vps.idVehicle LEFT OUTER JOIN 
   Users u ON u.id = vps.idUser LEFT OUTER JOIN
-  Groups g ON g.id = vps.idGroup " + sql_where_filter + ") t");
+  Groups g ON g.id = vps.idGroup " + (filterCount > 0 ? sql_where_filter : string.Empty) + ") t");
                 }
                 else
                 {
@@ -314,6 +316,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 if (!String.IsNullOrEmpty(this.searchValue))
                 {
                     filterCount++;
+                    if (iDSecure.db.DAL.IsMySql)
+                        searchValue = searchValue.Replace("\\", "\\\\");
                     searchValue = searchValue.ToLower().Replace("'", "''");
                     sql_where_filter += String.Format("(LOWER(p.name) LIKE '%{0}%' OR LOWER(g.name) LIKE " +
                         "'%{0}%' OR LOWER(u.name) LIKE '%{0}%' OR LOWER(v.plate) " +
