@@ -55,6 +55,7 @@ namespace BrileDex.iDSecure.Access.NewSync
         public static void RemoveDevice(long idDevice)
         {
             listDeviceSync.TryRemove(idDevice, out var removed);
+            removed?.Destroy();
             if (Config.OnlineStatusThread && Config.Mode == BrileDex.iDAccess.Device.OnlineMode.ONLINE && removed?.serial != null)
             {
                 if (dictDeviceTimers.TryRemove(BrileDex.Util.DeviceIDbySerial(removed.serial), out var timer))
@@ -154,7 +155,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
         public void Destroy()
         {
-            SyncThread.Destroy();
+            SyncThread?.Destroy();
         }
 
         public SyncThread StartThread()
