@@ -6,6 +6,7 @@ using System.ServiceModel.Web;
 using BrileDex.iDSecure.db;
 using BrileDex.iDAccess;
 using System.Drawing;
+using System.Text.RegularExpressions;
 using BrileDex.iDSecure.Tools;
 using BrileDex.iDSecure.Access.NewSync;
 
@@ -179,7 +180,7 @@ namespace BrileDex.iDSecure.Access
             {
                 int externaValue;
                 int.TryParse(externa, out externaValue);
-                sql += " WHERE externa = " + externaValue;
+                sql = "SELECT * FROM (SELECT * FROM areas WHERE externa = " + externaValue + ") areas";
             }
 
             if (!string.IsNullOrEmpty(where))
@@ -206,7 +207,7 @@ namespace BrileDex.iDSecure.Access
                 sql += "name LIKE '%" + value.Replace("\\", string.Empty).Replace("'", "''") + "%'";
             }
 
-            if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains(@"\"))
+            if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains(@"\") && Regex.IsMatch(order, @"^\s*[\w\.]+(\s+(asc|desc))?(\s*,\s*[\w\.]+(\s+(asc|desc))?)*\s*$", RegexOptions.IgnoreCase))
                 sql += " ORDER BY " + order;
 
             DataTable dt = DAL.Select(limit, offset, sql, new object[] { value });
