@@ -70,6 +70,12 @@ namespace BrileDex.iDSecure.Access
                         left outer join users t2 on t2.id = t1.idUser
                         left outer join groups t3 on t3.id = t1.idGroup
                         inner join Parkings t4 on t4.id = t1.idParking";
+            searchTotal = "SELECT COUNT(*) FROM (" + sql + ") tc";
+            sql = "SELECT * FROM (" + sql + ") ps";
+            if (!string.IsNullOrEmpty(where))
+                sql += " WHERE " + where;
+            if (!string.IsNullOrEmpty(order))
+                sql += " ORDER BY " + order;
             DataTable dt = DAL.Select(limit, offset, sql, value);
         
             foreach (DataRow row in dt.Rows)
