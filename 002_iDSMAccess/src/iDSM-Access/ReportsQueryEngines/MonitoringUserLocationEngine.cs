@@ -100,7 +100,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 sql = "SELECT user_name, max(time) as time, area_name, area_externa, user_id, user_type_id FROM (SELECT u.name AS user_name, max(l.time) AS time, a.name AS area_name, a.externa AS area_externa, u.id AS user_id, u.idType AS user_type_id  ";
             }
 
-            var sql2 = " FROM Users u LEFT OUTER JOIN Logs l ON l.idUser IN (SELECT id FROM Users WHERE id = u.id OR idDevice = u.idDevice) " + hours + " LEFT OUTER JOIN Areas a ON l.idArea = a.id " + wherex + " GROUP BY user_name, a.id  ORDER BY time desc) AS T group by user_name";
+            var sql2 = " FROM Users u LEFT OUTER JOIN Logs l ON l.idUser IN (SELECT id FROM Users WHERE id = u.id OR idDevice = u.idDevice) " + hours + " LEFT OUTER JOIN Areas a ON l.idArea = a.id " + wherex + " GROUP BY u.name, a.id, a.name, a.externa, u.id, u.idType " + (DAL.IsMsSql ? "" : " ORDER BY time desc") + ") AS T group by user_name, area_name, area_externa, user_id, user_type_id";
 
             if (string.IsNullOrEmpty(order))
             {
