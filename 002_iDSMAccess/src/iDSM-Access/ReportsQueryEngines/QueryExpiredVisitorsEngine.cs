@@ -36,11 +36,11 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             if (DAL.IsMsSql)
             {
-                sql += DAL.groupConcatMsSQL("g.maxTimeInside", "Groups g", "u.id = ug.idUser", " ") + " as maxTimeInside ";
+                sql += "MIN(NULLIF(g.maxTimeInside, 0)) as maxTimeInside ";
             }
             else if (DAL.IsMySql)
             {
-                sql += DAL.groupConcatMySQL("g.maxTimeInside", " | ", true) + "as maxTimeInside ";
+                sql += "MIN(NULLIF(g.maxTimeInside, 0)) as maxTimeInside ";
             }
             else
             {
@@ -84,7 +84,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
                 if (dt < dateLimit && (dateLimit < DateTime.Now || dateLimitLocation < DateTime.Now))
                 {
-                    var real_time = BrileDex.Util.GetDouble((dateLimit.Value - (dt.Value)).TotalSeconds);
+                    var real_time = BrileDex.Util.GetDouble(((dateLimit.Value == DateTime.MaxValue ? DateTime.Now : dateLimit.Value) - (dt.Value)).TotalSeconds);
                     var row = new ReportExpiredVisitors
                     {
                         visitor_name = BrileDex.Util.GetString(resultRow["name"]),
@@ -116,7 +116,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             }
             else
             {
-                Func<ReportExpiredVisitors, double> func = null;
+                Func<ReportExpiredVisitors, double> func = g => g.allowed_time;
 
                 if (this.order.Contains("allowed_time"))
                     func = g => g.allowed_time;
