@@ -53,10 +53,12 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
             if (!string.IsNullOrEmpty(this.searchValue))
             {
-                var escapedSearch = searchValue.Replace("'", "''");
+                var escapedSearch = (DAL.IsMySql ? searchValue.Replace("\\", "\\\\") : searchValue).Replace("'", "''");
 
                 if (type == "user_disp_access")
                     innerWhere += string.Format(" AND (u.name LIKE '%{0}%' OR ar.name LIKE '%{0}%')", escapedSearch);
+                else if (type == "dept_area_access")
+                    innerWhere += string.Format(" AND (g.name LIKE '%{0}%' OR a.name LIKE '%{0}%' OR ar.name LIKE '%{0}%')", escapedSearch);
                 else
                     innerWhere += string.Format(" AND (u.name LIKE '%{0}%' OR a.name LIKE '%{0}%' OR ar.name LIKE '%{0}%')", escapedSearch);
             }
