@@ -172,7 +172,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
             {
                 order = "status_id";
             }
-            else if (orderdir == "desc")
+            if (orderdir == "desc")
             {
                 order += " desc";
             }
