@@ -126,14 +126,12 @@ namespace BrileDex.iDSecure
                         var t2_iengine21 = BrileDex.Core.ACFW.Extract(foto2);
                         var t3_iengine21 = BrileDex.Core.ACFW.Extract(foto3);
 
-                        BrileDex.Core.ACFW.MergeTemplate(new DigitalImage()
+                        tpl.templateDevice = BrileDex.Core.ACFW.MergeTemplate(new DigitalImage()
                         {
                             template1 = t1_iengine21.template,
                             template2 = t2_iengine21.template,
                             template3 = t3_iengine21.template
-                        });
-
-                        tpl.templateDevice = t1_iengine21.template;
+                        }).template;
                         DAL.ExecuteNonQuery("UPDATE Templates SET templateDevice=@value1 WHERE id=" + tpl.id, tpl.templateDevice);
                         Tools.Logger.AddLogDetail(string.Format("Template {0} convertido {1}", tpl.id, t1.ElapsedMilliseconds.ToString("N0")));
                         return true;
