@@ -127,7 +127,7 @@ namespace BrileDex.iDSecure.Access.Task.Email
                     else if (DAL.IsMsSql)
                     {
                         where = string.Format(
-                            "date(dtCreation) < CAST((GETDATE()-{0}) AS DATE) ",
+                            "CAST(dtCreation AS DATE) < CAST((GETDATE()-{0}) AS DATE) ",
                             config.emailAccessBackupLifeTime);
                     }
 
