@@ -36,7 +36,7 @@ namespace BrileDex.iDSecure.Access.Task.Email
             List<string> emailsTo = new List<string>();
             if (!string.IsNullOrEmpty(rule.emailsToSend))
             {
-                emailsTo.AddRange(rule.emailsToSend.Split(','));
+                emailsTo.AddRange(rule.emailsToSend.Split(',').Where(em => !string.IsNullOrWhiteSpace(em)));
             }
 
             foreach (string mail in emailsTo)
@@ -140,8 +140,8 @@ namespace BrileDex.iDSecure.Access.Task.Email
                     List<string> responsableMails = emailAccess.user.emailAcesso.Split(',').ToList();
                     emailsTo.AddRange(responsableMails);
                 }
-                emailsTo = emailsTo.Distinct().Where(em => !string.IsNullOrEmpty(em)).ToList();
             }
+            emailsTo = emailsTo.Distinct().Where(em => !string.IsNullOrWhiteSpace(em)).ToList();
 
             foreach (string mail in emailsTo)
             {
