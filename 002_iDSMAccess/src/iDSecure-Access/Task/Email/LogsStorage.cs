@@ -54,12 +54,15 @@ namespace BrileDex.iDSecure.Access.Task.Email
 
         internal void Update(long idArea, int eventType, string logInfo, long idLog)
         {
-            var log = logs.FirstOrDefault(l => l.id == idLog);
-            if (log is not null)
+            lock (_obj)
             {
-                log.idArea = idArea;
-                log.@event = eventType;
-                log.info = logInfo;
+                var log = logs.FirstOrDefault(l => l.id == idLog);
+                if (log is not null)
+                {
+                    log.idArea = idArea;
+                    log.@event = eventType;
+                    log.info = logInfo;
+                }
             }
         }
     }
