@@ -75,7 +75,7 @@ namespace BrileDex.iDSecure.Access
                 throw new DALException(Localization.Translate("CannotDeleteDefaultParking"));
             }
 
-            Int64 total = DAL.Count<Areas>("(id IN (SELECT idParking FROM DeviceRelays WHERE idParking=" + id.ToString() + "))");
+            Int64 total = DAL.Count<Parkings>("(id IN (SELECT idParking FROM DeviceRelays WHERE idParking=" + id.ToString() + "))");
             if (total > 0)
             {
                 throw new DALException(Localization.Translate("CannotDeleteLinkedParking"));
