@@ -156,49 +156,49 @@ namespace BrileDex.iDSecure.Access.NewSync
                 List<iDAccess.Portal_Actions> listPortalActionsDelete = new List<iDAccess.Portal_Actions>();
 
                 List<iDAccess.Access_Rule_Validations> listAccessRuleValidatios = new List<iDAccess.Access_Rule_Validations>();
-                CalculatePortals(DeviceDB, ref listPortalsInsert, ref listPortalsUpdate, ref listPortalsDelete,
+                var syncCalcSuccess = CalculatePortals(DeviceDB, ref listPortalsInsert, ref listPortalsUpdate, ref listPortalsDelete,
                     ref listPortalActionsInsert, ref listPortalActionsDelete, ref listAccessRuleValidatios);
 
                 List<iDAccess.Areas> listAreasInsert = new List<iDAccess.Areas>();
                 List<iDAccess.Areas> listAreasUpdate = new List<iDAccess.Areas>();
                 List<iDAccess.Areas> listAreasDelete = new List<iDAccess.Areas>();
-                SyncSend(dev, DeviceDB, listAreasDBConvertedToDevice, listAreasInsert, listAreasUpdate, listAreasDelete);
+                syncCalcSuccess &= SyncSend(dev, DeviceDB, listAreasDBConvertedToDevice, listAreasInsert, listAreasUpdate, listAreasDelete);
 
                 List<iDAccess.Groups> listGroupsInsert = new List<iDAccess.Groups>();
                 List<iDAccess.Groups> listGroupsUpdate = new List<iDAccess.Groups>();
                 List<iDAccess.Groups> listGroupsDelete = new List<iDAccess.Groups>();
-                SyncSend(dev, DeviceDB, listGroupsDBConvertedToDevice, listGroupsInsert, listGroupsUpdate, listGroupsDelete);
+                syncCalcSuccess &= SyncSend(dev, DeviceDB, listGroupsDBConvertedToDevice, listGroupsInsert, listGroupsUpdate, listGroupsDelete);
 
                 List<iDAccess.Time_Zones> listTimeZonesInsert = new List<iDAccess.Time_Zones>();
                 List<iDAccess.Time_Zones> listTimeZonesUpdate = new List<iDAccess.Time_Zones>();
                 List<iDAccess.Time_Zones> listTimeZonesDelete = new List<iDAccess.Time_Zones>();
-                SyncSend(dev, DeviceDB, listTimeZones, listTimeZonesInsert, listTimeZonesUpdate, listTimeZonesDelete);
+                syncCalcSuccess &= SyncSend(dev, DeviceDB, listTimeZones, listTimeZonesInsert, listTimeZonesUpdate, listTimeZonesDelete);
 
                 List<iDAccess.Access_Rules> listAccessRulesInsert = new List<iDAccess.Access_Rules>();
                 List<iDAccess.Access_Rules> listAccessRulesUpdate = new List<iDAccess.Access_Rules>();
                 List<iDAccess.Access_Rules> listAccessRulesDelete = new List<iDAccess.Access_Rules>();
-                SyncSend(dev, DeviceDB, listAccessRulesDBConvertedToDevice, listAccessRulesInsert, listAccessRulesUpdate, listAccessRulesDelete);
+                syncCalcSuccess &= SyncSend(dev, DeviceDB, listAccessRulesDBConvertedToDevice, listAccessRulesInsert, listAccessRulesUpdate, listAccessRulesDelete);
 
                 List<iDAccess.Access_Rule_Time_Zones> listAccessRuleTimeZoneInsert = new List<iDAccess.Access_Rule_Time_Zones>();
                 List<iDAccess.Access_Rule_Time_Zones> listAccessRuleTimeZonesDelete = new List<iDAccess.Access_Rule_Time_Zones>();
-                SyncSendNtoN(dev, DeviceDB, listAccessRuleTimeZone, listAccessRuleTimeZoneInsert, listAccessRuleTimeZonesDelete);
+                syncCalcSuccess &= SyncSendNtoN(dev, DeviceDB, listAccessRuleTimeZone, listAccessRuleTimeZoneInsert, listAccessRuleTimeZonesDelete);
 
                 List<iDAccess.Access_Rule_Validations> listAccessRuleValidatiosInsert = new List<iDAccess.Access_Rule_Validations>();
                 List<iDAccess.Access_Rule_Validations> listAccessRuleValidatiosDelete = new List<iDAccess.Access_Rule_Validations>();
-                SyncSendNtoN(dev, DeviceDB, listAccessRuleValidatios, listAccessRuleValidatiosInsert, listAccessRuleValidatiosDelete);
+                syncCalcSuccess &= SyncSendNtoN(dev, DeviceDB, listAccessRuleValidatios, listAccessRuleValidatiosInsert, listAccessRuleValidatiosDelete);
 
                 List<iDAccess.Time_Spans> listTimeSpansInsert = new List<iDAccess.Time_Spans>();
                 List<iDAccess.Time_Spans> listTimeSpansUpdate = new List<iDAccess.Time_Spans>();
                 List<iDAccess.Time_Spans> listTimeSpansDelete = new List<iDAccess.Time_Spans>();
-                SyncSend(dev, DeviceDB, listTimeSpans, listTimeSpansInsert, listTimeSpansUpdate, listTimeSpansDelete);
+                syncCalcSuccess &= SyncSend(dev, DeviceDB, listTimeSpans, listTimeSpansInsert, listTimeSpansUpdate, listTimeSpansDelete);
 
                 List<iDAccess.Area_Access_Rules> listAreaAccessRuleInsert = new List<iDAccess.Area_Access_Rules>();
                 List<iDAccess.Area_Access_Rules> listAreaAccessRuleDelete = new List<iDAccess.Area_Access_Rules>();
-                SyncSendNtoN(dev, DeviceDB, listAreaAccessRuleDBConvertedToDevice, listAreaAccessRuleInsert, listAreaAccessRuleDelete);
+                syncCalcSuccess &= SyncSendNtoN(dev, DeviceDB, listAreaAccessRuleDBConvertedToDevice, listAreaAccessRuleInsert, listAreaAccessRuleDelete);
 
                 List<iDAccess.Group_Access_Rules> listGroupAccessRuleInsert = new List<iDAccess.Group_Access_Rules>();
                 List<iDAccess.Group_Access_Rules> listGroupAccessRuleDelete = new List<iDAccess.Group_Access_Rules>();
-                SyncSendNtoN(dev, DeviceDB, listGroupAccessRuleDBConvertedToDevice, listGroupAccessRuleInsert, listGroupAccessRuleDelete);
+                syncCalcSuccess &= SyncSendNtoN(dev, DeviceDB, listGroupAccessRuleDBConvertedToDevice, listGroupAccessRuleInsert, listGroupAccessRuleDelete);
 
                 string idAccessRuleString = String.Join(",", listAccessRulesDB.Select(x => x.id));
 
@@ -249,7 +249,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                 if (!string.IsNullOrEmpty(idUsersString) && !string.IsNullOrEmpty(idAccessRuleString))
                 {
                     var userAccessRulesDB = db.DAL.List<UserAccessRules>("idUser in (" + idUsersString + ") and idAccessRule in (" + idAccessRuleString + ")").Select(x => x.ConvertDevice(convertIds)).ToList();
-                    SyncSendNtoN(dev, DeviceDB, userAccessRulesDB, userAccessRuleFirst, userAccessRuleSecond);
+                    syncCalcSuccess &= SyncSendNtoN(dev, DeviceDB, userAccessRulesDB, userAccessRuleFirst, userAccessRuleSecond);
                 }
 
                 bool syncRulesSuccess = true;
@@ -428,8 +428,8 @@ namespace BrileDex.iDSecure.Access.NewSync
 
                 DeviceMessageGetLogs.Receive(dev);
 
-                var syncRulesSuccess2 = syncRulesSuccess || syncData1Success || syncData2Success || syncData3Success || syncRules2Success;
-                var syncUsersSuccess = syncData6Success || syncData7Success || syncData4Success || syncData13Success || syncUserRel || syncData15Success || syncData16Success;
+                var syncRulesSuccess2 = syncRulesSuccess && syncData1Success && syncData2Success && syncData3Success && syncRules2Success && syncCalcSuccess;
+                var syncUsersSuccess = syncData6Success && syncData7Success && syncData4Success && syncData13Success && syncUserRel && syncData15Success && syncData16Success;
 
                 if (syncRulesSuccess2 & syncUsersSuccess)
                 {
@@ -534,12 +534,8 @@ namespace BrileDex.iDSecure.Access.NewSync
                 int reqSize = 0;
                 foreach (var img in listPhotos)
                 {
-                    reqSize += img.image.Length;
-
-                    transferDataImages.Add(img);
-
                     //Request limit is 1 MB
-                    if (reqSize > 1000000)
+                    if (transferDataImages.Count > 0 && reqSize + img.image.Length > 1000000)
                     {
                         var userSetFacialStates = dev.SendUserImageListFacial(transferDataImages);
                         reqSize = 0;
@@ -547,6 +543,9 @@ namespace BrileDex.iDSecure.Access.NewSync
                         hasError &= UpdatePhotoIdFaceState(deviceDB, transferDataImages, userSetFacialStates);
                         transferDataImages.Clear();
                     }
+
+                    reqSize += img.image.Length;
+                    transferDataImages.Add(img);
                 }
 
                 if (transferDataImages.Count > 0)
@@ -976,7 +975,7 @@ namespace BrileDex.iDSecure.Access.NewSync
             }
         }
 
-        private void CalculatePortals(db.Devices deviceDB, ref List<iDAccess.Portals> listPortalsInsert, ref List<iDAccess.Portals> listPortalsUpdate, ref List<iDAccess.Portals> listPortalsDelete,
+        private bool CalculatePortals(db.Devices deviceDB, ref List<iDAccess.Portals> listPortalsInsert, ref List<iDAccess.Portals> listPortalsUpdate, ref List<iDAccess.Portals> listPortalsDelete,
             ref List<iDAccess.Portal_Actions> listPortalActionsInsert, ref List<iDAccess.Portal_Actions> listPortalActionsDelete,
             ref List<iDAccess.Access_Rule_Validations> listAccessRuleValidatios)
         {
@@ -1055,12 +1054,13 @@ namespace BrileDex.iDSecure.Access.NewSync
                 }
             }
 
-            SyncSend(dev, deviceDB, listPortalsDB, listPortalsInsert, listPortalsUpdate, listPortalsDelete);
+            var syncPortalsSuccess = SyncSend(dev, deviceDB, listPortalsDB, listPortalsInsert, listPortalsUpdate, listPortalsDelete);
             if (deviceDB.Modelo == DeviceModels.iDFlex)
             {
                 listPortalActionsDelete = dev.List<iDAccess.Portal_Actions>().ToList();
                 listPortalActionsInsert = listPortalActions.ToList();
             }
+            return syncPortalsSuccess;
         }
 
         public static string GetsAccessRuleQuery(long idDevice)
@@ -1556,10 +1556,12 @@ namespace BrileDex.iDSecure.Access.NewSync
             catch (cidException e)
             {
                 Core.Tools.LogFile.Error(e, "SyncFull error. Device id=" + deviceDB.id + ", name=" + deviceDB.name + ", Tabela=" + typeof(iDAccess.Users).Name + ". JSON:" + e.jsonResult);
+                throw;
             }
             catch (Exception e)
             {
                 Core.Tools.LogFile.Error(e, "SyncFull error. Device id=" + deviceDB.id + ", name=" + deviceDB.name + ", Tabela=" + typeof(iDAccess.Users).Name);
+                throw;
             }
         }
 
@@ -1746,6 +1748,7 @@ namespace BrileDex.iDSecure.Access.NewSync
             catch (Exception ex)
             {
                 Core.Tools.LogFile.Error(ex);
+                throw;
             }
         }
     }
