@@ -44,8 +44,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     userType += string.IsNullOrEmpty(userType) ? " idType = 0 " : " OR idType = 0 ";
                 }
 
-                var value = searchValue.Replace("'", "''");
-                search += string.IsNullOrEmpty(userType) ? $" (u.name LIKE '%{value}%' OR area LIKE '%{value}%' OR l.time LIKE '%{value}%')" : $" AND (user_name LIKE '%{value}%' OR area LIKE '%{value}%' OR dt LIKE '%{value}%' OR " + userType + ")";
+                var value = (DAL.IsMySql ? searchValue.Replace("\\", "\\\\") : searchValue).Replace("'", "''");
+                search += string.IsNullOrEmpty(userType) ? $" (u.name LIKE '%{value}%' OR area LIKE '%{value}%' OR l.time LIKE '%{value}%')" : $" (u.name LIKE '%{value}%' OR area LIKE '%{value}%' OR l.time LIKE '%{value}%' OR " + userType + ")";
             }
 
             if (!string.IsNullOrEmpty(search))
