@@ -19,6 +19,7 @@ namespace BrileDex.iDSecure.Access.NewSync
     {
         public static long lastLog = 0;
         public static long lastPanicCardLog = 0;
+        private static ConcurrentDictionary<long, long> _lastPanicCardLogByDevice = new ConcurrentDictionary<long, long>();
 
         private static ConcurrentDictionary<Tuple<long, long>, Logs> _LogsAwaitingConfirmation = new ConcurrentDictionary<Tuple<long, long>, Logs>();
 
@@ -180,7 +181,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     }
                 }
 
-                long lastTimeAlarmReceived = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(time) FROM AlarmLogs"));
+                long lastTimeAlarmReceived = Util.GetLong(DAL.ExecuteScalar("SELECT MAX(time) FROM AlarmLogs WHERE idDevice=" + DeviceDB.id));
 
                 if (lastTimeAlarmReceived == 0)
                 { 
@@ -490,7 +491,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                             UtilNotify.Set("alarm_logs", "Alarme no equipamento " + DeviceDB.name + ": " + cause, 0);
 
                         }
-                        else if (log.cause == 10 && log.id > lastPanicCardLog) // Registra logs de Cartões de Pânico
+                        else if (log.cause == 10 && log.id > _lastPanicCardLogByDevice.GetOrAdd(DeviceDB.id.Value, 0)) // Registra logs de Cartões de Pânico
                         {
                             iDAccess.Users[] access_logs_user = device.Command<ObjectResult>("load_objects", "{\"object\":\"users\",\"where\":{\"users\":{\"id\":{\"=\":" + log.user_id + "}}}}").users;
                             DeviceRelays readerRelay = DeviceDB.readers.FirstOrDefault(x => x.reader == 1); //Forçado no leitor 1, os itens acima podem ajudar a encontrar o verdadeiro
@@ -519,6 +520,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                                 idLogTypeAtDevice = null,
                             };
                             log1.id = DAL.Save(log1);
+                            _lastPanicCardLogByDevice[DeviceDB.id.Value] = log.id;
                             lastPanicCardLog = log.id;
                         }
                     }
