@@ -41,7 +41,7 @@ public class Groups : db.Groups, IListResult<Groups>, IDALSync
         // limpar cache
         base.LoadComplete();
 
-        if (idType == 2 && !isPathUpdate && parkingSpots is not null)
+        if (idType == 2 && !isPathUpdate && parkingSpots is not null && parkingSpotsList is not null)
         {
             // Deletando todas as vagas do grupo para remover possiveis duplicidades
             DAL.ExecuteNonQuery("DELETE FROM ParkingSpots WHERE idGroup=" + id);
@@ -158,7 +158,7 @@ public class Groups : db.Groups, IListResult<Groups>, IDALSync
         if (restrictGroups)
         {
             var groups = DAL.ToList<long>("SELECT idGroup FROM operatortypegroups WHERE idOperatorType = " + operatortype[0].id);
-            string result = string.Join(",", groups.ToArray());
+            string result = groups.Any() ? string.Join(",", groups.ToArray()) : "NULL";
 
             if (!String.IsNullOrEmpty(condicao))
             {
@@ -183,6 +183,10 @@ public class Groups : db.Groups, IListResult<Groups>, IDALSync
             if (!String.IsNullOrEmpty(where))
             {
                 sql += " AND ";
+            }
+            else
+            {
+                sql += " WHERE ";
             }
 
             sql += "name like @value1";
