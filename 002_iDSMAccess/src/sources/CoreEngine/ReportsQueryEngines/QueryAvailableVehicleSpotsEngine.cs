@@ -157,6 +157,9 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 else if (order.Contains("qty_total_spots") && orderdir == "asc")
                     reportQueryResult = reportQueryResult.OrderBy(r => r.qty_total_spots).ToList();
 
+                if (limit > 0)
+                    reportQueryResult = reportQueryResult.Skip(offset).Take(limit).ToList();
+
                 return reportQueryResult.ToArray();
             }
 
