@@ -75,6 +75,8 @@ namespace BrileDex.iDSecure
 				if (instance.server != null && instance.server.IsAlive)
 					instance.server.Abort();
 				instance.Finish = false;
+				instance.requestStop = false;
+				instance.waitRun.Reset();
 				Tools.Logger.AddLog("Listening START");
 				LogFile.Info("Listening START");
 				instance.isService = isService;
@@ -335,7 +337,7 @@ namespace BrileDex.iDSecure
 
 				// Carrega configurações do banco de dados
 				Config.VisitorTime = ConfigNamesValues.Get<int>(NameValues.VisitorTime);
-				Core.Hardware.GenericACFW.MonitorParameters = new ConfigMonitor() { hostname = server + Config.AccessIP, port = Config.Port.ToString(), request_timeout = Config.Values[Parameters.AccessEventsClientTimeout, 3000].ToString(), path = "api/notification" };
+				Core.Hardware.GenericACFW.MonitorParameters = new ConfigMonitor() { hostname = server + Config.AccessIP, port = port.ToString(), request_timeout = Config.Values[Parameters.AccessEventsClientTimeout, 3000].ToString(), path = "api/notification" };
 
 				Config.VerificationMode = ConfigNamesValues.Get<int>(NameValues.VerificationMode);
 				Config.UseREP = Config.Values[Parameters.UseREP, false];
