@@ -47,7 +47,8 @@ namespace BrileDex.iDSecure
 			{
 				while (!new System.Text.RegularExpressions.Regex("^G").IsMatch(data))
 				{
-					stream.Read(bytes, 0, 1);
+					if (stream.Read(bytes, 0, 1) == 0)
+						return false;
 					data = Encoding.UTF8.GetString(bytes);
 				}
 
@@ -110,11 +111,14 @@ namespace BrileDex.iDSecure
 		public override void SendText(string text)
 		{
 			byte[] data = Encoding.UTF8.GetBytes(text);
+			int off = data.Length < 126 ? 2 : (data.Length <= 0xFFFF ? 4 : 10);
 			byte[] header =
-				new byte[2 + data.Length];
+				new byte[off + data.Length];
 			header[0] = 0x81;
-			header[1] = (byte)(data.Length & 0xFF);
-			data.CopyTo(header, 2);
+			header[1] = (byte)(off == 2 ? data.Length : (off == 4 ? 126 : 127));
+			for (int i = 2; i < off; i++)
+				header[i] = (byte)((long)data.Length >> (8 * (off - 1 - i)));
+			data.CopyTo(header, off);
 
 			if (stream.CanWrite)
 			{
