@@ -360,32 +360,32 @@ namespace BrileDex.iDSecure.Access
       public StatusResult ServerError(Exception ex)
       {
         string errorIntro = Localization.Translate("QRCodePrinterError")+$": {ex.Message}";
-        if(ex != null)
+        if(ex == null)
         {
           WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-          return new StatusResult(400, errorIntro, stackTrace: ex.StackTrace);
+          return new StatusResult(400, errorIntro, stackTrace: string.Empty);
         }else if(ex is dxp01sdk.BidiException)
         {
           // Encontra erro no printer (deu "PAPER EMPTY")
           WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.BadRequest;
-          return new StatusResult(400, errorIntro, stackTrace: ex.StackTrace);
+          return new StatusResult(400, errorIntro, stackTrace: string.Empty);
         }
         else if (ex.Message.Contains("Authorization") || ex.Message.Contains("Token"))
         {
           WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.Unauthorized;
-          return new StatusResult(401, errorIntro, stackTrace: ex.StackTrace);
+          return new StatusResult(401, errorIntro, stackTrace: string.Empty);
         }
         else if (ex.InnerException != null && ex.InnerException.Message.ToUpper() == "ACESSO NEGADO!")
         {
           Logger.AddLog("ACESSO NEGADO: Tentativa de execução de ação indisponível.");
           WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
           return new StatusResult(500, Localization.Translate("NoPermission"),
-              stackTrace: errorIntro + "\r\n" + ex.StackTrace);
+              stackTrace: string.Empty);
         }
         Logger.AddLog("ERRO: " + ex.Message + "\r\n" + ex.StackTrace);
         WebOperationContext.Current.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
         return new StatusResult(500, Localization.Translate("InternalError"),
-            stackTrace: errorIntro + "\r\n" + ex.StackTrace);
+            stackTrace: string.Empty);
       }
 
       public static void ValidateHeaders()
