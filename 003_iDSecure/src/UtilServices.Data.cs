@@ -316,9 +316,10 @@ namespace BrileDex.iDSecure
             {
                 ValidateHeaders();
                 long idOperator = ServerJWT.Check(type, Permission.Exclude);
-                Type t = TableType(type, out _);
+                Type t = TableType(type, out string where);
                 foreach (long id in ids ?? new long[0])
-                    ByType(nameof(DeleteOf), t, id, idOperator);
+                    if (where == null || (int)ByType(nameof(CountOf), t, where + " AND id=" + id) > 0)
+                        ByType(nameof(DeleteOf), t, id, idOperator);
                 return new StatusResult(200, "OK");
             }
             catch (Exception x) { return ServerError(x); }
