@@ -125,7 +125,7 @@ namespace BrileDex.iDSecure
             {
                try
                {
-                  stream.Read(bytes, 0, bytes.Length);
+                  bytes = ReadFrame();
                   sCommand = FrameToPlainText(bytes);
                }
                catch (System.Net.Sockets.SocketException se)
@@ -155,10 +155,13 @@ namespace BrileDex.iDSecure
         public virtual void SendText(string text)
         {
             byte[] bCommand = Encoding.UTF8.GetBytes(text);
-            byte[] sbuffer = new byte[2 + bCommand.Length];
+            int hdr = bCommand.Length <= 125 ? 2 : (bCommand.Length <= 65535 ? 4 : 10);
+            byte[] sbuffer = new byte[hdr + bCommand.Length];
             sbuffer[0] = 0x81;
-            sbuffer[1] = (byte)(bCommand.Length & 0xFF);
-            bCommand.CopyTo(sbuffer, 2);
+            sbuffer[1] = (byte)(hdr == 2 ? bCommand.Length : (hdr == 4 ? 126 : 127));
+            for (int i = 2; i < hdr; i++)
+                sbuffer[i] = (byte)(((long)bCommand.Length >> (8 * (hdr - 1 - i))) & 0xFF);
+            bCommand.CopyTo(sbuffer, hdr);
             if (stream.CanWrite)
             {
                 try
@@ -275,6 +278,38 @@ namespace BrileDex.iDSecure
                 frame[i + iStart] = bytesRaw[i];
 
              return frame;
+        }
+
+        private byte[] ReadExact(int count)
+        {
+            byte[] buf = new byte[count];
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buf, read, count - read);
+                if (n <= 0)
+                    throw new IOException("Connection closed");
+                read += n;
+            }
+            return buf;
+        }
+
+        private byte[] ReadFrame()
+        {
+            List<byte> frame = new List<byte>(ReadExact(2));
+            int len = frame[1] & 0x7F;
+            int extra = len == 126 ? 2 : (len == 127 ? 8 : 0);
+            byte[] ext = ReadExact(extra);
+            frame.AddRange(ext);
+            long payload = len;
+            if (extra > 0)
+            {
+                payload = 0;
+                foreach (byte b in ext)
+                    payload = (payload << 8) | b;
+            }
+            frame.AddRange(ReadExact(((frame[1] & 0x80) != 0 ? 4 : 0) + (int)payload));
+            return frame.ToArray();
         }
 
         protected byte[] SliceArray(byte[] array, int start, int end)
