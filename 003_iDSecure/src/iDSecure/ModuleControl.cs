@@ -33,7 +33,7 @@ namespace BrileDex.iDSecure
             //Mindenki csoport
             if (ot != null)
             {
-                if (ot.modules == null || ot.modules.Length != 2)
+                if (ot.modules == null || ot.modules.Length == 0)
                 {
                     List<OperatorTypeModules> onlyreadrule = new List<OperatorTypeModules>() {
                                                             new OperatorTypeModules() { idOperatorType = 2, idModule = (int)GlobalModules.USERMANAGEMENT, idPermission = (int)OperatorPermission.Edit_Self },
