@@ -158,6 +158,7 @@ namespace BrileDex.iDSecure
             }
             catch (Exception exception)
             {
+                Logger.AddLog(new Exception($"InstallUninstall: {Software.ServiceName} ERRO: {exception.Message}", exception), EventLogEntryType.Error, false);
             }
         }
 
