@@ -64,7 +64,7 @@ LEFT JOIN Users u ON u.id=a.idUser";
                 where = where ?? "";
             }
 
-            where += string.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", initialDate, finalDate);
+            where += string.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", initialDate, finalDate);
 
             where += " AND a.idTimeTable>0";
 
