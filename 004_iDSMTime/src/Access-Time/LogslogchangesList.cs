@@ -58,8 +58,8 @@ namespace BrileDex.iDSecure.Time
                 where2 = " and b.idUser IN (SELECT idUser FROM UserGroups WHERE idGroup=" + idGroup.ToString() + ") ";
             }
 
-            string datahora1 = string.Format(" and a.time BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}' ", initialDate, finalDate.AddDays(1));
-            string datahora2 = string.Format(" and b.time BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}' ", initialDate, finalDate.AddDays(1));
+            string datahora1 = string.Format(" and a.time >= '{0:yyyy-MM-dd}' AND a.time < '{1:yyyy-MM-dd}' ", initialDate, finalDate.AddDays(1));
+            string datahora2 = string.Format(" and b.time >= '{0:yyyy-MM-dd}' AND b.time < '{1:yyyy-MM-dd}' ", initialDate, finalDate.AddDays(1));
 
             string deleted1 = " and b.isDeleted = 0 ";
             if (showdeleted)
@@ -95,7 +95,7 @@ select a.id, 'tab3' tabela, a.time, a.iduser, u.name, null dtfrom, null dtto, re
 , a.isDeleted as isDeleted, a.isModify as isModify
 from logchanges a 
 inner join users u on u.id = a.iduser
-where a.idlog = 0 " + where1 + datahora1 + @"
+where a.idlog = 0 " + where1 + datahora1 + deleted1.Replace("b.", "a.") + @"
 
 union all
 
@@ -105,7 +105,7 @@ select a.id, 'tab4' tabela, a.time, b.iduser, u.name, null dtfrom, null dtto, re
 from logchanges a 
 inner join usergroups b on b.idgroup = a.idgroup " + where2 + @" 
 inner join users u on u.id = b.iduser
-where 1 = 1 " + datahora1 + @"
+where 1 = 1 " + datahora1 + deleted1.Replace("b.", "a.") + @"
 ) e
 ";
 
