@@ -15,6 +15,8 @@ namespace BrileDex.iDSecure.Time
 
         private static bool calculando = false;
 
+        private static readonly object calcLock = new object();
+
         public static List<Holidays> GenerateHolidaysList(DateTime dtStart, DateTime dtEnd)
         {
             List<Holidays> holidaysList = new List<Holidays>();
@@ -140,10 +142,16 @@ namespace BrileDex.iDSecure.Time
         /// <param name="dtEnd">Data Final</param>
         public static string CalculateUser(long idUser, DateTime dtStart, DateTime dtEnd, bool showProgressBar, List<Holidays> holidaysList, int arredondamentoHorasTrabalhadas, int arredondamentoHorasExtras, int arredondamentoHorasAtrasos, int arredondamentoHorasSaidaAntecipada, int arredondamentoHorasAusencia, int arredondamentoHorasAfastamento)
         {
+            bool iniciou = false;
             try
             {
-                if (calculando)
-                    return Localization.Translate("WaitAnotherCalcInExecution");
+                lock (calcLock)
+                {
+                    if (calculando)
+                        return Localization.Translate("WaitAnotherCalcInExecution");
+                    calculando = true;
+                    iniciou = true;
+                }
 
                 if (showProgressBar)
                     UtilNotify.Set(UtilNotify.Calculando, 1);
@@ -171,7 +179,7 @@ namespace BrileDex.iDSecure.Time
                 List<UserShifts> shiftsList = DAL.List<UserShifts>("idUser=@value3 AND startDate<=@value2 AND endDate>=@value1", "startDate", 0, 0, dtStart, dtEnd, idUser);
                 List<UserShifts> list = DAL.List<UserShifts>("SELECT us.* FROM UserShifts us INNER JOIN UserGroups ug ON us.idGroup=ug.idGroup WHERE ug.idUser=@value3 AND startDate<=@value2 AND endDate>=@value1", "startDate", 0, 0, dtStart, dtEnd, idUser);
                 shiftsList.AddRange(list);
-                List<Exceptions> exceptionsList = DAL.List<Exceptions>("(idUser=@value3 OR idGroup IN (SELECT idGroup FROM UserGroups WHERE idUser=@value3)) AND ((startTime BETWEEN @value1 AND @value2) OR (endTime BETWEEN @value1 AND @value2))", "startTime", 0, 0, dtStart, dtEnd, idUser);
+                List<Exceptions> exceptionsList = DAL.List<Exceptions>("(idUser=@value3 OR idGroup IN (SELECT idGroup FROM UserGroups WHERE idUser=@value3)) AND (startTime <= @value2 AND endTime >= @value1)", "startTime", 0, 0, dtStart, dtEnd, idUser);
                 List<AttLogs> attLogsList = DAL.List<AttLogs>("SELECT a.id, a.time, a.idUser, a.idLogOriginal, a.idLogChange, a.reason, a.behavior  \r\n" +
                                                                "FROM AttLogs a\r\n" +
                                                                "WHERE a.idUser=@value1 AND a.time BETWEEN @value2 AND @value3 ORDER BY a.time", null, 0, 0, idUser, dtStart, dtEnd.AddDays(1));
@@ -231,7 +239,8 @@ namespace BrileDex.iDSecure.Time
             }
             finally
             {
-                calculando = false;
+                if (iniciou)
+                    calculando = false;
                 if (showProgressBar)
                     UtilNotify.Set(UtilNotify.Calculando, 100);
             }
