@@ -148,6 +148,7 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
     private void RenderTotals(bool lEndCall)
     {
         table.AddCell(NewCell(Core.Resources.Localization.Translate("SubTotal"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(string.Empty,                      1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
         table.AddCell(NewCell(TotalDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
         table.AddCell(NewCell(TotalWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
         table.AddCell(NewCell(TotalAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
@@ -169,6 +170,7 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
         if (lEndCall)
         {
             table.AddCell(NewCell(Core.Resources.Localization.Translate("Totais"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(string.Empty,                      1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
             table.AddCell(NewCell(GeralDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
             table.AddCell(NewCell(GeralWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
             table.AddCell(NewCell(GeralAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
