@@ -233,7 +233,7 @@ namespace BrileDex.iDSecure.Time
         {            
             if(type == "attdays" || type == "attdaysperweek")
             {
-                ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAusencia);
+                int arredAusencia = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAusencia);
                 int arredExtra = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasExtras);
                 int arredAtraso = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasAtrasos);
                 int arredSaida = ConfigNamesValues.Get<int>(NameValues.ArredondamentoHorasSaidaAntecipada);
@@ -258,7 +258,7 @@ namespace BrileDex.iDSecure.Time
                 totals.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, 15, 20, null, null, 1, 1));
                 totals.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, 15, 20, null, null, 1, 1));
 
-                int intAfastamento = this.Arredondar(TotalAbsentTime, arredAfastamento);
+                int intAfastamento = this.Arredondar(TotalAbsentTime, arredAusencia);
                 totals.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, 15, 20, null, null, 1, 1));
                 totals.AddCell(NewCell(Extender.ToFormatSecond(intAfastamento, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
                 
