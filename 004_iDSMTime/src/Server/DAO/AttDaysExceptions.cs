@@ -45,7 +45,7 @@ namespace BrileDex.iDSecure.Time {
                 where += " a.idUser=" + idUser + " AND ";
             else if (idGroup > 0)
                 where += " a.idUser IN (SELECT idUser FROM UserGroups WHERE idGroup=" + idGroup + ") AND ";
-            where += string.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", initialDate, finalDate);
+            where += string.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", initialDate, finalDate);
 
             sql += "\r\nWHERE " + where;
 
