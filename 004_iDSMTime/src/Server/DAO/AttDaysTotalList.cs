@@ -86,13 +86,13 @@ LEFT JOIN (
                 if (where == null) where = "";
             }
 
-            where += String.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", initialDate, finalDate);
+            where += String.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", initialDate, finalDate);
 
             sql += "\r\nWHERE " + where;
 
             sql += "\r\nGROUP BY a.idUser";
 
-            where = "SELECT count(1)" +
+            where = "SELECT count(DISTINCT a.idUser)" +
                 "\r\nFROM AttDays a " +
                     "\r\nLEFT JOIN Users u ON u.id=a.idUser " +
                     "\r\nWHERE " + where;
@@ -116,7 +116,7 @@ LEFT JOIN (
         {
             string[] headers;
             string sql = GetSQLResults("html", order, out headers, ref where, ref value);
-            searchTotal = "SELECT count(1) " +
+            searchTotal = "SELECT count(DISTINCT a.idUser) " +
                                     "\r\nFROM AttDays a " +
                                     "\r\nLEFT JOIN Users u ON u.id=a.idUser ";
             DataTable tb = DAL.Select(limit, offset, sql, value);
