@@ -162,7 +162,7 @@ namespace iDSecure.Tests
             Access(u, day.AddHours(17).AddMinutes(30));
             Access(u, day.AddDays(1).AddHours(7).AddMinutes(50));   // dia seguinte, fora dos períodos pedidos
             string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
-            Assert.Equal("OK", new TimeServices().Calculate(new CalcParameters { idUser = u, initialDate = d, finalDate = d }));
+            Assert.Equal("OK", DbFixture.Calculate(u, d, d));
 
             var pdf = Post($"/api/report/pdf/attdays?initialDate=2024-09-04&finalDate=2024-09-04&idUser={u}", "{}");
             Assert.Equal("application/pdf", pdf.Content.Headers.ContentType.MediaType);

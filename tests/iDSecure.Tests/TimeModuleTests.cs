@@ -58,7 +58,7 @@ namespace iDSecure.Tests
                 DAL.Save(new Logs { idUser = u, time = t, @event = 7, timeInicioAutorizacao = t }, 0);
 
             var culture = new System.Globalization.CultureInfo(Config.Language);
-            Assert.Equal("OK", new TimeServices().Calculate(new CalcParameters { idUser = u, initialDate = day.AddDays(-1).ToString("d", culture), finalDate = day.AddDays(3).ToString("d", culture) }));
+            Assert.Equal("OK", DbFixture.Calculate(u, day.AddDays(-1).ToString("d", culture), day.AddDays(3).ToString("d", culture)));
             var att = DAL.List<AttDays>("idUser=@value1", "date", 0, 0, u);
             Assert.Equal(new[] { day, day.AddDays(1) }, att.Select(a => a.date).ToArray());
             Assert.Equal(day.AddHours(17), att[0].dt1End);

@@ -36,7 +36,7 @@ namespace iDSecure.Tests
         static AttDays Calculate(long idUser, DateTime day)
         {
             string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
-            Assert.Equal("OK", new TimeServices().Calculate(new CalcParameters { idUser = idUser, initialDate = d, finalDate = d }));
+            Assert.Equal("OK", DbFixture.Calculate(idUser, d, d));
             return DAL.List<AttDays>("idUser=@value1", null, 0, 0, idUser).Single();
         }
 

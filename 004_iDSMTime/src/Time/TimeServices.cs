@@ -27,6 +27,13 @@ namespace BrileDex.iDSecure.Time
         {
             try
             {
+                ValidateHeaders();
+                ServerJWT.Check(permission: Permission.Query);
+            }
+            catch (Exception x) { ServerError(x); return null; }
+
+            try
+            {
                 DateTime iniDateLog = DateTime.Parse(prm.initialDate, new CultureInfo(Config.Language));
                 DateTime fimDateLog = DateTime.Parse(prm.finalDate, new CultureInfo(Config.Language));
                 var ts = fimDateLog.Subtract(iniDateLog);
