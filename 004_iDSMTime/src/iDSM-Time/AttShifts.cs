@@ -204,11 +204,11 @@ namespace BrileDex.iDSecure.Time
                 "    a.attLogUserIn,\r\n"+
                 "    a.attLogUserOut,\r\n"+
                 "    a.workDay,\r\n"+
-                "    a.attTime,\r\n"+
                 "    a.late,\r\n"+
                 "    a.early,\r\n"+
                 "    a.absent,\r\n"+
-                "    a.overtime ";
+                "    a.overtime,\r\n"+
+                "    a.attTime ";
 
             sql += "FROM AttShifts a\r\n" +
                 "LEFT JOIN Users u ON u.id=a.idUser\r\n" +
@@ -228,7 +228,7 @@ namespace BrileDex.iDSecure.Time
             {
                 where = where ?? "";
             }
-            where += string.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", initialDate, finalDate);
+            where += string.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", initialDate, finalDate);
 
             sql += "\r\nWHERE " + where;
             where = where.Replace("a.", "");
@@ -412,7 +412,7 @@ namespace BrileDex.iDSecure.Time
             else if (attShift.TimeTable == null)
             {
                 attShift.early = 0;
-                attShift.overtimeOut = (int)attShift.attLogUserOut.Value.Subtract(attShift.attLogUserIn.Value).TotalMinutes;
+                attShift.overtimeOut = attShift.attLogUserIn != null ? (int)attShift.attLogUserOut.Value.Subtract(attShift.attLogUserIn.Value).TotalMinutes : 0;
             }
             else
             {
