@@ -74,7 +74,7 @@ namespace BrileDex.iDSecure.Time
         {
             get
             {
-                return startTime.TimeOfDay.ToString("t", new CultureInfo(Config.Language));
+                return startTime.ToString("t", new CultureInfo(Config.Language));
             }
             set
             {
@@ -98,7 +98,7 @@ namespace BrileDex.iDSecure.Time
         {
             get
             {
-                return endTime.TimeOfDay.ToString("t", new CultureInfo(Config.Language));
+                return endTime.ToString("t", new CultureInfo(Config.Language));
             }
             set
             {
