@@ -114,7 +114,7 @@ namespace BrileDex.iDSecure.Time
                 startDate = inicio,
                 endDate = fim,
             };
-            long exist = Util.GetInt(DAL.ExecuteScalar("SELECT COUNT(1) FROM UserShifts WHERE idUser=" + idUsuario + " AND ((startDate BETWEEN @value1 AND @value2) OR (endDate BETWEEN @value1 AND @value2))", new object[] { inicio, fim }), 0);
+            long exist = Util.GetInt(DAL.ExecuteScalar("SELECT COUNT(1) FROM UserShifts WHERE idUser=" + idUsuario + " AND ((startDate BETWEEN @value1 AND @value2) OR (endDate BETWEEN @value1 AND @value2) OR (startDate <= @value1 AND endDate >= @value2))", new object[] { inicio, fim }), 0);
             if (exist > 0)
             {
                 throw new DALException("Usuário já tem um ciclo neste intervalo");
