@@ -62,7 +62,7 @@ LEFT JOIN Users u ON u.id=a.idUser";
                 where = where ?? "";
             }
 
-            where += String.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", inicial, final);
+            where += String.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", inicial, final);
             query += "\r\nWHERE " + where;
 
             query += "\r\nGROUP BY a.idUser";
@@ -72,7 +72,7 @@ FROM AttShifts a
 LEFT JOIN Users u ON u.id=a.idUser 
 WHERE " + where;
 
-            if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+            if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\") && System.Text.RegularExpressions.Regex.IsMatch(order, @"^[\w\s.,]+$"))
             {
                 query += " ORDER BY " + order;
             }
