@@ -8,6 +8,7 @@ using BrileDex.iDSecure.db;
 using BrileDex.Core.Resources;
 using System.Data;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace BrileDex.iDSecure.Time
 {
@@ -41,11 +42,11 @@ namespace BrileDex.iDSecure.Time
             object parameter = value;
             if (!String.IsNullOrEmpty(value))
             {
-                query += " WHERE u.name like @value1 or g.name like @value1";
+                query += (String.IsNullOrEmpty(where) ? " WHERE " : " AND ") + "(u.name like @value1 or g.name like @value1)";
                 parameter = "%" + value + "%";
             }
 
-            if (!String.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+            if (!String.IsNullOrEmpty(order) && Regex.IsMatch(order, @"^\s*[\w\.\[\]]+(\s+(asc|desc))?(\s*,\s*[\w\.\[\]]+(\s+(asc|desc))?)*\s*$", RegexOptions.IgnoreCase))
             {
                 query += " ORDER BY " + order;
             }
