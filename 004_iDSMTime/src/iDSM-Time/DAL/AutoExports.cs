@@ -106,27 +106,27 @@ namespace BrileDex.iDSecure.Time
         
         public void Validate(System.Data.Common.DbConnection db = null)
         {
-            if (this.directory == "")
+            if (string.IsNullOrEmpty(this.directory))
             {
                 throw new DALException(Localization.Translate("FieldMustBeFilled") + Localization.Translate("Directory"));
             }
 
-            if (this.filenameFormat == "")
+            if (string.IsNullOrEmpty(this.filenameFormat))
             {
                 throw new DALException(Localization.Translate("FieldMustBeFilled") + Localization.Translate("FilenameFormat"));
             }
 
-            if (this.fileExtension == "")
+            if (string.IsNullOrEmpty(this.fileExtension))
             {
                 throw new DALException(Localization.Translate("FieldMustBeFilled") + Localization.Translate("FileExtension"));
             }
 
-            if (this.lineFormat == "")
+            if (string.IsNullOrEmpty(this.lineFormat))
             {
                 throw new DALException(Localization.Translate("FieldMustBeFilled") + Localization.Translate("LineFormat"));
             }
 
-            if (this.columnSeparator == "")
+            if (string.IsNullOrEmpty(this.columnSeparator))
             {
                 throw new DALException(Localization.Translate("FieldMustBeFilled") + Localization.Translate("ColumnSeparator"));
             }
@@ -324,12 +324,12 @@ namespace BrileDex.iDSecure.Time
                         
                         line = line.Replace("<e>", deviceName + autoExport.columnSeparator);
                         line = line.Replace("<sn>", deviceSerial + autoExport.columnSeparator);
-                        line = line.Replace("<dd>", DateTime.Now.ToString("dd") + autoExport.columnSeparator);
-                        line = line.Replace("<mm>", DateTime.Now.ToString("MM") + autoExport.columnSeparator);
-                        line = line.Replace("<yy>", DateTime.Now.ToString("yy") + autoExport.columnSeparator);
-                        line = line.Replace("<yyyy>", DateTime.Now.ToString("yyyy") + autoExport.columnSeparator);
-                        line = line.Replace("<hh>", DateTime.Now.ToString("HH") + autoExport.columnSeparator);
-                        line = line.Replace("<min>", DateTime.Now.ToString("mm") + autoExport.columnSeparator);
+                        line = line.Replace("<dd>", log.time.ToString("dd") + autoExport.columnSeparator);
+                        line = line.Replace("<mm>", log.time.ToString("MM") + autoExport.columnSeparator);
+                        line = line.Replace("<yy>", log.time.ToString("yy") + autoExport.columnSeparator);
+                        line = line.Replace("<yyyy>", log.time.ToString("yyyy") + autoExport.columnSeparator);
+                        line = line.Replace("<hh>", log.time.ToString("HH") + autoExport.columnSeparator);
+                        line = line.Replace("<min>", log.time.ToString("mm") + autoExport.columnSeparator);
                         if (addUserInfo)
                         {
                             string userName = "";
