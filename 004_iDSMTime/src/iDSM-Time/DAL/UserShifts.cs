@@ -32,7 +32,7 @@ namespace BrileDex.iDSecure.Time
             if (!string.IsNullOrEmpty(where))
                 sql += " WHERE " + where;        
 
-            if (!string.IsNullOrEmpty(order) && !order.Contains("'") && !order.Contains("\\"))
+            if (!string.IsNullOrEmpty(order) && order.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == ',' || c == ' '))
                 sql += " ORDER BY " + order;
 
             DataTable dt = DAL.Select(limit, offset, sql, value);
@@ -78,8 +78,12 @@ namespace BrileDex.iDSecure.Time
 
             }
 
-            where = "SELECT Count(1) FROM UserShifts " + (where == null ? "" : " WHERE " + where);
-            searchTotal = "SELECT Count(1) FROM UserShifts " + (searchTotal == null ? "" : " WHERE " + searchTotal);
+            string countFrom = "SELECT Count(1) FROM UserShifts us" +
+                "\r\nLEFT JOIN Users u ON u.id=us.idUser" +
+                "\r\nLEFT JOIN Groups g ON g.id=us.idGroup" +
+                "\r\nLEFT JOIN Shifts s ON s.id=us.idShift";
+            where = countFrom + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where);
+            searchTotal = countFrom + (string.IsNullOrEmpty(searchTotal) ? "" : " WHERE " + searchTotal);
 
             return listaRetorno.ToArray();
         }
