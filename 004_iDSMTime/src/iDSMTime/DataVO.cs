@@ -170,7 +170,7 @@ LEFT JOIN Groups g ON ug.idGroup = g.id
          else
             where = where ?? "";
 
-         where += string.Format("a.date BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'", dtBegin, dtEnd);
+         where += string.Format("a.date >= '{0:yyyy-MM-dd}' AND a.date < '{1:yyyy-MM-dd}'", dtBegin, dtEnd);
 
          sql += "\r\nWHERE " + where;
 
@@ -336,7 +336,7 @@ LEFT JOIN Groups g ON ug.idGroup = g.id
          else
             where = where ?? "";
 
-         where += string.Format(" a.time BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'",
+         where += string.Format(" a.time >= '{0:yyyy-MM-dd}' AND a.time < '{1:yyyy-MM-dd}'",
              dtBegin, dtEnd);
 
          sql += "\r\nWHERE " + where;
@@ -472,7 +472,7 @@ inner join users u on u.id = a.idUser
          else
             where = where ?? "";
 
-         where += string.Format(" a.time BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'",
+         where += string.Format(" a.time >= '{0:yyyy-MM-dd}' AND a.time < '{1:yyyy-MM-dd}'",
              dtBegin, dtEnd);
 
          sql += "\r\nWHERE " + where;
@@ -632,7 +632,7 @@ WHERE ";
 
          if (idUser > 0) where += " a.idUser=" + idUser + " AND ";
 
-         where += string.Format("a.time BETWEEN '{0:yyyy-MM-dd}' AND '{1:yyyy-MM-dd}'",
+         where += string.Format("a.time >= '{0:yyyy-MM-dd}' AND a.time < '{1:yyyy-MM-dd}'",
              dtBegin, dtEnd.AddDays(1));
 
          string myOrder = "";
@@ -640,7 +640,7 @@ WHERE ";
          {
             if (order.Contains("time"))
             {
-               order = order.Replace("time", "a.time");
+               order = Regex.Replace(order, @"\btime\b", "a.time");
             }
             else
             {
