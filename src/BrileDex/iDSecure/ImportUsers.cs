@@ -132,7 +132,7 @@ namespace BrileDex.iDSecure
                             if (existingUser != null)
                             {
                                 var existingUserId = (long)existingUser.id;
-                                usr = (Users)DAL.Load<Users>((long)existingUserId, true, null, 0);
+                                usr = DAL.Load<Users>(existingUserId, true, null, 0);
                                 usrHistory = String.Format("Update idUser {0}. ", usr.id);
                             }
                             else

@@ -98,7 +98,7 @@ namespace BrileDex.iDSecure.Access
             var logButtonHole = new Logs()
             {
                 timeInicioAutorizacao = dt,
-                time = Util.ConvertFromUnixLocal((long)log.rex_log.time),
+                time = Util.ConvertFromUnixLocal(log.rex_log.time),
                 idDevice = Util.GetLong(device.id, 0),
                 idOperator = idOp,
                 authOperator = nameOp,

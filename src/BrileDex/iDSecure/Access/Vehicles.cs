@@ -327,7 +327,7 @@ namespace BrileDex.iDSecure.Access
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 var vehicle = new Vehicles();
-                vehicle.id = ((long?)Util.GetLong(dt.Rows[i]["id"], 0));
+                vehicle.id = (Util.GetLong(dt.Rows[i]["id"], 0));
 
                 vehicle.idUser = (Util.GetLong(dt.Rows[i]["idUser"], 0));
                 vehicle.idGroup = (Util.GetLong(dt.Rows[i]["idGroup"], 0));

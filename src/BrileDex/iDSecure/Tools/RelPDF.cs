@@ -104,7 +104,7 @@ namespace BrileDex.iDSecure.Tools
                 PdfPTable tbl = HeaderList(tb, fSizes, iBold, iSpan);
                 bool bPula = abs_h >= limitePagina - nQTD;
                 float tamanho_base = IsPaisagem ? (float)(PageSize.A4.Height - document.TopMargin - document.BottomMargin) : (float)(PageSize.A4.Width - document.LeftMargin - document.RightMargin);
-                this.pWidth = IsPaisagem ? (float)(PageSize.A4.Height - document.TopMargin - document.BottomMargin) : (float)(PageSize.A4.Width - document.LeftMargin - document.RightMargin);
+                this.pWidth = IsPaisagem ? (PageSize.A4.Height - document.TopMargin - document.BottomMargin) : (PageSize.A4.Width - document.LeftMargin - document.RightMargin);
                 if (marginTop > 0)
                 {
                     PdfPTable tbl2 = new PdfPTable(1);
@@ -348,19 +348,19 @@ namespace BrileDex.iDSecure.Tools
                     if (fSizes.Sum() <= 80f)
                     {
                         IsPaisagem = false;
-                        pWidth = (float)(PageSize.A4.Width - document.LeftMargin - document.RightMargin);
+                        pWidth = PageSize.A4.Width - document.LeftMargin - document.RightMargin;
                     }
                     else
                     {
                         IsPaisagem = true;
-                        pWidth = (float)(PageSize.A4.Height - document.TopMargin - document.BottomMargin);
+                        pWidth = PageSize.A4.Height - document.TopMargin - document.BottomMargin;
                     }
                 }
                 else
                 {
-                    pWidth = (float)((IsPaisagem.Value ? PageSize.A4.Height : PageSize.A4.Width) - document.RightMargin - document.LeftMargin);
+                    pWidth = (IsPaisagem.Value ? PageSize.A4.Height : PageSize.A4.Width) - document.RightMargin - document.LeftMargin;
                 }
-                limitePagina = (float)((IsPaisagem.Value ? PageSize.A4.Width : PageSize.A4.Height) - document.RightMargin - document.LeftMargin);
+                limitePagina = (IsPaisagem.Value ? PageSize.A4.Width : PageSize.A4.Height) - document.RightMargin - document.LeftMargin;
 
                 PdfPCell c;
                 float next_h = 0f;

@@ -35,7 +35,7 @@ namespace BrileDex.iDSecure.db
                 n = "Verification 1:N (Standard)";
             }
 
-            DAL.Save(db, new IdentificationRules { name = n, id = (long)-1 }, 0, false, true);
+            DAL.Save(db, new IdentificationRules { name = n, id = -1 }, 0, false, true);
 
         }
 
@@ -204,7 +204,7 @@ namespace BrileDex.iDSecure.db
                 n = "Standard Type";
             }
 
-            DAL.Save<LogTypes>(db, new LogTypes() { name = n, id = (long)-1, behavior = 0 }, 0, false, true);
+            DAL.Save<LogTypes>(db, new LogTypes() { name = n, id = -1, behavior = 0 }, 0, false, true);
 
         }
 

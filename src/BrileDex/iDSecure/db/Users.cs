@@ -730,7 +730,7 @@ namespace BrileDex.iDSecure.db
                             throw new DALException(Localization.TranslateArgs("CardNumberTwice", crd.number));
                         Int64 num = crd.number;
                         if (crd.type == (int)CardTypes.Hexadecimal)
-                            num = Util.GetLong(Cards.GetCardNumberStr((Int64)num));
+                            num = Util.GetLong(Cards.GetCardNumberStr(num));
                         seek.Add(num);
                         crd.numberStr = Cards.GetCardNumberStr(crd.number); //Hexa 
                         List<Cards> ret = DAL.List<Cards>("idUser <> " + uid.ToString() + " AND number = " + num.ToString());

@@ -91,7 +91,7 @@ namespace BrileDex.iDSecure.Access.NewSync
             var listTypeAccessRulesDB = db.DAL.List<TypeAccessRules>();
             foreach (var typeAccessRules in listTypeAccessRulesDB)
             {
-                listGroupAccessRuleDB.Add(new GroupAccessRules() { idAccessRule = (long)typeAccessRules.idAccessRule, idGroup = 1000 });
+                listGroupAccessRuleDB.Add(new GroupAccessRules() { idAccessRule = typeAccessRules.idAccessRule, idGroup = 1000 });
             }
 
             listAccessRulesDB = db.DAL.List<AccessRules>(GetsAccessRuleQuery((long)DeviceDB.id));
@@ -217,8 +217,8 @@ namespace BrileDex.iDSecure.Access.NewSync
 
                 for (int i = 0; i < listUsers.Count; i++)
                 {
-                    convertIds.Add((long)listUsersDBIDConvertedToDevice[i], (long)listUsers[i].id);
-                    convertIdDevices.Add((long)listUsers[i].id, (long)listUsersDBIDConvertedToDevice[i]);
+                    convertIds.Add((long)listUsersDBIDConvertedToDevice[i], listUsers[i].id);
+                    convertIdDevices.Add(listUsers[i].id, (long)listUsersDBIDConvertedToDevice[i]);
                     if (device3K)
                     {
                         listUsers[i].image_timestamp = listUsersDBConvertedToDevice[i].photoTimestamp ?? 0;
@@ -988,7 +988,7 @@ namespace BrileDex.iDSecure.Access.NewSync
 
             if (deviceDB.Modelo == DeviceModels.iDFace && deviceDB.idfaceCount != null && deviceDB.idfaceCount > 0)
             {
-                if ((bool)deviceDB.urn)
+                if (deviceDB.urn)
                 {
                     var listTypeAccessRules = listAccessRuleTypes.FindAll(x => x.idType == 1);
                     foreach (var typeAccessRule in listTypeAccessRules)
@@ -1010,7 +1010,7 @@ namespace BrileDex.iDSecure.Access.NewSync
             }
             else if (deviceDB.IsiDBlock())
             {
-                if ((bool)deviceDB.urn)
+                if (deviceDB.urn)
                 {
                     var listTypeAccessRules = listAccessRuleTypes.FindAll(x => x.idType == 1);
                     foreach (var typeAccessRule in listTypeAccessRules)
@@ -1030,7 +1030,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                     var areaFrom = listAreasDB.Find(x => x.id == deviceRelay.idAreaFrom);
 
                     listPortalsDB.Add(new iDAccess.Portals() { id = 1, name = "(Entrada) " + areaTo.name, area_from_id = deviceRelay.idAreaFrom, area_to_id = deviceRelay.idAreaTo });
-                    listPortalsDB.Add(new iDAccess.Portals() { id = 2, name = "(Saída" + ((bool)deviceDB.urn ? " e Urna" : "") + ") " + areaFrom.name, area_from_id = deviceRelay.idAreaTo, area_to_id = deviceRelay.idAreaFrom });
+                    listPortalsDB.Add(new iDAccess.Portals() { id = 2, name = "(Saída" + (deviceDB.urn ? " e Urna" : "") + ") " + areaFrom.name, area_from_id = deviceRelay.idAreaTo, area_to_id = deviceRelay.idAreaFrom });
                 }
             }
             else
