@@ -215,11 +215,11 @@ namespace BrileDex.iDSecure.Access
 
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                using (Bitmap b = Fotos.Load(Util.GetLong((object)dt.Rows[i]["id"]), Fotos.FotoTipo.AREA))
+                using (Bitmap b = Fotos.Load(Util.GetLong(dt.Rows[i]["id"]), Fotos.FotoTipo.AREA))
                 {
                     Areas new_obj = new Areas()
                     {
-                        id = Util.GetLong((object)dt.Rows[i]["id"]),
+                        id = Util.GetLong(dt.Rows[i]["id"]),
                         name = (string)dt.Rows[i]["name"],
                         externa = Util.GetInt(dt.Rows[i]["externa"]),
                         ade = Util.GetInt(dt.Rows[i]["ade"]),

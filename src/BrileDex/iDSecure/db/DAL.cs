@@ -253,11 +253,11 @@ namespace BrileDex.iDSecure.db
                     PropertyInfo pi = tp.GetProperty(cPK);
                     if (pi.PropertyType == typeof(long) || pi.PropertyType == typeof(long?))
                     {
-                        pi.SetValue((object)obj, (object)nID);
+                        pi.SetValue(obj, nID);
                     }
                     else if (pi.PropertyType == typeof(int) || pi.PropertyType == typeof(int?))
                     {
-                        pi.SetValue((object)obj, (int)nID);
+                        pi.SetValue(obj, (int)nID);
                     }
                     else
                         throw new Exception("[EX1] Tipo de ID invalido");
@@ -2206,11 +2206,11 @@ namespace BrileDex.iDSecure.db
                     PropertyInfo pi = tp.GetProperty(cPK);
                     if (pi.PropertyType == typeof(long) || pi.PropertyType == typeof(long?))
                     {
-                        pi.SetValue((object)obj, (object)nID);
+                        pi.SetValue(obj, nID);
                     }
                     else if (pi.PropertyType == typeof(int) || pi.PropertyType == typeof(int?))
                     {
-                        pi.SetValue((object)obj, (int)nID);
+                        pi.SetValue(obj, (int)nID);
                     }
                     else
                     {

@@ -84,7 +84,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 sql_from += " AND (";
                 for (int i = 0; i < parameters.groups.Length; i++)
                 {
-                    sql_from += String.Format("g.id = {0} OR ", (object)parameters.groups[i]);
+                    sql_from += String.Format("g.id = {0} OR ", parameters.groups[i]);
                 }
                 sql_from = sql_from.Substring(0, sql_from.Length - 4) + ")";
             }

@@ -117,7 +117,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.vehicles.Length; i++)
                     {
-                        sql_where_filter += string.Format("v.id = {0} OR ", (object)parameters.vehicles[i]);
+                        sql_where_filter += string.Format("v.id = {0} OR ", parameters.vehicles[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
@@ -130,7 +130,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
                     for (int i = 0; i < parameters.users.Length; i++)
                     {
-                        sql_where_filter += string.Format("u.id = {0} OR ", (object)parameters.users[i]);
+                        sql_where_filter += string.Format("u.id = {0} OR ", parameters.users[i]);
                     }
 
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
@@ -143,7 +143,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.groups.Length; i++)
                     {
-                        sql_where_filter += string.Format("g.id = {0} OR ", (object)parameters.groups[i]);
+                        sql_where_filter += string.Format("g.id = {0} OR ", parameters.groups[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
@@ -156,7 +156,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.parkings.Length; i++)
                     {
-                        sql_where_filter += string.Format("p.id = {0} OR ", (object)parameters.parkings[i]);
+                        sql_where_filter += string.Format("p.id = {0} OR ", parameters.parkings[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
@@ -267,7 +267,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.vehicles.Length; i++)
                     {
-                        sql_where_filter += string.Format("v.id = {0} OR ", (object)parameters.vehicles[i]);
+                        sql_where_filter += string.Format("v.id = {0} OR ", parameters.vehicles[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
@@ -280,7 +280,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
 
                     for (int i = 0; i < parameters.users.Length; i++)
                     {
-                        sql_where_filter += string.Format("u.id = {0} OR ", (object)parameters.users[i]);
+                        sql_where_filter += string.Format("u.id = {0} OR ", parameters.users[i]);
                     }
 
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
@@ -293,7 +293,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.groups.Length; i++)
                     {
-                        sql_where_filter += string.Format("g.id = {0} OR ", (object)parameters.groups[i]);
+                        sql_where_filter += string.Format("g.id = {0} OR ", parameters.groups[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
@@ -306,7 +306,7 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                     sql_where_filter += "(";
                     for (int i = 0; i < parameters.parkings.Length; i++)
                     {
-                        sql_where_filter += string.Format("p.id = {0} OR ", (object)parameters.parkings[i]);
+                        sql_where_filter += string.Format("p.id = {0} OR ", parameters.parkings[i]);
                     }
                     sql_where_filter = sql_where_filter.Substring(0, sql_where_filter.Length - 4);
                     sql_where_filter += ") AND ";
