@@ -159,7 +159,7 @@ namespace BrileDex.iDSecure.Access
               graphics.DrawImage(bmp, new Rectangle(borderSize, borderSize, bmp.Width, bmp.Height));
           }
 
-          return (Bitmap)tmp;
+          return tmp;
       }
 
       public bool isSMTP()
