@@ -246,33 +246,33 @@ namespace BrileDex.iDSecure.Time
                 { HorizontalAlignment = Element.ALIGN_LEFT, VerticalAlignment = Element.ALIGN_BOTTOM, Border = 0, Colspan = 8, FixedHeight = 20 });                
                 totals.SetWidths(new float[] { 8, 4, 8, 4, 8, 4, 8, 4 });
 
-                totals.AddCell(NewCell(Localization.Translate("TotalDays"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Dados.Rows.Count.ToString(), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Localization.Translate("WorkDays"), 1, 5, 15, 20, null, null, 1, 1));                
-                totals.AddCell(NewCell(TotalWorkDay.ToString(), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("TotalDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Dados.Rows.Count.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("WorkDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));                
+                totals.AddCell(NewCell(TotalWorkDay.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
 
                 int intTrabalhada = this.Arredondar(TotalWorkTime, arredNormal);                
-                totals.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intTrabalhada, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intTrabalhada, CodeUnity.hour, false), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
 
-                totals.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
 
                 int intAfastamento = this.Arredondar(TotalAbsentTime, arredAusencia);
-                totals.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAfastamento, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAfastamento, CodeUnity.hour, false), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
                 
                 int intAtraso = this.Arredondar(TotalLateTime, arredAtraso);                
-                totals.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAtraso, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAtraso, CodeUnity.hour, false), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
 
                 int intSaida = this.Arredondar(TotalEarlyTime, arredSaida);
-                totals.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intSaida, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intSaida, CodeUnity.hour, false), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
                 
                 int intAlem = this.Arredondar(TotalOverTime, arredExtra);
-                totals.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, 15, 20, null, null, 1, 1));
-                totals.AddCell(NewCell(Extender.ToFormatSecond(intAlem, CodeUnity.hour, false), 1, 5, 15, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+                totals.AddCell(NewCell(Extender.ToFormatSecond(intAlem, CodeUnity.hour, false), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
 
                 this.table.AddCell(new PdfPCell(totals) { Colspan = this.Dados.Columns.Count, Border = 0 });
             }
@@ -284,7 +284,7 @@ namespace BrileDex.iDSecure.Time
         {
             this.RenderHeader(type);
             for (int i = 0; i < Dados.Rows.Count; i++)            
-                RenderRow(table, Dados.Rows[i], fntData, (i % 2) == 0, 18, true);
+                RenderRow(table, Dados.Rows[i], fntData, (i % 2) == 0, RowHeight, true);
             
             this.RenderTotals(type);
 

@@ -64,7 +64,7 @@ namespace BrileDex.iDSecure.Time
                     RenderHeader();
                 }
 
-                RenderRow(table, Dados.Rows[i], fntData, (i % 2) == 0, 18, true);
+                RenderRow(table, Dados.Rows[i], fntData, (i % 2) == 0, RowHeight, true);
                 columnText.Go(true);
 
                 if (pageHeight < table.TotalHeight)

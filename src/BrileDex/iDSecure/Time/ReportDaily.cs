@@ -118,7 +118,7 @@ public class ReportDaily : BrileDex.iDSecure.Tools.PDFbase
 
                 RenderHeader();
             }
-            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, 18, true, ColAligment);
+            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, RowHeight, true, ColAligment);
 
             ct.Go(true);
 

@@ -117,7 +117,7 @@ namespace BrileDex.iDSecure.Time
                 throw new DALException("Não há registros na tabela");
             RenderHeader();
             for (int r = 0; r < Dados.Rows.Count; r++)
-                RenderRow(table, Dados.Rows[r], fntData, (r % 2) == 0, 18, true);
+                RenderRow(table, Dados.Rows[r], fntData, (r % 2) == 0, RowHeight, true);
 
             RenderTotals();
             listTables.Add(table);
@@ -130,22 +130,22 @@ namespace BrileDex.iDSecure.Time
             PdfPTable empresa = table2;
             empresa.AddCell(new PdfPCell(new Phrase(@"Totais", fntHeader)) { HorizontalAlignment = 0, VerticalAlignment = 6, Colspan = 8, Border = 0, FixedHeight = 20 });
             table2.SetWidths(new float[] { 8f, 4, 8f, 4f, 8f, 4f, 8f, 4f });
-            table2.AddCell(NewCell(Localization.Translate("TotalDays"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Dados.Rows.Count.ToString(), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("WorkDays"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalWorkDay.ToString(), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalWorkTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalAbsentTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalLateTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalEarlyTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, 15, 20, null, null, 1, 1));
-            table2.AddCell(NewCell(TotalOverTime.ToFormatSecond(CodeUnity.hour), 1, 5, 15, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("TotalDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Dados.Rows.Count.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("WorkDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalWorkDay.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("TotalTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalWorkTime.ToFormatSecond(CodeUnity.hour), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("AbsentDays"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalAbsentDays.ToString(), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("AbsentTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalAbsentTime.ToFormatSecond(CodeUnity.hour), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("LateTime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalLateTime.ToFormatSecond(CodeUnity.hour), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("Earlytime"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalEarlyTime.ToFormatSecond(CodeUnity.hour), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(Localization.Translate("Overtimes"), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
+            table2.AddCell(NewCell(TotalOverTime.ToFormatSecond(CodeUnity.hour), 1, 5, ALL_BORDER, 20, null, null, 1, 1));
             table.AddCell(new PdfPCell(table2) { Colspan = Dados.Columns.Count, Border = 0 });
             AddSignatures(table, Dados.Columns.Count);
         }

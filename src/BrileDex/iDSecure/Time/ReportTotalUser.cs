@@ -147,16 +147,16 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
     private void RenderTotals(bool lEndCall)
     {
-        table.AddCell(NewCell(Core.Resources.Localization.Translate("SubTotal"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(string.Empty,                      1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(TotalAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalLateTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalEarlyTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalOverTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalAbsentTime, CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-        table.AddCell(NewCell(Extender.ToFormatSecond(TotalWorkTime,   CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Core.Resources.Localization.Translate("SubTotal"), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(string.Empty,                      1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalDay.ToString(),               1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalWorkDay.ToString(),           1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(TotalAbsentDays.ToString(),        1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalLateTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalEarlyTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalOverTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalAbsentTime, CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+        table.AddCell(NewCell(Extender.ToFormatSecond(TotalWorkTime,   CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
 
         GeralDay += TotalDay;
         GeralWorkDay += TotalWorkDay;
@@ -169,16 +169,16 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
         if (lEndCall)
         {
-            table.AddCell(NewCell(Core.Resources.Localization.Translate("Totais"), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(string.Empty,                      1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralDay.ToString(),               1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralWorkDay.ToString(),           1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(GeralAbsentDays.ToString(),        1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralLateTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralEarlyTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralOverTime,  CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralAbsentTime, CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
-            table.AddCell(NewCell(Extender.ToFormatSecond(GeralWorkTime,   CodeUnity.hour, true), 1, 5, 15, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Core.Resources.Localization.Translate("Totais"), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_RIGHT, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(string.Empty,                      1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralDay.ToString(),               1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralWorkDay.ToString(),           1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(GeralAbsentDays.ToString(),        1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralLateTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralEarlyTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralOverTime,  CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralAbsentTime, CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
+            table.AddCell(NewCell(Extender.ToFormatSecond(GeralWorkTime,   CodeUnity.hour, true), 1, 5, ALL_BORDER, 20f, null, BaseColor.LightGray, Element.ALIGN_CENTER, Element.ALIGN_CENTER));
         }
 
         AddSignatures(table, 12);
@@ -202,7 +202,7 @@ public class ReportTotalUser : BrileDex.iDSecure.Tools.PDFbase
 
                 RenderHeader();
             }
-            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, 18, true);
+            RenderRow(table, Dados.Rows[i], fntData, i % 2 == 0, RowHeight, true);
 
             ct.Go(true);
 

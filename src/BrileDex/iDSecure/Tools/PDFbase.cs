@@ -61,7 +61,7 @@ namespace BrileDex.iDSecure.Tools
 			CurrentPage = 1;
 			listTables = new List<PdfPTable>();
 			document = new Document();
-			document.SetMargins(20f, 20f, 20f, 20f);
+			document.SetMargins(Margin, Margin, Margin, Margin);
 			writer = PdfWriter.GetInstance(document, ms);
 			document.Open();
 			fntTitle = FontFactory.GetFont("Helvetica", 13f, 1, BaseColor.Black);
