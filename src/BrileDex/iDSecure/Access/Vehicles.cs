@@ -95,7 +95,7 @@ namespace BrileDex.iDSecure.Access
 
             card.idUser = null;
             card.idVehicle = this.id;
-            card.idType = 2; // tag externa (veículo), como em Cards.SetForVehicle
+            card.idType = (int)Cards.Type.ExternalTag;
 
             if (string.IsNullOrEmpty(tag))
             {

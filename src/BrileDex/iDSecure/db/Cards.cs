@@ -350,7 +350,7 @@ namespace BrileDex.iDSecure.db
 					}
 
 					values[i].numberStr = (string.IsNullOrEmpty(values[i].numberStr) ? Util.GetString(values[i].number):values[i].numberStr);
-					values[i].idType = 2;
+					values[i].idType = (int)Type.ExternalTag;
 					values[i].idUser = null;
 
 					if (DAL.Save<Cards>(values[i], idOperator, true) > 0)
