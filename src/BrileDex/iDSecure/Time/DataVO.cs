@@ -66,15 +66,15 @@ namespace BrileDex.iDSecure.Time
          }
          if (tipo1 == "attdaysperweek")
          {
-            var baba = (int)dtBegin.DayOfWeek;
+            var dayOfWeek = (int)dtBegin.DayOfWeek;
 
-            if (baba == 0)
+            if (dayOfWeek == 0)
             {
                dtBegin = dtBegin.AddDays(-6);
             }
             else
             {
-               dtBegin = dtBegin.AddDays(-1 * (baba - 1));
+               dtBegin = dtBegin.AddDays(-1 * (dayOfWeek - 1));
             }
 
             dtEnd = dtBegin.AddDays(7);

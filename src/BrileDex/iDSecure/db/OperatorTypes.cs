@@ -181,12 +181,12 @@ namespace BrileDex.iDSecure.db
 
                 foreach (GroupsRestriction item in this.groupsRestrictions)
                 {
-                    var visitori = DAL.Count<OperatorTypes>("id IN (SELECT idOperatorType FROM operatortypegroups WHERE idOperatorType = " + id.Value.ToString() + " AND idGroup = " + item.idGroup.ToString() + ")");
+                    var existingCount = DAL.Count<OperatorTypes>("id IN (SELECT idOperatorType FROM operatortypegroups WHERE idOperatorType = " + id.Value.ToString() + " AND idGroup = " + item.idGroup.ToString() + ")");
 
-                    if (visitori > 0 && !item.isAllowedToView)
+                    if (existingCount > 0 && !item.isAllowedToView)
                         groupsOperatorTypesToDelete.Add(new OperatorTypeGroups { idOperatorType = id.Value, idGroup = item.idGroup });
 
-                    else if (visitori == 0 && item.isAllowedToView)
+                    else if (existingCount == 0 && item.isAllowedToView)
                         groupsOperatorTypesToInsert.Add(new OperatorTypeGroups { idOperatorType = id.Value, idGroup = item.idGroup });
                 }
 

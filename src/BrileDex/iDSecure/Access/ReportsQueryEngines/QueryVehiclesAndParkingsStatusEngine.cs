@@ -66,8 +66,8 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                 concat_vehicles = "CONCAT(v.brand, ' ', v.model, ' ', v.plate)";
             else if (iDSecure.db.DAL.IsMsSql)
             {
-                bool dunit = Convert.ToBoolean(BrileDex.iDSecure.Tools.Config.Values[BrileDex.iDSecure.Tools.Parameters.dbMSSql2008, false]);
-                if(!dunit)
+                bool isMSSql2008 = Convert.ToBoolean(BrileDex.iDSecure.Tools.Config.Values[BrileDex.iDSecure.Tools.Parameters.dbMSSql2008, false]);
+                if(!isMSSql2008)
                     concat_vehicles = "CONCAT(v.brand, ' ', v.model, ' ', v.plate)";
                 else
                     concat_vehicles = "(v.brand + SPACE(1) + v.model + SPACE(1) + v.plate)";
