@@ -124,6 +124,20 @@ namespace iDSecure.Tests
         }
 
         [Fact]
+        public void Online_UserCard_CreditRuleWithoutEscortFlag_DeniesUserWithoutCredits()
+        {
+            _ = plain.Value;
+            long group = DAL.Save(new Groups { name = "Refeitório" }, 1);
+            long rule = DAL.Save(new AccessRules { name = "Refeitório com crédito", idType = 1, groups = new[] { group }, areas = new[] { scene.Value.area }, schedules = new long[] { 1 } }, 1);   // escolta nula
+            DAL.Save(new CreditTypeAccessRules { idAccessRule = rule, idCreditType = DAL.Save(new CreditTypes { name = "Lanche", maxQtyDaily = 1 }, 1) }, 1);
+            DAL.Save(new Users { name = "Rita Sem Crédito", groups = new[] { group }, cards = new[] { new Cards { number = 4810, type = 0, idType = 1 } } }, 1);
+            ConfigNamesValues.Set(NameValues.CreditControl, 1, 0);
+            Config.LoadConfiguration();
+            try { Assert.Equal(6, (int)UserCard(4810)["result"]["event"]); }   // sem saldo do tipo de crédito da regra
+            finally { ConfigNamesValues.Set(NameValues.CreditControl, 0, 0); Config.LoadConfiguration(); }
+        }
+
+        [Fact]
         public void SetCreditTypeUser_GivesGroupUsersTheCreditType_ThenAddsBalance()
         {
             var s = scene.Value;
@@ -197,6 +211,25 @@ namespace iDSecure.Tests
             Assert.Equal("Davi do Equipamento", davi.name);
             Assert.Equal(new long[] { 300000 }, Wait(() => DAL.List<Cards>("idUser=@value1", null, 0, 0, davi.id).Select(c => c.number).ToArray(), n => n.Length > 0));
             Assert.Equal(new long[] { 200000 }, DAL.List<Cards>("idUser=@value1", null, 0, 0, carla).Select(c => c.number).ToArray());
+        }
+
+        [Fact]
+        public void UserSync_RemovesInactivatedUserFromDevice()
+        {
+            long device = threaded.Value;
+            var dev = StandIn(8830);
+            dev.ChangeDeviceLanguage(DAL.Load<Devices>(device).language);   // já no idioma do cadastro: a troca espera 10 s
+            long id = DAL.Save(new Users { name = "Elisa Inativa", groups = new[] { scene.Value.group }, cards = new[] { new Cards { number = 4820, type = 0, idType = 1 } } }, 1);
+            DeviceMessageAddUser.SetUserSyncDevices(device, id);
+            long userAtDevice = DAL.Load<Users>(id).idDevice.Value;
+            Assert.Contains(Wait(() => dev.List<Dev.Users>(), u => u.Any(x => x.id == userAtDevice)), x => x.id == userAtDevice);
+
+            // inativada como o PUT de /api/users grava (a edição grava uma linha nova); o sincronismo do usuário a tira do equipamento
+            var user = DAL.Load<Users>(id);
+            user.inativo = true;
+            DAL.Save(user, 1);
+            DeviceMessageAddUser.SetUserSyncDevices(device, DAL.LoadWhere<Users>("idDevice=@value1 AND deleted=0", userAtDevice).id.Value);
+            Assert.DoesNotContain(Wait(() => dev.List<Dev.Users>(), u => u.All(x => x.id != userAtDevice)), x => x.id == userAtDevice);
         }
 
         [Fact]

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Net;
+using BrileDex.iDSecure;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace iDSecure.Tests
@@ -44,6 +47,16 @@ namespace iDSecure.Tests
         }
 
         [Fact]
+        public void Users_VisitorsOfCompany_LimitedToMaxVisitors()
+        {
+            long company = DAL.Save(new Groups { name = "Empresa Limitada", idType = 2, controlVisitors = true, maxVisitors = 1 }, 1);
+            string until = DateTime.Now.AddDays(1).ToString("G", new System.Globalization.CultureInfo(Config.Language));
+            DAL.Save(new Users { name = "Visitante Um", idType = 1, groups = new long[0], selectedIdVisitedCompany = company, shelfLife = until }, 1);
+            var refused = Assert.Throws<DALException>(() => DAL.Save(new Users { name = "Visitante Dois", idType = 1, groups = new long[0], selectedIdVisitedCompany = company, shelfLife = until }, 1));
+            Assert.Equal(BrileDex.Core.Resources.Localization.Translate("MaxVisitorsReached"), refused.Message);
+        }
+
+        [Fact]
         public void Operators_PasswordCheck()
         {
             DAL.Save(new Operators { name = "Carlos", user = "carlos", newPassword = "1234", idType = 2 }, 0);
@@ -51,6 +64,23 @@ namespace iDSecure.Tests
             Assert.True(op.IsValidPassword("1234"));
             Assert.False(op.IsValidPassword("12345"));
             Assert.NotEqual("1234", op.hash);
+        }
+
+        [Fact]
+        public void Login_AdministratorWithoutHash_OnlyWithAdmin()
+        {
+            // administrador sem senha gravada: senha errada é recusada; "admin" entra e grava a senha
+            long id = DAL.Save(new Operators { name = "Adm Sem Senha", user = "admsemsenha", idType = 1 }, 0);
+            string url = DbFixture.Host(new MyPoint("/api/login", typeof(IServerJWT), typeof(ServerJWT))) + "/api/login/";
+            Func<string, string> login = password => { using (var web = DbFixture.Client()) return web.UploadString(url, "{\"username\":\"admsemsenha\",\"password\":\"" + password + "\"}"); };
+            try
+            {
+                var ex = Assert.Throws<WebException>(() => login("errada"));
+                Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)ex.Response).StatusCode);
+                Assert.False(string.IsNullOrEmpty((string)JObject.Parse(login("admin"))["accessToken"]));
+                Assert.True(DAL.Load<Operators>(id).IsValidPassword("admin"));
+            }
+            finally { DAL.Delete<Operators>(id, 0); }
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace iDSecure.Tests
         /// <summary>O token do login do administrador (admin/admin).</summary>
         public static string Token => token.Value;
 
-        static readonly Lazy<string> time = new Lazy<string>(() => Host(new MyPoint("/api/time", typeof(ITimeServices), typeof(TimeServices))));
+        internal static readonly Lazy<string> time = new Lazy<string>(() => Host(new MyPoint("/api/time", typeof(ITimeServices), typeof(TimeServices))));
 
         /// <summary>A apuração como a tela a pede: POST /api/time/calculate com o token do administrador; devolve a resposta.</summary>
         public static string Calculate(long idUser, string initialDate, string finalDate)

@@ -219,6 +219,17 @@ namespace iDSecure.Tests
         }
 
         [Fact]
+        public void MultipleDeleteVisitor_DeletesOnlyVisitors()
+        {
+            long person = DAL.Save(new Users { name = "Zeca Pessoa" }, 1);
+            long visitor = DAL.Save(new Users { name = "Vania Visita", idType = (int)UserTypeID.Visitante }, 1);
+            Call("/api/util/multipleDelete/visitor", new[] { person, visitor });
+            // a pessoa comum não é visitante: fica
+            Assert.Equal(1, DAL.Count<Users>("deleted=0 AND id=" + person));
+            Assert.Equal(0, DAL.Count<Users>("deleted=0 AND id=" + visitor));
+        }
+
+        [Fact]
         public void ChangeCredit_AddsToAndSetsBalance()
         {
             long type = DAL.Save(new CreditTypes { name = "Estacionamento" }, 1);

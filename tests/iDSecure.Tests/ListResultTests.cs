@@ -4,6 +4,7 @@ using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using BrileDex.iDSecure;
+using BrileDex.iDSecure.Access;
 using BrileDex.iDSecure.db;
 using BrileDex.iDSecure.Tools;
 using Newtonsoft.Json.Linq;
@@ -47,6 +48,21 @@ namespace iDSecure.Tests
                 }
             }
             finally { host.End(); }
+        }
+
+        [Fact]
+        public void CreditTypes_SelectedNamesAreLeftOut()
+        {
+            DAL.Save(new CreditTypes { name = "Almoço" }, 1);
+            DAL.Save(new CreditTypes { name = "Jantar" }, 1);
+            string url = DbFixture.Host(new MyPoint("/api/credittypes", typeof(IDALWebAPI<CreditTypes>), typeof(DALWebAPI<CreditTypes>)));
+            using (var web = DbFixture.Client(null))
+            {
+                // nomes simples, sem aspas
+                var names = JObject.Parse(web.DownloadString(url + "/api/credittypes/?draw=1&start=0&length=50&selectedNames=" + Uri.EscapeDataString("Almoço")))["data"].Select(d => (string)d["name"]).ToArray();
+                Assert.Contains("Jantar", names);
+                Assert.DoesNotContain("Almoço", names);
+            }
         }
     }
 }

@@ -139,7 +139,8 @@ namespace iDSecure.Tests
         [Fact]
         public void RestrictedOperatorProfile_HavePermission_AndChangeLogListing()
         {
-            server.Call(HttpMethod.Post, "/api/operatorTypes/", "{\"name\":\"Portaria\",\"modules\":[{\"idModule\":1,\"idPermission\":2}]}");
+            // o módulo de visitantes (100, só inclusão) antes do de pessoas não tira a consulta de pessoas
+            server.Call(HttpMethod.Post, "/api/operatorTypes/", "{\"name\":\"Portaria\",\"modules\":[{\"idModule\":100,\"idPermission\":4},{\"idModule\":1,\"idPermission\":2}]}");
             var type = server.List("/api/operatorTypes", "Portaria").Single();
             server.Call(HttpMethod.Post, "/api/operator/", "{\"name\":\"Caio\",\"user\":\"caio\",\"newPassword\":\"senha123\",\"idType\":" + type["id"] + "}");
             string token = server.Login("caio", "senha123");

@@ -75,6 +75,25 @@ namespace iDSecure.Tests
             CalculateWithGroupException("Rita Alocada");
         }
 
+        // Atestado do usuário de 01/09 a 06/09 e apuração só do dia 03, sem marcações: o dia é de exceção, não de ausência
+        [Fact]
+        public void Calculate_LeaveSpanningWholePeriod_CountsAsException()
+        {
+            long u = DAL.Save(new Users { name = "Lia Atestado" }, 1);
+            var tt = new TimeTables { name = "Comercial Lia", HcheckInBegin = "07:00", HdutyStart = "08:00", HcheckInEnd = "10:00", HcheckOutBegin = "15:00", HdutyEnd = "17:00", HcheckOutEnd = "19:00", lateLimit = 10, earlyLimit = 10 };
+            tt.id = DAL.Save(tt, 0);
+            long idShift = DAL.Save(new Shifts { name = "Diário Lia", CycleType = CycleTypes.Day, cycles = 1, start = day.AddDays(-7), TimeShiftList = new[] { new TimeShifts(tt, 1) } }, 0);
+            DAL.Save(new UserShifts { idUser = u, idShift = idShift, startDate = day.AddDays(-7), endDate = day.AddDays(7), noCycleType = 0, cycleType = 1, withCycleType = 1 }, 1);
+            long idLeave = DAL.Save(new Exceptions { idUser = u, startTime = day.AddDays(-2), endTime = day.AddDays(3), reason = "Atestado" }, 0);
+
+            string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
+            Assert.Equal("OK", DbFixture.Calculate(u, d, d));
+            var att = DAL.List<AttDays>("idUser=@value1", null, 0, 0, u).Single();
+            Assert.Equal(9 * 3600, att.exceptionSeconds);
+            Assert.Equal(0, att.absentSeconds);
+            Assert.Equal(idLeave, DAL.List<AttDaysExceptions>("idAttDays=@value1", null, 0, 0, att.id).Single().idException);
+        }
+
         [Fact]
         public void Listings_ManualPunchChangesAndDayExceptions_AnswerRows()
         {

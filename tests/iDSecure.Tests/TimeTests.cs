@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using BrileDex.iDSecure;
@@ -55,6 +56,15 @@ namespace iDSecure.Tests
         {
             var day = new DateTime(2024, 3, 6);
             long u = UserWithWorkedDay("Maria Ponto", day);
+            // sem o cabeçalho Authorization: 401 e nada apurado
+            using (var web = DbFixture.Client())
+            {
+                web.Headers.Remove("Authorization");
+                string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
+                var ex = Assert.Throws<WebException>(() => web.UploadString(DbFixture.time.Value + "/api/time/calculate", Newtonsoft.Json.JsonConvert.SerializeObject(new CalcParameters { idUser = u, initialDate = d, finalDate = d })));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)ex.Response).StatusCode);
+            }
+            Assert.Equal(0, DAL.Count<AttDays>("idUser=" + u));
             var att = Calculate(u, day);
             Assert.Equal(day.AddHours(8).AddMinutes(20), att.dt1Begin);
             Assert.Equal(day.AddHours(17).AddMinutes(30), att.dt1End);
