@@ -240,14 +240,7 @@ namespace BrileDex.iDSecure.Access.NewSync
                 }
                 else
                 {
-                    long idDeviceUser = convertedId[this.IdUser];
-                    device.SetUserImage(idDeviceUser, null, true, true);
-                    device.Destroy(new BrileDex.iDAccess.Cards { user_id = idDeviceUser });
-                    device.Destroy(new BrileDex.iDAccess.Templates { user_id = idDeviceUser });
-                    device.Destroy(new User_Groups { user_id = idDeviceUser });
-                    device.Destroy(new User_Access_Rules { user_id = idDeviceUser });
-                    device.Destroy(new User_Roles { user_id = idDeviceUser });
-                    device.Destroy(new BrileDex.iDAccess.Users { id = idDeviceUser });
+                    RemoveUserFromDevice(deviceDB);
                 }
 
                 if (executarComandos)
