@@ -78,12 +78,8 @@ namespace BrileDex.iDSecure.Time
 
             }
 
-            string countFrom = "SELECT Count(1) FROM UserShifts us" +
-                "\r\nLEFT JOIN Users u ON u.id=us.idUser" +
-                "\r\nLEFT JOIN Groups g ON g.id=us.idGroup" +
-                "\r\nLEFT JOIN Shifts s ON s.id=us.idShift";
-            where = countFrom + (string.IsNullOrEmpty(where) ? "" : " WHERE " + where);
-            searchTotal = countFrom + (string.IsNullOrEmpty(searchTotal) ? "" : " WHERE " + searchTotal);
+            where = "SELECT Count(1) FROM UserShifts " + (where == null ? "" : " WHERE " + where);
+            searchTotal = "SELECT Count(1) FROM UserShifts " + (searchTotal == null ? "" : " WHERE " + searchTotal);
 
             return listaRetorno.ToArray();
         }
