@@ -49,11 +49,12 @@ namespace BrileDex.Core.Hardware
 				{
 					timeout = this.Device.readers[0].timeout;
 				}
+				var reader = this.Device.readers[Math.Min(1, this.Device.readers.Length - 1)];
 				var values = new Sec_Boxs
 				{
 					relay_timeout = timeout,
-					door_sensor_enabled = Convert.ToInt16(this.Device.readers[Math.Min(1, this.Device.readers.Length - 1)].doorSensor),
-					door_sensor_idle = Convert.ToInt16(this.Device.readers[Math.Min(1, this.Device.readers.Length - 1)].doorSensorNo)
+					door_sensor_enabled = Convert.ToInt16(reader.doorSensor),
+					door_sensor_idle = Convert.ToInt16(reader.doorSensorNo)
 				};
 				return this.hardware.ModifyWhere<Sec_Boxs, WhereSecBoxs>(where, values) == 1;
 			}
