@@ -92,13 +92,17 @@ namespace iDSecure.Tests
         /// <summary>O token do login do administrador (admin/admin).</summary>
         public static string Token => token.Value;
 
-        internal static readonly Lazy<string> time = new Lazy<string>(() => Host(new MyPoint("/api/time", typeof(ITimeServices), typeof(TimeServices))));
+        static readonly Lazy<string> time = new Lazy<string>(() => Host(new MyPoint("/api/time", typeof(ITimeServices), typeof(TimeServices))));
 
-        /// <summary>A apuração como a tela a pede: POST /api/time/calculate com o token do administrador; devolve a resposta.</summary>
-        public static string Calculate(long idUser, string initialDate, string finalDate)
+        /// <summary>A apuração como a tela a pede: POST /api/time/calculate com o token do administrador (ou sem o cabeçalho Authorization); devolve a resposta.</summary>
+        public static string Calculate(long idUser, string initialDate, string finalDate, bool withToken = true)
         {
             using (var web = Client())
+            {
+                if (!withToken)
+                    web.Headers.Remove("Authorization");
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<string>(web.UploadString(time.Value + "/api/time/calculate", Newtonsoft.Json.JsonConvert.SerializeObject(new CalcParameters { idUser = idUser, initialDate = initialDate, finalDate = finalDate })));
+            }
         }
 
         /// <summary>Cliente com o token do administrador e o tipo do corpo (null: sem Content-Type).</summary>

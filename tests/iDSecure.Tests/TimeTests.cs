@@ -57,13 +57,9 @@ namespace iDSecure.Tests
             var day = new DateTime(2024, 3, 6);
             long u = UserWithWorkedDay("Maria Ponto", day);
             // sem o cabeçalho Authorization: 401 e nada apurado
-            using (var web = DbFixture.Client())
-            {
-                web.Headers.Remove("Authorization");
-                string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
-                var ex = Assert.Throws<WebException>(() => web.UploadString(DbFixture.time.Value + "/api/time/calculate", Newtonsoft.Json.JsonConvert.SerializeObject(new CalcParameters { idUser = u, initialDate = d, finalDate = d })));
-                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)ex.Response).StatusCode);
-            }
+            string d = day.ToString("d", new System.Globalization.CultureInfo(Config.Language));
+            var ex = Assert.Throws<WebException>(() => DbFixture.Calculate(u, d, d, withToken: false));
+            Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)ex.Response).StatusCode);
             Assert.Equal(0, DAL.Count<AttDays>("idUser=" + u));
             var att = Calculate(u, day);
             Assert.Equal(day.AddHours(8).AddMinutes(20), att.dt1Begin);
