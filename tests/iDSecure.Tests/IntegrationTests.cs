@@ -133,11 +133,12 @@ namespace iDSecure.Tests
             }
             var files = new System.Collections.Generic.Dictionary<string, byte[]>
             {
-                ["http://updates.example/suporte/idsecure/versao.txt"] = Encoding.ASCII.GetBytes("99.0.0\r\nhttp://updates.example/idsecure/novo.exe"),
-                ["http://updates.example/idaccess/latest_version"] = Encoding.ASCII.GetBytes("6.1.0\n"),
-                ["http://updates.example/idaccess/ACFW_V6.1.0.zip"] = pack
+                ["https://updates.example/suporte/idsecure/versao.txt"] = Encoding.ASCII.GetBytes("99.0.0\r\nhttp://updates.example/idsecure/novo.exe"),
+                ["https://updates.example/idaccess/latest_version"] = Encoding.ASCII.GetBytes("6.1.0\n"),
+                ["https://updates.example/idaccess/ACFW_V6.1.0.zip"] = pack
             };
-            // servidor de atualizações em 127.0.0.1, alcançado como proxy: responde a URL absoluta pedida
+            // servidor de atualizações em 127.0.0.1, alcançado como proxy: só por túnel (CONNECT) e TLS com o certificado do teste
+            var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Path.Combine(Path.GetDirectoryName(typeof(IntegrationTests).Assembly.Location), "updates.example.pfx"), "");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             new Thread(() =>
@@ -146,10 +147,19 @@ namespace iDSecure.Tests
                 {
                     while (true)
                         using (var client = listener.AcceptTcpClient())
-                        using (var stream = client.GetStream())
+                        using (var tunnel = client.GetStream())
                         {
+                            var connect = new StreamReader(tunnel, Encoding.ASCII);
+                            var request = connect.ReadLine().Split(' ');
+                            while (connect.ReadLine() != "") { }
+                            if (request[0] != "CONNECT")
+                                continue;
+                            byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+                            tunnel.Write(established, 0, established.Length);
+                            var stream = new System.Net.Security.SslStream(tunnel);
+                            stream.AuthenticateAsServer(cert);
                             var reader = new StreamReader(stream, Encoding.ASCII);
-                            string url = reader.ReadLine().Split(' ')[1];
+                            string url = "https://" + request[1].Split(':')[0] + reader.ReadLine().Split(' ')[1];
                             while (reader.ReadLine() != "") { }
                             byte[] data = files.TryGetValue(url, out var d) ? d : new byte[0];
                             byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(d == null ? "404 Not Found" : "200 OK")}\r\nContent-Length: {data.Length}\r\nConnection: close\r\n\r\n");
@@ -161,6 +171,7 @@ namespace iDSecure.Tests
             }) { IsBackground = true }.Start();
 
             var proxy = WebRequest.DefaultWebProxy;
+            var validation = ServicePointManager.ServerCertificateValidationCallback;
             try
             {
                 typeof(Program).GetMethod("DetectEXE", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
@@ -168,11 +179,13 @@ namespace iDSecure.Tests
                 if (Directory.Exists(fw))
                     Directory.Delete(fw, true);
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                ServicePointManager.ServerCertificateValidationCallback = (s, c, chain, errors) => c.GetCertHashString() == cert.GetCertHashString();
                 Software.CheckUpdate(null);
             }
             finally
             {
                 WebRequest.DefaultWebProxy = proxy;
+                ServicePointManager.ServerCertificateValidationCallback = validation;
                 listener.Stop();
             }
             Assert.Equal("http://updates.example/idsecure/novo.exe", UtilNotify.List().Single(n => n.id == "update").url);

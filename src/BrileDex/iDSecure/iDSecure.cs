@@ -50,7 +50,7 @@ namespace BrileDex.iDSecure
             try
             {
                 WebClient client = new WebClient();
-                byte[] ret = client.DownloadData("http://updates.example/suporte/idattendance/versao.txt");
+                byte[] ret = client.DownloadData("https://updates.example/suporte/idattendance/versao.txt");
 
                 string[] lines = Encoding.ASCII.GetString(ret).Replace("\r", "").Split('\n');
                 if (lines.Length >= 2 && !Util.VersionValid(lines[0], VersionSW))
@@ -72,7 +72,7 @@ namespace BrileDex.iDSecure
             try
             {
                 WebClient client = new WebClient();
-                byte[] ret = client.DownloadData("http://updates.example/suporte/idsecure/versao.txt");
+                byte[] ret = client.DownloadData("https://updates.example/suporte/idsecure/versao.txt");
 
                 string[] lines = Encoding.ASCII.GetString(ret).Replace("\r", "").Split('\n');
                 if (lines.Length >= 2 && !Util.VersionValid(lines[0], VersionSW))
@@ -101,7 +101,7 @@ namespace BrileDex.iDSecure
             try
             {
                 WebClient client = new WebClient();
-                byte[] ret = client.DownloadData("http://updates.example/idaccess/latest_version"); // solicita a ultima versão disponível
+                byte[] ret = client.DownloadData("https://updates.example/idaccess/latest_version"); // solicita a ultima versão disponível
 
                 string strLastV = Encoding.ASCII.GetString(ret).Replace("\r", "").Replace("\n", "").Trim(); // tira caracteres estranhos
                 if (Regex.IsMatch(strLastV, @"\d+\.\d+\.\d+") && !ExistFW(strLastV)) // verifica se o texto não tem caracteres estranhos
@@ -164,7 +164,7 @@ namespace BrileDex.iDSecure
                 WebClient client = new WebClient();
                 if (di.GetFiles(cZip).Length == 0) // verifica se já foi baixado
                 {
-                    client.DownloadFile("http://updates.example/idaccess/" + cZip, cPathStore);// faz o download do firmware
+                    client.DownloadFile("https://updates.example/idaccess/" + cZip, cPathStore);// faz o download do firmware
                     UtilNotify.Set("update", BrileDex.Core.Resources.Localization.Translate("NovaVersaoFirmware") + cLastVersion, -1, null);
                 }
                 string cZipName = "V" + cLastVersion;
