@@ -40,7 +40,7 @@ namespace BrileDex.iDSecure.db
 				{
 					for (int i = 0; i < l.Count; i++)
 					{
-						DAL.Save<Cards>(new Cards() { idType = 1, idUser = l[i].idUser, idVehicle = null, number = l[i].number, type = l[i].type });
+						DAL.Save<Cards>(new Cards() { id = -l[i].id, idType = l[i].idType, idUser = l[i].idUser, idVehicle = l[i].idVehicle, number = l[i].number, numberStr = l[i].numberStr, type = l[i].type });
 					}
 				}
 				else
