@@ -318,9 +318,13 @@ namespace BrileDex.iDSecure.Access
         {
             string paramSearch = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.UriTemplateMatch.QueryParameters["paramSearch"];
 
-            var sql = "Select v.id id, v.idUser idUser, v.idGroup idGroup, v.plate plate,v.brand brand,v.model model,v.color color, c.number, c.numberStr from Vehicles v inner join Cards c on v.id=c.idVehicle";
+            var sql = "SELECT * FROM (Select v.id id, v.idUser idUser, v.idGroup idGroup, v.plate plate,v.brand brand,v.model model,v.color color, c.number, c.numberStr, c.number tag, c.numberStr tagStr from Vehicles v inner join Cards c on v.id=c.idVehicle) v";
+            if (!string.IsNullOrEmpty(where))
+                sql += " WHERE " + where;
 
-            var dt = DAL.Select(sql);
+            var dt = DAL.Select(limit, offset, sql + (string.IsNullOrEmpty(order) ? "" : " ORDER BY " + order), value);
+            where = "SELECT COUNT(*) FROM (" + sql + ") e";
+            searchTotal = "SELECT COUNT(*) FROM Vehicles v inner join Cards c on v.id=c.idVehicle";
 
             var vehicleList = new List<Vehicles>();
 
