@@ -200,5 +200,15 @@ namespace iDSecure.Tests
             Assert.Equal(1, (int)days["draw"]);
             Assert.Empty((JArray)days["data"]);
         }
+
+        [Fact]
+        public void Printer_SavedBackAsLoaded_KeepsItsIdAndTheChange()
+        {
+            string id = (string)JObject.Parse(server.Call(HttpMethod.Post, "/api/printers/", "{\"name\":\"Recepção\",\"host\":\"127.0.0.1\",\"port\":\"9100\"}"))["Id"];
+            var printer = JObject.Parse(server.Call(HttpMethod.Get, "/api/printers/" + id));   // printInfo: a própria impressora
+            printer["name"] = "Recepção 2";
+            server.Call(HttpMethod.Put, "/api/printers/", printer.ToString());
+            Assert.Equal("Recepção 2", (string)JObject.Parse(server.Call(HttpMethod.Get, "/api/printers/" + id))["name"]);
+        }
     }
 }

@@ -34,7 +34,7 @@ namespace BrileDex.iDSecure.Access
 
         public void SaveComplete(bool isPathUpdate, long idOperator)
         {
-            if (this.printInfo != null)
+            if (this.printInfo != null && !Array.Exists(this.printInfo, p => p.id == this.id)) // a lista carregada (LoadComplete) é esta impressora, já gravada
             {
                 DAL.ExecuteNonQuery("DELETE FROM Printers WHERE id=" + this.id.ToString());
                 foreach (PrinterInfo item in this.printInfo)
