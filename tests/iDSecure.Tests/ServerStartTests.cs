@@ -210,5 +210,13 @@ namespace iDSecure.Tests
             server.Call(HttpMethod.Put, "/api/printers/", printer.ToString());
             Assert.Equal("Recepção 2", (string)JObject.Parse(server.Call(HttpMethod.Get, "/api/printers/" + id))["name"]);
         }
+
+        [Fact]
+        public void DayOffAllocation_FoundBySearch()
+        {
+            string user = (string)JObject.Parse(server.Call(HttpMethod.Post, "/api/users/", "{\"name\":\"Olga Folga\"}"))["Id"];
+            server.Call(HttpMethod.Post, "/api/usershifts/", "{\"idUser\":" + user + ",\"idShift\":0,\"noCycleType\":1,\"withCycleType\":0,\"jsonStartDate\":\"01/12/2026\",\"jsonEndDate\":\"31/12/2026\"}");
+            Assert.Equal("Olga Folga", (string)server.List("/api/usershifts", "folga").Single()["userName"]);
+        }
     }
 }

@@ -29,6 +29,9 @@ namespace BrileDex.iDSecure.Time
                 "\r\nLEFT JOIN Groups g ON g.id=us.idGroup" +
                 "\r\nLEFT JOIN Shifts s ON s.id=us.idShift";
 
+            if (!string.IsNullOrEmpty(value))
+                where = (string.IsNullOrEmpty(where) ? "" : where + " AND ") + "(u.name LIKE @value1 OR g.name LIKE @value1)";
+
             if (!string.IsNullOrEmpty(where))
                 sql += " WHERE " + where;        
 
@@ -46,7 +49,7 @@ namespace BrileDex.iDSecure.Time
                     string userName = !string.IsNullOrEmpty(Util.GetString(dt.Rows[i]["userName"])) ? Util.GetString(dt.Rows[i]["userName"]).ToLower() : string.Empty;
                     string groupName = !string.IsNullOrEmpty(Util.GetString(dt.Rows[i]["groupName"])) ? Util.GetString(dt.Rows[i]["groupName"]).ToLower() : string.Empty;
 
-                    if (userName.Contains(value.ToLower()) || groupName.Contains(value.ToLower()))
+                    if (userName.Contains(value.Trim('%').ToLower()) || groupName.Contains(value.Trim('%').ToLower()))
                     {
                         listaRetorno.Add(new UserShiftsList()
                         {
@@ -78,7 +81,7 @@ namespace BrileDex.iDSecure.Time
 
             }
 
-            where = "SELECT Count(1) FROM UserShifts " + (where == null ? "" : " WHERE " + where);
+            where = "SELECT Count(1) FROM UserShifts us LEFT JOIN Users u ON u.id=us.idUser LEFT JOIN Groups g ON g.id=us.idGroup" + (where == null ? "" : " WHERE " + where);
             searchTotal = "SELECT Count(1) FROM UserShifts " + (searchTotal == null ? "" : " WHERE " + searchTotal);
 
             return listaRetorno.ToArray();
