@@ -94,6 +94,17 @@ namespace iDSecure.Tests
             Assert.Equal(idLeave, DAL.List<AttDaysExceptions>("idAttDays=@value1", null, 0, 0, att.id).Single().idException);
         }
 
+        // Folga (noCycleType) numa alocação cujo ciclo não existe, como idShift 0 num banco sem ciclos: só os dias, sem horários
+        [Fact]
+        public void Calculate_DayOffAllocationWithoutShift_MakesTheDays()
+        {
+            long u = DAL.Save(new Users { name = "Olga Folga" }, 1);
+            DAL.Save(new UserShifts { idUser = u, idShift = -1, startDate = day, endDate = day.AddDays(1), noCycleType = 1, cycleType = 2, withCycleType = 0 }, 1);
+            var culture = new System.Globalization.CultureInfo(Config.Language);
+            Assert.Equal("OK", DbFixture.Calculate(u, day.ToString("d", culture), day.AddDays(1).ToString("d", culture)));
+            Assert.Equal(new[] { day, day.AddDays(1) }, DAL.List<AttDays>("idUser=@value1", "date", 0, 0, u).Select(a => a.date).ToArray());
+        }
+
         [Fact]
         public void Listings_ManualPunchChangesAndDayExceptions_AnswerRows()
         {

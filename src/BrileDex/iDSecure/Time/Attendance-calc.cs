@@ -201,6 +201,8 @@ namespace BrileDex.iDSecure.Time
                     {
                         return "Sem ciclo definido para o período " + userShifts.jsonStartDate + " a " + userShifts.jsonEndDate;
                     }
+                    if (shifts == null) // alocação sem ciclo (noCycleType): MakeDay só monta os dias, sem horários
+                        shifts = new Shifts { CycleType = CycleTypes.Week };
                     List<AttShifts> attShiftsList = shifts.MakeDays(idUser, startDate, endDate, holidaysList, noCycleType);
 
                     List<AttDaysExceptions> daysExceptionsList = new List<AttDaysExceptions>();
