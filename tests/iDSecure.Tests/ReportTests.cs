@@ -93,6 +93,10 @@ namespace iDSecure.Tests
             Assert.Equal("Vera Permanencia", (string)row["user_name"]);
             Assert.Equal("Sala de Reunião", (string)row["area"]);
             Assert.Equal(Localization.Translate("Visitor"), (string)row["type_user"]);
+
+            // só as colunas escolhidas na tela: a consulta externa ainda acha dt, user_name, area e idType
+            list = JObject.Parse(Text(Post("/api/report/logsStay/stay?draw=1", "{\"users\":[" + visitor + "],\"cols\":[\"user_name\",\"area\"]}")));
+            Assert.Equal("Sala de Reunião", (string)Assert.Single(list["data"])["area"]);
         }
 
         [Fact]

@@ -135,6 +135,9 @@ namespace BrileDex.iDSecure.Access.ReportsQueryEngines
                             System.Linq.Enumerable.Where(parameters.cols,x=>columnsDict.ContainsKey(x)),
                             x=>columnsDict[x])); 
             }
+            foreach (var key in new[] { "time", "user_name", "area", "type_user" }) // a consulta externa lê dt, user_name, area e idType
+                if (!columns.Contains(columnsDict[key]))
+                    columns.Add(columnsDict[key]);
             
             return System.String.Join(", ",columns);
         }
